@@ -1,0 +1,10 @@
+namespace Landedex.BuildAgent
+{
+    /// <summary>
+    /// Start takes no arguments and returns nothing to await.
+    /// </summary>
+    public interface IBuildRunner
+    {
+        void Start();
+    }
+}

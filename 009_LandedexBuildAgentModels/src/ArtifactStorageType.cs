@@ -1,0 +1,10 @@
+namespace Landedex.BuildAgent.Models
+{
+    public class ArtifactStorageType
+    {
+        public const string Azure = "Azure";
+        public const string Google = "Google";
+        public const string AmazonS3 = "AmazonS3";
+        public const string FileSystem = "FileSystem";
+    }
+}

@@ -1,0 +1,22 @@
+namespace Landedex.BuildAgent.Models
+{
+    public class BuildCacheItem
+    {
+        public string JobNameHash { get; set; }
+        public string PathHash { get; set; }
+        public long Size { get; set; }
+        public string Crc32 { get; set; }
+
+        /// <summary>
+        /// Current cache file path
+        /// </summary>
+        public string OriginalPath { get; set; }
+
+        public bool IsDirectory { get; set; }
+
+        public string GetUrl { get; set; }
+        public string DeleteUrl { get; set; }
+
+        public string Platform { get; set; }
+    }
+}

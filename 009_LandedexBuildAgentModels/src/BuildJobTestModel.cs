@@ -1,0 +1,23 @@
+using System;
+
+namespace Landedex.BuildAgent.Models
+{
+    /// <summary>
+    /// One test result. Duration and Updated are null until they are known.
+    /// </summary>
+    public class BuildJobTestModel
+    {
+        public int BuildJobTestId { get; set; }
+        public string Name { get; set; }
+        public string FileName { get; set; }
+        public string Framework { get; set; }
+        public string Outcome { get; set; }
+        public long? Duration { get; set; }
+        public string ErrorMessage { get; set; }
+        public string ErrorStackTrace { get; set; }
+        public string StdOut { get; set; }
+        public string StdErr { get; set; }
+        public DateTimeOffset Created { get; set; }
+        public DateTimeOffset? Updated { get; set; }
+    }
+}

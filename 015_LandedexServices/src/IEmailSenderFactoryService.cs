@@ -1,0 +1,9 @@
+namespace Landedex.Services;
+
+/// <summary>
+/// Returns the configured sender.
+/// </summary>
+public interface IEmailSenderFactoryService
+{
+    IEmailSenderService GetService();
+}

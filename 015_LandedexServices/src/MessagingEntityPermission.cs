@@ -1,0 +1,12 @@
+namespace Landedex.Services
+{
+    /// <summary>
+    /// Access levels for a messaging entity.
+    /// </summary>
+    public enum MessagingEntityPermission
+    {
+        Listen,
+        Send,
+        Manage
+    }
+}

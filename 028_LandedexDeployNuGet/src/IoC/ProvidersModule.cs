@@ -1,0 +1,14 @@
+using Autofac;
+
+namespace Landedex.Deploy.NuGet.IoC
+{
+    public class ProvidersModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            // Resolving the "NuGet" key for IDeploymentProvider yields this provider; the key
+            // string must match exactly.
+            builder.RegisterType<NuGetDeploymentProvider>().Keyed<IDeploymentProvider>("NuGet");
+        }
+    }
+}

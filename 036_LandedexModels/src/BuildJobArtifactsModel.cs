@@ -1,0 +1,6 @@
+namespace Landedex.Models;
+
+public class BuildJobArtifactsModel
+{
+    public int Total { get; set; }
+}

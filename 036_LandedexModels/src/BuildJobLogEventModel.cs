@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+
+namespace Landedex.Models;
+
+public class BuildJobLogEventModel
+{
+    public string EventName { get; set; }
+
+    [JsonProperty(TypeNameHandling = TypeNameHandling.Auto)]
+    public object EventData { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Landedex.Models;
+
+public class BuildJobMessageAddedEventArgs
+{
+    public string JobId { get; set; }
+
+    public JobMessageModel Message { get; set; }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Landedex.Models;
+
+public class BuildJobTestEventArgs
+{
+    public string JobId { get; set; }
+
+    public IList<BuildJobTestModel> Tests { get; set; }
+}

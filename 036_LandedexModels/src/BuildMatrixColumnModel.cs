@@ -1,0 +1,7 @@
+namespace Landedex.Models;
+
+public class BuildMatrixColumnModel
+{
+    public string Name { get; set; }
+    public string Value { get; set; }
+}

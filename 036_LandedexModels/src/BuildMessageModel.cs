@@ -1,0 +1,11 @@
+using System;
+
+namespace Landedex.Models;
+
+public class BuildMessageModel
+{
+    public string Category { get; set; }
+    public string Message { get; set; }
+    public string Details { get; set; }
+    public DateTimeOffset Created { get; set; }
+}

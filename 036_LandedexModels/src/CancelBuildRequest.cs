@@ -1,0 +1,7 @@
+namespace Landedex.Models
+{
+    public class CancelBuildRequest
+    {
+        public string Status { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Landedex.Models;
+
+public class DeploymentEnvironmentSettingsResults
+{
+    public DeploymentEnvironmentModel Environment { get; set; }
+}

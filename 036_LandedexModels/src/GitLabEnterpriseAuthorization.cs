@@ -1,0 +1,15 @@
+using System;
+
+namespace Landedex.Models
+{
+    public class GitLabEnterpriseAuthorization
+    {
+        public string Url { get; set; }
+        public string AccessToken { get; set; }
+        /// <summary>
+        /// When true, certificate checks are skipped for this server.
+        /// </summary>
+        public bool SkipSslCheck { get; set; }
+        public DateTimeOffset Timestamp { get; set; }
+    }
+}

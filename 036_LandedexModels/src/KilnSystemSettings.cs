@@ -1,0 +1,7 @@
+namespace Landedex.Models
+{
+    public class KilnSystemSettings
+    {
+        public string WebhookAllowedIPs { get; set; }
+    }
+}

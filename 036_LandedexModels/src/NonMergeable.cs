@@ -1,0 +1,7 @@
+using System;
+
+namespace Landedex.Models;
+
+public class NonMergeable : Attribute
+{
+}

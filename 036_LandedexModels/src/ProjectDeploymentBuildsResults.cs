@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+
+namespace Landedex.Models
+{
+    /// <summary>
+    /// Builds for deployments.
+    /// </summary>
+    public class ProjectDeploymentBuildsResults
+    {
+        /// <summary>
+        /// Gets or sets the project.
+        /// </summary>
+        /// <value>
+        /// The project.
+        /// </value>
+        public ProjectModel Project { get; set; }
+
+        /// <summary>
+        /// Gets or sets the builds.
+        /// </summary>
+        /// <value>
+        /// The builds.
+        /// </value>
+        public IList<BuildDeploymentModel> Builds { get; set; }
+    }
+}

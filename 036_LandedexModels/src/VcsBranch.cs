@@ -1,0 +1,7 @@
+namespace Landedex.Models
+{
+    public class VcsBranch
+    {
+        public string Name { get; set; }
+    }
+}
