@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Landedex.RemoteConsole.Contracts;
-using Landedex.RemoteConsole.Models;
 
 namespace Landedex.RemoteConsole
 {

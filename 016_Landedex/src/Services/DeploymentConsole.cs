@@ -1,7 +1,6 @@
 using Landedex.Deploy;
 using Landedex.Entities;
 using Landedex.RemoteConsole;
-using Landedex.RemoteConsole.Contracts;
 using System;
 
 namespace Landedex.Services

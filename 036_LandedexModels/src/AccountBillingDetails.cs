@@ -1,0 +1,9 @@
+namespace Landedex.Models
+{
+    /// <summary>
+    /// Billing details of an account.
+    /// </summary>
+    public class AccountBillingDetails
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Landedex.Models
+{
+    /// <summary>
+    /// One job of a deployment as seen by notification templates.
+    /// </summary>
+    public class DeploymentJobNotificationTemplateData
+    {
+    }
+}
