@@ -6,8 +6,7 @@ using System.Collections;
 using System.Diagnostics;
 using Landedex.BuildAgent.Api;
 using Landedex.BuildAgent.CommandLine;
-using Landedex.BuildAgent.Utilities;
-using Landedex.Deploy;
+using Landedex.BuildAgent.Api.Utils;
 using System.Net;
 using System.Threading.Tasks;
 
