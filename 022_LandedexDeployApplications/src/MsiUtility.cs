@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Text;
-using Landedex.RemoteConsole;
+using Landedex.Deploy;
 
 namespace Landedex.Deploy.Applications
 {
@@ -21,12 +21,12 @@ namespace Landedex.Deploy.Applications
 
         #region . public methods .
 
-        public static void InstallMsi(IRemoteConsole console, string path, IDictionary<string, string> options)
+        public static void InstallMsi(IDeploymentConsole console, string path, IDictionary<string, string> options)
         {
             RunMsi(console, path, options);
         }
 
-        public static void UninstallProduct(IRemoteConsole console, string productName)
+        public static void UninstallProduct(IDeploymentConsole console, string productName)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace Landedex.Deploy.Applications
 
         #region . private methods .
 
-        private static void RunMsi(IRemoteConsole console, string path, IDictionary<string, string> options)
+        private static void RunMsi(IDeploymentConsole console, string path, IDictionary<string, string> options)
         {
             var argsBuilder = new StringBuilder();
             argsBuilder.Append("/i");

@@ -1,4 +1,4 @@
-using Landedex.RemoteConsole;
+using Landedex.Deploy;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,7 +18,7 @@ namespace Landedex.Deploy.Applications
         /// Copies the IIS site configuration and content into an archive folder that RestoreWebsite
         /// can later read back.
         /// </summary>
-        public static void BackupWebsite(IRemoteConsole console, string websiteName, string backupFolder)
+        public static void BackupWebsite(IDeploymentConsole console, string websiteName, string backupFolder)
         {
             var syncOptions = new DeploymentSyncOptions();
             var destinationOptions = new DeploymentBaseOptions();
@@ -51,7 +51,7 @@ namespace Landedex.Deploy.Applications
         /// Mirror of BackupWebsite: the archive folder is the source and the IIS site configuration
         /// is the destination.
         /// </summary>
-        public static void RestoreWebsite(IRemoteConsole console, string websiteName, string backupFolder)
+        public static void RestoreWebsite(IDeploymentConsole console, string websiteName, string backupFolder)
         {
             var syncOptions = new DeploymentSyncOptions();
             var destinationOptions = new DeploymentBaseOptions();
@@ -80,7 +80,7 @@ namespace Landedex.Deploy.Applications
         /// lists accept ';' or ',' separators, and blank entries are dropped.
         /// </summary>
         public static void SyncWebsiteContent(
-            IRemoteConsole console, 
+            IDeploymentConsole console, 
             string websiteName, 
             string applicationName, 
             string packageFileName, 
@@ -188,7 +188,7 @@ namespace Landedex.Deploy.Applications
             else
             {
                 // extract zip file to temporary location 
-                var tempPath = Landedex.Deploy.Applications.DeploymentProviderBase.CreateTempPath();
+                var tempPath = Landedex.Deploy.DeploymentProviderBase.CreateTempPath();
 
                 // ExtractToDirectory throws if any entry already exists at the target, so a new
                 // temp path is created for each run.
@@ -203,7 +203,7 @@ namespace Landedex.Deploy.Applications
 
                 // If the sync throws, this line is never reached and the extracted files are left
                 // behind.
-                Landedex.Deploy.Applications.DeploymentProviderBase.DeleteTempPath(tempPath);
+                Landedex.Deploy.DeploymentProviderBase.DeleteTempPath(tempPath);
             }
 
             PrintDeploymentSummary(console, summary);
@@ -214,7 +214,7 @@ namespace Landedex.Deploy.Applications
         /// dirPath and always compares by checksum.
         /// </summary>
         public static void SyncFolderContent(
-            IRemoteConsole console,
+            IDeploymentConsole console,
             string packageFileName,
             string destinationPath,
             bool deleteFiles,
@@ -264,7 +264,7 @@ namespace Landedex.Deploy.Applications
             }
 
             // extract zip file to temporary location 
-            var tempPath = Landedex.Deploy.Applications.DeploymentProviderBase.CreateTempPath();
+            var tempPath = Landedex.Deploy.DeploymentProviderBase.CreateTempPath();
 
             ZipFile.ExtractToDirectory(packageFileName, tempPath);
 
@@ -277,7 +277,7 @@ namespace Landedex.Deploy.Applications
                 summary = sourceObject.SyncTo(DeploymentWellKnownProvider.DirPath, destinationPath, sourceOptions, syncOptions);
             }
 
-            Landedex.Deploy.Applications.DeploymentProviderBase.DeleteTempPath(tempPath);
+            Landedex.Deploy.DeploymentProviderBase.DeleteTempPath(tempPath);
 
             PrintDeploymentSummary(console, summary);
         }
@@ -285,7 +285,7 @@ namespace Landedex.Deploy.Applications
         /// <summary>
         /// A null summary, which can occur if the sync assigned nothing, prints nothing.
         /// </summary>
-        private static void PrintDeploymentSummary(IRemoteConsole console, DeploymentChangeSummary deploymentSummary)
+        private static void PrintDeploymentSummary(IDeploymentConsole console, DeploymentChangeSummary deploymentSummary)
         {
             if (deploymentSummary != null)
             {

@@ -1,4 +1,4 @@
-using Landedex.RemoteConsole;
+using Landedex.Deploy;
 using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace Landedex.Deploy.Applications
         /// otherwise the root application. setFolderPermissions collects ACL work that
         /// UpdateSiteFolderPermissions applies later.
         /// </summary>
-        public static bool SetupWebsite( IRemoteConsole console, string newSitePath, bool overrideSitePath, bool modifyAccess,
+        public static bool SetupWebsite( IDeploymentConsole console, string newSitePath, bool overrideSitePath, bool modifyAccess,
                                          string siteId, string siteName, string applicationName, string virtualDirPath,
                                          string specifiedAppPoolName, WebsiteBinding[] bindings, bool enableAspNetCore,
                                          out string appPoolName, out string applicationPath, out List<SetFolderPermission> setFolderPermissions )
@@ -452,7 +452,7 @@ namespace Landedex.Deploy.Applications
         /// Call this after SetupWebsite has committed, since the IIS APPPOOL account for a new pool
         /// only resolves once the pool exists in configuration.
         /// </summary>
-        public static void UpdateSiteFolderPermissions(IRemoteConsole console, List<SetFolderPermission> setFolderPermissions)
+        public static void UpdateSiteFolderPermissions(IDeploymentConsole console, List<SetFolderPermission> setFolderPermissions)
         {
             // always update folder permissions to ensure all is configured correctly, DPAPI may be used which requires specific ACL
             foreach (var setFolderPermission in setFolderPermissions)
@@ -688,7 +688,7 @@ namespace Landedex.Deploy.Applications
             return null;
         }
 
-        private static void PrintBindings(IRemoteConsole console, WebsiteBinding[] bindings)
+        private static void PrintBindings(IDeploymentConsole console, WebsiteBinding[] bindings)
         {
             if (bindings == null)
             {
@@ -701,7 +701,7 @@ namespace Landedex.Deploy.Applications
             }
         }
 
-        private static void ConsoleWriteLine(IRemoteConsole console, string message, params object[] args)
+        private static void ConsoleWriteLine(IDeploymentConsole console, string message, params object[] args)
         {
             // A null console makes logging a no-op. The message goes through string.Format, so
             // literal braces in it would need escaping.

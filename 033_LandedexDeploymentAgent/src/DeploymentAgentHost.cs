@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Landedex.Deploy;
 using Landedex.Deploy.Applications;
 using Landedex.RemoteConsole;
+using Landedex.Services;
 using Autofac;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
@@ -274,6 +275,7 @@ namespace Landedex.DeploymentAgent
             var cts = new CancellationTokenSource(TimeSpan.FromMinutes(timeoutValue));
 
             DeploymentContext context = null;
+            JobRemoteConsole console = null;
 
             bool deploymentSucceeded = true;
 
@@ -285,9 +287,9 @@ namespace Landedex.DeploymentAgent
 
                 context = new DeploymentContext();
                 context.JobId = jobId;
-                context.Console = new JobRemoteConsole(context.JobId, this, cts.Token);
+                console = new JobRemoteConsole(context.JobId, this, cts.Token);
 
-                context.Console.WriteLine("Deployment job started");
+                console.WriteLine("Deployment job started");
 
                 context.AccountName = agentContext.AccountName;
 
@@ -332,15 +334,15 @@ namespace Landedex.DeploymentAgent
                 using (var scope = parentScope.BeginLifetimeScope())
                 {
                     var deploymentProvider = scope.Resolve<AgentDeploymentProvider>();
-                    await deploymentProvider.Deploy(context, providerSettings, cts.Token);
+                    await deploymentProvider.Deploy(new DeploymentConsole(console), context, providerSettings, cts.Token);
                 }
             }
             catch (Exception ex)
             {
                 Trace.TraceInformation("Deployment job {0} error: {1}", agentContext.JobId, ex.Message);
 
-                // If CreateDeploymentJob failed, context is still null here.
-                context.Console.WriteLine(ex.Message, ConsoleColor.White, ConsoleColor.Red);
+                // If CreateDeploymentJob failed, context and console are still null here.
+                console.WriteLine(ex.Message, ConsoleColor.White, ConsoleColor.Red);
 
                 deploymentSucceeded = false;
             }
@@ -348,7 +350,7 @@ namespace Landedex.DeploymentAgent
             {
                 // Queued console output is flushed before the job is completed, so its lines reach
                 // the job before the status does.
-                await context.Console.WaitSendComplete();
+                await console.WaitSendComplete();
 
                 await CompleteJob(context.JobId, deploymentSucceeded ? "success" : "failed");
 
