@@ -278,7 +278,7 @@ namespace Landedex.Deploy.Aws
                 RegionEndpoint.Endpoint endpoint = RegionEndpoint.GetBySystemName(_region).GetEndpointForService("ElasticBeanstalk");
                 var config = new AmazonElasticBeanstalkConfig
                 {
-                    ServiceURL = "https://" + endpoint.Hostname,
+                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_ELASTIC_BEANSTALK", "https://" + endpoint.Hostname),
                     AuthenticationRegion = endpoint.AuthRegion,
                     MaxErrorRetry = _maxErrorRetry
                 };
@@ -294,7 +294,7 @@ namespace Landedex.Deploy.Aws
                 RegionEndpoint.Endpoint endpoint = RegionEndpoint.GetBySystemName(_region).GetEndpointForService("S3");
                 var config = new AmazonS3Config
                 {
-                    ServiceURL = "https://" + endpoint.Hostname,
+                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_S3", "https://" + endpoint.Hostname),
                     AuthenticationRegion = endpoint.AuthRegion,
                     MaxErrorRetry = _maxErrorRetry
                 };

@@ -271,7 +271,7 @@ namespace Landedex.Deploy.Aws
 
             var config = new AmazonS3Config()
             {
-                ServiceURL = "https://s3.amazonaws.com",
+                ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_S3", "https://s3.amazonaws.com"),
                 MaxErrorRetry = maxErrorRetry
             };
             string region = GetOptionalSetting(providerSettings, "region");

@@ -172,7 +172,8 @@ namespace Landedex.Deploy.Azure
 
         CloudBlobClient _blobClient;
         /// <summary>
-        /// Built lazily on first access from the account name and key, with HTTPS endpoints, then
+        /// Built lazily on first access from the account name and key, with the HTTPS endpoint (or
+        /// LANDEDEX_AZURE_BLOB_ENDPOINT, "{0}" standing for the account name), then
         /// reused for the rest of the provider's lifetime.
         /// </summary>
         public CloudBlobClient BlobClient
@@ -183,7 +184,7 @@ namespace Landedex.Deploy.Azure
                 {
                     var accountName = GetMandatorySetting(providerSettings, "storage_account_name");
                     var storageAccessKey = GetMandatorySetting(providerSettings, "storage_access_key");
-                    var storageAccount = new Microsoft.WindowsAzure.Storage.CloudStorageAccount(new StorageCredentials(accountName, storageAccessKey), true);
+                    var storageAccount = new Microsoft.WindowsAzure.Storage.CloudStorageAccount(new StorageCredentials(accountName, storageAccessKey), new Uri(string.Format(EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_AZURE_BLOB_ENDPOINT", "https://{0}.blob.core.windows.net"), accountName)), null, null, null);
                     _blobClient = storageAccount.CreateCloudBlobClient();
                 }
                 return _blobClient;
@@ -195,7 +196,7 @@ namespace Landedex.Deploy.Azure
             var containerName = GetMandatorySetting(providerSettings, "container");
             // Only the length, 3 to 63 characters, is checked here; other naming rules are left to
             // the storage service.
-            if (containerName.Length < 3 || containerName.Length > 63) throw new ArgumentOutOfRangeException("Container name must be between 3 and 63 symbols length.");
+            if (containerName.Length < 3 || containerName.Length > 63) throw new ArgumentOutOfRangeException("container", "Container name must be between 3 and 63 symbols length.");
             return containerName;
         }
 

@@ -25,6 +25,8 @@ namespace Landedex.Deploy.Azure
 
         private const string LANDEDEX_ACS_DEPLOYMENT_UPGRADE_MODE = "LANDEDEX_ACS_DEPLOYMENT_UPGRADE_MODE";
 
+        private static string ManagementUrl => EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_AZURE_MANAGEMENT_URL", "https://management.core.windows.net");
+
         private IDeploymentConsole console;
         private IDeploymentContext context;
         private IDictionary<string, string> providerSettings;
@@ -44,14 +46,14 @@ namespace Landedex.Deploy.Azure
 
             // find main application package
             DeployableArtifact artifact = FilterArtifacts(context.Artifacts, artifactPath)
-                .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServicePackage);
+                .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudService);
 
             // The package must be found first; its file name drives the configuration lookup.
             if (artifact != null)
             {
                 // find source configuration
                 DeployableArtifact configArtifact = FilterArtifacts(context.Artifacts, targetProfile)
-                    .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfiguration);
+                    .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfig);
 
                 // Fallback when the target profile does not filter to a configuration: match by
                 // file name, "<package name>.<profile>.cscfg" or, with no profile, "<package
@@ -67,7 +69,7 @@ namespace Landedex.Deploy.Azure
 
                         // find configuration
                         configArtifact = context.Artifacts
-                            .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfiguration &&
+                            .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfig &&
                                                 a.FileName.EndsWith(configFileName, StringComparison.OrdinalIgnoreCase));
 
                         if (configArtifact == null)
@@ -82,7 +84,7 @@ namespace Landedex.Deploy.Azure
 
                         // find configuration
                         configArtifact = context.Artifacts
-                            .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfiguration &&
+                            .FirstOrDefault(a => a.Type == ArtifactType.AzureCloudServiceConfig &&
                                                 a.FileName.EndsWith(configFileName, StringComparison.OrdinalIgnoreCase));
 
                         if (configArtifact == null)
@@ -195,7 +197,7 @@ namespace Landedex.Deploy.Azure
                 tempPath = configArtifactDownloadResults.TempDirectory;
 
                 // upload package to blob storage
-                CloudStorageAccount account = new CloudStorageAccount(new StorageCredentials(accountName, accountAccessKey), true);
+                CloudStorageAccount account = new CloudStorageAccount(new StorageCredentials(accountName, accountAccessKey), new Uri(string.Format(EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_AZURE_BLOB_ENDPOINT", "https://{0}.blob.core.windows.net"), accountName)), null, null, null);
 
                 CloudBlobClient blobClient = account.CreateCloudBlobClient();
 
@@ -215,7 +217,7 @@ namespace Landedex.Deploy.Azure
                 {
                     using (CloudBlobStream blobStream = await blob.OpenWriteAsync())
                     {
-                        await sourceStream.CopyToAsync(blobStream, cancellationToken);
+                        await sourceStream.CopyToAsync(blobStream, 81920, cancellationToken);
                     }
                 }
 
@@ -345,7 +347,7 @@ namespace Landedex.Deploy.Azure
             // get hosted service
             using (HttpClient client = GetClient())
             {
-                using (HttpResponseMessage result = await client.GetAsync($"https://management.core.windows.net/{subscriptionId}/services/hostedservices/{serviceName}", cancellationToken))
+                using (HttpResponseMessage result = await client.GetAsync($"{ManagementUrl}/{subscriptionId}/services/hostedservices/{serviceName}", cancellationToken))
                 {
                     // A 404 is reported explicitly; other failures surface through
                     // EnsureSuccessStatusCode.
@@ -429,7 +431,7 @@ namespace Landedex.Deploy.Azure
                 // Create posts to the slot URL itself; upgrade adds the comp=upgrade query.
                 string comp = upgrade ? "/?comp=upgrade" : "";
 
-                string url = $"https://management.core.windows.net/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}{comp}";
+                string url = $"{ManagementUrl}/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}{comp}";
 
                 string msRequestId = null;
 
@@ -468,7 +470,7 @@ namespace Landedex.Deploy.Azure
             {
                 string msRequestId = null;
                 // comp=media asks for the deployment's stored media to be removed along with it.
-                using (HttpResponseMessage response = await client.DeleteAsync($"https://management.core.windows.net/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}?comp=media", cancellationToken))
+                using (HttpResponseMessage response = await client.DeleteAsync($"{ManagementUrl}/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}?comp=media", cancellationToken))
                 {
                     response.EnsureSuccessStatusCode();
                     msRequestId = response.Headers.GetValues("x-ms-request-id").First();
@@ -491,7 +493,7 @@ namespace Landedex.Deploy.Azure
                 HttpResponseMessage response = null;
                 try
                 {
-                    response = await client.GetAsync($"https://management.core.windows.net/{subscriptionId}/operations/{msRequestId}");
+                    response = await client.GetAsync($"{ManagementUrl}/{subscriptionId}/operations/{msRequestId}");
                     response.EnsureSuccessStatusCode();
                     operation = XmlUtility.DeserializeObject<CloudOperation>(await response.Content.ReadAsStringAsync());
                 }
@@ -527,7 +529,7 @@ namespace Landedex.Deploy.Azure
         {
             using (HttpClient client = GetClient())
             {
-                using (HttpResponseMessage result = await client.GetAsync($"https://management.core.windows.net/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}", cancellationToken))
+                using (HttpResponseMessage result = await client.GetAsync($"{ManagementUrl}/{subscriptionId}/services/hostedservices/{serviceName}/deploymentslots/{slot}", cancellationToken))
                 {
                     // A 404 means the slot is empty and is returned as null, not as an error.
                     if (result.StatusCode == HttpStatusCode.NotFound)

@@ -1,0 +1,134 @@
+// Plain stand-in for the Azure Service Management API's cloud service calls on this machine: it
+// knows the hosted services it is started with, keeps one deployment per slot (created, upgraded or
+// deleted by the calls), reports every operation as succeeded, and prints every call it receives.
+// Client certificates are not checked.
+//   dotnet run --project stubs/AzureManagementServer -- http://127.0.0.1:5003/ <service> ...
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+
+namespace Landedex.Stubs
+{
+    public class AzureManagementServer : IDisposable
+    {
+        private static readonly XNamespace Ns = "http://schemas.microsoft.com/windowsazure";
+        private readonly HttpListener listener = new HttpListener();
+        private readonly HashSet<string> services;
+        private int operations;
+
+        /// <summary>
+        /// The current deployment of each "service/slot": its create or upgrade request body.
+        /// </summary>
+        public Dictionary<string, XElement> Deployments { get; } = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// "METHOD path?query" of every call received, in order.
+        /// </summary>
+        public List<string> Requests { get; } = new List<string>();
+
+        public AzureManagementServer(string prefix, params string[] services)
+        {
+            this.services = new HashSet<string>(services, StringComparer.OrdinalIgnoreCase);
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Task.Run(Listen);
+        }
+
+        public static void Main(string[] args)
+        {
+            using (var server = new AzureManagementServer(args[0], args.Skip(1).ToArray()))
+            {
+                Console.WriteLine($"Azure management stand-in listening on {args[0]}");
+                Console.ReadLine();
+            }
+        }
+
+        private async Task Listen()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    body = await reader.ReadToEndAsync();
+                var call = context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery;
+                lock (Requests)
+                {
+                    Requests.Add(call);
+                    Console.WriteLine(call);
+                    Handle(context.Request.HttpMethod, context.Request.Url, body, context.Response);
+                }
+            }
+        }
+
+        private void Handle(string method, Uri url, string body, HttpListenerResponse response)
+        {
+            var match = Regex.Match(url.AbsolutePath, @"^/[^/]+/(?:operations/(?<op>[^/]+)|services/hostedservices/(?<svc>[^/]+)(?:/deploymentslots/(?<slot>[^/]+))?)/?$");
+            string service = match.Groups["svc"].Value, slotKey = service + "/" + match.Groups["slot"].Value;
+            if (match.Groups["op"].Success)
+                Reply(response, 200, new XElement(Ns + "Operation", new XElement(Ns + "ID", match.Groups["op"].Value), new XElement(Ns + "Status", "Succeeded")));
+            else if (!match.Success || !services.Contains(service))
+                Error(response, 404, "ResourceNotFound", "The hosted service does not exist.");
+            else if (!match.Groups["slot"].Success)
+                Reply(response, 200, new XElement(Ns + "HostedService", new XElement(Ns + "ServiceName", service)));
+            else if (method == "GET" || (method == "POST" && url.Query.Contains("comp=upgrade")) || method == "DELETE")
+            {
+                if (!Deployments.TryGetValue(slotKey, out var deployment))
+                    Error(response, 404, "ResourceNotFound", "No deployments were found.");
+                else if (method == "GET")
+                    Reply(response, 200, new XElement(Ns + "Deployment", new XElement(Ns + "Name", deployment.Element(Ns + "Name")?.Value),
+                        new XElement(Ns + "DeploymentSlot", match.Groups["slot"].Value), new XElement(Ns + "Label", deployment.Element(Ns + "Label")?.Value)));
+                else
+                {
+                    if (method == "DELETE")
+                        Deployments.Remove(slotKey);
+                    else
+                        Deployments[slotKey] = XElement.Parse(body);
+                    Accepted(response);
+                }
+            }
+            else if (method == "POST" && Deployments.ContainsKey(slotKey))
+                Error(response, 409, "ConflictError", "A deployment already exists in the slot.");
+            else
+            {
+                Deployments[slotKey] = XElement.Parse(body);
+                Accepted(response);
+            }
+        }
+
+        private void Accepted(HttpListenerResponse response)
+        {
+            response.Headers["x-ms-request-id"] = "op" + ++operations;
+            response.StatusCode = 202;
+            response.Close();
+        }
+
+        private static void Error(HttpListenerResponse response, int status, string code, string message)
+        {
+            Reply(response, status, new XElement(Ns + "Error", new XElement(Ns + "Code", code), new XElement(Ns + "Message", message)));
+        }
+
+        private static void Reply(HttpListenerResponse response, int status, XElement xml)
+        {
+            var bytes = Encoding.UTF8.GetBytes(xml.ToString());
+            response.StatusCode = status;
+            response.ContentType = "application/xml";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
