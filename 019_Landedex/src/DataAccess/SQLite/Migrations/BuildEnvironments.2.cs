@@ -1,4 +1,3 @@
-using Autofac;
 using Landedex.DataAccess;
 using Landedex.Entities;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,2296 @@
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Landedex.DataAccess.SQLite.Migrations {
+    [DbContext(typeof(SQLiteLandedexDatabaseContext))]
+    [Migration("20200331182700_Initial")]
     public partial class Initial : Migration {
+        /// <summary>
+        /// Creates the schema that the BuildEnvironments migration then extends.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder) {
+            migrationBuilder.CreateTable(
+                name: "BlacklistedIPs",
+                columns: table => new
+                {
+                    Address = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BlacklistedIPs", x => x.Address);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EventLog",
+                columns: table => new
+                {
+                    PartitionKey = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
+                    RowKey = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
+                    Category = table.Column<string>(type: "TEXT", maxLength: 15, nullable: true),
+                    Details = table.Column<string>(type: "TEXT", nullable: true),
+                    Message = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EventLog", x => new { x.PartitionKey, x.RowKey });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "FreeEmails",
+                columns: table => new
+                {
+                    Domain = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    Disposable = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Sha1 = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_FreeEmails", x => x.Domain);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Jobs",
+                columns: table => new
+                {
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    AllowCancellation = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ConfigFileName = table.Column<string>(type: "TEXT", nullable: true),
+                    ConsoleFileName = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    DependsOnGroupNames = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    DetailsInCloudStorage = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Finished = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    GroupName = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 128, nullable: true),
+                    LogFileName = table.Column<string>(type: "TEXT", nullable: true),
+                    MessagesError = table.Column<int>(type: "INTEGER", nullable: true),
+                    MessagesTotal = table.Column<int>(type: "INTEGER", nullable: true),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Started = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Jobs", x => x.JobId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Newsletters",
+                columns: table => new
+                {
+                    NewsletterId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    Body = table.Column<string>(type: "TEXT", nullable: true),
+                    CreatedDate = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Subject = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Newsletters", x => x.NewsletterId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "QueueMessages",
+                columns: table => new
+                {
+                    MessageId = table.Column<string>(type: "TEXT", maxLength: 36, nullable: false),
+                    Body = table.Column<string>(type: "TEXT", nullable: true),
+                    Properties = table.Column<string>(type: "TEXT", nullable: true),
+                    QueueName = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
+                    ScheduledEnqueue = table.Column<DateTimeOffset>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_QueueMessages", x => x.MessageId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ServerActivations",
+                columns: table => new
+                {
+                    ServerActivationId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ClientIP = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    OperatingSystem = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ServerActivations", x => x.ServerActivationId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SpamEmails",
+                columns: table => new
+                {
+                    Domain = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SpamEmails", x => x.Domain);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SystemSettings",
+                columns: table => new
+                {
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 128, nullable: false),
+                    Type = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 128, nullable: false),
+                    Value = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SystemSettings", x => new { x.Name, x.Type });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Users",
+                columns: table => new
+                {
+                    UserId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ApiToken = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    ApiTokenGenerated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    BitBucketUsername = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Email = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 256, nullable: false),
+                    EmailVerificationToken = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    EmailVerificationTokenIssued = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    FailedBuildNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    FailedDeploymentNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    FullName = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: false),
+                    GitHubEnterpriseUsername = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    GitHubUsername = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    GitLabUserId = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    LastIPAddress = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    NotifyWhenBuildStatusChangedOnly = table.Column<bool>(type: "INTEGER", nullable: false),
+                    NotifyWhenDeploymentStatusChangedOnly = table.Column<bool>(type: "INTEGER", nullable: false),
+                    PageSize = table.Column<int>(type: "INTEGER", nullable: false),
+                    Password = table.Column<string>(type: "TEXT", nullable: true),
+                    ResetPasswordToken = table.Column<string>(type: "TEXT", nullable: true),
+                    ResetPasswordTokenIssued = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    Salt = table.Column<string>(type: "TEXT", nullable: true),
+                    StashUsername = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    SuccessfulBuildNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    SuccessfulDeploymentNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    TwoFactorAuthEnabled = table.Column<bool>(type: "INTEGER", nullable: false),
+                    TwoFactorAuthKey = table.Column<string>(type: "TEXT", nullable: true),
+                    TwoFactorAuthRecoveryCodes = table.Column<string>(type: "TEXT", nullable: true),
+                    UnverifiedEmail = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    VerificationEmailIPAddress = table.Column<string>(type: "TEXT", nullable: true),
+                    VsoUsername = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Users", x => x.UserId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "JobMessages",
+                columns: table => new
+                {
+                    JobMessageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    Category = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Details = table.Column<string>(type: "TEXT", nullable: true),
+                    Message = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_JobMessages", x => x.JobMessageId);
+                    table.ForeignKey(
+                        name: "FK_JobMessages_Jobs_JobId",
+                        column: x => x.JobId,
+                        principalTable: "Jobs",
+                        principalColumn: "JobId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AccountQueuedJobs",
+                columns: table => new
+                {
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ArtifactStorageOverride = table.Column<string>(type: "TEXT", nullable: true),
+                    BackupCloudOverride = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildPriority = table.Column<int>(type: "INTEGER", nullable: true),
+                    CacheOverride = table.Column<string>(type: "TEXT", nullable: true),
+                    CloudOverride = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    ImageOverride = table.Column<string>(type: "TEXT", nullable: true),
+                    MaxJobsPerGroup = table.Column<int>(type: "INTEGER", nullable: true),
+                    MaxJobsPerProject = table.Column<int>(type: "INTEGER", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AccountQueuedJobs", x => x.JobId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AccountRetentionPolicies",
+                columns: table => new
+                {
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    DeleteBuildsOlderThanDays = table.Column<int>(type: "INTEGER", nullable: false),
+                    DeleteNuGetPackagesOlderThanDays = table.Column<int>(type: "INTEGER", nullable: true),
+                    ExceptBranchBuilds = table.Column<string>(type: "TEXT", nullable: true),
+                    ExceptBuildsWithMessage = table.Column<string>(type: "TEXT", nullable: true),
+                    ExceptBuildsWithNugetPackages = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ExceptDeployedBuilds = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ExceptNuGetPackageIds = table.Column<string>(type: "TEXT", nullable: true),
+                    ExceptTagBuilds = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AccountRetentionPolicies", x => x.AccountId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Accounts",
+                columns: table => new
+                {
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    DefaultBuildWorkerImageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    PlanId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    AccountQuotas = table.Column<string>(type: "TEXT", nullable: true),
+                    AllowArtifactStorageOverride = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AllowBuildCacheOverride = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AllowBuildCloudOverride = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AllowCustomBuildEnvironment = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ArtifactStorageSize = table.Column<int>(type: "INTEGER", nullable: false),
+                    BillingAddress = table.Column<string>(type: "TEXT", nullable: true),
+                    BillingCity = table.Column<string>(type: "TEXT", nullable: true),
+                    BillingCountry = table.Column<string>(type: "TEXT", nullable: true),
+                    BillingEmail = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    BillingState = table.Column<string>(type: "TEXT", nullable: true),
+                    BillingZip = table.Column<string>(type: "TEXT", nullable: true),
+                    BitBucketAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    Blocked = table.Column<bool>(type: "INTEGER", nullable: false),
+                    BuildCacheSize = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildCloudName = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildQuotas = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildTimeoutMinutes = table.Column<int>(type: "INTEGER", nullable: false),
+                    CancellationDate = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    CompanyName = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    CustomerId = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    DeploymentTimeoutMinutes = table.Column<int>(type: "INTEGER", nullable: true),
+                    DisabledLoginMethods = table.Column<string>(type: "TEXT", nullable: true),
+                    EncryptionKey = table.Column<string>(type: "TEXT", nullable: true),
+                    EnterpriseLicenseId = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    FeatureFlags = table.Column<string>(type: "TEXT", nullable: true),
+                    GitHubAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    GitHubEnterpriseAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    GitLabAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    GitLabEnterpriseAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    GiteaAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    IsAdmin = table.Column<bool>(type: "INTEGER", nullable: false),
+                    KilnAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    ManualPayments = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: false),
+                    Notes = table.Column<string>(type: "TEXT", nullable: true),
+                    PlanEnd = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    PlanStart = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    PlanStatus = table.Column<string>(type: "TEXT", nullable: true),
+                    RegistrationIPAddress = table.Column<string>(type: "TEXT", nullable: true),
+                    RequireTwoFactorAuth = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ScheduledBuildsAllowed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    StashAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    TimeZoneId = table.Column<string>(type: "TEXT", nullable: true),
+                    Unpaid = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Unverified = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    VatNumber = table.Column<string>(type: "TEXT", nullable: true),
+                    VsoAuthorizationJson = table.Column<string>(type: "TEXT", nullable: true),
+                    WebhookId = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    WorkerConfig = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Accounts", x => x.AccountId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentEnvironments",
+                columns: table => new
+                {
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    EnvironmentAccessKey = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    ProjectsMode = table.Column<int>(type: "INTEGER", nullable: false),
+                    Provider = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentEnvironments", x => x.DeploymentEnvironmentId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironments_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "GitHubAppInstallations",
+                columns: table => new
+                {
+                    GitHubAppInstallationId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    AvatarUrl = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    InstallationId = table.Column<int>(type: "INTEGER", nullable: false),
+                    TargetId = table.Column<int>(type: "INTEGER", nullable: false),
+                    TargetName = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    TargetType = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_GitHubAppInstallations", x => x.GitHubAppInstallationId);
+                    table.ForeignKey(
+                        name: "FK_GitHubAppInstallations_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "GitHubMarketplacePurchases",
+                columns: table => new
+                {
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    EffectiveDate = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    GitHubAccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    GitHubAccountLogin = table.Column<string>(type: "TEXT", nullable: true),
+                    GitHubAccountType = table.Column<string>(type: "TEXT", nullable: true),
+                    GitHubBillingCycle = table.Column<string>(type: "TEXT", nullable: true),
+                    GitHubPlanId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SenderId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SenderLogin = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_GitHubMarketplacePurchases", x => x.AccountId);
+                    table.ForeignKey(
+                        name: "FK_GitHubMarketplacePurchases_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Roles",
+                columns: table => new
+                {
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    IsSystem = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: false),
+                    PermissionsJson = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Roles", x => x.RoleId);
+                    table.ForeignKey(
+                        name: "FK_Roles_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Schedules",
+                columns: table => new
+                {
+                    ScheduleId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    CorrelationId = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    CrontabExpression = table.Column<string>(type: "TEXT", nullable: true),
+                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    LastRun = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: false),
+                    NextRun = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    ScheduleJobParametersJson = table.Column<string>(type: "TEXT", nullable: true),
+                    ScheduleJobType = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Schedules", x => x.ScheduleId);
+                    table.ForeignKey(
+                        name: "FK_Schedules_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactStorages",
+                columns: table => new
+                {
+                    ArtifactStorageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    StorageType = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ArtifactStorages", x => x.ArtifactStorageId);
+                    table.ForeignKey(
+                        name: "FK_ArtifactStorages_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildCaches",
+                columns: table => new
+                {
+                    BuildCacheId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    CacheType = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildCaches", x => x.BuildCacheId);
+                    table.ForeignKey(
+                        name: "FK_BuildCaches_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildClouds",
+                columns: table => new
+                {
+                    BuildCloudId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ArtifactStorageName = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildCacheName = table.Column<string>(type: "TEXT", nullable: true),
+                    BusyWorkers = table.Column<int>(type: "INTEGER", nullable: true),
+                    CloudType = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Disabled = table.Column<bool>(type: "INTEGER", nullable: false),
+                    FailedStartsCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    FailureAttempts = table.Column<int>(type: "INTEGER", nullable: true),
+                    FailureBackoffTimeSeconds = table.Column<int>(type: "INTEGER", nullable: true),
+                    GroupDistributionStrategy = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    HostAuthorizationToken = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    JobStartAttempts = table.Column<int>(type: "INTEGER", nullable: true),
+                    JobStartFailureFallbackCloudName = table.Column<string>(type: "TEXT", nullable: true),
+                    JobStartTimeoutSeconds = table.Column<int>(type: "INTEGER", nullable: true),
+                    LastFailed = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    LastSeenOnline = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    PlannedShutdownTime = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    ProvisionFallbackCloudName = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    WorkersCapacity = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildClouds", x => x.BuildCloudId);
+                    table.ForeignKey(
+                        name: "FK_BuildClouds_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildWorkerImages",
+                columns: table => new
+                {
+                    BuildWorkerImageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildCloudName = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    DisplayOrder = table.Column<int>(type: "INTEGER", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 50, nullable: true),
+                    OsType = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildWorkerImages", x => x.BuildWorkerImageId);
+                    table.ForeignKey(
+                        name: "FK_BuildWorkerImages_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentEnvironmentSettings",
+                columns: table => new
+                {
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SettingsJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentEnvironmentSettings", x => x.DeploymentEnvironmentId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentSettings_DeploymentEnvironments_DeploymentEnvironmentId",
+                        column: x => x.DeploymentEnvironmentId,
+                        principalTable: "DeploymentEnvironments",
+                        principalColumn: "DeploymentEnvironmentId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentEnvironmentTags",
+                columns: table => new
+                {
+                    DeploymentEnvironmentTagId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 30, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentEnvironmentTags", x => x.DeploymentEnvironmentTagId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentTags_DeploymentEnvironments_DeploymentEnvironmentId",
+                        column: x => x.DeploymentEnvironmentId,
+                        principalTable: "DeploymentEnvironments",
+                        principalColumn: "DeploymentEnvironmentId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentEnvironmentAccessRights",
+                columns: table => new
+                {
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RightName = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
+                    Allowed = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentEnvironmentAccessRights", x => new { x.DeploymentEnvironmentId, x.RoleId, x.RightName });
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentAccessRights_DeploymentEnvironments_DeploymentEnvironmentId",
+                        column: x => x.DeploymentEnvironmentId,
+                        principalTable: "DeploymentEnvironments",
+                        principalColumn: "DeploymentEnvironmentId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentAccessRights_Roles_RoleId",
+                        column: x => x.RoleId,
+                        principalTable: "Roles",
+                        principalColumn: "RoleId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "GitHubTeams",
+                columns: table => new
+                {
+                    GitHubTeamId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    TeamId = table.Column<int>(type: "INTEGER", nullable: false),
+                    TeamName = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_GitHubTeams", x => x.GitHubTeamId);
+                    table.ForeignKey(
+                        name: "FK_GitHubTeams_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GitHubTeams_Roles_RoleId",
+                        column: x => x.RoleId,
+                        principalTable: "Roles",
+                        principalColumn: "RoleId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "UserInvitations",
+                columns: table => new
+                {
+                    UserInvitationId = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Email = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_UserInvitations", x => x.UserInvitationId);
+                    table.ForeignKey(
+                        name: "FK_UserInvitations_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_UserInvitations_Roles_RoleId",
+                        column: x => x.RoleId,
+                        principalTable: "Roles",
+                        principalColumn: "RoleId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactStorageSettings",
+                columns: table => new
+                {
+                    ArtifactStorageId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SettingsJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ArtifactStorageSettings", x => x.ArtifactStorageId);
+                    table.ForeignKey(
+                        name: "FK_ArtifactStorageSettings_ArtifactStorages_ArtifactStorageId",
+                        column: x => x.ArtifactStorageId,
+                        principalTable: "ArtifactStorages",
+                        principalColumn: "ArtifactStorageId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildCacheSettings",
+                columns: table => new
+                {
+                    BuildCacheId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SettingsJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildCacheSettings", x => x.BuildCacheId);
+                    table.ForeignKey(
+                        name: "FK_BuildCacheSettings_BuildCaches_BuildCacheId",
+                        column: x => x.BuildCacheId,
+                        principalTable: "BuildCaches",
+                        principalColumn: "BuildCacheId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildCloudGroups",
+                columns: table => new
+                {
+                    BuildCloudGroupId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildCloudId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 30, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildCloudGroups", x => x.BuildCloudGroupId);
+                    table.ForeignKey(
+                        name: "FK_BuildCloudGroups_BuildClouds_BuildCloudId",
+                        column: x => x.BuildCloudId,
+                        principalTable: "BuildClouds",
+                        principalColumn: "BuildCloudId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildCloudSettings",
+                columns: table => new
+                {
+                    BuildCloudId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SettingsJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildCloudSettings", x => x.BuildCloudId);
+                    table.ForeignKey(
+                        name: "FK_BuildCloudSettings_BuildClouds_BuildCloudId",
+                        column: x => x.BuildCloudId,
+                        principalTable: "BuildClouds",
+                        principalColumn: "BuildCloudId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Plans",
+                columns: table => new
+                {
+                    PlanId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    DefaultBuildWorkerImageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    AccountQuotas = table.Column<string>(type: "TEXT", nullable: true),
+                    ArtifactStorageSize = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildCacheSize = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildCloudName = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildQuotas = table.Column<string>(type: "TEXT", nullable: true),
+                    BuildTimeoutMinutes = table.Column<int>(type: "INTEGER", nullable: false),
+                    ConcurrentJobs = table.Column<int>(type: "INTEGER", nullable: false),
+                    GitHubPlanId = table.Column<int>(type: "INTEGER", nullable: true),
+                    Interval = table.Column<string>(type: "TEXT", nullable: true),
+                    IsEnterprise = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    OrgsNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    Price = table.Column<decimal>(type: "TEXT", nullable: false),
+                    PrivateCloudConcurrentJobs = table.Column<int>(type: "INTEGER", nullable: false),
+                    PrivateProjectsLimit = table.Column<int>(type: "INTEGER", nullable: false),
+                    PrivateRepositoriesAllowed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    PrivateRepositoriesLimit = table.Column<int>(type: "INTEGER", nullable: false),
+                    ScheduledBuildsAllowed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    TrialBuildsNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    UsersNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    WorkerConfig = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Plans", x => x.PlanId);
+                    table.ForeignKey(
+                        name: "FK_Plans_BuildWorkerImages_DefaultBuildWorkerImageId",
+                        column: x => x.DefaultBuildWorkerImageId,
+                        principalTable: "BuildWorkerImages",
+                        principalColumn: "BuildWorkerImageId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AccountUsers",
+                columns: table => new
+                {
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    UserId = table.Column<int>(type: "INTEGER", nullable: false),
+                    GitHubTeamId = table.Column<int>(type: "INTEGER", nullable: true),
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ApiToken = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    ApiTokenGenerated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    FailedBuildNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    FailedDeploymentNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    IsCollaborator = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsOwner = table.Column<bool>(type: "INTEGER", nullable: false),
+                    NotifyWhenBuildStatusChangedOnly = table.Column<bool>(type: "INTEGER", nullable: false),
+                    NotifyWhenDeploymentStatusChangedOnly = table.Column<bool>(type: "INTEGER", nullable: false),
+                    SuccessfulBuildNotification = table.Column<string>(type: "TEXT", nullable: true),
+                    SuccessfulDeploymentNotification = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AccountUsers", x => new { x.AccountId, x.UserId });
+                    table.ForeignKey(
+                        name: "FK_AccountUsers_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_AccountUsers_GitHubTeams_GitHubTeamId",
+                        column: x => x.GitHubTeamId,
+                        principalTable: "GitHubTeams",
+                        principalColumn: "GitHubTeamId");
+                    table.ForeignKey(
+                        name: "FK_AccountUsers_Roles_RoleId",
+                        column: x => x.RoleId,
+                        principalTable: "Roles",
+                        principalColumn: "RoleId",
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_AccountUsers_Users_UserId",
+                        column: x => x.UserId,
+                        principalTable: "Users",
+                        principalColumn: "UserId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PlanUpgrades",
+                columns: table => new
+                {
+                    PlanId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    UpgradePlanId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    SortOrder = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PlanUpgrades", x => new { x.PlanId, x.UpgradePlanId });
+                    table.ForeignKey(
+                        name: "FK_PlanUpgrades_Plans_PlanId",
+                        column: x => x.PlanId,
+                        principalTable: "Plans",
+                        principalColumn: "PlanId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_PlanUpgrades_Plans_UpgradePlanId",
+                        column: x => x.UpgradePlanId,
+                        principalTable: "Plans",
+                        principalColumn: "PlanId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Artifacts",
+                columns: table => new
+                {
+                    ArtifactId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildJobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    FileName = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 255, nullable: true),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsProcessedDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Size = table.Column<long>(type: "INTEGER", nullable: true),
+                    Type = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Artifacts", x => x.ArtifactId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NuGetPackages",
+                columns: table => new
+                {
+                    NuGetPackageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ArtifactId = table.Column<int>(type: "INTEGER", nullable: true),
+                    ArtifactStorageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    Authors = table.Column<string>(type: "TEXT", nullable: true),
+                    Copyright = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Dependencies = table.Column<string>(type: "TEXT", nullable: true),
+                    Description = table.Column<string>(type: "TEXT", nullable: true),
+                    DownloadCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    IconUrl = table.Column<string>(type: "TEXT", nullable: true),
+                    Id = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: false),
+                    IsAbsoluteLatestVersion = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsLatestVersion = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsPrerelease = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Language = table.Column<string>(type: "TEXT", nullable: true),
+                    LastUpdated = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    LicenseUrl = table.Column<string>(type: "TEXT", nullable: true),
+                    Listed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    MinClientVersion = table.Column<string>(type: "TEXT", nullable: true),
+                    Owners = table.Column<string>(type: "TEXT", nullable: true),
+                    PackageHash = table.Column<string>(type: "TEXT", nullable: true),
+                    PackageHashAlgorithm = table.Column<string>(type: "TEXT", nullable: true),
+                    PackageSize = table.Column<long>(type: "INTEGER", nullable: false),
+                    ProjectUrl = table.Column<string>(type: "TEXT", nullable: true),
+                    Published = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    ReleaseNotes = table.Column<string>(type: "TEXT", nullable: true),
+                    ReportAbuseUrl = table.Column<string>(type: "TEXT", nullable: true),
+                    RequireLicenseAcceptance = table.Column<bool>(type: "INTEGER", nullable: false),
+                    StoragePath = table.Column<string>(type: "TEXT", nullable: true),
+                    Summary = table.Column<string>(type: "TEXT", nullable: true),
+                    SupportedFrameworks = table.Column<string>(type: "TEXT", nullable: true),
+                    Tags = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Title = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Version = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: false),
+                    VersionDownloadCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    VersionNumber = table.Column<long>(type: "INTEGER", nullable: false),
+                    VersionSpecial = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NuGetPackages", x => x.NuGetPackageId);
+                    table.ForeignKey(
+                        name: "FK_NuGetPackages_ArtifactStorages_ArtifactStorageId",
+                        column: x => x.ArtifactStorageId,
+                        principalTable: "ArtifactStorages",
+                        principalColumn: "ArtifactStorageId");
+                    table.ForeignKey(
+                        name: "FK_NuGetPackages_Artifacts_ArtifactId",
+                        column: x => x.ArtifactId,
+                        principalTable: "Artifacts",
+                        principalColumn: "ArtifactId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildBranches",
+                columns: table => new
+                {
+                    BuildBranchId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    FirstBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    LastBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildBranches", x => x.BuildBranchId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildCloudJobs",
+                columns: table => new
+                {
+                    WorkerId = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                    BuildCloudId = table.Column<int>(type: "INTEGER", nullable: false),
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ArtifactStorageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildCacheId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildId = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildWorkerImageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    CloudOrGroupName = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    FailedStartsCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    GroupName = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 128, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildCloudJobs", x => new { x.WorkerId, x.BuildCloudId, x.JobId });
+                    table.ForeignKey(
+                        name: "FK_BuildCloudJobs_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_BuildCloudJobs_ArtifactStorages_ArtifactStorageId",
+                        column: x => x.ArtifactStorageId,
+                        principalTable: "ArtifactStorages",
+                        principalColumn: "ArtifactStorageId");
+                    table.ForeignKey(
+                        name: "FK_BuildCloudJobs_BuildCaches_BuildCacheId",
+                        column: x => x.BuildCacheId,
+                        principalTable: "BuildCaches",
+                        principalColumn: "BuildCacheId");
+                    table.ForeignKey(
+                        name: "FK_BuildCloudJobs_BuildClouds_BuildCloudId",
+                        column: x => x.BuildCloudId,
+                        principalTable: "BuildClouds",
+                        principalColumn: "BuildCloudId",
+                        onDelete: ReferentialAction.Restrict);
+                    table.ForeignKey(
+                        name: "FK_BuildCloudJobs_BuildWorkerImages_BuildWorkerImageId",
+                        column: x => x.BuildWorkerImageId,
+                        principalTable: "BuildWorkerImages",
+                        principalColumn: "BuildWorkerImageId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildConfigurations",
+                columns: table => new
+                {
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ConfigurationJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildConfigurations", x => x.ProjectId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildJobCompilationMessages",
+                columns: table => new
+                {
+                    BuildJobCompilationMessageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildJobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    Category = table.Column<string>(type: "TEXT", nullable: true),
+                    Column = table.Column<int>(type: "INTEGER", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Details = table.Column<string>(type: "TEXT", nullable: true),
+                    FileName = table.Column<string>(type: "TEXT", nullable: true),
+                    Line = table.Column<int>(type: "INTEGER", nullable: true),
+                    Message = table.Column<string>(type: "TEXT", nullable: true),
+                    ProjectFileName = table.Column<string>(type: "TEXT", nullable: true),
+                    ProjectName = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildJobCompilationMessages", x => x.BuildJobCompilationMessageId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildJobPerformanceCounters",
+                columns: table => new
+                {
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    CpuGuestRuntimeAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskReadBytesSecAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskReadBytesSecMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskReadBytesTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    DiskReadIopsAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskReadIopsMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskSizeBytesTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    DiskWriteBytesSecAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskWriteBytesSecMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskWriteBytesTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    DiskWriteIopsAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    DiskWriteIopsMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    MemoryGuestVisibleMbytesAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    MemoryGuestVisibleMbytesMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    MemoryPressureAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    MemoryPressureMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    NetworkReceivedBytesSecAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    NetworkReceivedBytesSecMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    NetworkReceivedBytesTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    NetworkSentBytesSecAvg = table.Column<int>(type: "INTEGER", nullable: false),
+                    NetworkSentBytesSecMax = table.Column<int>(type: "INTEGER", nullable: false),
+                    NetworkSentBytesTotal = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildJobPerformanceCounters", x => x.JobId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildJobs",
+                columns: table => new
+                {
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    BuildId = table.Column<int>(type: "INTEGER", nullable: false),
+                    BuildWorkerImageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    AllowFailure = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ArtifactStorageId = table.Column<int>(type: "INTEGER", nullable: true),
+                    ArtifactsStoragePath = table.Column<string>(type: "TEXT", nullable: true),
+                    ArtifactsTotal = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildCacheId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildCloudId = table.Column<int>(type: "INTEGER", nullable: true),
+                    CompilationMessagesError = table.Column<int>(type: "INTEGER", nullable: true),
+                    CompilationMessagesTotal = table.Column<int>(type: "INTEGER", nullable: true),
+                    CompilationMessagesWarning = table.Column<int>(type: "INTEGER", nullable: true),
+                    TestsFailed = table.Column<int>(type: "INTEGER", nullable: true),
+                    TestsPassed = table.Column<int>(type: "INTEGER", nullable: true),
+                    TestsTotal = table.Column<int>(type: "INTEGER", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildJobs", x => x.JobId);
+                    table.ForeignKey(
+                        name: "FK_BuildJobs_BuildWorkerImages_BuildWorkerImageId",
+                        column: x => x.BuildWorkerImageId,
+                        principalTable: "BuildWorkerImages",
+                        principalColumn: "BuildWorkerImageId");
+                    table.ForeignKey(
+                        name: "FK_BuildJobs_Jobs_JobId",
+                        column: x => x.JobId,
+                        principalTable: "Jobs",
+                        principalColumn: "JobId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildJobTests",
+                columns: table => new
+                {
+                    BuildJobTestId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildJobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Duration = table.Column<long>(type: "INTEGER", nullable: true),
+                    ErrorMessage = table.Column<string>(type: "TEXT", nullable: true),
+                    ErrorStackTrace = table.Column<string>(type: "TEXT", nullable: true),
+                    FileName = table.Column<string>(type: "TEXT", nullable: true),
+                    Framework = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Outcome = table.Column<string>(type: "TEXT", nullable: true),
+                    StdErr = table.Column<string>(type: "TEXT", nullable: true),
+                    StdOut = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildJobTests", x => x.BuildJobTestId);
+                    table.ForeignKey(
+                        name: "FK_BuildJobTests_BuildJobs_BuildJobId",
+                        column: x => x.BuildJobId,
+                        principalTable: "BuildJobs",
+                        principalColumn: "JobId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildMessages",
+                columns: table => new
+                {
+                    BuildMessageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Category = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Details = table.Column<string>(type: "TEXT", nullable: true),
+                    Message = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildMessages", x => x.BuildMessageId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildPullRequests",
+                columns: table => new
+                {
+                    BuildPullRequestId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    FirstBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Id = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 20, nullable: false),
+                    LastBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Title = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildPullRequests", x => x.BuildPullRequestId);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Builds",
+                columns: table => new
+                {
+                    BuildId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BuildBranchId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildPullRequestId = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildTagId = table.Column<int>(type: "INTEGER", nullable: true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    AuthorEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    AuthorName = table.Column<string>(type: "TEXT", nullable: true),
+                    AuthorUsername = table.Column<string>(type: "TEXT", nullable: true),
+                    Branch = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    BuildNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    CommitId = table.Column<string>(type: "TEXT", nullable: true),
+                    Committed = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    CommitterEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    CommitterName = table.Column<string>(type: "TEXT", nullable: true),
+                    CommitterUsername = table.Column<string>(type: "TEXT", nullable: true),
+                    ConfigureNuGetAccountSource = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ConfigureNuGetProjectSource = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    DisableNuGetPublishForOctopusPackages = table.Column<bool>(type: "INTEGER", nullable: false),
+                    DisableNuGetPublishOnPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    FastFinish = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Finished = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Message = table.Column<string>(type: "TEXT", nullable: true),
+                    PullRequestHeadBranch = table.Column<string>(type: "TEXT", nullable: true),
+                    PullRequestHeadCommitId = table.Column<string>(type: "TEXT", nullable: true),
+                    PullRequestHeadRepository = table.Column<string>(type: "TEXT", nullable: true),
+                    PullRequestId = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
+                    PullRequestName = table.Column<string>(type: "TEXT", nullable: true),
+                    Started = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
+                    Tag = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Version = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Builds", x => x.BuildId);
+                    table.ForeignKey(
+                        name: "FK_Builds_BuildBranches_BuildBranchId",
+                        column: x => x.BuildBranchId,
+                        principalTable: "BuildBranches",
+                        principalColumn: "BuildBranchId");
+                    table.ForeignKey(
+                        name: "FK_Builds_BuildPullRequests_BuildPullRequestId",
+                        column: x => x.BuildPullRequestId,
+                        principalTable: "BuildPullRequests",
+                        principalColumn: "BuildPullRequestId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Projects",
+                columns: table => new
+                {
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    CurrentBuildId = table.Column<int>(type: "INTEGER", nullable: true),
+                    AlwaysBuildClosedPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    BuildPriority = table.Column<int>(type: "INTEGER", nullable: true),
+                    BuildTimeout = table.Column<int>(type: "INTEGER", nullable: true),
+                    CommitStatusContextName = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    CustomYmlName = table.Column<string>(type: "TEXT", nullable: true),
+                    DisablePullRequestWebhooks = table.Column<bool>(type: "INTEGER", nullable: false),
+                    DisablePushWebhooks = table.Column<bool>(type: "INTEGER", nullable: false),
+                    EnableDeploymentInPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    EnableSecureVariablesInPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    EnableSecureVariablesInPullRequestsFromSameRepo = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IgnoreLandedexYml = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsDisabled = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsGitHubApp = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsPrivateRepository = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    NextBuildNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    RepositoryAuthentication = table.Column<string>(type: "TEXT", nullable: true),
+                    RepositoryBranch = table.Column<string>(type: "TEXT", nullable: true),
+                    RepositoryName = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 300, nullable: true),
+                    RepositoryPassword = table.Column<string>(type: "TEXT", nullable: true),
+                    RepositoryScm = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 30, nullable: true),
+                    RepositoryType = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 30, nullable: true),
+                    RepositoryUsername = table.Column<string>(type: "TEXT", nullable: true),
+                    RollingBuilds = table.Column<bool>(type: "INTEGER", nullable: false),
+                    RollingBuildsDoNotCancelRunningBuilds = table.Column<bool>(type: "INTEGER", nullable: false),
+                    RollingBuildsOnlyForPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    SaveBuildCacheInPullRequests = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ScheduleCorrelationId = table.Column<string>(type: "TEXT", nullable: true),
+                    ScheduleCrontabExpression = table.Column<string>(type: "TEXT", nullable: true),
+                    SkipBranchesWithoutLandedexYml = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Slug = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 100, nullable: true),
+                    StatusBadgeId = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    VersionFormat = table.Column<string>(type: "TEXT", nullable: true),
+                    WebhookId = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Projects", x => x.ProjectId);
+                    table.ForeignKey(
+                        name: "FK_Projects_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_Projects_Builds_CurrentBuildId",
+                        column: x => x.CurrentBuildId,
+                        principalTable: "Builds",
+                        principalColumn: "BuildId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BuildTags",
+                columns: table => new
+                {
+                    BuildTagId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    FirstBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    LastBuilt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BuildTags", x => x.BuildTagId);
+                    table.ForeignKey(
+                        name: "FK_BuildTags_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentEnvironmentProjects",
+                columns: table => new
+                {
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentEnvironmentProjects", x => new { x.DeploymentEnvironmentId, x.ProjectId });
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentProjects_DeploymentEnvironments_DeploymentEnvironmentId",
+                        column: x => x.DeploymentEnvironmentId,
+                        principalTable: "DeploymentEnvironments",
+                        principalColumn: "DeploymentEnvironmentId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_DeploymentEnvironmentProjects_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Deployments",
+                columns: table => new
+                {
+                    DeploymentId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    DeploymentEnvironmentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Finished = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Started = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Deployments", x => x.DeploymentId);
+                    table.ForeignKey(
+                        name: "FK_Deployments_BuildJobs_JobId",
+                        column: x => x.JobId,
+                        principalTable: "BuildJobs",
+                        principalColumn: "JobId");
+                    table.ForeignKey(
+                        name: "FK_Deployments_DeploymentEnvironments_DeploymentEnvironmentId",
+                        column: x => x.DeploymentEnvironmentId,
+                        principalTable: "DeploymentEnvironments",
+                        principalColumn: "DeploymentEnvironmentId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_Deployments_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NuGetFeeds",
+                columns: table => new
+                {
+                    NuGetFeedId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    AccountId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: true),
+                    ApiKey = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    FeedId = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 200, nullable: true),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: true),
+                    PublishingEnabled = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NuGetFeeds", x => x.NuGetFeedId);
+                    table.ForeignKey(
+                        name: "FK_NuGetFeeds_Accounts_AccountId",
+                        column: x => x.AccountId,
+                        principalTable: "Accounts",
+                        principalColumn: "AccountId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_NuGetFeeds_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProjectAccessRights",
+                columns: table => new
+                {
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RoleId = table.Column<int>(type: "INTEGER", nullable: false),
+                    RightName = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
+                    Allowed = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProjectAccessRights", x => new { x.ProjectId, x.RoleId, x.RightName });
+                    table.ForeignKey(
+                        name: "FK_ProjectAccessRights_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_ProjectAccessRights_Roles_RoleId",
+                        column: x => x.RoleId,
+                        principalTable: "Roles",
+                        principalColumn: "RoleId",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProjectDeployKeys",
+                columns: table => new
+                {
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    PrivateKey = table.Column<string>(type: "TEXT", nullable: true),
+                    PublicKey = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProjectDeployKeys", x => x.ProjectId);
+                    table.ForeignKey(
+                        name: "FK_ProjectDeployKeys_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProjectRetentionPolicies",
+                columns: table => new
+                {
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    DeleteBuildsOlderThanDays = table.Column<int>(type: "INTEGER", nullable: false),
+                    DisableRetentionPolicy = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ExceptBranchBuilds = table.Column<string>(type: "TEXT", nullable: true),
+                    ExceptBuildsWithMessage = table.Column<string>(type: "TEXT", nullable: true),
+                    ExceptBuildsWithNugetPackages = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ExceptDeployedBuilds = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ExceptTagBuilds = table.Column<string>(type: "TEXT", nullable: true),
+                    Updated = table.Column<DateTimeOffset>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProjectRetentionPolicies", x => x.ProjectId);
+                    table.ForeignKey(
+                        name: "FK_ProjectRetentionPolicies_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProjectTags",
+                columns: table => new
+                {
+                    ProjectTagId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT COLLATE NOCASE", maxLength: 30, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProjectTags", x => x.ProjectTagId);
+                    table.ForeignKey(
+                        name: "FK_ProjectTags_Projects_ProjectId",
+                        column: x => x.ProjectId,
+                        principalTable: "Projects",
+                        principalColumn: "ProjectId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentJobs",
+                columns: table => new
+                {
+                    JobId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    DeploymentId = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentJobs", x => x.JobId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentJobs_Deployments_DeploymentId",
+                        column: x => x.DeploymentId,
+                        principalTable: "Deployments",
+                        principalColumn: "DeploymentId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_DeploymentJobs_Jobs_JobId",
+                        column: x => x.JobId,
+                        principalTable: "Jobs",
+                        principalColumn: "JobId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentMessages",
+                columns: table => new
+                {
+                    DeploymentMessageId = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    DeploymentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    Category = table.Column<string>(type: "TEXT", nullable: true),
+                    Created = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
+                    Details = table.Column<string>(type: "TEXT", nullable: true),
+                    Message = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentMessages", x => x.DeploymentMessageId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentMessages_Deployments_DeploymentId",
+                        column: x => x.DeploymentId,
+                        principalTable: "Deployments",
+                        principalColumn: "DeploymentId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DeploymentSettings",
+                columns: table => new
+                {
+                    DeploymentId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SettingsJson = table.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DeploymentSettings", x => x.DeploymentId);
+                    table.ForeignKey(
+                        name: "FK_DeploymentSettings_Deployments_DeploymentId",
+                        column: x => x.DeploymentId,
+                        principalTable: "Deployments",
+                        principalColumn: "DeploymentId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NuGetFeedPackages",
+                columns: table => new
+                {
+                    NuGetFeedId = table.Column<int>(type: "INTEGER", nullable: false),
+                    NuGetPackageId = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NuGetFeedPackages", x => new { x.NuGetFeedId, x.NuGetPackageId });
+                    table.ForeignKey(
+                        name: "FK_NuGetFeedPackages_NuGetFeeds_NuGetFeedId",
+                        column: x => x.NuGetFeedId,
+                        principalTable: "NuGetFeeds",
+                        principalColumn: "NuGetFeedId",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_NuGetFeedPackages_NuGetPackages_NuGetPackageId",
+                        column: x => x.NuGetPackageId,
+                        principalTable: "NuGetPackages",
+                        principalColumn: "NuGetPackageId",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountQueuedJobs_AccountId",
+                table: "AccountQueuedJobs",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountQueuedJobs_BuildId",
+                table: "AccountQueuedJobs",
+                column: "BuildId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountQueuedJobs_ProjectId",
+                table: "AccountQueuedJobs",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_CustomerId",
+                table: "Accounts",
+                column: "CustomerId",
+                unique: true,
+                filter: "CustomerId IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_DefaultBuildWorkerImageId",
+                table: "Accounts",
+                column: "DefaultBuildWorkerImageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_EnterpriseLicenseId",
+                table: "Accounts",
+                column: "EnterpriseLicenseId",
+                unique: true,
+                filter: "EnterpriseLicenseId IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_Name",
+                table: "Accounts",
+                column: "Name",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_PlanId",
+                table: "Accounts",
+                column: "PlanId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Accounts_WebhookId",
+                table: "Accounts",
+                column: "WebhookId",
+                unique: true,
+                filter: "WebhookId IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountUsers_ApiToken",
+                table: "AccountUsers",
+                column: "ApiToken",
+                unique: true,
+                filter: "ApiToken IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountUsers_GitHubTeamId",
+                table: "AccountUsers",
+                column: "GitHubTeamId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountUsers_RoleId",
+                table: "AccountUsers",
+                column: "RoleId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_AccountUsers_UserId",
+                table: "AccountUsers",
+                column: "UserId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Artifacts_BuildJobId_FileName",
+                table: "Artifacts",
+                columns: new[] { "BuildJobId", "FileName" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Artifacts_Created",
+                table: "Artifacts",
+                column: "Created");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Artifacts_IsDeleted",
+                table: "Artifacts",
+                column: "IsDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Artifacts_IsProcessedDeleted",
+                table: "Artifacts",
+                column: "IsProcessedDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ArtifactStorages_AccountId_Name",
+                table: "ArtifactStorages",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildBranches_Name",
+                table: "BuildBranches",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildBranches_ProjectId",
+                table: "BuildBranches",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCaches_AccountId_Name",
+                table: "BuildCaches",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudGroups_BuildCloudId",
+                table: "BuildCloudGroups",
+                column: "BuildCloudId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudGroups_Name",
+                table: "BuildCloudGroups",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_AccountId",
+                table: "BuildCloudJobs",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_ArtifactStorageId",
+                table: "BuildCloudJobs",
+                column: "ArtifactStorageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_BuildCacheId",
+                table: "BuildCloudJobs",
+                column: "BuildCacheId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_BuildCloudId",
+                table: "BuildCloudJobs",
+                column: "BuildCloudId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_BuildId",
+                table: "BuildCloudJobs",
+                column: "BuildId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_BuildWorkerImageId",
+                table: "BuildCloudJobs",
+                column: "BuildWorkerImageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_JobId",
+                table: "BuildCloudJobs",
+                column: "JobId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildCloudJobs_ProjectId",
+                table: "BuildCloudJobs",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildClouds_AccountId_Name",
+                table: "BuildClouds",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildJobCompilationMessages_BuildJobId",
+                table: "BuildJobCompilationMessages",
+                column: "BuildJobId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildJobs_BuildId",
+                table: "BuildJobs",
+                column: "BuildId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildJobs_BuildWorkerImageId",
+                table: "BuildJobs",
+                column: "BuildWorkerImageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildJobTests_BuildJobId",
+                table: "BuildJobTests",
+                column: "BuildJobId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildMessages_BuildId",
+                table: "BuildMessages",
+                column: "BuildId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildPullRequests_Id",
+                table: "BuildPullRequests",
+                column: "Id");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildPullRequests_ProjectId",
+                table: "BuildPullRequests",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Builds_BuildBranchId",
+                table: "Builds",
+                column: "BuildBranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Builds_BuildPullRequestId",
+                table: "Builds",
+                column: "BuildPullRequestId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Builds_BuildTagId",
+                table: "Builds",
+                column: "BuildTagId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Builds_IsDeleted",
+                table: "Builds",
+                column: "IsDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Builds_ProjectId_Version",
+                table: "Builds",
+                columns: new[] { "ProjectId", "Version" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildTags_Name",
+                table: "BuildTags",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildTags_ProjectId",
+                table: "BuildTags",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BuildWorkerImages_AccountId",
+                table: "BuildWorkerImages",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironmentAccessRights_RoleId",
+                table: "DeploymentEnvironmentAccessRights",
+                column: "RoleId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironmentProjects_ProjectId",
+                table: "DeploymentEnvironmentProjects",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironments_AccountId_Name",
+                table: "DeploymentEnvironments",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironments_EnvironmentAccessKey",
+                table: "DeploymentEnvironments",
+                column: "EnvironmentAccessKey");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironments_IsDeleted",
+                table: "DeploymentEnvironments",
+                column: "IsDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironmentTags_DeploymentEnvironmentId",
+                table: "DeploymentEnvironmentTags",
+                column: "DeploymentEnvironmentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentEnvironmentTags_Name",
+                table: "DeploymentEnvironmentTags",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentJobs_DeploymentId",
+                table: "DeploymentJobs",
+                column: "DeploymentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DeploymentMessages_DeploymentId",
+                table: "DeploymentMessages",
+                column: "DeploymentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Deployments_DeploymentEnvironmentId",
+                table: "Deployments",
+                column: "DeploymentEnvironmentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Deployments_IsDeleted",
+                table: "Deployments",
+                column: "IsDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Deployments_JobId",
+                table: "Deployments",
+                column: "JobId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Deployments_ProjectId",
+                table: "Deployments",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubAppInstallations_AccountId",
+                table: "GitHubAppInstallations",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubAppInstallations_InstallationId",
+                table: "GitHubAppInstallations",
+                column: "InstallationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubAppInstallations_TargetName",
+                table: "GitHubAppInstallations",
+                column: "TargetName");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubTeams_AccountId",
+                table: "GitHubTeams",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubTeams_RoleId",
+                table: "GitHubTeams",
+                column: "RoleId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_GitHubTeams_TeamId",
+                table: "GitHubTeams",
+                column: "TeamId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_JobMessages_JobId",
+                table: "JobMessages",
+                column: "JobId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetFeedPackages_NuGetPackageId",
+                table: "NuGetFeedPackages",
+                column: "NuGetPackageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetFeeds_AccountId",
+                table: "NuGetFeeds",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetFeeds_FeedId",
+                table: "NuGetFeeds",
+                column: "FeedId",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetFeeds_ProjectId",
+                table: "NuGetFeeds",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetPackages_ArtifactId",
+                table: "NuGetPackages",
+                column: "ArtifactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetPackages_ArtifactStorageId",
+                table: "NuGetPackages",
+                column: "ArtifactStorageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NuGetPackages_Id_Version_VersionNumber_IsPrerelease_IsAbsoluteLatestVersion_IsLatestVersion",
+                table: "NuGetPackages",
+                columns: new[] { "Id", "Version", "VersionNumber", "IsPrerelease", "IsAbsoluteLatestVersion", "IsLatestVersion" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Plans_DefaultBuildWorkerImageId",
+                table: "Plans",
+                column: "DefaultBuildWorkerImageId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_PlanUpgrades_UpgradePlanId",
+                table: "PlanUpgrades",
+                column: "UpgradePlanId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProjectAccessRights_RoleId",
+                table: "ProjectAccessRights",
+                column: "RoleId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_AccountId_Slug",
+                table: "Projects",
+                columns: new[] { "AccountId", "Slug" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_CurrentBuildId",
+                table: "Projects",
+                column: "CurrentBuildId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_IsDeleted",
+                table: "Projects",
+                column: "IsDeleted");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_Name",
+                table: "Projects",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_RepositoryName",
+                table: "Projects",
+                column: "RepositoryName");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_RepositoryScm",
+                table: "Projects",
+                column: "RepositoryScm");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_RepositoryType",
+                table: "Projects",
+                column: "RepositoryType");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_StatusBadgeId",
+                table: "Projects",
+                column: "StatusBadgeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Projects_WebhookId",
+                table: "Projects",
+                column: "WebhookId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProjectTags_Name",
+                table: "ProjectTags",
+                column: "Name");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProjectTags_ProjectId",
+                table: "ProjectTags",
+                column: "ProjectId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Roles_AccountId_Name",
+                table: "Roles",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Schedules_AccountId_Name",
+                table: "Schedules",
+                columns: new[] { "AccountId", "Name" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_UserInvitations_AccountId",
+                table: "UserInvitations",
+                column: "AccountId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_UserInvitations_RoleId",
+                table: "UserInvitations",
+                column: "RoleId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_ApiToken",
+                table: "Users",
+                column: "ApiToken",
+                unique: true,
+                filter: "ApiToken IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_BitBucketUsername",
+                table: "Users",
+                column: "BitBucketUsername",
+                unique: true,
+                filter: "BitBucketUsername IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_Email",
+                table: "Users",
+                column: "Email",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_EmailVerificationToken",
+                table: "Users",
+                column: "EmailVerificationToken",
+                unique: true,
+                filter: "EmailVerificationToken IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_GitHubEnterpriseUsername",
+                table: "Users",
+                column: "GitHubEnterpriseUsername",
+                unique: true,
+                filter: "GitHubEnterpriseUsername IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_GitHubUsername",
+                table: "Users",
+                column: "GitHubUsername",
+                unique: true,
+                filter: "GitHubUsername IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_GitLabUserId",
+                table: "Users",
+                column: "GitLabUserId",
+                unique: true,
+                filter: "GitLabUserId IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_StashUsername",
+                table: "Users",
+                column: "StashUsername",
+                unique: true,
+                filter: "StashUsername IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_VsoUsername",
+                table: "Users",
+                column: "VsoUsername",
+                unique: true,
+                filter: "VsoUsername IS NOT NULL");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_AccountQueuedJobs_Accounts_AccountId",
+                table: "AccountQueuedJobs",
+                column: "AccountId",
+                principalTable: "Accounts",
+                principalColumn: "AccountId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_AccountQueuedJobs_BuildJobs_JobId",
+                table: "AccountQueuedJobs",
+                column: "JobId",
+                principalTable: "BuildJobs",
+                principalColumn: "JobId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_AccountQueuedJobs_Builds_BuildId",
+                table: "AccountQueuedJobs",
+                column: "BuildId",
+                principalTable: "Builds",
+                principalColumn: "BuildId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_AccountQueuedJobs_Projects_ProjectId",
+                table: "AccountQueuedJobs",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_AccountRetentionPolicies_Accounts_AccountId",
+                table: "AccountRetentionPolicies",
+                column: "AccountId",
+                principalTable: "Accounts",
+                principalColumn: "AccountId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Accounts_BuildWorkerImages_DefaultBuildWorkerImageId",
+                table: "Accounts",
+                column: "DefaultBuildWorkerImageId",
+                principalTable: "BuildWorkerImages",
+                principalColumn: "BuildWorkerImageId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Accounts_Plans_PlanId",
+                table: "Accounts",
+                column: "PlanId",
+                principalTable: "Plans",
+                principalColumn: "PlanId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Artifacts_BuildJobs_BuildJobId",
+                table: "Artifacts",
+                column: "BuildJobId",
+                principalTable: "BuildJobs",
+                principalColumn: "JobId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildBranches_Projects_ProjectId",
+                table: "BuildBranches",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildCloudJobs_BuildJobs_JobId",
+                table: "BuildCloudJobs",
+                column: "JobId",
+                principalTable: "BuildJobs",
+                principalColumn: "JobId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildCloudJobs_Builds_BuildId",
+                table: "BuildCloudJobs",
+                column: "BuildId",
+                principalTable: "Builds",
+                principalColumn: "BuildId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildCloudJobs_Projects_ProjectId",
+                table: "BuildCloudJobs",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildConfigurations_Projects_ProjectId",
+                table: "BuildConfigurations",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildJobCompilationMessages_BuildJobs_BuildJobId",
+                table: "BuildJobCompilationMessages",
+                column: "BuildJobId",
+                principalTable: "BuildJobs",
+                principalColumn: "JobId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildJobPerformanceCounters_BuildJobs_JobId",
+                table: "BuildJobPerformanceCounters",
+                column: "JobId",
+                principalTable: "BuildJobs",
+                principalColumn: "JobId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildJobs_Builds_BuildId",
+                table: "BuildJobs",
+                column: "BuildId",
+                principalTable: "Builds",
+                principalColumn: "BuildId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildMessages_Builds_BuildId",
+                table: "BuildMessages",
+                column: "BuildId",
+                principalTable: "Builds",
+                principalColumn: "BuildId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_BuildPullRequests_Projects_ProjectId",
+                table: "BuildPullRequests",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Builds_BuildTags_BuildTagId",
+                table: "Builds",
+                column: "BuildTagId",
+                principalTable: "BuildTags",
+                principalColumn: "BuildTagId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Builds_Projects_ProjectId",
+                table: "Builds",
+                column: "ProjectId",
+                principalTable: "Projects",
+                principalColumn: "ProjectId",
+                onDelete: ReferentialAction.Cascade);
+        }
+
         /// <summary>
         /// Parameterless constructor lets the migration tooling create this migration.
         /// </summary>

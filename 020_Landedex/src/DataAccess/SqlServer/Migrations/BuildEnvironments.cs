@@ -76,17 +76,17 @@ namespace Landedex.DataAccess.SqlServer.Migrations
                         .Annotation("SqlServer:Identity", "1, 1"),
                     AccountId = table.Column<int>(nullable: false),
                     Name = table.Column<string>(maxLength: 100, nullable: false),
+                    CloudType = table.Column<string>(nullable: false),
+                    CloudRegion = table.Column<string>(nullable: false),
+                    VmSize = table.Column<string>(nullable: false),
+                    DiskSize = table.Column<int>(nullable: false),
+                    BuildMinutesTotal = table.Column<int>(nullable: false),
+                    BuildMinutesUsed = table.Column<int>(nullable: false),
+                    CustomImagesTotal = table.Column<int>(nullable: false),
                     Status = table.Column<string>(nullable: false),
-                    StatusDescription = table.Column<string>(nullable: false),
-                    Settings = table.Column<string>(nullable: false),
-                    MaxJobs = table.Column<int>(nullable: false),
-                    MinWorkers = table.Column<int>(nullable: false),
-                    MaxWorkers = table.Column<int>(nullable: false),
-                    Priority = table.Column<int>(nullable: false),
-                    Tags = table.Column<string>(nullable: false),
                     IsDeleted = table.Column<bool>(nullable: false),
-                    DateCreated = table.Column<DateTimeOffset>(nullable: false),
-                    LastModifiedDate = table.Column<DateTimeOffset>(nullable: true)
+                    Created = table.Column<DateTimeOffset>(nullable: false),
+                    Updated = table.Column<DateTimeOffset>(nullable: true)
                 },
                 constraints: table =>
                 {
