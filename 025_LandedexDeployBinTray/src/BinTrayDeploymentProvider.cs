@@ -82,7 +82,7 @@ namespace Landedex.Deploy.BinTray
 
             using (var client = new HttpClient())
             {
-                client.BaseAddress = new Uri("https://api.bintray.com");
+                client.BaseAddress = new Uri(GetOptionalSetting(providerSettings, "api_url") ?? "https://api.bintray.com");
                 client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("LandeDex", "3.0"));
                 // Basic auth carries the user name and API key; ASCII encoding replaces non-ASCII
                 // characters with '?'.

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Landedex.RemoteConsole;
 
 namespace Landedex.Deploy.Ftp
 {
@@ -16,7 +15,7 @@ namespace Landedex.Deploy.Ftp
     {
         private const int FtpConnectionLimit = 4;
 
-        private IRemoteConsole console;
+        private IDeploymentConsole console;
 
         public string ServerUri { get; protected set; }
 
@@ -28,11 +27,11 @@ namespace Landedex.Deploy.Ftp
 
         public bool EnableSsl { get; protected set; }
 
-        public FtpClient(IRemoteConsole console, string serverAddress) : this(console, serverAddress, null, null, false, false)
+        public FtpClient(IDeploymentConsole console, string serverAddress) : this(console, serverAddress, null, null, false, false)
         {
         }
 
-        public FtpClient(IRemoteConsole console, string serverAddress, string username, string password, bool passiveMode, bool enableSsl)
+        public FtpClient(IDeploymentConsole console, string serverAddress, string username, string password, bool passiveMode, bool enableSsl)
         {
             this.console = console;
             ServerUri = "ftp://" + serverAddress;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Landedex.RemoteConsole;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -15,7 +14,7 @@ namespace Landedex.Deploy.Ftp
         private string username;
         private string password;
 
-        private IRemoteConsole console;
+        private IDeploymentConsole console;
         private SftpClient ftp;
 
         public string ServerUri
@@ -23,7 +22,7 @@ namespace Landedex.Deploy.Ftp
             get { return "sftp://" + serverAddress; }
         }
 
-        public SFtpClient(IRemoteConsole console, string serverAddress, string username, string password)
+        public SFtpClient(IDeploymentConsole console, string serverAddress, string username, string password)
         {
             this.console = console;
             this.serverAddress = SanitizeServerAddress(serverAddress);

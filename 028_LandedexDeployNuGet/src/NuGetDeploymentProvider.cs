@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Landedex;
 using Landedex.Deploy;
-using Landedex.Deploy.Models;
 using NuGet.Packaging;
 using NuGet.Versioning;
 using Trace = System.Diagnostics.Trace;

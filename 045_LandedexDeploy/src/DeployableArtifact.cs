@@ -14,7 +14,8 @@ namespace Landedex.Deploy
         AzureCloudServiceConfig,
         SsdtPackage,
         Zip,
-        File
+        File,
+        WebApplication
     }
     
     /// <summary>
