@@ -8,7 +8,7 @@ namespace Landedex.BuildAgent
     /// <summary>
     /// Wires the agent's services into Autofac.
     /// </summary>
-    public class AgentModule : Module
+    public class AgentModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

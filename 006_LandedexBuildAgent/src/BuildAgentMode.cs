@@ -10,6 +10,7 @@ namespace Landedex.BuildAgent
         GCE,
         Process,
         Docker,
-        AmazonEC2
+        AmazonEC2,
+        Cloud
     }
 }

@@ -402,7 +402,7 @@ namespace Landedex.BuildAgent
             return _ec2Metadata.Value<string>(settingName);
         }
 
-        public async Task UpdateBuildDetails(string jobId, UpdateBuildDetailsRequest request)
+        public async Task UpdateBuildDetails(string jobId, Models.UpdateBuildDetailsRequest request)
         {
             // Not retried and does not wait for the connection, unlike HubInvokeRetry.
             await buildJobHub.Invoke("UpdateBuildDetails", jobId, request);
@@ -490,14 +490,14 @@ namespace Landedex.BuildAgent
 
         public Task<string> AddArtifact(string jobId, string fileName, string name, string type, string storageType, long size)
         {
-            return HubInvokeRetry<string>("AddArtifact", jobId, new AddArtifactRequest {
+            return HubInvokeRetry<string>("AddArtifact", jobId, new Models.AddArtifactRequest {
                 FileName = fileName, Name = name, Type = type, StorageType = storageType, Size = size
             });
         }
 
         public Task UpdateArtifact(string jobId, string fileName, long size)
         {
-            return HubInvokeRetry("UpdateArtifact", jobId, new UpdateArtifactRequest
+            return HubInvokeRetry("UpdateArtifact", jobId, new Landedex.Models.UpdateArtifactRequest
             {
                 FileName = fileName,
                 Size = size

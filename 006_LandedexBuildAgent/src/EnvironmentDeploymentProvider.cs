@@ -26,17 +26,17 @@ namespace Landedex.BuildAgent
         /// The "name" setting is mandatory; every other provider setting becomes an environment
         /// variable of the deployment.
         /// </summary>
-        public async Task Deploy(IDeploymentContext context, IDictionary<string, string> providerSettings, CancellationToken cancellationToken)
+        public async Task Deploy(IDeploymentConsole console, IDeploymentContext context, IDictionary<string, string> providerSettings, CancellationToken cancellationToken)
         {
             var name = GetMandatorySetting(providerSettings, "name");
 
-            context.Console.WriteLine(string.Format("Started deployment to {0} environment", name), ConsoleColor.Green);
+            console.WriteLine(string.Format("Started deployment to {0} environment", name), ConsoleColor.Green);
 
             var settings = new Landedex.Models.DeploymentSettingsModel();
 
             foreach (var ev in context.EnvironmentVariables)
             {
-                settings.EnvironmentVariables.Add(new Models.SimpleVariable { Name = ev.Key, Value = ev.Value });
+                settings.EnvironmentVariables.Add(new Landedex.Models.SimpleVariable { Name = ev.Key, Value = ev.Value });
             }
             // Provider settings win over job environment variables with the same name, compared
             // ignoring case; "name" itself is never passed on.
@@ -51,7 +51,7 @@ namespace Landedex.BuildAgent
                 }
                 else
                 {
-                    settings.EnvironmentVariables.Add(new Models.SimpleVariable { Name = prot.Key, Value = prot.Value });
+                    settings.EnvironmentVariables.Add(new Landedex.Models.SimpleVariable { Name = prot.Key, Value = prot.Value });
                 }
             }
 

@@ -13,7 +13,7 @@ namespace Landedex.BuildAgent
     {
         Task Connect(Action<BuildJobContextModel> startBuild, string[] args);
         void Disconnect();
-        Task UpdateBuildDetails(string jobId, Landedex.Models.UpdateBuildDetailsRequest request);
+        Task UpdateBuildDetails(string jobId, Models.UpdateBuildDetailsRequest request);
         Task RunJob(string jobId);
         Task CompleteJob(string jobId, string status);
         Task<bool> StartEnvironmentDeployment(string jobId, string environmentName, DeploymentSettingsModel settings);        

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Landedex.Deploy.Models;
 using System.Linq;
 using System.Runtime.InteropServices;
 

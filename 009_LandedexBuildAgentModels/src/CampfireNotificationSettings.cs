@@ -1,5 +1,4 @@
 using System;
-using Landedex.Deploy.Models;
 
 namespace Landedex.BuildAgent.Models
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using Landedex.Deploy.Models;
 
 namespace Landedex.BuildAgent.Models
 {

@@ -35,6 +35,11 @@ namespace Landedex
                 yield return batch;
         }
 
+        public static IEnumerable<T> Yield<T>(this T item)
+        {
+            yield return item;
+        }
+
         public static SecureString ToSecureString(this string value)
         {
             var secure = new SecureString();

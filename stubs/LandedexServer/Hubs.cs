@@ -189,7 +189,8 @@ public class Hubs
         return new JsonArray(s.CacheItems.Where(i => i.Key.StartsWith(folder) && File.Exists(Path.Combine(s.Options.Uploads, i.Key))).Select(i =>
         {
             var item = i.Value.DeepClone().AsObject();
-            item["GetUrl"] = item["DeleteUrl"] = UploadUrl(conn, i.Key);
+            item["GetUrl"] = UploadUrl(conn, i.Key);
+            item["DeleteUrl"] = UploadUrl(conn, i.Key);
             return (JsonNode)item;
         }).ToArray());
     }

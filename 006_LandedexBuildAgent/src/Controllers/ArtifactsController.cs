@@ -54,13 +54,13 @@ namespace Landedex.BuildAgent.Controllers
                 string extension = System.IO.Path.GetExtension(request.Path);
 
                 if (extension.Equals(".cspkg", StringComparison.OrdinalIgnoreCase))
-                    artifactType = ArtifactType.Cspkg;
+                    artifactType = ArtifactType.AzureCloudService;
                 else if (extension.Equals(".cscfg", StringComparison.OrdinalIgnoreCase))
-                    artifactType = ArtifactType.Cscfg;
+                    artifactType = ArtifactType.AzureCloudServiceConfig;
                 else if (extension.Equals(".nupkg", StringComparison.OrdinalIgnoreCase))
                     artifactType = ArtifactType.NuGetPackage;
                 else if (extension.Equals(".dacpac", StringComparison.OrdinalIgnoreCase))
-                    artifactType = ArtifactType.Dacpac;
+                    artifactType = ArtifactType.SsdtPackage;
                 else if (extension.Equals(".zip", StringComparison.OrdinalIgnoreCase))
                     artifactType = ArtifactType.Zip;
                 else

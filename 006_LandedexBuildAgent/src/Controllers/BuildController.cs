@@ -30,7 +30,7 @@ namespace Landedex.BuildAgent.Controllers
 
             // The hub is told first, so if this call throws, neither the context nor the
             // environment is changed.
-            await jobHubClient.UpdateBuildDetails(context.JobId, new LandedexSdk.UpdateBuildDetailsRequest
+            await jobHubClient.UpdateBuildDetails(context.JobId, new Models.UpdateBuildDetailsRequest
             {
                 Version = request.Version,
                 Message = request.Message,

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using ApiModel = Landedex.BuildAgent.Api.Model;
 
 namespace Landedex.BuildAgent.Infrastructure
 {

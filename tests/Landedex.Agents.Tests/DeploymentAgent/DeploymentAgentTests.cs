@@ -94,7 +94,8 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             var artifact = Artifact("app", ("before-deploy.ps1", "exit 3"), ("a.txt", "a"));
             var settings = new[] { ("app.deploy_app", "true"), ("app.path", target) };
 
-            await Assert.ThrowsAnyAsync<Exception>(() => Deploy(artifact, settings));
+            var error = await Assert.ThrowsAnyAsync<Exception>(() => Deploy(artifact, settings));
+            Assert.Equal("before-deploy.ps1 exited with code 3", error.Message);
             Assert.False(Directory.Exists(target));
 
             agentSettings[Setting.EnableDeployScripts] = "false";
