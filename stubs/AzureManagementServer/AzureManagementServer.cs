@@ -45,7 +45,8 @@ namespace Landedex.Stubs
             using (var server = new AzureManagementServer(args[0], args.Skip(1).ToArray()))
             {
                 Console.WriteLine($"Azure management stand-in listening on {args[0]}");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // no console (started in the background): run until killed
             }
         }
 

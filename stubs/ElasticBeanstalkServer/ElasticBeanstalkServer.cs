@@ -44,7 +44,8 @@ namespace Landedex.Stubs
             using (var server = new ElasticBeanstalkServer(args[0], args[1], args.Skip(2).ToArray()))
             {
                 Console.WriteLine($"Elastic Beanstalk stand-in listening on {args[0]}");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // no console (started in the background): run until killed
             }
         }
 

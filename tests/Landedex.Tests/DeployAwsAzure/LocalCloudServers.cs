@@ -28,7 +28,7 @@ namespace Landedex.Tests.DeployAwsAzure
         {
             int motoPort = FreePort(), azuritePort = FreePort();
             Start("moto_server", $"-H 127.0.0.1 -p {motoPort}", motoPort);
-            Start("azurite-blob", $"--blobHost 127.0.0.1 --blobPort {azuritePort} --inMemoryPersistence --silent", azuritePort);
+            Start("azurite-blob", $"--blobHost 127.0.0.1 --blobPort {azuritePort} --inMemoryPersistence --silent --disableTelemetry", azuritePort);
             S3Url = $"http://127.0.0.1:{motoPort}";
             BlobUrl = $"http://127.0.0.1:{azuritePort}/{{0}}";
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3Url);
