@@ -35,5 +35,51 @@ namespace Landedex.HostAgent
 
             return result;
         }
+
+        /// <summary>
+        /// Removes only the stored configuration, so the cloud is no longer listed by the host;
+        /// its workers remove their own metadata as they terminate.
+        /// </summary>
+        protected void DeleteConfig(BuildCloudConfigurationModel cloudConfig)
+        {
+            using (var subKey = Registry.LocalMachine.OpenSubKey(string.Format(@"{0}\{1}", AppHost.HOST_CLOUDS_REGISTRY_KEYS, cloudConfig.BuildCloudId), true))
+            {
+                if (subKey != null)
+                {
+                    subKey.DeleteValue("Configuration", false);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The cloud type's settings from the untyped CloudSettings; null when absent or of another shape.
+        /// </summary>
+        protected static T GetCloudSettings<T>(BuildCloudConfigurationModel cloudConfig) where T : class
+        {
+            try
+            {
+                return JsonUtility.Deserialize<T>(JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false));
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Seconds a started worker waits for its job to start: the cloud's own value, then its
+        /// failure strategy's, then 180.
+        /// </summary>
+        protected static int GetJobStartTimeout(BuildCloudConfigurationModel cloudConfig)
+        {
+            return cloudConfig.JobStartTimeoutSeconds
+                ?? (cloudConfig.Settings != null && cloudConfig.Settings.FailureStrategy != null ? cloudConfig.Settings.FailureStrategy.JobStartTimeoutSeconds : null)
+                ?? 180;
+        }
+
+        protected static string GetWorkerName(BuildCloudConfigurationModel cloudConfig, int index)
+        {
+            return string.Format("{0}-{1}", cloudConfig.Name, index + 1);
+        }
     }
 }

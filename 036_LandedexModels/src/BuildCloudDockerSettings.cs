@@ -19,6 +19,11 @@ namespace Landedex.Models
             public string LandeDexUrl { get; set; }
 
             /// <summary>
+            /// Host folder with the build agent, mounted into each container.
+            /// </summary>
+            public string BuildAgentDirectory { get; set; }
+
+            /// <summary>
             /// Extra Docker arguments as one string.
             /// </summary>
             public string CustomDockerArgs { get; set; }

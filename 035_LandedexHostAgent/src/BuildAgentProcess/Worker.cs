@@ -656,6 +656,12 @@ namespace Landedex.HostAgent.BuildAgentProcess
         /// </summary>
         public const string WORKER_METADATA_KEY = @"SOFTWARE\Landedex\Host Agent\Clouds\{0}\Metadata\{1}";
 
+        /// <summary>
+        /// Mono keeps the registry in files and loses values when two threads (the worker loop and
+        /// the cloud's availability checks) open the same key at once, so access is one at a time.
+        /// </summary>
+        private static readonly object registryLock = new object();
+
         private int buildCloudId;
         private string workerName;
 
@@ -789,6 +795,7 @@ namespace Landedex.HostAgent.BuildAgentProcess
         {
             object value = null;
 
+            lock (registryLock)
             using (var key = Registry.LocalMachine.OpenSubKey(GetRegKeyName(), false))
             {
                 if (key != null)
@@ -805,6 +812,7 @@ namespace Landedex.HostAgent.BuildAgentProcess
         /// </summary>
         private void SetMetadata(string name, object value)
         {
+            lock (registryLock)
             using (var key = Registry.LocalMachine.CreateSubKey(GetRegKeyName()))
             {
                 if (value == null)
@@ -821,7 +829,8 @@ namespace Landedex.HostAgent.BuildAgentProcess
         public void Delete()
         {
             // Removes the whole worker subkey; a missing key is not an error.
-            Registry.LocalMachine.DeleteSubKeyTree(GetRegKeyName(), false);
+            lock (registryLock)
+                Registry.LocalMachine.DeleteSubKeyTree(GetRegKeyName(), false);
         }
 
         private string GetRegKeyName()
