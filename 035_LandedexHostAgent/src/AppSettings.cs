@@ -31,14 +31,14 @@ namespace Landedex.HostAgent
         }
 
         /// <summary>
-        /// Seconds a worker stays in Maintenance before it is recreated; 300 when not set.
+        /// Seconds a worker stays in Maintenance before it is recreated; 0 when not set or not a number.
         /// </summary>
         public static int MaintenanceBackoffTimeout
         {
             get
             {
-                var value = GetSetting("MaintenanceBackoffTimeout");
-                return value != null ? int.Parse(value) : 300;
+                int.TryParse(GetSetting("MaintenanceBackoffTimeout"), out var result);
+                return result;
             }
         }
 

@@ -14,7 +14,7 @@ namespace Landedex.HostAgent
         /// Throws with the program's error output when it exits with a non-zero code; cancelling
         /// kills it.
         /// </summary>
-        public static async Task<string> Run(string fileName, string arguments, string input, CancellationToken cancellationToken)
+        public static async Task<string> Run(string fileName, string arguments, CancellationToken cancellationToken)
         {
             using (var process = new Process())
             {
@@ -30,11 +30,6 @@ namespace Landedex.HostAgent
 
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
-                if (input != null)
-                {
-                    await process.StandardInput.WriteAsync(input);
-                }
-
                 process.StandardInput.Close();
 
                 using (cancellationToken.Register(() => { try { process.Kill(); } catch (InvalidOperationException) { } }))

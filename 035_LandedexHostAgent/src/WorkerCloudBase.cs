@@ -67,14 +67,12 @@ namespace Landedex.HostAgent
         }
 
         /// <summary>
-        /// Seconds a started worker waits for its job to start: the cloud's own value, then its
-        /// failure strategy's, then 180.
+        /// Seconds a started worker waits for its job to start: the cloud's JobStartTimeoutSeconds, 180
+        /// when not set.
         /// </summary>
         protected static int GetJobStartTimeout(BuildCloudConfigurationModel cloudConfig)
         {
-            return cloudConfig.JobStartTimeoutSeconds
-                ?? (cloudConfig.Settings != null && cloudConfig.Settings.FailureStrategy != null ? cloudConfig.Settings.FailureStrategy.JobStartTimeoutSeconds : null)
-                ?? 180;
+            return cloudConfig.JobStartTimeoutSeconds ?? 180;
         }
 
         protected static string GetWorkerName(BuildCloudConfigurationModel cloudConfig, int index)

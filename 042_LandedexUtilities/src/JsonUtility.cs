@@ -16,10 +16,5 @@ namespace Landedex
         {
             return JsonConvert.DeserializeObject<T>(json);
         }
-
-        public static T FromJson<T>(string json)
-        {
-            return Deserialize<T>(json);
-        }
     }
 }

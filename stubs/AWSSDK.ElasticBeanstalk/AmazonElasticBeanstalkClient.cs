@@ -14,7 +14,7 @@ using Amazon.Runtime.Internal.Transform;
 
 namespace Amazon.ElasticBeanstalk
 {
-    public interface IAmazonElasticBeanstalk : System.IDisposable
+    public interface IAmazonElasticBeanstalk
     {
         Task<DescribeEnvironmentsResponse> DescribeEnvironmentsAsync(DescribeEnvironmentsRequest request, CancellationToken cancellationToken = default);
         Task<DescribeApplicationVersionsResponse> DescribeApplicationVersionsAsync(DescribeApplicationVersionsRequest request, CancellationToken cancellationToken = default);

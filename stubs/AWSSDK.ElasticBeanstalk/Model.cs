@@ -70,7 +70,6 @@ namespace Amazon.ElasticBeanstalk.Model
     public class EnvironmentDescription
     {
         public string EnvironmentId { get; set; }
-        public string EnvironmentName { get; set; }
         public EnvironmentStatus Status { get; set; }
     }
 
@@ -83,7 +82,6 @@ namespace Amazon.ElasticBeanstalk.Model
             Environments = Members(result, "Environments").Select(e => new EnvironmentDescription
             {
                 EnvironmentId = Value(e, "EnvironmentId"),
-                EnvironmentName = Value(e, "EnvironmentName"),
                 Status = Value(e, "Status")
             }).ToList();
         }

@@ -1,6 +1,6 @@
 // Plain stand-in for the AWS Elastic Beanstalk API (query protocol) on this machine; moto does not
 // serve the version and update calls. It knows the applications/environments it is started with
-// (all "Ready"), keeps the versions created, points an environment at a version on update, and
+// (all "Ready"), keeps the versions created, checks an update's environment and version, and
 // prints every call it receives. Signatures are not checked.
 //   dotnet run --project stubs/ElasticBeanstalkServer -- http://127.0.0.1:5002/ <storage bucket> <app>/<env> ...
 using System;
@@ -21,8 +21,7 @@ namespace Landedex.Stubs
         private readonly HttpListener listener = new HttpListener();
         private readonly string storageBucket;
         private readonly List<(string App, string Env, string Id)> environments = new List<(string, string, string)>();
-        private readonly Dictionary<string, string> environmentVersions = new Dictionary<string, string>();
-        private readonly List<(string App, string Label, string Bucket, string Key)> versions = new List<(string, string, string, string)>();
+        private readonly List<(string App, string Label)> versions = new List<(string, string)>();
 
         /// <summary>
         /// The form parameters of every call received, in order.
@@ -82,7 +81,7 @@ namespace Landedex.Stubs
                     result = Members("Environments", environments.Where(e => (app == null || e.App == app) && (names.Count == 0 || names.Contains(e.Env))).Select(EnvironmentXml));
                     break;
                 case "DescribeApplicationVersions":
-                    result = Members("ApplicationVersions", versions.Where(v => v.App == app).Select(v => $"<ApplicationName>{v.App}</ApplicationName><VersionLabel>{v.Label}</VersionLabel><SourceBundle><S3Bucket>{v.Bucket}</S3Bucket><S3Key>{v.Key}</S3Key></SourceBundle>"));
+                    result = Members("ApplicationVersions", versions.Where(v => v.App == app).Select(v => $"<VersionLabel>{v.Label}</VersionLabel>"));
                     break;
                 case "CreateStorageLocation":
                     result = $"<S3Bucket>{storageBucket}</S3Bucket>";
@@ -92,7 +91,7 @@ namespace Landedex.Stubs
                         throw new ArgumentException($"No Application named '{app}' found.");
                     if (versions.Any(v => v.App == app && v.Label == form["VersionLabel"]))
                         throw new ArgumentException($"Application Version {form["VersionLabel"]} already exists.");
-                    versions.Add((app, form["VersionLabel"], form["SourceBundle.S3Bucket"], form["SourceBundle.S3Key"]));
+                    versions.Add((app, form["VersionLabel"]));
                     result = "";
                     break;
                 case "UpdateEnvironment":
@@ -101,8 +100,7 @@ namespace Landedex.Stubs
                         throw new ArgumentException($"No Environment found for EnvironmentName = '{form["EnvironmentName"]}'.");
                     if (!versions.Any(v => v.App == environment.App && v.Label == form["VersionLabel"]))
                         throw new ArgumentException($"No Application Version named '{form["VersionLabel"]}' found.");
-                    environmentVersions[environment.Env] = form["VersionLabel"];
-                    result = EnvironmentXml(environment);
+                    result = "";
                     break;
                 default:
                     throw new ArgumentException($"Action {action} is not served by this stand-in.");
@@ -110,10 +108,9 @@ namespace Landedex.Stubs
             return $"<{action}Response xmlns=\"http://elasticbeanstalk.amazonaws.com/docs/2010-12-01/\"><{action}Result>{result}</{action}Result><ResponseMetadata><RequestId>1</RequestId></ResponseMetadata></{action}Response>";
         }
 
-        private string EnvironmentXml((string App, string Env, string Id) e)
+        private static string EnvironmentXml((string App, string Env, string Id) e)
         {
-            environmentVersions.TryGetValue(e.Env, out var label);
-            return $"<ApplicationName>{e.App}</ApplicationName><EnvironmentName>{e.Env}</EnvironmentName><EnvironmentId>{e.Id}</EnvironmentId><VersionLabel>{label}</VersionLabel><Status>Ready</Status>";
+            return $"<EnvironmentId>{e.Id}</EnvironmentId><Status>Ready</Status>";
         }
 
         private static string Members(string name, IEnumerable<string> items)

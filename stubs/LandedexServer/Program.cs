@@ -76,7 +76,7 @@ public static class Program
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls($"http://0.0.0.0:{options.Port}");
+        builder.WebHost.UseUrls($"http://localhost:{options.Port}");
         var app = builder.Build();
         app.UseWebSockets();
 

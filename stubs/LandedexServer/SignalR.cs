@@ -25,7 +25,6 @@ public class SignalRConnection
     public ConcurrentDictionary<string, string> Items = new();
     public Channel<string> Outbox = Channel.CreateUnbounded<string>();
     public bool Live;
-    public bool Aborted;
     public CancellationTokenSource TransportCts = new();
     private long messageId;
 
@@ -111,7 +110,6 @@ public class SignalRServer(EventLog log)
                 await ctx.Response.WriteAsync(reply ?? "");
                 return;
             case "abort":
-                connection.Aborted = true;
                 connection.Live = false;
                 connection.TransportCts.Cancel();
                 connections.TryRemove(connection.Id, out _);

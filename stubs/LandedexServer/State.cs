@@ -284,12 +284,7 @@ public class ServerState
             Jobs[job.JobId] = job;
             Log.Write(new JsonObject { ["kind"] = "build", ["jobId"] = job.JobId, ["context"] = context.DeepClone() });
             Dispatch();
-            return Results.Json(new
-            {
-                buildId, buildNumber, version = (string)context["BuildVersion"], branch = (string)context["RepositoryBranch"],
-                accountName = (string)context["AccountName"], projectSlug = (string)context["ProjectSlug"], status = "queued",
-                jobs = new[] { new { jobId = job.JobId, status = job.Status } },
-            });
+            return Results.Json(new { jobId = job.JobId });
         }
     }
 }

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Converters;
 
 namespace Microsoft.Web.Administration
 {
-    public enum ObjectState { Starting, Started, Stopping, Stopped, Unknown }
+    public enum ObjectState { Starting, Started, Stopping, Stopped }
 
     public enum ProcessModelIdentityType { LocalSystem, LocalService, NetworkService, SpecificUser, ApplicationPoolIdentity }
 

@@ -209,7 +209,6 @@ namespace Microsoft.Web.Deployment
     {
         public DeploymentSkipDirective(string name, string directive, bool enabled)
         {
-            Name = name;
             Enabled = enabled;
             // "objectName=dirPath,absolutePath=logs"
             var attributes = directive.Split(',').Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length == 2).ToDictionary(a => a[0].Trim(), a => a[1].Trim());
@@ -218,8 +217,6 @@ namespace Microsoft.Web.Deployment
             ObjectName = objectName;
             AbsolutePath = absolutePath;
         }
-
-        public string Name { get; }
 
         public bool Enabled { get; }
 

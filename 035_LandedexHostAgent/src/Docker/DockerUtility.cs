@@ -20,7 +20,7 @@ namespace Landedex.HostAgent
                 + string.Concat(envvars.Select(v => string.Format(" -e \"{0}={1}\"", v.Key, v.Value)))
                 + " " + imageName + " " + appCmd;
 
-            var output = await ExternalProgram.Run("docker", args, null, CancellationToken.None);
+            var output = await ExternalProgram.Run("docker", args, CancellationToken.None);
             return output.Trim();
         }
 
@@ -29,7 +29,7 @@ namespace Landedex.HostAgent
         /// </summary>
         public static Task DeleteContainer(string containerId)
         {
-            return ExternalProgram.Run("docker", "rm -f " + containerId, null, CancellationToken.None);
+            return ExternalProgram.Run("docker", "rm -f " + containerId, CancellationToken.None);
         }
     }
 }

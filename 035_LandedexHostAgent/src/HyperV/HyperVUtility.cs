@@ -24,7 +24,7 @@ foreach ($item in @($kvp.GuestIntrinsicExchangeItems) + @($kvp.GuestExchangeItem
 
         /// <summary>
         /// Creates the VM on a differencing disk of the image in workerDirectory, sets its processor,
-        /// memory, network and disk limits (zero leaves one unset) and starts it.
+        /// memory, network and disk limits (a zero VLAN, IOPS or maximum RAM leaves it unset) and starts it.
         /// </summary>
         public static Task CreateVirtualMachine(string name, int generation, int ramMB, int cpuCount, bool nestedVirtualizationEnabled,
             string imagePath, int guestKvpMemoryMB, bool vmqEnabled, int networkVlan, string networkSwitchName,
@@ -35,16 +35,12 @@ foreach ($item in @($kvp.GuestIntrinsicExchangeItems) + @($kvp.GuestExchangeItem
             script.AppendFormat("$vhd = Join-Path {0} {1}\n", Quote(workerDirectory), Quote(name + ".vhdx"));
             script.AppendFormat("New-VHD -Path $vhd -ParentPath {0} -Differencing | Out-Null\n", Quote(imagePath));
             script.AppendFormat("$vm = New-VM -Name {0} -Generation {1} -MemoryStartupBytes {2}MB -VHDPath $vhd -Path {3}{4}\n",
-                Quote(name), generation > 0 ? generation : 1, ramMB > 0 ? ramMB : 1024, Quote(workerDirectory),
+                Quote(name), generation, ramMB, Quote(workerDirectory),
                 string.IsNullOrEmpty(networkSwitchName) ? "" : " -SwitchName " + Quote(networkSwitchName));
-            script.AppendFormat("Set-VMProcessor -VM $vm -Count {0} -ExposeVirtualizationExtensions ${1}\n", cpuCount > 0 ? cpuCount : 1, nestedVirtualizationEnabled);
+            script.AppendFormat("Set-VMProcessor -VM $vm -Count {0} -ExposeVirtualizationExtensions ${1}\n", cpuCount, nestedVirtualizationEnabled);
             if (maxRamMB > 0)
             {
-                script.AppendFormat("Set-VMMemory -VM $vm -DynamicMemoryEnabled $true -MinimumBytes 512MB -StartupBytes {0}MB -MaximumBytes {1}MB\n", ramMB > 0 ? ramMB : 1024, maxRamMB);
-            }
-            if (guestKvpMemoryMB > 0)
-            {
-                script.AppendFormat("Set-VMMemory -VM $vm -StartupBytes {0}MB\n", guestKvpMemoryMB);
+                script.AppendFormat("Set-VMMemory -VM $vm -DynamicMemoryEnabled $true -MaximumBytes {0}MB\n", maxRamMB);
             }
             script.AppendFormat("Set-VMNetworkAdapter -VM $vm -VmqWeight {0} -MacAddressSpoofing {1}\n", vmqEnabled ? 100 : 0, macAddressSpoofingEnabled ? "On" : "Off");
             if (networkVlan > 0)
@@ -122,7 +118,7 @@ foreach ($item in @($kvp.GuestIntrinsicExchangeItems) + @($kvp.GuestExchangeItem
         private static Task<string> RunPowerShell(string script, CancellationToken cancellationToken)
         {
             var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes("$ErrorActionPreference = 'Stop'\n" + script));
-            return ExternalProgram.Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded, null, cancellationToken);
+            return ExternalProgram.Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded, cancellationToken);
         }
 
         private static string Quote(string value)

@@ -121,7 +121,6 @@ namespace Landedex.Agents.Tests.BuildAgent
         public void RestartedAgentResumesTheSavedBuild()
         {
             state.SetValue("BuildContext", "{}");
-            state.SetValue("BuildPhase", "build");
             state.SetValue("EnvironmentVariables", "{\"BUILD_AGENT_RESUMED\":\"yes\"}");
 
             var log = Run(Job(c =>
@@ -130,7 +129,7 @@ namespace Landedex.Agents.Tests.BuildAgent
                 c.BuildScripts = Sh("build_$BUILD_AGENT_RESUMED");
             }));
 
-            Assert.Equal("build_yes success finish", log);
+            Assert.Equal("init build_yes success finish", log);
             Assert.Empty(state.Values);
         }
 
