@@ -54,6 +54,6 @@ namespace Landedex.Services
 
         AccountBillingDetails GetBillingDetails(Account account);
 
-        Task UpdateBillingDetails(Account account, UpdateAccountBillingDetailsRequest details);
+        Task UpdateBillingDetails(Account account, UpdateAccountBillingDetailsModel details);
     }
 }

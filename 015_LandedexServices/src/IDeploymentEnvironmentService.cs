@@ -1,6 +1,6 @@
 using Landedex.Entities;
 using Landedex.Models;
-using ISecurityContext = Landedex.Security.ISecurityContext;
+using ISecurityContext = Landedex.Services.ISecurityContext;
 
 namespace Landedex.Services;
 

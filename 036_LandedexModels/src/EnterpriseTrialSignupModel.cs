@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace Landedex.Models
+{
+    public class EnterpriseTrialSignupModel
+    {
+    }
+}
