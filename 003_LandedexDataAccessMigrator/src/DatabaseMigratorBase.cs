@@ -57,7 +57,7 @@ namespace Landedex.DataAccess.Migrator
         {
         }
 
-        protected virtual void OnAfterTableMigration<T>(string tableName, string identityColumnName)
+        protected internal virtual void OnAfterTableMigration<T>(string tableName, string identityColumnName)
         {
         }
 

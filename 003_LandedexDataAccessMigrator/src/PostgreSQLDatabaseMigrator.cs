@@ -23,7 +23,7 @@ namespace Landedex.DataAccess.Migrator
             return insertSql.ToString();
         }
 
-        protected override void OnAfterTableMigration<T>(string tableName, string identityColumnName)
+        protected internal override void OnAfterTableMigration<T>(string tableName, string identityColumnName)
         {
             if (identityColumnName != null)
             {

@@ -119,6 +119,7 @@ namespace Landedex.DataAccess.Migrator
                 migrator.MigrateTable(t => t.GitHubMarketplacePurchases);
                 migrator.MigrateTable(t => t.AccountUsers);
                 migrator.MigrateTable(t => t.UserInvitations);
+                migrator.MigrateTable(t => t.BuildEnvironments, c => c.BuildEnvironmentId);
                 migrator.MigrateTable(t => t.BuildClouds, c => c.BuildCloudId);
                 migrator.MigrateTable(t => t.BuildCloudSettings);
                 migrator.MigrateTable(t => t.BuildCloudGroups, c=>c.BuildCloudGroupId);
@@ -128,6 +129,7 @@ namespace Landedex.DataAccess.Migrator
                 migrator.MigrateTable(t => t.BuildCacheSettings);
                 // Account-owned worker images, the second half of the split above.
                 migrator.SaveEntities(t => t.BuildWorkerImages, srcContext.BuildWorkerImages.Where(b => b.AccountId != null), true);
+                migrator.OnAfterTableMigration<BuildWorkerImage>("BuildWorkerImages", "BuildWorkerImageId");
                 // Projects are copied with CurrentBuildId cleared because Builds are not in the
                 // destination yet and the reference would break the foreign key. The loop below
                 // restores it.

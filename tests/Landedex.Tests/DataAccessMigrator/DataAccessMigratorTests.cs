@@ -92,7 +92,12 @@ namespace Landedex.Tests.DataAccessMigrator
                 var account = new Account { Name = "acme", Created = DateTimeOffset.UtcNow };
                 source.Accounts.Add(account);
                 source.Users.Add(new User { FullName = "Ann", Email = "ann@example.test", Created = DateTimeOffset.UtcNow });
+                source.SpamEmails.Add(new SpamEmail { Domain = "spam.test" });
+                source.BuildWorkerImages.Add(new BuildWorkerImage { Name = "Ubuntu", IsSystem = true });
                 source.SaveChanges();
+                var environment = new BuildEnvironment { AccountId = account.AccountId, Name = "linux", CloudType = "Process", CloudRegion = "local", VmSize = "small", Status = "Ready", Created = DateTimeOffset.UtcNow };
+                source.BuildClouds.Add(new BuildCloud { AccountId = account.AccountId, BuildEnvironment = environment, Name = "proc", Created = DateTimeOffset.UtcNow });
+                source.BuildWorkerImages.Add(new BuildWorkerImage { AccountId = account.AccountId, BuildEnvironment = environment, Name = "custom" });
                 var project = new Project { AccountId = account.AccountId, Name = "web", Slug = "web", Created = DateTimeOffset.UtcNow };
                 source.Projects.Add(project);
                 source.SaveChanges();
@@ -105,7 +110,7 @@ namespace Landedex.Tests.DataAccessMigrator
 
             typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] {
                 "--src-provider", "SQLite", "--src-connection-string", "Data Source=" + file + ";Pooling=false",
-                "--dest-provider", "PostgreSQL", "--dest-connection-string", destination, "--all-tables" } });
+                "--dest-provider", "PostgreSQL", "--dest-connection-string", destination, "--all-tables", "true" } });
 
             using var copy = Context("PostgreSQL", destination);
             Assert.Equal("ann@example.test", copy.Users.Single().Email);
@@ -116,7 +121,35 @@ namespace Landedex.Tests.DataAccessMigrator
             copy.Projects.Add(next);
             copy.SaveChanges();
             Assert.Equal(copied.ProjectId + 1, next.ProjectId);
+            var image = new BuildWorkerImage { Name = "next" };
+            copy.BuildWorkerImages.Add(image);
+            copy.SaveChanges();
+            Assert.Equal(3, image.BuildWorkerImageId);
+            Assert.Equal(copy.BuildEnvironments.Single().BuildEnvironmentId, copy.BuildClouds.Single().BuildEnvironmentId);
+            Assert.Equal("spam.test", copy.SpamEmails.Single().Domain);
             copy.Database.EnsureDeleted();
+        }
+
+        [Fact]
+        public void SkipsFilterTablesWithoutAllTables()
+        {
+            var source = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "landedex-skip-src.db");
+            var destination = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "landedex-skip-dest.db");
+            System.IO.File.Delete(source);
+            System.IO.File.Delete(destination);
+            using (var context = Context("SQLite", "Data Source=" + source + ";Pooling=false"))
+            {
+                context.Database.Migrate();
+                context.SpamEmails.Add(new SpamEmail { Domain = "spam.test" });
+                context.SaveChanges();
+            }
+
+            typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] {
+                "--src-provider", "SQLite", "--src-connection-string", "Data Source=" + source + ";Pooling=false",
+                "--dest-provider", "SQLite", "--dest-connection-string", "Data Source=" + destination + ";Pooling=false" } });
+
+            using var copy = Context("SQLite", "Data Source=" + destination + ";Pooling=false");
+            Assert.Empty(copy.SpamEmails);
         }
 
         [Fact]
