@@ -1,6 +1,7 @@
 // Plain stand-in for the Azure Service Management API's cloud service calls on this machine: it
 // knows the hosted services it is started with, keeps one deployment per slot (created, upgraded or
-// deleted by the calls), reports every operation as succeeded, and prints every call it receives.
+// deleted by the calls), reports each operation it issued as succeeded (another id is not found),
+// and prints every call it receives.
 // Client certificates are not checked.
 //   dotnet run --project stubs/AzureManagementServer -- http://127.0.0.1:5003/ <service> ...
 using System;
@@ -20,7 +21,7 @@ namespace Landedex.Stubs
         private static readonly XNamespace Ns = "http://schemas.microsoft.com/windowsazure";
         private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> services;
-        private int operations;
+        private readonly HashSet<string> operations = new HashSet<string>();
 
         /// <summary>
         /// The current deployment of each "service/slot": its create or upgrade request body.
@@ -75,7 +76,9 @@ namespace Landedex.Stubs
         {
             var match = Regex.Match(url.AbsolutePath, @"^/[^/]+/(?:operations/(?<op>[^/]+)|services/hostedservices/(?<svc>[^/]+)(?:/deploymentslots/(?<slot>[^/]+))?)/?$");
             string service = match.Groups["svc"].Value, slotKey = service + "/" + match.Groups["slot"].Value;
-            if (match.Groups["op"].Success)
+            if (match.Groups["op"].Success && !operations.Contains(match.Groups["op"].Value))
+                Error(response, 404, "ResourceNotFound", "The operation request ID was not found.");
+            else if (match.Groups["op"].Success)
                 Reply(response, 200, new XElement(Ns + "Operation", new XElement(Ns + "ID", match.Groups["op"].Value), new XElement(Ns + "Status", "Succeeded")));
             else if (!match.Success || !services.Contains(service))
                 Error(response, 404, "ResourceNotFound", "The hosted service does not exist.");
@@ -108,7 +111,9 @@ namespace Landedex.Stubs
 
         private void Accepted(HttpListenerResponse response)
         {
-            response.Headers["x-ms-request-id"] = "op" + ++operations;
+            var id = "op" + (operations.Count + 1);
+            operations.Add(id);
+            response.Headers["x-ms-request-id"] = id;
             response.StatusCode = 202;
             response.Close();
         }

@@ -1,21 +1,20 @@
 // Stand-in for the client of Microsoft's Web Deploy service (msdeploy), which is not served here:
-// the members the WebDeploy provider calls. No server is contacted. SyncTo works out what the sync
-// would change (the source's files, less those that skip directives exclude) and appends one JSON
-// line per sync (source, destination, credentials' user and authentication type, options,
-// parameters, files) to the file that LANDEDEX_WEBDEPLOY_LOG names (default: landedex-webdeploy.log
-// in the temp folder). Each file is reported through the destination's Trace as "Adding file".
+// the members the WebDeploy provider calls. The remote server is a folder on this machine: one per
+// server (ComputerName, with characters other than letters, digits, '.' and '-' as '_') under the
+// folder LANDEDEX_WEBDEPLOY_ROOT names (default: landedex-webdeploy in the temp folder), one per site
+// within it. A content sync is handed on to the Web Deploy stand-in (Microsoft.Web.Deployment), from
+// a package to the site its "IIS Web Application Name" parameter names, or from a folder to the site
+// given. A runCommand source runs its command with /bin/sh in the server's folder. Credentials and
+// retry settings are not used.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
-using Newtonsoft.Json;
+using WebDeployment = Microsoft.Web.Deployment;
 
 namespace Landedex.Deploy.WebDeploy.Client
 {
@@ -38,10 +37,10 @@ namespace Landedex.Deploy.WebDeploy.Client
         public int RetryInterval { get; set; } = 1000;
         public List<DeploymentSkipDirective> SkipDirectives { get; } = new List<DeploymentSkipDirective>();
         public TraceLevel TraceLevel { get; set; }
-        [JsonIgnore] public Action<DeploymentTraceEventArgs> Trace { get; set; }
+        public Action<DeploymentTraceEventArgs> Trace { get; set; }
         public string ComputerName { get; set; }
         public string UserName { get; set; }
-        [JsonIgnore] public string Password { get; set; }
+        public string Password { get; set; }
         public string AuthenticationType { get; set; }
         public bool ContentLibExtension { get; set; }
     }
@@ -73,23 +72,6 @@ namespace Landedex.Deploy.WebDeploy.Client
         public IDictionary<string, object> ProviderSettings { get; } = new Dictionary<string, object>();
     }
 
-    public class DeploymentSyncParameter
-    {
-        public string Name { get; set; }
-        public string Value { get; set; }
-    }
-
-    public class DeploymentSyncParameterCollection : IEnumerable<DeploymentSyncParameter>
-    {
-        private readonly List<DeploymentSyncParameter> items = new List<DeploymentSyncParameter>();
-
-        internal void Add(string name, string value) => items.Add(new DeploymentSyncParameter { Name = name, Value = value });
-        public bool Contains(string name) => items.Any(p => p.Name == name);
-        public DeploymentSyncParameter this[string name] => items.First(p => p.Name == name);
-        public IEnumerator<DeploymentSyncParameter> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public class DeploymentChangeSummary
     {
         public int TotalChanges => ObjectsAdded + ObjectsDeleted + ObjectsUpdated;
@@ -101,33 +83,18 @@ namespace Landedex.Deploy.WebDeploy.Client
 
     public class DeploymentObject : IDisposable
     {
-        private static readonly object LogLock = new object();
         private readonly DeploymentProviderOptions source;
-        private readonly DeploymentBaseOptions sourceOptions;
+        private readonly WebDeployment.DeploymentObject content;
 
         private DeploymentObject(DeploymentProviderOptions source, DeploymentBaseOptions sourceOptions)
         {
             this.source = source;
-            this.sourceOptions = sourceOptions;
-            // a package declares its parameters in parameters.xml at its root
-            if (source.Name == "sitemanifest" && File.Exists(source.Path))
-            {
-                using (var zip = ZipFile.OpenRead(source.Path))
-                {
-                    var entry = zip.GetEntry("parameters.xml");
-                    if (entry != null)
-                    {
-                        using (var stream = entry.Open())
-                        {
-                            foreach (var parameter in XDocument.Load(stream).Root.Elements("parameter"))
-                                SyncParameters.Add((string)parameter.Attribute("name"), (string)parameter.Attribute("defaultValue"));
-                        }
-                    }
-                }
-            }
+            // a package (with its parameters.xml) or a folder; a command has no content
+            if (source.Name != "MSDeploy.runCommand")
+                content = WebDeployment.DeploymentManager.CreateObject(source.Name == "sitemanifest" ? WebDeployment.DeploymentWellKnownProvider.Package : WebDeployment.DeploymentWellKnownProvider.DirPath, source.Path, ToWebDeploy(sourceOptions));
         }
 
-        public DeploymentSyncParameterCollection SyncParameters { get; } = new DeploymentSyncParameterCollection();
+        public WebDeployment.DeploymentSyncParameterCollection SyncParameters => content?.SyncParameters;
 
         public static DeploymentObject Create(DeploymentProviderOptions providerOptions, DeploymentBaseOptions baseOptions)
         {
@@ -139,56 +106,68 @@ namespace Landedex.Deploy.WebDeploy.Client
             return new DeploymentObject(new DeploymentProviderOptions(provider, path), baseOptions);
         }
 
-        public Task<DeploymentChangeSummary> SyncTo(string provider, string path, DeploymentBaseOptions destinationOptions, DeploymentSyncOptions syncOptions, CancellationToken cancellationToken)
+        public async Task<DeploymentChangeSummary> SyncTo(string provider, string path, DeploymentBaseOptions destinationOptions, DeploymentSyncOptions syncOptions, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var skips = sourceOptions.SkipDirectives.Concat(destinationOptions.SkipDirectives).Where(s => s.Enabled)
-                .Select(s => Regex.Match(s.Directive, "absolutePath=(.*)$").Groups[1].Value).Where(p => p != "").ToList();
-            // skip paths are regular expressions over Windows paths, as the service sees them
-            var files = ListSourceFiles().Where(f => !skips.Any(s => Regex.IsMatch(f.Key.Replace('/', '\\'), s, RegexOptions.IgnoreCase))).ToList();
-
-            var summary = new DeploymentChangeSummary { ObjectsAdded = files.Count, BytesCopied = files.Sum(f => f.Value) };
-            foreach (var file in files)
-                destinationOptions.Trace?.Invoke(new DeploymentTraceEventArgs { EventLevel = TraceLevel.Info, Message = $"Adding file ({path}/{file.Key})." });
-
-            var record = new
+            var root = Environment.GetEnvironmentVariable("LANDEDEX_WEBDEPLOY_ROOT") ?? Path.Combine(Path.GetTempPath(), "landedex-webdeploy");
+            var server = Directory.CreateDirectory(Path.Combine(root, Regex.Replace(destinationOptions.ComputerName ?? "localhost", @"[^\w.-]+", "_"))).FullName;
+            if (content == null)
             {
-                time = DateTime.UtcNow,
-                source = new { provider = source.Name, path = source.Path, settings = source.ProviderSettings, options = sourceOptions },
-                destination = new { provider, path, options = destinationOptions },
-                syncOptions,
-                parameters = SyncParameters,
-                files = files.Select(f => f.Key),
-                summary
-            };
-            var log = Environment.GetEnvironmentVariable("LANDEDEX_WEBDEPLOY_LOG") ?? Path.Combine(Path.GetTempPath(), "landedex-webdeploy.log");
-            lock (LogLock)
-                File.AppendAllText(log, JsonConvert.SerializeObject(record) + Environment.NewLine);
-            return Task.FromResult(summary);
+                await RunCommand(server, destinationOptions, cancellationToken);
+                return new DeploymentChangeSummary();
+            }
+
+            // a package goes to the site its parameters name
+            if (SyncParameters.Contains("IIS Web Application Name"))
+                path = SyncParameters["IIS Web Application Name"].Value;
+            var rules = WebDeployment.DeploymentSyncOptions.GetAvailableRules();
+            var options = new WebDeployment.DeploymentSyncOptions { UseChecksum = syncOptions.UseChecksum };
+            if (syncOptions.DoNotDeleteRule) options.Rules.Add(rules["DoNotDeleteRule"]);
+            if (syncOptions.AppOfflineRule) options.Rules.Add(rules["AppOffline"]);
+            var summary = content.SyncTo(WebDeployment.DeploymentWellKnownProvider.DirPath, Path.Combine(server, path), ToWebDeploy(destinationOptions), options);
+            return new DeploymentChangeSummary { ObjectsAdded = summary.ObjectsAdded, ObjectsDeleted = summary.ObjectsDeleted, ObjectsUpdated = summary.ObjectsUpdated, BytesCopied = summary.BytesCopied };
         }
 
         /// <summary>
-        /// Relative paths (forward slashes) and sizes of the files the source holds; a command has none.
+        /// Runs the command in the server's folder, tracing its output; it fails on a non-zero exit code
+        /// or, ended, when it is still running after waitAttempts x waitInterval ms (5 x 1000 by default).
         /// </summary>
-        private IEnumerable<KeyValuePair<string, long>> ListSourceFiles()
+        private async Task RunCommand(string server, DeploymentBaseOptions options, CancellationToken cancellationToken)
         {
-            if (source.Name == "sitemanifest")
+            var wait = (source.ProviderSettings.TryGetValue("waitAttempts", out var attempts) ? Convert.ToInt32(attempts) : 5)
+                * (source.ProviderSettings.TryGetValue("waitInterval", out var interval) ? Convert.ToInt32(interval) : 1000);
+            var info = new ProcessStartInfo("/bin/sh") { WorkingDirectory = server, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
             {
-                using (var zip = ZipFile.OpenRead(source.Path))
-                    return zip.Entries.Where(e => e.Name != "" && e.FullName != "parameters.xml" && e.FullName != "archive.xml" && e.FullName != "systemInfo.xml")
-                        .Select(e => new KeyValuePair<string, long>(e.FullName, e.Length)).ToList();
+                DataReceivedEventHandler trace = (sender, e) => { if (e.Data != null) options.Trace?.Invoke(new DeploymentTraceEventArgs { EventLevel = TraceLevel.Info, Message = e.Data }); };
+                process.OutputDataReceived += trace;
+                process.ErrorDataReceived += trace;
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.StandardInput.Write(source.Path);
+                process.StandardInput.Close();
+                if (!await Task.Run(() => process.WaitForExit(wait), cancellationToken))
+                {
+                    process.Kill();
+                    throw new Exception($"The command \"{source.Path}\" did not finish in {wait} ms and was ended.");
+                }
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new Exception($"The command \"{source.Path}\" exited with code {process.ExitCode}.");
             }
-            if (Directory.Exists(source.Path))
-            {
-                var root = Path.GetFullPath(source.Path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                return Directory.GetFiles(root, "*", SearchOption.AllDirectories)
-                    .Select(f => new KeyValuePair<string, long>(f.Substring(root.Length).Replace('\\', '/'), new FileInfo(f).Length)).ToList();
-            }
-            return Enumerable.Empty<KeyValuePair<string, long>>();
+        }
+
+        private static WebDeployment.DeploymentBaseOptions ToWebDeploy(DeploymentBaseOptions options)
+        {
+            var converted = new WebDeployment.DeploymentBaseOptions { TraceLevel = options.TraceLevel };
+            converted.SkipDirectives.AddRange(options.SkipDirectives.Select(s => new WebDeployment.DeploymentSkipDirective(s.Name, s.Directive, s.Enabled)));
+            converted.Trace += (sender, e) => options.Trace?.Invoke(new DeploymentTraceEventArgs { EventLevel = e.EventLevel, Message = e.Message });
+            return converted;
         }
 
         public void Dispose()
         {
+            content?.Dispose();
         }
     }
 }

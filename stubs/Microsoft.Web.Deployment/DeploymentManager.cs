@@ -224,7 +224,8 @@ namespace Microsoft.Web.Deployment
 
         internal string AbsolutePath { get; }
 
-        internal bool Matches(string path) => Regex.IsMatch(path, AbsolutePath, RegexOptions.IgnoreCase);
+        // skip paths are regular expressions over Windows paths, as the service sees them
+        internal bool Matches(string path) => Regex.IsMatch(path.Replace('/', '\\'), AbsolutePath, RegexOptions.IgnoreCase);
     }
 
     public class DeploymentRule

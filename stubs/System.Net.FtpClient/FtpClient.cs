@@ -82,10 +82,49 @@ namespace System.Net.FtpClient
         public void CreateDirectory(string path) => ftp.CreateDirectory(path);
 
         /// <summary>
-        /// Stream to the remote file; closing it finishes the transfer.
+        /// Stream to the remote file; closing it finishes the transfer and reads the server's reply.
         /// </summary>
-        public Stream OpenWrite(string path) => ftp.OpenWrite(path);
+        public Stream OpenWrite(string path) => new UploadStream(ftp, ftp.OpenWrite(path));
 
         public void Disconnect() => ftp.Disconnect();
+
+        /// <summary>
+        /// An upload's data stream: once closed, an error reply to the transfer throws.
+        /// </summary>
+        private class UploadStream : Stream
+        {
+            private readonly FluentFtp.FtpClient ftp;
+            private Stream data;
+
+            public UploadStream(FluentFtp.FtpClient ftp, Stream data)
+            {
+                this.ftp = ftp;
+                this.data = data;
+            }
+
+            public override bool CanRead => false;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() => data.Flush();
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => data.Write(buffer, offset, count);
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing && data != null)
+                {
+                    data.Dispose();
+                    data = null;
+                    var reply = ftp.GetReply();
+                    if (!reply.Success)
+                        throw new FluentFtp.Exceptions.FtpCommandException(reply);
+                }
+                base.Dispose(disposing);
+            }
+        }
     }
 }

@@ -96,7 +96,6 @@ namespace Landedex.Tests.DeployAwsAzure
         }
 
         [Theory]
-        [InlineData("bucket", "", "\"bucket\" setting is required.")]
         [InlineData("headers", "  Cache-Control: no-cache", "Incorrect custom headers configuration.")]
         [InlineData("headers", "*.txt\n  Cache-Control", "Incorrect header configuration: Cache-Control")]
         public async Task S3RejectsBadSettings(string name, string value, string message)

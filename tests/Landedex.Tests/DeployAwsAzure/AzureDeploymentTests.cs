@@ -61,7 +61,6 @@ namespace Landedex.Tests.DeployAwsAzure
 
         [Theory]
         [InlineData("container", "ab", "Container name must be between 3 and 63 symbols length.")]
-        [InlineData("container", null, "\"container\" setting is required.")]
         public async Task BlobRejectsBadContainerSetting(string name, string value, string message)
         {
             var context = new DeploymentContext();

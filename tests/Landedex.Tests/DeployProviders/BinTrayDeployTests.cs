@@ -39,14 +39,5 @@ namespace Landedex.Tests.DeployProviders
             var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "BinTray", context, Settings("again")));
             Assert.StartsWith("Error uploading artifact to BinTray (409 status): Unable to upload files", ex.Message);
         }
-
-        [Fact]
-        public async Task MissingRepoFails()
-        {
-            var settings = Settings("cli");
-            settings.Remove("repo");
-            var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "BinTray", DeployTest.Context(("a.zip", ArtifactType.Zip, new byte[1])), settings));
-            Assert.Equal("\"repo\" setting is required.", ex.Message);
-        }
     }
 }

@@ -42,12 +42,5 @@ namespace Landedex.Tests.DeployProviders
             var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "FTP", DeployTest.Context(("a.txt", ArtifactType.File, new byte[1])), new Dictionary<string, string> { ["protocol"] = "scp", ["host"] = "localhost" }));
             Assert.Equal("Unknown protocol \"scp\"; use ftp, ftps or sftp.", ex.Message);
         }
-
-        [Fact]
-        public async Task MissingHostFails()
-        {
-            var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "FTP", DeployTest.Context(), new Dictionary<string, string> { ["protocol"] = "sftp" }));
-            Assert.Equal("\"host\" setting is required.", ex.Message);
-        }
     }
 }

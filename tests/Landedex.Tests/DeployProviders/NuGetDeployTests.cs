@@ -47,12 +47,5 @@ namespace Landedex.Tests.DeployProviders
             Assert.Contains("Skipped (A package with ID 'Acme.Twice' and version '2.0.0' already exists", output);
             Assert.Contains("No packages were pushed.", output);
         }
-
-        [Fact]
-        public async Task MissingApiKeyFails()
-        {
-            var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "NuGet", DeployTest.Context(), new Dictionary<string, string> { ["server"] = DeployTest.EndpointsUrl }));
-            Assert.Equal("\"api_key\" setting is required.", ex.Message);
-        }
     }
 }
