@@ -12,7 +12,6 @@ public class Hubs
 
     private static readonly Dictionary<string, string> DeployArtifactTypes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Cspkg"] = "AzureCloudService", ["Cscfg"] = "AzureCloudServiceConfig", ["Dacpac"] = "SsdtPackage",
         ["WebDeployPackage"] = "WebDeployPackage", ["ElasticBeanstalkPackage"] = "ElasticBeanstalkPackage", ["OctopusPackage"] = "OctopusPackage",
         ["NuGetPackage"] = "NuGetPackage", ["AzureCloudService"] = "AzureCloudService", ["AzureCloudServiceConfig"] = "AzureCloudServiceConfig",
         ["SsdtPackage"] = "SsdtPackage", ["Zip"] = "Zip",
@@ -190,7 +189,6 @@ public class Hubs
         {
             var item = i.Value.DeepClone().AsObject();
             item["GetUrl"] = UploadUrl(conn, i.Key);
-            item["DeleteUrl"] = UploadUrl(conn, i.Key);
             return (JsonNode)item;
         }).ToArray());
     }

@@ -1,6 +1,6 @@
 // Stand-in Landedex server: the ASP.NET SignalR 2 wire protocol (protocol 2.1) as the
 // Microsoft.AspNet.SignalR.Client 2.4.2 client speaks it, over webSockets and serverSentEvents:
-// negotiate, connect, reconnect, start, send, abort, ping, keep-alives, hub results and errors,
+// negotiate, connect, reconnect, start, send, abort, keep-alives, hub results and errors,
 // and hub calls pushed to the client. Hub methods themselves are in Hubs.cs.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -72,9 +72,6 @@ public class SignalRServer(EventLog log)
                     ["KeepAliveTimeout"] = 20.0, ["DisconnectTimeout"] = 30.0, ["ConnectionTimeout"] = 110.0,
                     ["TryWebSockets"] = true, ["ProtocolVersion"] = "2.1", ["TransportConnectTimeout"] = 5.0, ["LongPollDelay"] = 0.0
                 });
-                return;
-            case "ping":
-                await Json(ctx, new JsonObject { ["Response"] = "pong" });
                 return;
         }
 

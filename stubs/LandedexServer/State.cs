@@ -187,7 +187,7 @@ public class ServerState
         }
     }
 
-    /// <summary>/uploads/...: PUT or POST (raw or multipart) stores a file, GET returns it, DELETE removes it.</summary>
+    /// <summary>/uploads/...: PUT or POST (raw or multipart) stores a file, GET returns it.</summary>
     public async Task HandleUpload(HttpContext ctx, string path)
     {
         var full = Path.GetFullPath(Path.Combine(Options.Uploads, path ?? ""));
@@ -205,12 +205,6 @@ public class ServerState
                     await ctx.Response.SendFileAsync(full);
                 else
                     ctx.Response.StatusCode = 404;
-                return;
-            case "DELETE":
-                Log.Write(entry);
-                File.Delete(full);
-                lock (Sync)
-                    CacheItems.Remove(path);
                 return;
             case "PUT":
             case "POST":

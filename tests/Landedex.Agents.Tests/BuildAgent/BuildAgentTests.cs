@@ -10,20 +10,32 @@ using Landedex.BuildAgent.Api;
 using Landedex.Models;
 using BuildMessageCategory = Landedex.BuildAgent.Api.BuildMessageCategory;
 using TestOutcome = Landedex.BuildAgent.Api.TestOutcome;
-using Landedex.RemoteConsole;
+using Landedex.Agents.Tests.HostAgent;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Landedex.Agents.Tests.BuildAgent
 {
-    public class BuildAgentTests : IDisposable
+    /// <summary>
+    /// The build agent as 010's Main joins it (AgentModule: BuildAgentHost with BuildJobHubClient,
+    /// settings from LANDEDEX_BUILD_AGENT_WORKER_PROCESS_* variables) against the stand-in server,
+    /// on job files the tests write.
+    /// </summary>
+    public class BuildAgentTests : IClassFixture<StandInServer>, IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "build-agent-tests-" + Guid.NewGuid().ToString("N"));
-        private readonly FakeHub hub = new FakeHub();
+        private readonly StandInServer server;
         private readonly FakeState state = new FakeState();
+        private bool restarted;
 
-        public BuildAgentTests()
+        public BuildAgentTests(StandInServer server)
         {
+            this.server = server;
             Directory.CreateDirectory(root);
+            Environment.SetEnvironmentVariable("LANDEDEX_BUILD_AGENT_WORKER_PROCESS_Mode", "Process");
+            Environment.SetEnvironmentVariable("LANDEDEX_BUILD_AGENT_WORKER_PROCESS_LandeDexUrl", server.Url);
+            Environment.SetEnvironmentVariable("LANDEDEX_BUILD_AGENT_WORKER_PROCESS_ProjectBuildsDirectory", Path.Combine(root, "builds"));
+            Environment.SetEnvironmentVariable("LANDEDEX_BUILD_AGENT_WORKER_PROCESS_DoNotDeleteBuildFolderOnFinish", "false");
         }
 
         public void Dispose()
@@ -34,13 +46,15 @@ namespace Landedex.Agents.Tests.BuildAgent
         [Fact]
         public void ControllersPassScriptRequestsToTheHub()
         {
+            var job = WriteJob(Job(c => { }));
             using (var container = Container())
             {
                 var context = container.Resolve<IBuildContext>();
-                context.Load(Job(c => { }));
+                var hub = container.Resolve<IBuildJobHubClient>();
+                hub.Connect(context.Load, new[] { job.JobId }).Wait();
+                HostAgentFixture.WaitFor(() => context.JobId != null, "the job");
                 context.BuildFolder = root;
                 container.Resolve<IApiServer>().Start();
-                hub.UploadUrl = "http://localhost:1/upload/a.zip";
                 File.WriteAllText(Path.Combine(root, "a.zip"), "zip");
 
                 RestBuildServices.AddBuildMessage("hello", BuildMessageCategory.Warning, "details");
@@ -50,86 +64,90 @@ namespace Landedex.Agents.Tests.BuildAgent
                 RestBuildServices.UpdateBuildDetails("2.0.1", null, null, null, null, null, null, null, null, null);
                 var upload = RestBuildServices.AddArtifact(Path.Combine(root, "a.zip"), null, "pkg", null);
                 RestBuildServices.UpdateArtifact(Path.Combine(root, "a.zip"), "a.zip", 3);
+                hub.WaitCommandsBufferIsFlushed().Wait();
+                hub.Disconnect();
 
-                Assert.Equal(new[]
-                {
-                    "AddMessage job1 hello warning details",
-                    "AddCompilationMessage job1 CS0168 error src/A.cs 5 13 A A.csproj",
-                    "AddTests job1 T1 xUnit Passed 12",
-                    "UpdateBuildDetails job1 2.0.1",
-                    "AddArtifact job1 a.zip pkg Zip 3",
-                    "UpdateArtifact job1 a.zip 3"
-                }, hub.Calls.Select(c => c.Replace('\\', '/')));
                 Assert.Equal("v1", context.PendingVariables["BUILD_AGENT_TEST_VAR"]);
                 Assert.Equal("2.0.1", context.BuildVersion);
-                Assert.Equal(hub.UploadUrl, upload.UploadUrl);
+                Assert.Equal(server.Url + "uploads/artifacts/" + job.JobId + "/a.zip", upload.UploadUrl);
                 Assert.Equal("pkg", context.Artifacts.Single().Name);
             }
+            Assert.Equal(new[]
+            {
+                "AddMessage warning hello details",
+                "AddCompilationMessage error CS0168 src/A.cs 5 13 A A.csproj",
+                "UpdateBuildDetails 2.0.1",
+                "AddArtifact a.zip pkg Zip 3",
+                "UpdateArtifact a.zip 3",
+                "testsAdded 0 T1 t.dll xUnit passed 12"
+            }, Calls(job.JobId).Skip(1));
         }
 
         [Fact]
         public void RunsPhasesInOrderAndCompletesTheJob()
         {
-            var log = Run(Job(c =>
+            var job = Job(c =>
             {
                 c.InitScripts = Sh("init");
                 c.InstallScripts = Sh("install");
                 c.BeforeBuildScripts = Sh("before_build");
-                c.BuildScripts = Sh("build");
+                c.BuildScripts = Sh("build; echo built > out.txt");
                 c.AfterBuildScripts = Sh("after_build");
                 c.BeforeTestScripts = Sh("before_test");
                 c.TestScripts = Sh("test");
                 c.AfterTestScripts = Sh("after_test");
+                c.Artifacts.Add(new ArtifactEntry { Path = "out.txt", Name = "out" });
                 c.BeforeDeployScripts = Sh("before_deploy");
                 c.DeployScripts = Sh("deploy");
                 c.AfterDeployScripts = Sh("after_deploy");
-            }));
+            });
 
-            Assert.Equal("init install before_build build after_build before_test test after_test before_deploy deploy after_deploy success finish", log);
-            Assert.Equal("RunJob job1", hub.Calls.First());
-            Assert.Equal("CompleteJob job1 success", hub.Calls.Last());
+            Assert.Equal("init install before_build build after_build before_test test after_test before_deploy deploy after_deploy success finish", Run(job));
+            Assert.Equal(new[] { "getBuildWorkerJob", "RunJob", "AddArtifact out.txt out File 6", "CompleteJob success" }, Calls(job.JobId));
+            Assert.Equal("built\n", File.ReadAllText(Path.Combine(server.Uploads, "artifacts", job.JobId, "out.txt")));
         }
 
         [Fact]
         public void FailingScriptFailsTheJobAfterOnFailureAndOnFinish()
         {
-            var log = Run(Job(c =>
+            var job = Job(c =>
             {
                 c.InstallScripts = Sh("install; exit 3");
                 c.BuildScripts = Sh("build");
-            }));
+            });
 
-            Assert.Equal("install failure finish", log);
-            Assert.Contains("AddMessage job1 Command exited with code 3 error ", hub.Calls);
-            Assert.Equal("CompleteJob job1 failed", hub.Calls.Last());
+            Assert.Equal("install failure finish", Run(job));
+            Assert.Contains("AddMessage error Command exited with code 3", Calls(job.JobId));
+            Assert.Equal("CompleteJob failed", Calls(job.JobId).Last());
         }
 
         [Fact]
         public void LandedexExitEndsTheBuildAsSuccess()
         {
-            var log = Run(Job(c =>
+            var job = Job(c =>
             {
                 c.BuildScripts = Sh("build; exit 253");
                 c.AfterBuildScripts = Sh("after_build");
-            }));
+            });
 
-            Assert.Equal("build success finish", log);
-            Assert.Equal("CompleteJob job1 success", hub.Calls.Last());
+            Assert.Equal("build success finish", Run(job));
+            Assert.Equal("CompleteJob success", Calls(job.JobId).Last());
         }
 
         [Fact]
         public void RestartedAgentResumesTheSavedBuild()
         {
-            state.SetValue("BuildContext", "{}");
-            state.SetValue("EnvironmentVariables", "{\"BUILD_AGENT_RESUMED\":\"yes\"}");
-
-            var log = Run(Job(c =>
+            var job = Job(c =>
             {
                 c.InitScripts = Sh("init");
                 c.BuildScripts = Sh("build_$BUILD_AGENT_RESUMED");
-            }));
+            });
+            restarted = true;
+            state.SetValue("BuildContext", JsonUtility.Serialize(job));
+            state.SetValue("EnvironmentVariables", "{\"BUILD_AGENT_RESUMED\":\"yes\"}");
 
-            Assert.Equal("init build_yes success finish", log);
+            Assert.Equal("init build_yes success finish", Run(job));
+            Assert.Equal("registerBuildAgent", Calls(job.JobId).First());
             Assert.Empty(state.Values);
         }
 
@@ -161,42 +179,73 @@ namespace Landedex.Agents.Tests.BuildAgent
         [Fact]
         public void DeploysThroughTheProviderNamedInTheJob()
         {
-            hub.EnvironmentFound = true;
-            Run(Job(c =>
+            File.WriteAllText(Path.Combine(server.Data, "environments.json"), "[{\"Name\":\"staging\",\"AccessKey\":\"build-agent-tests\"}]");
+            var job = Job(c =>
             {
                 c.DeployMode = DeployMode.Providers;
                 var deployment = new DeploymentSettings { Provider = "Environment" };
                 deployment.ProviderSettings.Add(new SecurableVariable { Name = "name", Value = new SecurableValue { Value = "staging" } });
                 deployment.ProviderSettings.Add(new SecurableVariable { Name = "BUILD_AGENT_SETTING", Value = new SecurableValue { Value = "s1" } });
                 c.Deployments.Add(deployment);
-            }));
+            });
 
-            Assert.Contains("StartEnvironmentDeployment job1 staging BUILD_AGENT_SETTING=s1", hub.Calls);
-            Assert.Equal("CompleteJob job1 success", hub.Calls.Last());
+            Run(job);
+
+            var deployment = server.Log().Single(e => (string)e["kind"] == "deployment" && (string)e["context"]["BuildJobId"] == job.JobId);
+            Assert.Equal("staging", (string)deployment["environment"]);
+            Assert.Contains(deployment["context"]["EnvironmentVariables"], v => (string)v["Name"] == "BUILD_AGENT_SETTING" && (string)v["Value"] == "s1");
+            Assert.Equal("CompleteJob success", Calls(job.JobId).Last());
         }
 
+        /// <summary>
+        /// Writes the job file and runs the agent for it as `Landedex.BuildAgent.Service.exe jobId`
+        /// does; returns the phases log.
+        /// </summary>
         private string Run(BuildJobContextModel job)
         {
+            WriteJob(job);
             using (var container = Container())
             {
-                var context = container.Resolve<IBuildContext>();
-                context.Load(job);
-                container.Resolve<IBuildRunner>().Start();
-                Assert.True(context.BuildCompleted.WaitOne(TimeSpan.FromSeconds(60)));
-                Assert.False(Directory.Exists(context.BuildFolder));
+                Assert.True(Task.Run(() => container.Resolve<IBuildAgentHost>().Start(new[] { job.JobId })).Wait(TimeSpan.FromSeconds(60)), "the job did not complete");
+                Assert.False(Directory.Exists(container.Resolve<IBuildContext>().BuildFolder));
             }
             var log = Path.Combine(root, "phases.log");
             return File.Exists(log) ? File.ReadAllText(log).Trim() : "";
+        }
+
+        private BuildJobContextModel WriteJob(BuildJobContextModel job)
+        {
+            File.WriteAllText(Path.Combine(server.Data, "jobs", job.JobId + ".json"), JsonUtility.Serialize(job));
+            return job;
         }
 
         private IContainer Container()
         {
             var builder = new ContainerBuilder();
             builder.RegisterModule(new AgentModule());
-            builder.RegisterInstance(hub).As<IBuildJobHubClient>().As<IRemoteConsoleClient>();
-            builder.RegisterInstance(state).As<IBuildState>();
-            builder.RegisterInstance(new FakeSettings { ProjectBuildsDirectory = Path.Combine(root, "builds") }).As<IApplicationSettings>();
+            if (restarted)
+                builder.RegisterInstance(state).As<IBuildState>();
             return builder.Build();
+        }
+
+        /// <summary>
+        /// The buildJobHub calls and log events the server received for the job (console output and
+        /// pings left out), each as its name and the values it carried.
+        /// </summary>
+        private IList<string> Calls(string jobId)
+        {
+            var calls = new List<string>();
+            foreach (var e in server.Log())
+            {
+                var values = (string)e["kind"] == "logEvent" && (string)e["jobId"] == jobId ? e["eventData"]
+                    : (string)e["kind"] == "invoke" && (string)e["hub"] == "buildJobHub" && (string)e["args"][0] == jobId && !new[] { "WriteConsole", "pushLogEventsBatch", "pingBack" }.Contains((string)e["method"]) ? e["args"]
+                    : null;
+                if (values != null)
+                    calls.Add((string)(e["method"] ?? e["eventName"]) + string.Concat(((JContainer)values).Descendants().OfType<JValue>()
+                        .Where(v => v.Type != JTokenType.Date && (v.Parent as JProperty)?.Name != "$type")
+                        .Select(v => v.ToString()).Where(v => v != "" && v != jobId).Select(v => " " + v)));
+            }
+            return calls;
         }
 
         private BuildJobContextModel Job(Action<BuildConfigurationModel> configure)
@@ -207,7 +256,7 @@ namespace Landedex.Agents.Tests.BuildAgent
             config.OnBuildErrorScripts = Sh("failure");
             config.OnBuildFinishScripts = Sh("finish");
             configure(config);
-            return new BuildJobContextModel { JobId = "job1", JobName = "Linux", ProjectSlug = "project", JobConfiguration = config };
+            return new BuildJobContextModel { JobId = "job-" + Guid.NewGuid().ToString("N").Substring(0, 8), JobName = "Linux", ProjectSlug = "project", JobConfiguration = config };
         }
 
         /// <summary>
@@ -228,66 +277,12 @@ namespace Landedex.Agents.Tests.BuildAgent
             return output;
         }
 
-        private class FakeSettings : IApplicationSettings
-        {
-            public BuildAgentMode Mode => BuildAgentMode.Process;
-            public string LandeDexUrl => "http://localhost:1";
-            public string WorkerId => "worker1";
-            public string ProjectBuildsDirectory { get; set; }
-            public bool DoNotDeleteBuildFolderOnFinish => false;
-        }
-
         private class FakeState : IBuildState
         {
             public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
             public string GetValue(string name) => Values.TryGetValue(name, out var value) ? value : null;
             public void SetValue(string name, string value) => Values[name] = value;
             public void RemoveValue(string name) => Values.Remove(name);
-        }
-
-        /// <summary>
-        /// Records each hub call the agent makes as one line.
-        /// </summary>
-        private class FakeHub : IBuildJobHubClient, IRemoteConsoleClient
-        {
-            public readonly List<string> Calls = new List<string>();
-            public string UploadUrl;
-            public bool EnvironmentFound;
-
-            private Task Record(string call)
-            {
-                lock (Calls)
-                    Calls.Add(call);
-                return Task.CompletedTask;
-            }
-
-            public Task Connect(Action<BuildJobContextModel> startBuild, string[] args) => Task.CompletedTask;
-            public void Disconnect() { }
-            public Task UpdateBuildDetails(string jobId, Landedex.BuildAgent.Models.UpdateBuildDetailsRequest request) => Record($"UpdateBuildDetails {jobId} {request.Version}");
-            public Task RunJob(string jobId) => Record($"RunJob {jobId}");
-            public Task CompleteJob(string jobId, string status) => Record($"CompleteJob {jobId} {status}");
-            public async Task<bool> StartEnvironmentDeployment(string jobId, string environmentName, DeploymentSettingsModel settings)
-            {
-                var setting = settings.EnvironmentVariables.Single(v => v.Name == "BUILD_AGENT_SETTING");
-                await Record($"StartEnvironmentDeployment {jobId} {environmentName} {setting.Name}={setting.Value}");
-                return EnvironmentFound;
-            }
-            public Task AddMessage(string jobId, string message, string category, string details) => Record($"AddMessage {jobId} {message} {category} {details}");
-            public Task AddCompilationMessage(string jobId, string message, string category, string details, string fileName, int? line, int? column, string projectName, string projectFileName)
-                => Record($"AddCompilationMessage {jobId} {message} {category} {fileName} {line} {column} {projectName} {projectFileName}");
-            public void AddTests(string jobId, AddTestRequest[] tests) => Record($"AddTests {jobId} {tests[0].TestName} {tests[0].TestFramework} {tests[0].Outcome} {tests[0].DurationMilliseconds}");
-            public void UpdateTests(string jobId, UpdateTestRequest[] tests) => Record($"UpdateTests {jobId} {tests[0].TestName}");
-            public Task<string> AddArtifact(string jobId, string fileName, string name, string type, string storageType, long size)
-            {
-                Record($"AddArtifact {jobId} {fileName} {name} {type} {size}");
-                return Task.FromResult(UploadUrl);
-            }
-            public Task UpdateArtifact(string jobId, string fileName, long size) => Record($"UpdateArtifact {jobId} {fileName} {size}");
-            public Task<IList<ArtifactModel>> GetDownloadableArtifacts(string jobId, int leaseMinutes) => Task.FromResult<IList<ArtifactModel>>(new List<ArtifactModel>());
-            public Task<IList<BuildCacheItem>> GetBuildCacheItems(string jobId) => Task.FromResult<IList<BuildCacheItem>>(new List<BuildCacheItem>());
-            public Task<string> GetBuildCacheItemUploadUrl(string jobId, BuildCacheItem buildCacheItem) => Task.FromResult(UploadUrl);
-            public Task WaitCommandsBufferIsFlushed() => Task.CompletedTask;
-            public Task ConsoleWrite(string jobId, JobWriteConsoleEventArgs args) => Task.CompletedTask;
         }
     }
 }

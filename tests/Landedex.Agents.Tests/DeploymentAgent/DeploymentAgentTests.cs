@@ -2,27 +2,32 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using Landedex.Agents.Tests.HostAgent;
 using Landedex.Deploy;
 using Landedex.DeploymentAgent;
 using Landedex.RemoteConsole;
 using Landedex.Services;
 using Microsoft.Web.Administration;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Landedex.Agents.Tests.DeploymentAgent
 {
-    public class DeploymentAgentTests : IDisposable
+    public class DeploymentAgentTests : IClassFixture<StandInServer>, IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
         private readonly Dictionary<string, string> agentSettings = new Dictionary<string, string>();
+        private readonly StandInServer server;
 
-        public DeploymentAgentTests()
+        public DeploymentAgentTests(StandInServer server)
         {
+            this.server = server;
             Directory.CreateDirectory(root);
         }
 
@@ -31,15 +36,40 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             Directory.Delete(root, true);
         }
 
+        /// <summary>
+        /// The agent as 040's Main joins it (AgentModule: DeploymentAgentHost, also its hub client)
+        /// gets a deployment file's job from the stand-in server.
+        /// </summary>
         [Fact]
-        public async Task DeploysWindowsApplicationFilesFromArtifactZip()
+        public void DeploysWindowsApplicationFilesFromArtifactZip()
         {
             var target = Path.Combine(root, "app");
+            File.WriteAllText(Path.Combine(server.Data, "environments.json"), "[{\"Name\":\"staging\",\"AccessKey\":\"deployment-agent-tests\"}]");
+            agentSettings[Setting.ApplicationUrl] = server.Url;
+            agentSettings[Setting.EnvironmentAccessKey] = "deployment-agent-tests";
+            var deployment = new AgentDeploymentContext { JobId = "deployment-1", BuildVersion = "1.0." + Guid.NewGuid().ToString("N") };
+            deployment.Artifacts.Add(Artifact("app", ("bin/app.exe", "exe"), ("app.config", "cfg")));
+            deployment.Artifacts.Add(Artifact("other", ("b.txt", "b")));
+            deployment.ProviderSettings.Add(new AgentDeploymentContext.Variable { Name = "app.deploy_app", Value = "true" });
+            deployment.ProviderSettings.Add(new AgentDeploymentContext.Variable { Name = "app.path", Value = target });
+            var file = JObject.FromObject(deployment);
+            file["EnvironmentName"] = "staging";
+            Directory.CreateDirectory(Path.Combine(server.Data, "deployments"));
+            File.WriteAllText(Path.Combine(server.Data, "deployments", "deployment-1.json"), file.ToString());
 
-            await Deploy(Artifact("app", ("bin/app.exe", "exe"), ("app.config", "cfg")), ("app.deploy_app", "true"), ("app.path", target));
+            using (var container = BuildContainer())
+            {
+                container.Resolve<IDeploymentAgentHost>().Start();
+                HostAgentFixture.WaitFor(() => server.Log().Any(e => (string)e["method"] == "CompleteJob"), "the deployment job");
+            }
 
+            var log = server.Log();
+            var jobId = (string)log.Single(e => (string)e["method"] == "createDeploymentJob" && (string)e["args"][1] == "deployment-1")["result"];
+            Assert.Contains(log, e => (string)e["method"] == "WriteConsole" && (string)e["args"][0] == jobId);
+            Assert.Equal(new JArray(jobId, "success"), log.Single(e => (string)e["method"] == "CompleteJob")["args"]);
             Assert.Equal("exe", File.ReadAllText(Path.Combine(target, "bin", "app.exe")));
             Assert.True(File.Exists(Path.Combine(target, "app.config")));
+            Assert.False(File.Exists(Path.Combine(target, "b.txt")));
         }
 
         [Fact]
@@ -63,17 +93,6 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             var ex = await Assert.ThrowsAsync<Exception>(() => Deploy(Artifact("app", ("a.txt", "a")), ("app.deploy_app", "true")));
 
             Assert.Equal("\"app.path\" setting is required.", ex.Message);
-        }
-
-        [Fact]
-        public async Task ArtifactsDeployOnlyWithTheirOwnSettings()
-        {
-            var target = Path.Combine(root, "app");
-
-            await Deploy(new[] { Artifact("app", ("a.txt", "a")), Artifact("other", ("b.txt", "b")) }, ("app.deploy_app", "true"), ("app.path", target));
-
-            Assert.True(File.Exists(Path.Combine(target, "a.txt")));
-            Assert.False(File.Exists(Path.Combine(target, "b.txt")));
         }
 
         [Fact]
@@ -121,15 +140,10 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             Assert.Equal("job-7/migrate", hubClient.Asked);
         }
 
-        private Task Deploy(DeployableArtifact artifact, params (string, string)[] settings) => Deploy(new[] { artifact }, settings);
-
-        private async Task Deploy(DeployableArtifact[] artifacts, params (string Name, string Value)[] settings)
+        private async Task Deploy(DeployableArtifact artifact, params (string Name, string Value)[] settings)
         {
             var context = new DeploymentContext { JobId = "job-1", BuildVersion = "1.0." + Guid.NewGuid().ToString("N") };
-            foreach (var artifact in artifacts)
-            {
-                context.Artifacts.Add(artifact);
-            }
+            context.Artifacts.Add(artifact);
             var providerSettings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var setting in settings)
             {
@@ -152,9 +166,12 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             return builder.Build();
         }
 
+        /// <summary>
+        /// A zip of the files, on the stand-in server's uploads.
+        /// </summary>
         private DeployableArtifact Artifact(string name, params (string Path, string Content)[] files)
         {
-            var zipPath = Path.Combine(root, name + "-" + Guid.NewGuid().ToString("N") + ".zip");
+            var zipPath = Path.Combine(server.Uploads, name + "-" + Guid.NewGuid().ToString("N") + ".zip");
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
             {
                 foreach (var file in files)
@@ -165,7 +182,7 @@ namespace Landedex.Agents.Tests.DeploymentAgent
                     }
                 }
             }
-            return new DeployableArtifact { Name = name, FileName = Path.GetFileName(zipPath), Type = ArtifactType.Zip, LocalPath = zipPath };
+            return new DeployableArtifact { Name = name, FileName = Path.GetFileName(zipPath), Type = ArtifactType.Zip, Size = new FileInfo(zipPath).Length, Url = server.Url + "uploads/" + Path.GetFileName(zipPath) };
         }
 
         private class Settings : IApplicationSettings
