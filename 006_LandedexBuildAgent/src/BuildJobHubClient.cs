@@ -484,8 +484,8 @@ namespace Landedex.BuildAgent
 
         private string GetRelativeFileName(string fileName)
         {
-            // Paths are made relative to the build folder before they are sent.
-            return fileName != null ? FileSystemUtility.GetRelativePath(context.BuildFolder, fileName) : null;
+            // Absolute paths are made relative to the build folder before they are sent.
+            return fileName != null && !FileSystemUtility.IsRelativePath(fileName) ? FileSystemUtility.GetRelativePath(context.BuildFolder, fileName) : fileName;
         }
 
         public Task<string> AddArtifact(string jobId, string fileName, string name, string type, string storageType, long size)

@@ -30,7 +30,8 @@ namespace Landedex.BuildAgent.Api {
 		AzureCloudServiceConfig,
 		SsdtPackage,
 		Zip,
-		File
+		File,
+		WebApplication
 	}
 
 }

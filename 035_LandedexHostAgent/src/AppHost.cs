@@ -176,8 +176,8 @@ namespace Landedex.HostAgent
         
         /// <summary>
         /// One waiter per worker id. It completes with the job handed to that worker by
-        /// AssignJobToCloud, or is cancelled through the token. On completion the entry is removed
-        /// and the token registration is disposed.
+        /// AssignJobToCloud or with null when the worker closes it, or is cancelled through the
+        /// token. On completion the entry is removed and the token registration is disposed.
         /// </summary>
         public static TaskCompletionSource<HostAgentJobRequest> JobRequestReceived(string workerId, CancellationToken cancellationToken)
         {
@@ -661,8 +661,8 @@ namespace Landedex.HostAgent
         #region Build cloud callbacks
         /// <summary>
         /// Hands the job to the next free worker of the cloud by completing that worker's pending
-        /// JobRequestReceived waiter. If the cloud has no free worker, the job goes back to the
-        /// server.
+        /// JobRequestReceived waiter. If the cloud has no free worker or it has no waiter open, the
+        /// job goes back to the server.
         /// </summary>
         private static async Task AssignJobToCloud(int buildCloudId, HostAgentJobRequest job)
         {
@@ -676,18 +676,10 @@ namespace Landedex.HostAgent
 
             var cloudClientId = workerClouds[buildCloudId].GetNextAvailableWorker();
 
-            if (cloudClientId != null)
-            {
-                TaskCompletionSource<HostAgentJobRequest> tcs = null;
-                if (jobRequestEvents.TryGetValue(cloudClientId, out tcs) &&
-                    !tcs.Task.IsCompleted)
-                {
-                    tcs.SetResult(job);
-                }
-            }
-            // there's no build worker VM ready to accept this job
+            TaskCompletionSource<HostAgentJobRequest> tcs = null;
+            // there's no build worker VM ready and waiting to accept this job
             // re-add it to job queue 
-            else
+            if (cloudClientId == null || !jobRequestEvents.TryGetValue(cloudClientId, out tcs) || !tcs.TrySetResult(job))
             {
                 await ReScheduleJob(job.JobId, buildCloudId);
             }

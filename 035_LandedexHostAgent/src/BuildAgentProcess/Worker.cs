@@ -133,6 +133,7 @@ namespace Landedex.HostAgent.BuildAgentProcess
                             break;
 
                         case WorkerStatus.Ready:
+                        case WorkerStatus.Reserved:
                             await ReceiveJob();
                             break;
 
@@ -157,8 +158,6 @@ namespace Landedex.HostAgent.BuildAgentProcess
                             break;
 
                         default:
-                            // Reserved lands here too, since no case handles it; the worker then
-                            // pauses in Maintenance and is recreated after the backoff.
                             EnableMaintenance("Unknown status: " + Metadata.Status, null);
                             break;
                     }
@@ -262,8 +261,11 @@ namespace Landedex.HostAgent.BuildAgentProcess
 
             var requestReceivedTask = tscRequestReceived.Task;
 
-            var completedTask = await Task.WhenAny(requestReceivedTask, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
-            if (completedTask == requestReceivedTask)
+            await Task.WhenAny(requestReceivedTask, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
+            // The waiter is closed when the wait ends, so a job handed over later goes back to the
+            // server (AssignJobToCloud) instead of to a waiter nobody reads.
+            tscRequestReceived.TrySetResult(null);
+            if (requestReceivedTask.Status == TaskStatus.RanToCompletion && requestReceivedTask.Result != null)
             {
                 var request = requestReceivedTask.Result;
                 var jobId = request.JobId;
@@ -343,13 +345,6 @@ namespace Landedex.HostAgent.BuildAgentProcess
                 if (Metadata.Status == WorkerStatus.Reserved)
                 {
                     TraceInfo("Job not received, but worker was in Reserved state. Re-creating worker...");
-
-                    // Resolves the pending request so nothing stays waiting on it after the worker
-                    // is recreated.
-                    if (!tscRequestReceived.Task.IsCompleted)
-                    {
-                        tscRequestReceived.SetResult(null);
-                    }
 
                     SetStatus(WorkerStatus.Recreate);
                 }

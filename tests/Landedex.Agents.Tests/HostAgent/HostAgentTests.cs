@@ -160,6 +160,21 @@ namespace Landedex.Agents.Tests.HostAgent
         }
 
         [Fact]
+        public void JobsQueuedBeforeCloudWorkersAreReadyAreTakenOrSentBack()
+        {
+            var jobs = new[] { "job-c1", "job-c2", "job-c3" };
+            foreach (var job in jobs)
+                host.AddJob(job, 4);
+            host.SetClouds(HostAgentFixture.Cloud(1, 1, 60), HostAgentFixture.Cloud(4, jobs.Length, 60));
+
+            // each assignJobToCloud the server pushes is answered by a worker taking the job or by ReScheduleJob
+            Func<string, string, int> calls = (method, jobId) => File.ReadAllLines(Path.Combine(host.Root, "server.jsonl"))
+                .Count(l => l.Contains("\"method\":\"" + method + "\"") && l.Contains("\"" + jobId + "\""));
+            HostAgentFixture.WaitFor(() => jobs.All(j => calls("assignJobToCloud", j) > 0
+                && calls("assignJobToCloud", j) == calls("assignWorkerToBuildJob", j) + calls("ReScheduleJob", j)), "every job taken or sent back");
+        }
+
+        [Fact]
         public void CloudUpdatedFromHubAddsWorkerAndKeepsRunningOne()
         {
             host.SetClouds(HostAgentFixture.Cloud(1, 1, 60), HostAgentFixture.Cloud(3, 1, 60));
