@@ -85,11 +85,11 @@ namespace Landedex.AspNet.SignalR.Client.Transports
             }
             catch (TaskCanceledException)
             {               
-                TransportFailed(null);
+                TryFailStart(null);
             }
             catch (Exception ex)
             {
-                TransportFailed(ex);
+                TryFailStart(ex);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Landedex.AspNet.SignalR.Client.Transports
                     receiveResult = await _ws.ReceiveAsync(buffer, _token);
 
                     // A Close frame ends the receive loop. PerformConnect then returns normally,
-                    // without calling TransportFailed.
+                    // without calling TryFailStart.
                     if (receiveResult.MessageType == WebSocketMessageType.Close)
                     {
                         _connection.Trace(TraceLevels.Events, "WS: 'Close' message received");

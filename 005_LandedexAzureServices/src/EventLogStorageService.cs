@@ -155,7 +155,7 @@ namespace Landedex.Azure.Services
 
                 // Settings are serialized and then deserialized to turn the loosely typed settings
                 // object into ArtifactStorageSettingsAzure.
-                var azureStorageSettings = JsonUtility.Deserialize<ArtifactStorageSettingsAzure>(JsonUtility.Serialize(systemStorageConfiguration.Settings, isCompact: false));
+                var azureStorageSettings = JsonUtility.Deserialize<ArtifactStorageSettingsAzure>(JsonUtility.Serialize(systemStorageConfiguration.Settings, indented: true));
 
                 var connectionString = $"DefaultEndpointsProtocol=https;AccountName={azureStorageSettings.AccountName};AccountKey={azureStorageSettings.AccountAccessKey}";
 

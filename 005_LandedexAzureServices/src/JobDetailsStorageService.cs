@@ -334,7 +334,7 @@ namespace Landedex.Azure.Services
                     throw new Exception("To store job details in a cloud system storage service must be Azure Storage.");
                 }
 
-                var azureStorageSettings = JsonUtility.Deserialize<ArtifactStorageSettingsAzure>(JsonUtility.Serialize(systemStorageConfiguration.Settings, isCompact: false));
+                var azureStorageSettings = JsonUtility.Deserialize<ArtifactStorageSettingsAzure>(JsonUtility.Serialize(systemStorageConfiguration.Settings, indented: true));
 
                 var connectionString = $"DefaultEndpointsProtocol=https;AccountName={azureStorageSettings.AccountName};AccountKey={azureStorageSettings.AccountAccessKey}";
 

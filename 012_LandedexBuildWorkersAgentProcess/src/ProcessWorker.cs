@@ -61,6 +61,13 @@ namespace Landedex.BuildWorkers.AgentProcess
                     }
                 }
             }
+
+            // Off Windows a .NET Framework agent runs under Mono, as "mono <exe> <workerId>".
+            if (!dotnetCore && !RuntimeInfo.IsWindows)
+            {
+                agentArgs = '"' + agentFilePath + "\" " + workerId;
+                agentFilePath = "mono";
+            }
             
             Trace.TraceInformation("Build agent executable: {0}", agentFilePath);
             Trace.TraceInformation("Build agent args: {0}", agentArgs);

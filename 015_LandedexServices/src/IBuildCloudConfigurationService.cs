@@ -90,5 +90,20 @@ namespace Landedex.Services
         string GetAccountCloudsMutex(int accountId);
 
         Task<string> GetImageBuilderMetadata();
+
+        /// <summary>
+        /// Probes whether the cloud can take one more job, counting its running jobs and the
+        /// worker slots reserved for it ("worker:{accountId}:{slot}") whose jobs are still queued.
+        /// </summary>
+        BuildCloudDistributedLimits GetDistributedLimitsConcurrent(int accountId, int buildCloudId);
+        /// <summary>
+        /// Clouds of the name or group that can run the OS and have at least minFreeWorkers free,
+        /// in the order the group's distribution strategy gives.
+        /// </summary>
+        IList<BuildCloudConfigurationModel> GetListByGroupOrName(int accountId, string cloudOrGroupName, string osName, int minFreeWorkers);
+        /// <summary>
+        /// False when the account has no enabled cloud left, e.g. after its clouds were deleted.
+        /// </summary>
+        bool ValidateWorkerId(int accountId);
     }
 }

@@ -49,4 +49,8 @@ public interface IGitHubApi
     /// </summary>
     Task CreateCommitStatus(string repoName, string commitId, string state, string targetUrl, string description, bool pullRequest, string contextName);
     Task<IList<GitHubMarketplacePurchaseModel>> GetMarketplaceUserPurchases();
+    /// <summary>
+    /// A pull request's comments are its issue's comments (POST repos/{repoName}/issues/{pullRequestId}/comments).
+    /// </summary>
+    Task AddPullRequestComment(string repoName, string pullRequestId, string body);
 }

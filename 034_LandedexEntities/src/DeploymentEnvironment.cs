@@ -33,7 +33,7 @@ namespace Landedex.Entities
 
         /// <summary>
         /// Plain int; a new environment gets 0, the same number as
-        /// DeploymentEnvironmentProjectMode.All.
+        /// DeploymentEnvironmentProjectsMode.All.
         /// </summary>
         public int ProjectsMode { get; set; }
         public virtual ICollection<DeploymentEnvironmentProject> Projects { get; set; }

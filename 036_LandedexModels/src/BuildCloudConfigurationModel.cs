@@ -27,6 +27,7 @@ namespace Landedex.Models
         public string CloudType { get; set; }
         public bool Disabled { get; set; }
         public string Status { get; set; }
+        public bool IsOffline => Status == BuildCloudStatus.Offline;
 
         public BuildCloudConfigurationSettings Settings { get; set; }
         /// <summary>

@@ -15,6 +15,11 @@ namespace Landedex.Models
         DeploymentEnvironment,
         Deployment,
         DeploymentJob,
-        Schedule
+        Schedule,
+        // The build job scheduler, which places jobs on clouds; its source id is the job id.
+        Scheduler,
+        // The jobs a schedule runs write to the schedule's own log.
+        ScheduleJob = Schedule,
+        BackgroundJobs = Schedule
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Landedex
 {
@@ -39,6 +42,70 @@ namespace Landedex
             foreach (var info in root.GetFileSystemInfos("*", SearchOption.AllDirectories))
                 info.Attributes = FileAttributes.Normal;
             root.Delete(true);
+        }
+
+        /// <summary>
+        /// Deletes a folder tree, trying again up to five times half a second apart while files are
+        /// still held open (e.g. by a process that is ending).
+        /// </summary>
+        public static void DeleteDirectoryReliable(string path)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    if (Directory.Exists(path))
+                    {
+                        LongPathDeleteDirectory(path);
+                    }
+                    return;
+                }
+                catch (Exception ex) when (attempt < 5 && (ex is IOException || ex is UnauthorizedAccessException))
+                {
+                    Thread.Sleep(500);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes a file or folder tree with "rm -rf". Cancelling kills rm and throws
+        /// OperationCanceledException; a failing rm throws IOException with its error output.
+        /// </summary>
+        public static async Task Rm(string path, CancellationToken cancellationToken)
+        {
+            var startInfo = new ProcessStartInfo("rm", "-rf -- \"" + path.Replace("\"", "\\\"") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+                CreateNoWindow = true
+            };
+
+            using (var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true })
+            {
+                var exited = new TaskCompletionSource<bool>();
+                process.Exited += (s, e) => exited.TrySetResult(true);
+                process.Start();
+                var error = process.StandardError.ReadToEndAsync();
+
+                using (cancellationToken.Register(() => exited.TrySetCanceled()))
+                {
+                    try
+                    {
+                        await exited.Task.ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        try { process.Kill(); } catch (InvalidOperationException) { }
+                        throw;
+                    }
+                }
+
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new IOException(string.Format("rm -rf {0} failed ({1}): {2}", path, process.ExitCode, (await error.ConfigureAwait(false)).Trim()));
+                }
+            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
-using Landedex.Contracts;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 
 using Landedex.Entities;
 using Landedex.Repositories;
-using Landedex.Contracts;
 
 namespace Landedex.Services
 {
@@ -373,7 +372,7 @@ namespace Landedex.Services
                 // unverified above. The activation link below reads this token.
                 if (registrationSettings.EnableAccountActivation && !oauthRegistration && !serverTrialRegistration)
                 {
-                    await userService.GenerateEmailVerificationToken(user, false);
+                    await userService.GenerateEmailVerificationToken(user, false, null);
                 }
             }
             else
@@ -762,9 +761,8 @@ namespace Landedex.Services
             if (!model.EnableCredentialsLogins) disabledMethods.Add(FormsLoginMethod.Credentials.ToString());
             if (!model.EnableApiv1Logins) disabledMethods.Add(FormsLoginMethod.Apiv1.ToString());
             if (!model.EnableApiv2Logins) disabledMethods.Add(FormsLoginMethod.Apiv2.ToString());            
-            // This compares against the number of enum members. Disabling all seven is refused
-            // only while the enum has exactly the seven values listed above.
-            if (disabledMethods.Count == Enum.GetValues(typeof(FormsLoginMethod)).Length)
+            // Disabling all seven login methods is refused.
+            if (disabledMethods.Count == Enum.GetValues(typeof(FormsLoginMethod)).Cast<FormsLoginMethod>().Distinct().Count())
             {
                 throw new InvalidOperationException("At least one authentication method must be enabled to access this account.");
             }

@@ -6,7 +6,6 @@ using Autofac;
 using Landedex.Models;
 using Landedex.Entities;
 using Landedex.Repositories;
-using Landedex.Contracts;
 using Landedex.Utilities;
 using Microsoft.EntityFrameworkCore;
 

@@ -14,7 +14,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NuGet.Packaging.Core;
 using NuGet.Versioning;
-using Landedex.Deploy.Models;
 
 namespace Landedex.Services
 {

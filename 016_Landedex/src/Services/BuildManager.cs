@@ -60,10 +60,9 @@ namespace Landedex.Services
                         try
                         {
                             // Another instance may create the queue between the existence check
-                            // and this call. That case is tolerated here both through skipIfExists
-                            // and through the catch below, so a race between instances does not
-                            // count as a failed attempt.
-                            await queueService.CreateQueueAsync(queueName, skipIfExists: true);
+                            // and this call. That case is tolerated through the catch below, so a
+                            // race between instances does not count as a failed attempt.
+                            await queueService.CreateQueueAsync(queueName);
                         }
                         catch (QueueAlreadyExistsException)
                         {
@@ -145,7 +144,7 @@ namespace Landedex.Services
             {
                 Trace.TraceError("Error receiving Build Manager queue message: {0}", ex.ToString());
             },
-            concurrentCalls: concurrentCalls);
+            maxConcurrentCalls: concurrentCalls);
 
             Trace.TraceInformation("[Build Manager] Message pump started");
         }

@@ -9,6 +9,7 @@ using Autofac;
 using Landedex.Models;
 using System.Text;
 using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
 
 namespace Landedex.Services
 {
@@ -317,8 +318,7 @@ namespace Landedex.Services
                 { "AccountId", cloudJob.AccountId },
                 { "WorkerId", cloudJob.WorkerId }
             },
-            delay: null,
-            notBefore: cloudSwitchTime);
+            scheduledEnqueueTimeUtc: cloudSwitchTime);
 
             try
             {
@@ -400,7 +400,14 @@ namespace Landedex.Services
                 // throws.
                 await cache.RunWithDistributedLockAsync(GetAccountJobsMutex(accountId), async () =>
                 {
-                    var cloudJob = buildCloudJobRepository.Get(j => j.WorkerId == workerId);
+                    // Loaded in its own short scope, so RescheduleBuildJob can replace it in
+                    // another one.
+                    BuildCloudJob cloudJob;
+                    using (var innerScope = scope.BeginLifetimeScope())
+                    {
+                        cloudJob = innerScope.Resolve<IBuildCloudJobRepository>().GetMany(j => j.WorkerId == workerId)
+                            .Include(j => j.Account).Include(j => j.BuildJob).ThenInclude(bj => bj.Job).FirstOrDefault();
+                    }
 
                     if (cloudJob == null)
                     {
@@ -414,17 +421,31 @@ namespace Landedex.Services
                         return;
                     }
 
-                    // A null switch time means switching was cleared, so this scheduled check is
-                    // stale.
-                    if (cloudJob.CloudSwitchTime == null)
+                    // A job that is no longer starting has been taken by its worker or has
+                    // completed, so this scheduled check is stale.
+                    if (!BuildStatus.IsStarting(cloudJob.BuildJob.Job.Status))
                     {
                         Trace.TraceWarning("Ignoring switching cloud, cloudJob had reset");
                         return;
                     }
 
-                    var nextCloud = GetNextCloud(cloudJob);
+                    // The job is rescheduled within its cloud or group until the cloud's start
+                    // attempts are used up, and then to the cloud's fallback clouds or groups.
+                    var cloud = buildCloudConfigurationService.GetCloudById(cloudJob.BuildCloudId);
+                    var attemptsUsed = ++cloudJob.FailedStartsCount >= (cloud.JobStartAttempts ?? 1);
+                    var cloudNames = (attemptsUsed ? cloud.JobStartFailureFallbackCloudName : cloudJob.CloudOrGroupName).SplitList().ToList();
+                    if (attemptsUsed)
+                    {
+                        cloudJob.FailedStartsCount = 0;
+                    }
 
-                    if (nextCloud == null)
+                    (BuildCloudJob CloudJob, string Error) nextCloud = (null, null);
+                    for (var i = 0; i < cloudNames.Count && nextCloud.CloudJob == null && nextCloud.Error == null; i++)
+                    {
+                        nextCloud = await RescheduleBuildJob(cloudJob, cloudNames[i], cloud.AccountId, cloudJob.Account.BuildTimeoutMinutes, cloudNames);
+                    }
+
+                    if (nextCloud.CloudJob == null || nextCloud.Error != null)
                     {
                         tasks.Add(queueService.SendMessageAsync(BuildManagerQueue, false, null, new Dictionary<string, object>
                         {
@@ -434,7 +455,7 @@ namespace Landedex.Services
                             { "Message", "Execution cloud is not available."}
                         }));
 
-                        eventLog.Error(EventLogSource.BuildCloud, cloudJob.JobId, "No more clouds to switch job to");
+                        eventLog.Error(EventLogSource.BuildCloud, cloudJob.JobId, "No more clouds to switch job to", nextCloud.Error);
 
                         Trace.TraceWarning("No clouds to switch for accountId={0}, workerId={1}", accountId, workerId);
 
@@ -444,7 +465,7 @@ namespace Landedex.Services
                     var buildCloudConfig = buildCloudConfigurationService.GetCloudConfiguration(cloudJob.BuildCloudId);
                     var cloudService = buildCloudConfigurationService.GetCloudService(buildCloudConfig);
 
-                    var switchCloudMessage = $"Switching job {cloudJob.JobId} from '{cloudService.Type}/{cloudService.Id}' to '{nextCloud.CloudType}/{nextCloud.Id}'";
+                    var switchCloudMessage = $"Switching job {cloudJob.JobId} from '{buildCloudConfig.CloudType}/{cloudJob.BuildCloudId}' to '{nextCloud.CloudJob.CloudOrGroupName}/{nextCloud.CloudJob.BuildCloudId}'";
 
                     eventLog.Warning(EventLogSource.BuildCloud, cloudJob.JobId, switchCloudMessage);
 
@@ -452,108 +473,27 @@ namespace Landedex.Services
 
                     try
                     {
-                        string errorMessage = null;
+                        // RescheduleBuildJob has replaced the cloud job; the old worker is destroyed
+                        // and a worker is provisioned for the new one.
+                        cloudService.DecommissionCloudWorker(cloudJob.WorkerId, cloudJob.JobId, buildCloudConfig);
 
-                        try
+                        if (systemSettings.GetGeneralSettings().EnableJobsSchedulerCaching)
                         {
-                            // Clear and save the switch time before anything else. A duplicate
-                            // switch message that gets the lock later then finds CloudSwitchTime
-                            // null and returns.
-                            cloudJob.ClearCloudSwitching();
-                            buildCloudJobRepository.Save(cloudJob);
-
-                            // changing cloud for an executing job and destroying an old cloud job
-
-                            cloudService.DecommissionCloudWorker(cloudJob.WorkerId, cloudJob.JobId, buildCloudConfig);
-
-                            // Decrement the counter for the old cloud while BuildCloudId still
-                            // points to it.
-                            if (systemSettings.GetGeneralSettings().EnableJobsSchedulerCaching)
+                            await cache.RunWithDistributedLockAsync(buildCloudConfigurationService.GetAccountCloudsMutex(accountId), async () =>
                             {
-                                await cache.RunWithDistributedLockAsync(buildCloudConfigurationService.GetAccountCloudsMutex(accountId), async () =>
-                                {
-                                    await buildCloudConfigurationService.DecrementBuildJobsCounter(accountId, cloudJob.BuildCloudId);
-                                });
-                            }
-
-                            cloudJob.BuildCloudId = nextCloud.Id;
-                            cloudJob.CloudType = nextCloud.CloudType;
-                            // A new worker id means later messages for the old worker, such as a
-                            // pending provision or switch check, no longer find this cloud job.
-                            cloudJob.WorkerId = Guid.NewGuid().ToString();
-                            cloudJob.PrepareCloudSwitching(cloudService);
-                            buildCloudJobRepository.Save(cloudJob);
-
-                            await queueService.SendMessageAsync(BuildManagerQueue, false, null, new Dictionary<string, object>
-                            {
-                                { "Operation", "ProvisionCloudWorker" },
-                                { "WorkerId", cloudJob.WorkerId }
+                                await buildCloudConfigurationService.DecrementBuildJobsCounter(accountId, cloudJob.BuildCloudId);
                             });
                         }
-                        catch (Exception ex)
+
+                        await queueService.SendMessageAsync(BuildManagerQueue, false, null, new Dictionary<string, object>
                         {
-                            Trace.TraceError("Error switching job {0} to cloud {1} of type {2}: {3}", cloudJob.JobId, nextCloud.Id, nextCloud.CloudType, ex.Message);
-                            eventLog.Error(EventLogSource.BuildCloud, cloudJob.JobId, "Error message", ex.Message);
-
-                            errorMessage = ex.Message;
-                        }
-
-                        // The first failed switch retries and the second cancels. SwitchCount goes
-                        // from 0 to 1 on a retry, and from 1 to 2 on a cancel.
-                        if (errorMessage != null)
-                        {
-                            // there is no point in calling external API where we can't get the 
-                            // required data for the job performance, lets move on
-
-                            cloudJob.Error = errorMessage;
-                            cloudJob.SwitchCount++;
-
-                            if (cloudJob.SwitchCount > 1)
-                            {
-                                tasks.Add(queueService.SendMessageAsync(BuildManagerQueue, false, null, new Dictionary<string, object>
-                                {
-                                    { "Operation", "CancelTimeoutBuildJob" },
-                                    { "AccountId", cloudJob.AccountId },
-                                    { "JobId", cloudJob.JobId },
-                                    { "Message", "Execution cloud is not available."}
-                                }));
-
-                                Trace.TraceWarning("No clouds to switch for accountId={0}, workerId={1}", accountId, workerId);
-
-                                eventLog.Error(EventLogSource.BuildCloud, cloudJob.JobId, "Cloud switching failed. No more clouds to switch job to", cloudJob.Error);
-
-                                await jobService.SetJobAsFinished(cloudJob.JobId);
-                                buildCloudJobRepository.Delete(cloudJob);
-                            }
-                            else
-                            {
-                                // Here the timeout is a string and is parsed to seconds. The
-                                // default is formatted and then parsed back.
-                                var cloudSwitchTime = DateTime.UtcNow.AddSeconds(double.Parse(nextCloud.JobStartTimeoutSeconds ?? DEFAULT_JOB_START_TIMEOUT_SECONDS.ToString()));
-
-                                cloudJob.CloudSwitchTime = cloudSwitchTime;
-                                cloudJob.BuildWorkerImage = cloudJob.Job.Build.Project.BuildWorkerImage;
-                                cloudJob.CloudSwitchTime = cloudSwitchTime;
-                                buildCloudJobRepository.Save(cloudJob);
-
-                                eventLog.Error(EventLogSource.BuildCloud, cloudJob.JobId, $"Destroy worker, will retry switching cloud in {nextCloud.JobStartTimeoutSeconds} seconds", cloudJob.Error);
-
-                                await queueService.SendMessageAsync(BuildManagerQueue, false, null, new Dictionary<string, object>
-                                {
-                                    { "Operation", "DecommissionCloudWorker" },
-                                    { "JobId", cloudJob.JobId },
-                                    { "BuildCloudId", cloudJob.BuildCloudId },
-                                    { "WorkerId", cloudJob.WorkerId },
-                                },
-                                delay: TimeSpan.FromSeconds(5));
-                            }
-
-                            return;
-                        }
+                            { "Operation", "ProvisionCloudWorker" },
+                            { "WorkerId", nextCloud.CloudJob.WorkerId }
+                        });
                     }
                     catch (Exception ex)
                     {
-                        Trace.TraceError("Error decommissioning worker {0} in cloud {1} of type {2}: {3}", cloudJob.WorkerId, cloudJob.BuildCloud.Id, cloudJob.BuildCloud.CloudType, ex.Message);
+                        Trace.TraceError("Error decommissioning worker {0} in cloud {1} of type {2}: {3}", cloudJob.WorkerId, cloudJob.BuildCloudId, buildCloudConfig.CloudType, ex.Message);
                     }
                 });
             }

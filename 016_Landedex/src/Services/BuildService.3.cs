@@ -502,7 +502,7 @@ namespace Landedex.Services
             unitOfWork.Commit();
         }
 
-        private static string? GetBuildVariableValue(string variableName, BuildJobConfigurationModel buildJobConfiguration)
+        private static string? GetBuildJobVariable(string variableName, BuildConfigurationModel buildJobConfiguration)
         {
             // Names match ignoring case, and the first match wins. A missing variable, a null
             // value or an empty value all yield null.

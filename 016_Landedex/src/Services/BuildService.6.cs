@@ -1,4 +1,3 @@
-using Landedex.Contracts;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
@@ -13,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using Landedex.Deploy.Models;
 using Landedex.Utilities;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;

@@ -1,13 +1,9 @@
-using Landedex.BuildWorkers.Process;
-using Landedex.Cache;
-using Landedex.Contracts;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
 using Autofac;
 using Microsoft.EntityFrameworkCore;
 using NCrontab;
-using StackExchange.Redis;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -343,15 +339,15 @@ namespace Landedex.Services
                                             // worker 7 give "worker:1:7".
                                             var key = $"worker:{cloudAccountId}:{workerId}";
 
-                                            await cache.HashSetAsync(key, new HashEntry[] {
-                                                new HashEntry("AccountId", cloudAccountId),
-                                                new HashEntry("BuildCloudId", headCloud.BuildCloudId),
-                                                new HashEntry("JobId", jobId)
+                                            await cache.HashAddAsync(key, new CacheHashEntry[] {
+                                                new CacheHashEntry { FieldName = "AccountId", Value = cloudAccountId },
+                                                new CacheHashEntry { FieldName = "BuildCloudId", Value = headCloud.BuildCloudId },
+                                                new CacheHashEntry { FieldName = "JobId", Value = jobId }
                                             });
 
                                             // The reservation expires after 45 minutes, which
                                             // frees the slot if it is never released.
-                                            await cache.KeyExpireAsync(key, sessionTimeout);
+                                            await cache.ExpireAsync(key, sessionTimeout);
 
                                             // The account clouds cache is invalidated so that the
                                             // next probe counts the slot just reserved.
@@ -590,7 +586,7 @@ namespace Landedex.Services
                             await cache.RunWithDistributedLockAsync(GetAccountCloudsMutex(cloudAccountId), async () =>
                             {
                                 // get clouds (ordered to start from usage counter = 1) matched by group or name
-                                var cloudsList = buildCloudConfigurationService.GetListByGroupOrName(cloudAccountId, cloudName2, image.OsName, 1)
+                                var cloudsList = buildCloudConfigurationService.GetListByGroupOrName(cloudAccountId, cloudName2, image.OsType, 1)
                                     .Where(c => !c.IsOffline).ToList();
 
                                 // clouds found

@@ -41,26 +41,9 @@ namespace Landedex.Services
                 {
                     if (cloudJob != null)
                     {
-                        // Every coordinator is asked, and the job counts as started if any one of
-                        // them set a worker id on it.
-                        tasks.Add(webExecutionCoordinator.RequestBuildExecution(cloudJob));
-                        tasks.Add(processExecutionCoordinator.RequestBuildExecution(cloudJob));
-
-                        SpotInstanceBuildWorkerRequest spotRequest;
-                        // A spot instance is requested only for spot-mode jobs that are not
-                        // fallbacks.
-                        if (!cloudJob.IsFallback && cloudJob.ExecutionMode == BuildCloudJobExecutionMode.SpotInstance)
-                        {
-                            spotRequest = new SpotInstanceBuildWorkerRequest(new BuildConfigurationModel(cloudJob.Configuration), cloudJob.WorkerSize, "build");
-                            tasks.Add(spotInstanceExecutionCoordinator.RequestBuildExecution(cloudJob, spotRequest));
-                        }
-
-                        // This wait stays inside the lock, so the worker ids are read only after
-                        // every request has finished.
-                        await Task.WhenAll(tasks);
-
-                        // actually started
-                        jobStarted = cloudJob.BuildWorkerId != null || cloudJob.WorkerHostSlotId != null || cloudJob.ProcessWorkerJobId != null;
+                        // The worker has taken the job, so the job starts running.
+                        await ReportBuildJobStarting(jobId);
+                        jobStarted = true;
                     }
                 });
 

@@ -1,4 +1,3 @@
-using Landedex.Caching;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;

@@ -12,7 +12,7 @@ namespace Landedex.Services
     /// GitHub API access against an Enterprise server. A server-wide URL in the system settings
     /// overrides what each account stored.
     /// </summary>
-    public class GitHubEnterpriseService : GitHubServiceBase, IGitHubEnterpriseService
+    public class GitHubEnterpriseService : GitHubServiceBase, IGitHubApiService, IGitHubEnterpriseService, ISourceControlProvider
     {
         private ISystemSettingsService systemSettings;
         private IEncryptionService encryptionService;
@@ -176,6 +176,14 @@ namespace Landedex.Services
             return new GitHubApi(authorization.AccessToken, baseUrl: baseUrl, skipSslCheck: authorization.SkipSslCheck);
         }
 
+        public override async Task<IGitHubApi> GetApi(Account account, string repositoryName)
+        {
+            var authorizationSettings = GetAuthorizationSettings(account);
+            var installationToken = await GetInstallationToken(account, repositoryName.Split('/')[0]);
+
+            return new GitHubApi(null, installationToken, authorizationSettings.Url + "/api/v3/", null, null, authorizationSettings.SkipSslCheck);
+        }
+
         public override Task<string> GetShallowCloneCredentials(Project project)
         {
             var authorization = GetAuthorization(project.Account);
@@ -245,6 +253,11 @@ namespace Landedex.Services
 
             account.GitHubEnterpriseAuthorizationJson = null;
             unitOfWork.Commit();
+        }
+
+        public Task<IList<VcsRepository>> GetChildRepositories(Account account, string parentRepositoryName)
+        {
+            throw new NotImplementedException();
         }
 
         public override async Task<RepositoryCloneSettings> GetCloneSettings(BuildJob job)

@@ -338,6 +338,11 @@ namespace Landedex.Services
             }
         }
 
+        public Task<IList<VcsRepository>> GetChildRepositories(Account account, string parentRepositoryName)
+        {
+            throw new NotImplementedException();
+        }
+
         public async Task<IList<VcsTeam>> GetOrganizationsTeams(Account account)
         {
             // is the client using new GitHub App authorization method?

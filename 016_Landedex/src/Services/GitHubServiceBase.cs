@@ -126,7 +126,7 @@ namespace Landedex.Services
             {
                 try
                 {
-                    await api.AddWebHook(project.RepositoryName, postCommitWebHookUrl: this.projectUtility.GetWebhookUrl(project));
+                    await api.AddWebHook(project.RepositoryName, this.projectUtility.GetWebhookUrl(project));
                 }
                 catch (Exception ex)
                 {
@@ -252,7 +252,7 @@ namespace Landedex.Services
             Project project = build.Project;
             bool isGitHubApp = IsAppAuthorization(project.Account);
 
-            BuildConfigurationModel buildConfig = await buildJobService.GetBuildJobConfiguration(job, resolveExternalProperties: true);
+            BuildConfigurationModel buildConfig = await buildJobService.GetBuildJobConfiguration(job, true);
 
             string cloneUrl;
 
@@ -352,8 +352,8 @@ namespace Landedex.Services
             await api.CreateCommitStatus(
                 build.Project.RepositoryName,
                 build.PullRequestHeadCommitId ?? build.CommitId, state, buildUrl, description,
-                isPullRequest: !string.IsNullOrEmpty(build.PullRequestId),
-                customContextName: customContextName);
+                pullRequest: !string.IsNullOrEmpty(build.PullRequestId),
+                contextName: customContextName);
         }
 
         protected string GetAppJwtToken(int appId, string pemPrivateKey)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Landedex.Contracts;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
@@ -17,7 +16,7 @@ namespace Landedex.Services
     /// Gitea access for one account. The server URL, the encrypted token and the SSL flag are
     /// stored as JSON on the account, and each API call builds a fresh client from them.
     /// </summary>
-    public class GiteaService : IGiteaService
+    public class GiteaService : IGiteaService, ISourceControlProvider
     {
         private IEncryptionService encryptionService;
         private IApplicationSettings appSettings;
@@ -136,6 +135,11 @@ namespace Landedex.Services
             var api = GetApi(account);
 
             return api.GetRepositories();
+        }
+
+        public Task<IList<VcsRepository>> GetChildRepositories(Account account, string parentRepositoryName)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using Landedex.Utilities;
 using Autofac;
 using NCrontab;
 using Newtonsoft.Json.Linq;
-using StackExchange.Redis;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

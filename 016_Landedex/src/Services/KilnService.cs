@@ -10,7 +10,7 @@ namespace Landedex.Services
     /// Kiln provider. The site name and access token are stored as JSON on the account, with the
     /// token encrypted.
     /// </summary>
-    public class KilnService : IKilnService
+    public class KilnService : IKilnService, ISourceControlProvider
     {
         private IEncryptionService encryptionService;
         private IApplicationSettings settings;

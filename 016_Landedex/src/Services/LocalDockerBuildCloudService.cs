@@ -100,8 +100,9 @@ namespace Landedex.Services
 
             var remoteConsole = new JobRemoteConsole(cloudJob.JobId, remoteConsoleClient, cancellationToken);
 
-            // No access key is passed for a local worker. The HTTP port setting must be an
-            // integer, or int.Parse throws before anything is provisioned.
+            // No URL is passed for a local worker, so DockerWorker makes it from the HTTP port
+            // setting. That setting must be an integer, or int.Parse throws before anything is
+            // provisioned.
             await DockerWorker.Provision(
                 cloudJob.BuildCloudId,
                 cloudJob.WorkerId,
@@ -111,7 +112,7 @@ namespace Landedex.Services
                 fallbackWindowsImage,
                 fallbackLinuxImage,
                 remoteConsole,
-                buildWorkerAccessKey: null,
+                landedexUrl: null,
                 int.Parse(appSettings.GetSetting("System.HttpPort")),
                 dockerSettings.General.CustomDockerArgs,
                 buildBinPath,
@@ -143,7 +144,7 @@ namespace Landedex.Services
                         { "Operation", "CleanupLocalDockerBuildResources" },
                         { "BuildCloudId", cloudConfig.BuildCloudId },
                         { "JobId", jobId }
-                    }, delay: DateTime.UtcNow.AddSeconds(5));
+                    }, scheduledEnqueueTimeUtc: DateTime.UtcNow.AddSeconds(5));
                 });
             });
 

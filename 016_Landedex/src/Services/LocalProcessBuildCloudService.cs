@@ -163,7 +163,7 @@ namespace Landedex.Services
                     { "Operation", "CleanupLocalProcessBuildResources" },
                     { "BuildCloudId", cloudConfig.BuildCloudId },
                     { "JobId", jobId }
-                }, delay: DateTime.UtcNow.AddSeconds(5));
+                }, scheduledEnqueueTimeUtc: DateTime.UtcNow.AddSeconds(5));
             }
 
             return Task.CompletedTask;

@@ -1,4 +1,3 @@
-using Landedex.Contracts.Services;
 
 namespace Landedex.Services
 {

@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Landedex.Contracts.Services;
 
 namespace Landedex.Services
 {

@@ -13,7 +13,7 @@ namespace Landedex.Services
     /// password, keys and token encrypted. Non-empty system-wide settings override the URL and
     /// keys.
     /// </summary>
-    public class StashService : IStashService
+    public class StashService : IStashService, ISourceControlProvider
     {
         private IEncryptionService encryptionService;
         private IApplicationSettings settings;

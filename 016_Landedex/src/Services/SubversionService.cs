@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Landedex.Entities;
 using Landedex.Models;
 
@@ -13,6 +17,36 @@ namespace Landedex.Services
         public SubversionService(IEncryptionService encryptionService)
         {
             this.encryptionService = encryptionService;
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<VcsAuthorization> GetAuthorizationDetails(Account account)
+        {
+            throw new NotImplementedException();
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task RevokeAuthorization(Account account)
+        {
+            throw new NotImplementedException();
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<VcsRepository> GetRepository(Account account, string repositoryName)
+        {
+            throw new NotImplementedException();
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<IList<VcsRepository>> GetRepositories(Account account)
+        {
+            throw new NotImplementedException();
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<IList<VcsRepository>> GetChildRepositories(Account account, string parentRepositoryName)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>
@@ -53,6 +87,95 @@ namespace Landedex.Services
 
             cloneSettings.CloneUrl = project.RepositoryName;
             return Task.FromResult(cloneSettings);
+        }
+
+        public async Task<VcsCommit> GetCommit(Project project, string commitId)
+        {
+            return (await GetLog(project, "-r", commitId)).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The repository URL names the branch in Subversion, so the last commit is the newest
+        /// revision that changed it; branchName is only copied onto the result.
+        /// </summary>
+        public async Task<VcsCommit> GetLastCommit(Project project, string branchName)
+        {
+            var commit = (await GetLog(project, "-r", "HEAD:1", "-l", "1")).FirstOrDefault();
+            if (commit != null)
+                commit.Branch = branchName;
+            return commit;
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<VcsCommit> GetPullRequestCommit(Project project, string pullRequestId)
+        {
+            throw new NotImplementedException("Subversion has no pull requests.");
+        }
+
+        [ExcludeFromCodeCoverage(Justification = "Not implemented")]
+        public Task<bool> BranchPullRequestsExist(Project project, string headBranch)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Runs "svn log --xml -v" on the repository URL or working copy, signing in with the
+        /// project's credentials (the password through standard input) or its deploy key.
+        /// </summary>
+        private async Task<IList<VcsCommit>> GetLog(Project project, params string[] revisions)
+        {
+            var startInfo = new ProcessStartInfo("svn") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { "log", "--xml", "-v", "--non-interactive", "--no-auth-cache" }.Concat(revisions))
+                startInfo.ArgumentList.Add(argument);
+
+            string keyFile = null;
+            if (project.RepositoryAuthentication == "credentials")
+            {
+                startInfo.ArgumentList.Add("--username");
+                startInfo.ArgumentList.Add(project.RepositoryUsername);
+                startInfo.ArgumentList.Add("--password-from-stdin");
+            }
+            else if (project.RepositoryAuthentication == "ssh" && project.RepositoryDeployKey != null)
+            {
+                keyFile = Path.GetTempFileName();
+                if (!System.OperatingSystem.IsWindows())
+                    File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                File.WriteAllText(keyFile, encryptionService.Decrypt(project.RepositoryDeployKey.PrivateKey));
+                startInfo.Environment["SVN_SSH"] = $"ssh -i \"{keyFile}\" -o BatchMode=yes -o StrictHostKeyChecking=accept-new";
+            }
+            startInfo.ArgumentList.Add(project.RepositoryName);
+
+            try
+            {
+                using (var process = Process.Start(startInfo))
+                {
+                    if (project.RepositoryAuthentication == "credentials")
+                        await process.StandardInput.WriteLineAsync(encryptionService.Decrypt(project.RepositoryPassword));
+                    process.StandardInput.Close();
+
+                    var output = process.StandardOutput.ReadToEndAsync();
+                    var error = await process.StandardError.ReadToEndAsync();
+                    await process.WaitForExitAsync();
+                    if (process.ExitCode != 0)
+                        throw new Exception("svn log failed: " + error.Trim());
+
+                    // <logentry revision="N"><author/><date/><paths><path kind="file">/trunk/a.txt</path></paths><msg/></logentry>
+                    return XDocument.Parse(await output).Root.Elements("logentry").Select(entry => new VcsCommit
+                    {
+                        CommitId = (string)entry.Attribute("revision"),
+                        AuthorName = (string)entry.Element("author"),
+                        CommitterName = (string)entry.Element("author"),
+                        Message = (string)entry.Element("msg"),
+                        Timestamp = DateTimeOffset.Parse((string)entry.Element("date"), CultureInfo.InvariantCulture),
+                        CommitFiles = entry.Elements("paths").Elements("path").Where(path => (string)path.Attribute("kind") == "file").Select(path => path.Value).ToList()
+                    }).ToList();
+                }
+            }
+            finally
+            {
+                if (keyFile != null)
+                    File.Delete(keyFile);
+            }
         }
 
         public Task<string> GetFileContents(Project project, string fileName, string rev, string pullRequestHeadRepository)

@@ -1,4 +1,3 @@
-using Landedex.Contracts;
 using Landedex.Entities;
 using Landedex.Models;
 using System;
@@ -57,6 +56,23 @@ namespace Landedex.Services
         {
             XDocument document = XDocument.Parse(resultsFileContents);
             return ParseTestResultsXml(document);
+        }
+
+        /// <summary>
+        /// Result files give times in seconds ("0.0123"); tests store milliseconds.
+        /// </summary>
+        protected static long? SecondsToMilliseconds(string seconds)
+        {
+            return double.TryParse(seconds, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value)
+                ? (long)Math.Round(value * 1000) : (long?)null;
+        }
+
+        /// <summary>
+        /// The file name of an assembly path written on either Windows or Unix.
+        /// </summary>
+        protected static string FileNameOf(string path)
+        {
+            return path?.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
         }
     }
 }

@@ -1,5 +1,4 @@
 using Landedex.Contracts;
-using Landedex.DataAccess.PostgreSQL.Contexts;
 using Landedex.Entities;
 using Npgsql;
 

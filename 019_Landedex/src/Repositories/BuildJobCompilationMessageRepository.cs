@@ -1,3 +1,5 @@
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Landedex.DataAccess.SQLite;
 using Landedex.Entities;
 
@@ -15,6 +17,7 @@ namespace Landedex.Repositories
 
         public void DeleteJobCompilationMessages(string jobId)
         {
+            DataContext.BuildJobCompilationMessages.Where(m => m.BuildJobId == jobId).ExecuteDelete();
         }
     }
 }

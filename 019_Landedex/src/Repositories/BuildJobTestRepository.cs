@@ -1,3 +1,5 @@
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Landedex.DataAccess.SQLite;
 using Landedex.Entities;
 
@@ -15,6 +17,7 @@ namespace Landedex.Repositories
 
         public void DeleteJobTests(string jobId)
         {
+            DataContext.BuildJobTests.Where(t => t.BuildJobId == jobId).ExecuteDelete();
         }
     }
 }

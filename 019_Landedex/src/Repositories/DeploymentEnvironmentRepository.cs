@@ -5,9 +5,9 @@ using Landedex.Models;
 namespace Landedex.Repositories
 {
     /// <summary>
-    /// Stores deployment environments and has no queries beyond the base repository.
+    /// Stores deployment environments, with the environment queries the providers share.
     /// </summary>
-    public class DeploymentEnvironmentRepository : RepositoryBase<DeploymentEnvironment>, IDeploymentEnvironmentRepository
+    public class DeploymentEnvironmentRepository : DeploymentEnvironmentRepositoryBase, IDeploymentEnvironmentRepository
     {
         public DeploymentEnvironmentRepository(IDatabaseFactory databaseFactory)
             : base(databaseFactory)

@@ -5,9 +5,9 @@ using Landedex.Models;
 namespace Landedex.Repositories
 {
     /// <summary>
-    /// Deployment storage using only the shared base repository behaviour.
+    /// Deployment storage with the deployment queries the providers share.
     /// </summary>
-    public class DeploymentRepository : RepositoryBase<Deployment>, IDeploymentRepository
+    public class DeploymentRepository : DeploymentRepositoryBase, IDeploymentRepository
     {
         public DeploymentRepository(IDatabaseFactory databaseFactory)
             : base(databaseFactory)

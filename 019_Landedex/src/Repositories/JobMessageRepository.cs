@@ -1,3 +1,5 @@
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Landedex.DataAccess.SQLite;
 using Landedex.Entities;
 
@@ -15,6 +17,7 @@ namespace Landedex.Repositories
 
         public void DeleteJobMessages(string jobId)
         {
+            DataContext.JobMessages.Where(m => m.JobId == jobId).ExecuteDelete();
         }
     }
 }

@@ -5,9 +5,9 @@ using Landedex.Models;
 namespace Landedex.Repositories
 {
     /// <summary>
-    /// Project storage using only the shared base repository behaviour.
+    /// Project storage with the project queries the providers share.
     /// </summary>
-    public class ProjectRepository : RepositoryBase<Project>, IProjectRepository
+    public class ProjectRepository : ProjectRepositoryBase, IProjectRepository
     {
         public ProjectRepository(IDatabaseFactory databaseFactory)
             : base(databaseFactory)

@@ -6,6 +6,7 @@ using Landedex.Entities;
 using Landedex.Models;
 using Dapper;
 using Landedex.Contracts;
+using ProjectAccessRight = Landedex.Entities.ProjectAccessRight;
 
 namespace Landedex.Repositories
 {
