@@ -4,8 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Landedex.Agents.Tests.HostAgent;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Landedex.Agents.Tests
 {
@@ -22,6 +23,7 @@ namespace Landedex.Agents.Tests
         public StandInServer()
         {
             Directory.CreateDirectory(Path.Combine(Data, "jobs"));
+            WriteData();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -32,7 +34,7 @@ namespace Landedex.Agents.Tests
             var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             var dll = Path.Combine(bin.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "LandedexServer", "bin", bin.Parent.Name, "net10.0", "LandedexServer.dll");
             server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{Data}\" --uploads \"{Uploads}\" --log \"{LogFile}\"") { UseShellExecute = false });
-            HostAgentFixture.WaitFor(() => { try { using (new TcpClient("localhost", port)) return true; } catch (SocketException) { return false; } }, "the stand-in server");
+            WaitFor(() => { try { using (new TcpClient("localhost", port)) return true; } catch (SocketException) { return false; } }, "the stand-in server");
         }
 
         public string Data => Path.Combine(Root, "data");
@@ -40,6 +42,23 @@ namespace Landedex.Agents.Tests
         public string Uploads => Path.Combine(Root, "uploads");
 
         private string LogFile => Path.Combine(Root, "server.jsonl");
+
+        /// <summary>
+        /// Writes what the server is to find in its data folder when it starts (nothing here).
+        /// </summary>
+        protected virtual void WriteData()
+        {
+        }
+
+        public static void WaitFor(Func<bool> condition, string what = "condition")
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
+                Thread.Sleep(200);
+            }
+        }
 
         /// <summary>
         /// The calls the server received and pushed so far, one object each (a line still being
@@ -51,7 +70,7 @@ namespace Landedex.Agents.Tests
             return lines.Take(lines.Length - 1).Select(JObject.Parse).ToArray();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             server.Kill();
             server.WaitForExit();

@@ -20,14 +20,9 @@ namespace Landedex.Services
             // Initialize lezy time zones
             _timeZones = new Lazy<TimeZoneInfo[]>(() =>
             {
-                // The zone list comes from an embedded resource read once on first use; where the
-                // resource is not shipped, the host's system zones stand in for it.
-                var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Landedex.Resources.TimeZones.json");
-                if (stream == null)
-                {
-                    return TimeZoneInfo.GetSystemTimeZones().ToArray();
-                }
-                using (var streamReader = new StreamReader(stream))
+                // The zone list comes from an embedded resource read once on first use, not from
+                // the host's system zones.
+                using (var streamReader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Landedex.Resources.TimeZones.json")))
                 {
                     return JsonUtility.Deserialize<TimeZoneInfo[]>(streamReader.ReadToEnd());
                 }

@@ -10,7 +10,6 @@ using Landedex.BuildAgent.Api;
 using Landedex.Models;
 using BuildMessageCategory = Landedex.BuildAgent.Api.BuildMessageCategory;
 using TestOutcome = Landedex.BuildAgent.Api.TestOutcome;
-using Landedex.Agents.Tests.HostAgent;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -52,7 +51,7 @@ namespace Landedex.Agents.Tests.BuildAgent
                 var context = container.Resolve<IBuildContext>();
                 var hub = container.Resolve<IBuildJobHubClient>();
                 hub.Connect(context.Load, new[] { job.JobId }).Wait();
-                HostAgentFixture.WaitFor(() => context.JobId != null, "the job");
+                StandInServer.WaitFor(() => context.JobId != null, "the job");
                 context.BuildFolder = root;
                 container.Resolve<IApiServer>().Start();
                 File.WriteAllText(Path.Combine(root, "a.zip"), "zip");

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Landedex.Agents.Tests.HostAgent;
 using Landedex.Deploy;
 using Landedex.DeploymentAgent;
 using Landedex.RemoteConsole;
@@ -60,7 +59,7 @@ namespace Landedex.Agents.Tests.DeploymentAgent
             using (var container = BuildContainer())
             {
                 container.Resolve<IDeploymentAgentHost>().Start();
-                HostAgentFixture.WaitFor(() => server.Log().Any(e => (string)e["method"] == "CompleteJob"), "the deployment job");
+                StandInServer.WaitFor(() => server.Log().Any(e => (string)e["method"] == "CompleteJob"), "the deployment job");
             }
 
             var log = server.Log();

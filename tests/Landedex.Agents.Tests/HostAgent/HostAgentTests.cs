@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Landedex.HostAgent;
 using Landedex.HostAgent.BuildAgentProcess;
@@ -18,30 +15,16 @@ namespace Landedex.Agents.Tests.HostAgent
     /// The host agent connected to the stand-in server, whose clouds.json and jobs/ the tests write;
     /// the build agent it starts is a script that records its arguments and waits.
     /// </summary>
-    public class HostAgentFixture : IDisposable
+    public class HostAgentFixture : StandInServer
     {
         public const string Token = "host-token";
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "host-agent-tests-" + Guid.NewGuid().ToString("N"));
-        public readonly string Url;
-        private readonly Process server;
 
         public HostAgentFixture()
         {
-            Directory.CreateDirectory(Path.Combine(Root, "data", "jobs"));
             Directory.CreateDirectory(Path.Combine(Root, "agent"));
             var agent = Path.Combine(Root, "agent", "Landedex.BuildAgent.Service.exe");
             File.WriteAllText(agent, "#!/bin/sh\necho \"$1 $LANDEDEX_BUILD_AGENT_WORKER_PROCESS_Mode $LANDEDEX_BUILD_AGENT_WORKER_PROCESS_LandeDexUrl\" > \"$(dirname \"$0\")/$1.txt\"\nexec sleep 600\n");
             Process.Start("chmod", "+x \"" + agent + "\"").WaitForExit();
-            SetClouds(Cloud(1, 1, 60));
-
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = "http://localhost:" + port + "/";
-            server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port {1} --data \"{2}\" --uploads \"{3}\" --log \"{4}\"",
-                ServerDll(), port, Path.Combine(Root, "data"), Path.Combine(Root, "uploads"), Path.Combine(Root, "server.jsonl"))) { UseShellExecute = false });
-            WaitFor(() => { try { using (new TcpClient("localhost", port)) return true; } catch (SocketException) { return false; } });
 
             // Host agent settings and cloud state go to a registry of this run.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
@@ -51,6 +34,11 @@ namespace Landedex.Agents.Tests.HostAgent
                 key.SetValue("AuthorizationToken", Token);
             }
             AppHost.Start().Wait();
+        }
+
+        protected override void WriteData()
+        {
+            SetClouds(Cloud(1, 1, 60));
         }
 
         /// <summary>
@@ -72,36 +60,10 @@ namespace Landedex.Agents.Tests.HostAgent
             File.WriteAllText(Path.Combine(Root, "data", "jobs", jobId + ".json"), string.Format("{{\"JobId\":\"{0}\",\"BuildCloudId\":{1},\"JobTimeout\":5}}", jobId, cloudId));
         }
 
-        public static void WaitFor(Func<bool> condition, string what = "condition")
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-                Thread.Sleep(200);
-            }
-        }
-
-        private static string ServerDll()
-        {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Landedex.sln")))
-            {
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            var project = Path.Combine(dir, "stubs", "LandedexServer");
-            Func<string> find = () => Directory.Exists(Path.Combine(project, "bin")) ? Directory.GetFiles(Path.Combine(project, "bin"), "LandedexServer.dll", SearchOption.AllDirectories).FirstOrDefault() : null;
-            if (find() == null)
-            {
-                Process.Start("dotnet", "build \"" + project + "\"").WaitForExit();
-            }
-            return find();
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             AppHost.Stop();
-            server.Kill();
+            base.Dispose();
         }
     }
 
@@ -118,14 +80,14 @@ namespace Landedex.Agents.Tests.HostAgent
         public async Task ProcessWorkerStartsBuildAgentForJobAndIsFreeAgainWhenJobFinishes()
         {
             var worker = new WorkerMetadata(1, "cloud1-1");
-            HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.Ready, "Ready");
+            StandInServer.WaitFor(() => worker.Status == WorkerStatus.Ready, "Ready");
             var workerId = worker.WorkerId;
 
             host.AddJob("job-a", 1);
-            HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.StartingJob, "StartingJob");
+            StandInServer.WaitFor(() => worker.Status == WorkerStatus.StartingJob, "StartingJob");
             var agent = Process.GetProcessById(worker.ProcessId);
             var agentRecord = Path.Combine(host.Root, "agent", workerId + ".txt");
-            HostAgentFixture.WaitFor(() => File.Exists(agentRecord) && File.ReadAllText(agentRecord).EndsWith("\n"));
+            StandInServer.WaitFor(() => File.Exists(agentRecord) && File.ReadAllText(agentRecord).EndsWith("\n"));
             Assert.Equal(workerId + " Process " + host.Url, File.ReadAllText(agentRecord).Trim());
 
             // what the build agent tells the server's build job hub
@@ -135,10 +97,10 @@ namespace Landedex.Agents.Tests.HostAgent
                 await connection.Start();
 
                 await buildJobHub.Invoke("RunJob", "job-a");
-                HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.Busy, "Busy");
+                StandInServer.WaitFor(() => worker.Status == WorkerStatus.Busy, "Busy");
 
                 await buildJobHub.Invoke("CompleteJob", "job-a", "success");
-                HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.Ready && worker.WorkerId != workerId, "free again");
+                StandInServer.WaitFor(() => worker.Status == WorkerStatus.Ready && worker.WorkerId != workerId, "free again");
             }
             Assert.True(agent.HasExited);
         }
@@ -148,14 +110,14 @@ namespace Landedex.Agents.Tests.HostAgent
         {
             host.SetClouds(HostAgentFixture.Cloud(1, 1, 60), HostAgentFixture.Cloud(2, 1, 2));
             var worker = new WorkerMetadata(2, "cloud2-1");
-            HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.Ready, "Ready");
+            StandInServer.WaitFor(() => worker.Status == WorkerStatus.Ready, "Ready");
             var workerId = worker.WorkerId;
 
             host.AddJob("job-b", 2);
-            HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.StartingJob, "StartingJob");
+            StandInServer.WaitFor(() => worker.Status == WorkerStatus.StartingJob, "StartingJob");
             var agent = Process.GetProcessById(worker.ProcessId);
 
-            HostAgentFixture.WaitFor(() => worker.Status == WorkerStatus.Ready && worker.WorkerId != workerId, "free again");
+            StandInServer.WaitFor(() => worker.Status == WorkerStatus.Ready && worker.WorkerId != workerId, "free again");
             Assert.True(agent.HasExited);
         }
 
@@ -170,7 +132,7 @@ namespace Landedex.Agents.Tests.HostAgent
             // each assignJobToCloud the server pushes is answered by a worker taking the job or by ReScheduleJob
             Func<string, string, int> calls = (method, jobId) => File.ReadAllLines(Path.Combine(host.Root, "server.jsonl"))
                 .Count(l => l.Contains("\"method\":\"" + method + "\"") && l.Contains("\"" + jobId + "\""));
-            HostAgentFixture.WaitFor(() => jobs.All(j => calls("assignJobToCloud", j) > 0
+            StandInServer.WaitFor(() => jobs.All(j => calls("assignJobToCloud", j) > 0
                 && calls("assignJobToCloud", j) == calls("assignWorkerToBuildJob", j) + calls("ReScheduleJob", j)), "every job taken or sent back");
         }
 
@@ -179,12 +141,12 @@ namespace Landedex.Agents.Tests.HostAgent
         {
             host.SetClouds(HostAgentFixture.Cloud(1, 1, 60), HostAgentFixture.Cloud(3, 1, 60));
             var first = new WorkerMetadata(3, "cloud3-1");
-            HostAgentFixture.WaitFor(() => first.Status == WorkerStatus.Ready);
+            StandInServer.WaitFor(() => first.Status == WorkerStatus.Ready);
             var firstId = first.WorkerId;
 
             host.SetClouds(HostAgentFixture.Cloud(1, 1, 60), HostAgentFixture.Cloud(3, 2, 60));
             var second = new WorkerMetadata(3, "cloud3-2");
-            HostAgentFixture.WaitFor(() => second.Status == WorkerStatus.Ready);
+            StandInServer.WaitFor(() => second.Status == WorkerStatus.Ready);
 
             Assert.Equal(firstId, first.WorkerId);
             Assert.Equal(WorkerStatus.Ready, first.Status);

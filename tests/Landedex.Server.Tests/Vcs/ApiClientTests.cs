@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,18 +15,8 @@ namespace Landedex.Server.Tests.Vcs
         [Fact]
         public async Task VsoApiGetsAGitCommitWithThePersonalAccessToken()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            using var server = new HttpListener();
-            server.Prefixes.Add($"http://localhost:{port}/");
-            server.Start();
-            var served = Task.Run(async () =>
-            {
-                var context = await server.GetContextAsync();
-                var body = Encoding.UTF8.GetBytes(@"{
+            using var server = new LocalHttpListener();
+            var served = server.Answer(200, @"{
                     ""commitId"": ""be67f8871a4d2c75f13a51c1d3c30ac0d74d4ef4"",
                     ""author"": { ""name"": ""Norman Paulk"", ""email"": ""norman@localhost"", ""date"": ""2014-06-30T18:10:55Z"" },
                     ""committer"": { ""name"": ""Chuck Reinhart"", ""email"": ""chuck@localhost"", ""date"": ""2014-06-30T18:12:00Z"" },
@@ -36,19 +25,14 @@ namespace Landedex.Server.Tests.Vcs
                         { ""item"": { ""path"": ""/MyWebSite"", ""isFolder"": true }, ""changeType"": ""edit"" },
                         { ""item"": { ""path"": ""/MyWebSite/Views/Home/_Home.cshtml"" }, ""changeType"": ""edit"" } ]
                 }");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-                return (method: context.Request.HttpMethod, url: context.Request.RawUrl, authorization: context.Request.Headers["Authorization"]);
-            });
 
-            var api = new VsoApi($"http://localhost:{port}/", $"http://localhost:{port}/{{0}}/DefaultCollection/_apis/", null, "pat-secret");
+            var api = new VsoApi(server.Url, server.Url + "{0}/DefaultCollection/_apis/", null, "pat-secret");
             var commit = await api.GetCommit("git/fabrikam/Fiber Project/web", "be67f8871a4d2c75f13a51c1d3c30ac0d74d4ef4");
 
             var request = await served;
-            Assert.Equal("GET", request.method);
-            Assert.Equal("/fabrikam/DefaultCollection/_apis/git/Fiber%20Project/repositories/web/commits/be67f8871a4d2c75f13a51c1d3c30ac0d74d4ef4?changeCount=1000&api-version=1.0", request.url);
-            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(":pat-secret")), request.authorization);
+            Assert.Equal("GET", request.Method);
+            Assert.Equal("/fabrikam/DefaultCollection/_apis/git/Fiber%20Project/repositories/web/commits/be67f8871a4d2c75f13a51c1d3c30ac0d74d4ef4?changeCount=1000&api-version=1.0", request.RawUrl);
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(":pat-secret")), request.Authorization);
 
             Assert.Equal("be67f8871a4d2c75f13a51c1d3c30ac0d74d4ef4", commit.CommitId);
             Assert.Equal("Norman Paulk", commit.AuthorName);
