@@ -67,8 +67,8 @@ namespace Landedex.ScheduleJobs
 
                 var project = target.Project;
                 var cutoff = DateTimeOffset.UtcNow.AddDays(-target.DeleteBuildsOlderThanDays);
-                var builds = buildRepository.GetMany(b => b.ProjectId == project.ProjectId && !b.IsDeleted && b.Created < cutoff && b.BuildId != project.CurrentBuildId).ToList()
-                    .Where(b => BuildStatus.IsCompleted(b.Status)).ToList();
+                var builds = buildRepository.GetMany(b => b.ProjectId == project.ProjectId && !b.IsDeleted && b.BuildId != project.CurrentBuildId).ToList()
+                    .Where(b => b.Created < cutoff && BuildStatus.IsCompleted(b.Status)).ToList();
 
                 foreach (var build in builds)
                 {

@@ -68,6 +68,7 @@ namespace Landedex.ScheduleJobs
             // 8th.
             var accounts = accountService
                 .GetAccounts()
+                .AsEnumerable()
                 .Where(a => a.Created.Day == pastDay.Day 
                     && a.Created.Month == pastDay.Month 
                     && a.Created.Year == pastDay.Year)

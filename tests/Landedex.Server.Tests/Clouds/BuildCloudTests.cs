@@ -94,7 +94,7 @@ namespace Landedex.Server.Tests.Clouds
             });
         }
 
-        static string BuildAgentDirectory()
+        internal static string BuildAgentDirectory()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "010_LandedexBuildAgentService")))

@@ -45,7 +45,7 @@ namespace Landedex.Server.Tests.Repositories
                     var builder = new ContainerBuilder();
                     builder.RegisterInstance(settings).As<IApplicationSettings>();
                     builder.RegisterModule<Landedex.DataAccess.Module>();
-                    builder.RegisterModule(provider == "SQLite" ? new Landedex.DataAccess.SQLite.Module() : (Module)new Landedex.DataAccess.PostgreSQL.Module());
+                    builder.RegisterModule(provider == "SQLite" ? new Landedex.DataAccess.SQLite.Module() : (Autofac.Module)new Landedex.DataAccess.PostgreSQL.Module());
                     container = containers[provider] = builder.Build();
                     using var scope = container.BeginLifetimeScope();
                     scope.Resolve<IDatabaseFactory>().GetContext().Database.Migrate();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -48,6 +49,8 @@ namespace Landedex.Server.Tests.Services
             settings.Values["Database.SQLiteConnectionString"] = "Data Source=[DataDir]/landedex.db;Pooling=False";
             settings.Values["Security.MasterKey"] = "test-master-key";
             settings.Values["Security.MasterKeySalt"] = "test-salt";
+            settings.Values["Messaging.BuildManagerQueueName"] = "build-manager";
+            settings.Values["System.MaximumJobTimeoutMinutes"] = "60";
 
             var builder = new ContainerBuilder();
             builder.RegisterInstance(settings).As<IApplicationSettings>();
@@ -75,10 +78,43 @@ namespace Landedex.Server.Tests.Services
             builder.RegisterType<SendGridEmailSenderService>().Keyed<IEmailSenderService>("SendGrid");
             builder.RegisterType<FileSystemArtifactStorageService>().Keyed<IArtifactStorageService>("FileSystem");
             builder.RegisterType<ArtifactStorageConfigurationService>().As<IArtifactStorageConfigurationService>();
+            // Setup and deployments, with the services they call.
+            builder.RegisterType<SecurityContext>().As<ISecurityContext>().InstancePerLifetimeScope();
+            builder.RegisterType<AuthorizationService>().As<IAuthorizationService>().InstancePerLifetimeScope();
+            builder.RegisterType<AccountService>().As<IAccountService>();
+            builder.RegisterType<AccountUserService>().As<IAccountUserService>();
+            builder.RegisterType<SetupService>().As<ISetupService>();
+            builder.RegisterType<ServerLicensingClientService>().As<IServerLicensingClientService>();
+            builder.RegisterType<TimeZoneService>().As<ITimeZoneService>();
+            builder.RegisterType<BuildService>().As<IBuildService>();
+            builder.RegisterType<BuildJobService>().As<IBuildJobService>();
+            builder.RegisterType<DeploymentService>().As<IDeploymentService>();
+            builder.RegisterType<DeploymentJobService>().As<IDeploymentJobService>();
+            builder.RegisterType<JobService>().As<IJobService>();
+            builder.RegisterType<JobDetailsStorageServiceFactory>().As<IJobDetailsStorageServiceFactory>();
+            builder.RegisterType<DeploymentEnvironmentService>().As<IDeploymentEnvironmentService>();
+            builder.RegisterType<DeploymentDeletionService>().As<IDeploymentDeletionService>();
+            builder.RegisterType<BuildWorkerImageService>().As<IBuildWorkerImageService>();
+            builder.RegisterType<CancellationTokenService>().As<ICancellationTokenService>().SingleInstance();
+            builder.RegisterType<EventLogService>().As<IEventLogService>().SingleInstance();
+            builder.RegisterType<SqlServerJobDetailsStorageService>().Keyed<IJobDetailsStorageService>("sql");
+            builder.RegisterType<SqlServerEventLogStorageService>().Keyed<IEventLogStorageService>("sql");
+            builder.RegisterType<BuildJobRemoteConsoleClient>().As<IBuildJobRemoteConsoleClient>();
+            builder.RegisterType<BuildCloudConfigurationService>().As<IBuildCloudConfigurationService>();
+            builder.RegisterType<BuildCacheConfigurationService>().As<IBuildCacheConfigurationService>();
+            builder.RegisterType<LocalProcessBuildCloudService>().Keyed<IBuildCloudService>("LocalProcess");
+            builder.RegisterType<LocalDockerBuildCloudService>().Keyed<IBuildCloudService>("LocalDocker");
+            builder.RegisterModule<MemoryQueueModule>();
+            // The host's events, going nowhere.
+            builder.RegisterInstance(DispatchProxy.Create<IAccountEvents, Builds.BuildServiceTests.NoEvents>());
+            builder.RegisterInstance(DispatchProxy.Create<IProjectEvents, Builds.BuildServiceTests.NoEvents>());
+            builder.RegisterInstance(DispatchProxy.Create<IBuildJobEvents, Builds.BuildServiceTests.NoEvents>());
+            builder.RegisterInstance(DispatchProxy.Create<IDeploymentEnvironmentEvents, Builds.BuildServiceTests.NoEvents>());
             Container = builder.Build();
 
             using var scope = Container.BeginLifetimeScope();
             scope.Resolve<IDatabaseFactory>().GetContext().Database.Migrate();
+            scope.Resolve<IQueueingService>().CreateQueueAsync("build-manager").Wait();
         }
 
         public void Dispose()

@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using Landedex.Deploy;
+using Landedex.Models;
+using Landedex.RemoteConsole;
+using Landedex.Services;
+
+namespace Landedex.Server
+{
+    /// <summary>
+    /// The events the services raise for the web host's hubs, which are not part of this start:
+    /// each one is written to the trace with the id it is raised for and its arguments (a job
+    /// context, a deployment context or a cloud by its name only, as those carry secrets).
+    /// </summary>
+    public class ServerEvents : IBuildJobEvents, IHostAgentEvents, IAgentEvents, IAccountEvents, IProjectEvents,
+        IDeploymentJobEvents, IDeploymentEnvironmentEvents, IDeploymentAgentEvents
+    {
+        static Task Write(string name, object id, object args)
+        {
+            Trace.TraceInformation("[Events] {0} {1}: {2}", name, id, JsonUtility.Serialize(args, false));
+            return Task.CompletedTask;
+        }
+
+        Task IBuildJobEvents.StartBuild(string workerName, BuildJobContextModel buildContext) => Write("BuildJob.StartBuild", workerName, buildContext.JobId);
+        Task IBuildJobEvents.PingWorker(string workerName) => Write("BuildJob.PingWorker", workerName, null);
+        Task IBuildJobEvents.MessageAdded(string jobId, BuildJobMessageAddedEventArgs args) => Write("BuildJob.MessageAdded", jobId, args);
+        Task IBuildJobEvents.CompilationMessageAdded(string jobId, BuildJobCompilationMessageAddedEventArgs args) => Write("BuildJob.CompilationMessageAdded", jobId, args);
+        Task IBuildJobEvents.TestsAdded(string jobId, BuildJobTestEventArgs args) => Write("BuildJob.TestsAdded", jobId, args);
+        Task IBuildJobEvents.TestsUpdated(string jobId, BuildJobTestEventArgs args) => Write("BuildJob.TestsUpdated", jobId, args);
+        Task IBuildJobEvents.ArtifactAdded(string jobId, BuildJobArtifactAddedEventArgs args) => Write("BuildJob.ArtifactAdded", jobId, args);
+        Task IBuildJobEvents.LogEventsBatch(string jobId, object[] logEvents) => Write("BuildJob.LogEventsBatch", jobId, logEvents);
+        Task IBuildJobEvents.BuildJobConsoleWrite(string jobId, JobWriteConsoleEventArgs args) => Write("BuildJob.BuildJobConsoleWrite", jobId, args);
+
+        Task IHostAgentEvents.AssignJobToCloud(int buildCloudId, HostAgentJobRequest job) => Write("HostAgent.AssignJobToCloud", buildCloudId, job);
+        Task IHostAgentEvents.JobFinished(string jobId) => Write("HostAgent.JobFinished", jobId, null);
+        Task IHostAgentEvents.WorkerJobStarted(int buildCloudId, string workerId) => Write("HostAgent.WorkerJobStarted", buildCloudId, workerId);
+        Task IHostAgentEvents.DecommissionWorker(int buildCloudId, string workerId) => Write("HostAgent.DecommissionWorker", buildCloudId, workerId);
+        Task IHostAgentEvents.AddCloud(BuildCloudConfigurationModel cloud) => Write("HostAgent.AddCloud", cloud.BuildCloudId, cloud.Name);
+        Task IHostAgentEvents.UpdateCloud(BuildCloudConfigurationModel cloud) => Write("HostAgent.UpdateCloud", cloud.BuildCloudId, cloud.Name);
+        Task IHostAgentEvents.DeleteCloud(BuildCloudConfigurationModel cloud) => Write("HostAgent.DeleteCloud", cloud.BuildCloudId, cloud.Name);
+
+        Task IAgentEvents.StartAgentDeployment(AgentDeploymentContext agentContext) => Write("Agent.StartAgentDeployment", agentContext.JobId, agentContext.ProjectName + " " + agentContext.BuildVersion);
+        Task IDeploymentAgentEvents.StartAgentDeployment(AgentDeploymentContext agentContext) => Write("DeploymentAgent.StartAgentDeployment", agentContext.JobId, agentContext.ProjectName + " " + agentContext.BuildVersion);
+
+        Task IAccountEvents.AccountUpdated(int accountId, SessionAccountModel args) => Write("Account.AccountUpdated", accountId, args);
+        Task IAccountEvents.AuthorizationUpdated(int accountId, AuthorizationUpdatedEventArgs args) => Write("Account.AuthorizationUpdated", accountId, args);
+        Task IAccountEvents.ProjectAdded(int accountId, ProjectAddedEventArgs args) => Write("Account.ProjectAdded", accountId, args);
+        Task IAccountEvents.ProjectUpdated(int accountId, ProjectUpdatedEventArgs args) => Write("Account.ProjectUpdated", accountId, args);
+        Task IAccountEvents.ProjectDeleted(int accountId, ProjectDeletedEventArgs args) => Write("Account.ProjectDeleted", accountId, args);
+        Task IAccountEvents.BuildAdded(int accountId, BuildAddedEventArgs args) => Write("Account.BuildAdded", accountId, args);
+        Task IAccountEvents.BuildDetailsChanged(int accountId, BuildDetailsChangedEventArgs args) => Write("Account.BuildDetailsChanged", accountId, args);
+        Task IAccountEvents.EnvironmentAdded(int accountId, EnvironmentAddedEventArgs args) => Write("Account.EnvironmentAdded", accountId, args);
+        Task IAccountEvents.EnvironmentUpdated(int accountId, EnvironmentUpdatedEventArgs args) => Write("Account.EnvironmentUpdated", accountId, args);
+        Task IAccountEvents.EnvironmentDeleted(int accountId, EnvironmentDeletedEventArgs args) => Write("Account.EnvironmentDeleted", accountId, args);
+        Task IAccountEvents.ScheduleUpdated(int accountId, ScheduleUpdatedEventArgs args) => Write("Account.ScheduleUpdated", accountId, args);
+
+        Task IProjectEvents.BuildAdded(int projectId, BuildAddedEventArgs args) => Write("Project.BuildAdded", projectId, args);
+        Task IProjectEvents.BuildJobsAdded(int projectId, BuildJobsAddedEventArgs args) => Write("Project.BuildJobsAdded", projectId, args);
+        Task IProjectEvents.BuildDetailsChanged(int projectId, BuildDetailsChangedEventArgs args) => Write("Project.BuildDetailsChanged", projectId, args);
+        Task IProjectEvents.BuildMessageAdded(int projectId, BuildMessageAddedEventArgs args) => Write("Project.BuildMessageAdded", projectId, args);
+        Task IProjectEvents.BuildJobStatusChanged(int projectId, BuildJobStatusChangedEventArgs args) => Write("Project.BuildJobStatusChanged", projectId, args);
+        Task IProjectEvents.BuildJobTestCountersUpdated(int projectId, BuildJobTestCountersUpdatedArgs args) => Write("Project.BuildJobTestCountersUpdated", projectId, args);
+        Task IProjectEvents.DeploymentAdded(int projectId, ProjectDeploymentAddedEventArgs args) => Write("Project.DeploymentAdded", projectId, args);
+        Task IProjectEvents.DeploymentJobsAdded(int projectId, DeploymentJobsAddedEventArgs args) => Write("Project.DeploymentJobsAdded", projectId, args);
+        Task IProjectEvents.DeploymentStatusChanged(int projectId, DeploymentStatusChangedEventArgs args) => Write("Project.DeploymentStatusChanged", projectId, args);
+        Task IProjectEvents.DeploymentMessageAdded(int projectId, DeploymentMessageAddedEventArgs args) => Write("Project.DeploymentMessageAdded", projectId, args);
+        Task IProjectEvents.DeploymentJobStatusChanged(int projectId, DeploymentJobStatusChangedEventArgs args) => Write("Project.DeploymentJobStatusChanged", projectId, args);
+
+        Task IDeploymentJobEvents.MessageAdded(string jobId, DeploymentJobMessageAddedEventArgs args) => Write("DeploymentJob.MessageAdded", jobId, args);
+        Task IDeploymentJobEvents.ConsoleWriteLine(string jobId, string text, int? foregroundColor, int? backgroundColor) => Write("DeploymentJob.ConsoleWriteLine", jobId, text);
+        Task IDeploymentJobEvents.ConsoleWrite(string jobId, string text, int? foregroundColor, int? backgroundColor) => Write("DeploymentJob.ConsoleWrite", jobId, text);
+        Task IDeploymentJobEvents.DeploymentJobConsoleWrite(string jobId, JobWriteConsoleEventArgs args) => Write("DeploymentJob.DeploymentJobConsoleWrite", jobId, args);
+
+        Task IDeploymentEnvironmentEvents.DeploymentAdded(int environmentId, EnvironmentDeploymentAddedEventArgs args) => Write("DeploymentEnvironment.DeploymentAdded", environmentId, args);
+        Task IDeploymentEnvironmentEvents.DeploymentStatusChanged(int environmentId, DeploymentStatusChangedEventArgs args) => Write("DeploymentEnvironment.DeploymentStatusChanged", environmentId, args);
+    }
+}

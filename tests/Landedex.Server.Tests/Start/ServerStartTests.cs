@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
+using Landedex.Entities;
+using Landedex.Models;
+using Landedex.Repositories;
+using Landedex.Server;
+using Landedex.Server.Tests.Clouds;
+using Landedex.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+namespace Landedex.Server.Tests.Start
+{
+    /// <summary>
+    /// The server as its start brings it up: its configuration (the shipped appsettings.json, with
+    /// a new data folder and the tests' port as the server URL the build agents get), its
+    /// container, the migrations and the build manager and scheduler, on a new SQLite file. The
+    /// system account holds the system artifact storage, as setup makes it.
+    /// </summary>
+    public sealed class StartedServer : IDisposable
+    {
+        public readonly string DataDir = Path.Combine(Path.GetTempPath(), "landedex-start-" + Guid.NewGuid().ToString("N"));
+        public readonly TcpListener Agents = new TcpListener(IPAddress.Loopback, 0);
+        public readonly IContainer Container;
+
+        public StartedServer()
+        {
+            Agents.Start();
+            var configuration = Program.Configuration().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["LandeDex:System:DataDir"] = DataDir,
+                ["LandeDex:System:HttpPort"] = ((IPEndPoint)Agents.LocalEndpoint).Port.ToString()
+            }).Build();
+            Container = Program.BuildContainer(configuration);
+            Program.MigrateDatabase(Container);
+            Program.Start(Container).Wait();
+
+            using var scope = Container.BeginLifetimeScope();
+            var system = new Account { Name = "system", IsAdmin = true, Created = DateTime.UtcNow };
+            scope.Resolve<IAccountRepository>().Add(system);
+            scope.Resolve<IUnitOfWork>().Commit();
+            scope.Resolve<IArtifactStorageConfigurationService>().AddStorage(system, new AddArtifactStorageConfigurationRequest
+            {
+                Name = "system-artifacts",
+                StorageType = "FileSystem",
+                Settings = new ArtifactStorageSettingsFileSystem { Path = Path.Combine(DataDir, "artifacts") }
+            });
+            var systemSettings = scope.Resolve<ISystemSettingsService>();
+            var buildEnvironment = systemSettings.GetBuildEnvironmentSettings();
+            buildEnvironment.ArtifactStorage = "system-artifacts";
+            systemSettings.UpdateBuildEnvironmentSettings(buildEnvironment);
+        }
+
+        /// <summary>
+        /// Reads in a new scope until the value is done, for what the build manager does after a
+        /// message.
+        /// </summary>
+        public async Task<T> Until<T>(Func<ILifetimeScope, T> read, Func<T, bool> done)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (true)
+            {
+                using (var scope = Container.BeginLifetimeScope())
+                {
+                    var value = read(scope);
+                    if (done(value) || stopwatch.Elapsed > TimeSpan.FromSeconds(60))
+                    {
+                        return value;
+                    }
+                }
+                await Task.Delay(200);
+            }
+        }
+
+        // An account whose builds run one at a time in its LocalProcess cloud "local", which starts
+        // the build agent of the given folder, and a project on a local git repository whose
+        // landedex.yml is the one given.
+        public async Task<Project> NewProject(string agentDirectory, string yaml, int jobStartTimeoutSeconds = 600)
+        {
+            using var scope = Container.BeginLifetimeScope();
+            var now = DateTimeOffset.UtcNow;
+            var name = "acme-" + Guid.NewGuid().ToString("N");
+            var plan = new Plan { PlanId = name, Name = "Team", PrivateCloudConcurrentJobs = 1, TrialBuildsNumber = -1, PrivateRepositoriesAllowed = true };
+            var image = new BuildWorkerImage { Name = "ubuntu", OsType = "Linux", Created = now };
+            var account = new Account { Name = name, Plan = plan, PlanStatus = "active", AllowCustomBuildEnvironment = true, BuildCloudName = "local", DefaultBuildWorkerImage = image, BuildTimeoutMinutes = 60, Created = now };
+            scope.Resolve<IAccountRepository>().Add(account);
+            scope.Resolve<IUnitOfWork>().Commit();
+            await scope.Resolve<IBuildCloudConfigurationService>().AddCloud(account, new AddBuildCloudConfigurationRequest
+            {
+                Name = "local",
+                CloudType = BuildCloudType.LocalProcess,
+                WorkersCapacity = 1,
+                Settings = new BuildCloudConfigurationSettings
+                {
+                    FailureStrategy = new BuildCloudConfigurationSettings.FailureStrategySettings { JobStartTimeoutSeconds = jobStartTimeoutSeconds },
+                    CloudSettings = new BuildCloudLocalProcessSettings
+                    {
+                        General = new BuildCloudLocalProcessSettings.GeneralSettings { BuildAgentDirectory = agentDirectory, ProjectBuildsDirectory = Path.Combine(DataDir, "builds") }
+                    }
+                }
+            });
+
+            var repository = Path.Combine(DataDir, "repositories", name);
+            Directory.CreateDirectory(repository);
+            File.WriteAllText(Path.Combine(repository, "landedex.yml"), yaml);
+            foreach (var git in new[] { "init -q -b main", "add landedex.yml", "-c user.name=Ann -c user.email=ann@localhost commit -q -m Start" })
+            {
+                Process.Start(new ProcessStartInfo("git", git) { WorkingDirectory = repository })!.WaitForExit();
+            }
+            var project = new Project
+            {
+                Account = account, Name = "web", Slug = "web", RepositoryType = "git", RepositoryName = repository, RepositoryBranch = "main", NextBuildNumber = 1,
+                Configuration = new BuildConfiguration { ConfigurationJson = JsonUtility.Serialize(new BuildConfigurationModel(), false) }, Created = now
+            };
+            scope.Resolve<IProjectRepository>().Add(project);
+            scope.Resolve<IUnitOfWork>().Commit();
+            return project;
+        }
+
+        public void Dispose()
+        {
+            Container.Dispose();
+            Agents.Stop();
+            if (Directory.Exists(DataDir))
+            {
+                Directory.Delete(DataDir, true);
+            }
+        }
+    }
+
+    public class ServerStartTests : IClassFixture<StartedServer>
+    {
+        const string Yaml = "version: 1.0.{build}\n";
+
+        readonly StartedServer server;
+
+        public ServerStartTests(StartedServer server)
+        {
+            this.server = server;
+        }
+
+        // The worker id the next build agent that calls the server gives, and the host it calls.
+        async Task<(string Token, string Host)> AgentCall()
+        {
+            var accept = server.Agents.AcceptTcpClientAsync();
+            Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(60000)));
+            using var agent = await accept;
+            var buffer = new byte[4096];
+            var request = Encoding.ASCII.GetString(buffer, 0, await agent.GetStream().ReadAsync(buffer));
+            string Header(string name) => request.Split("\r\n").FirstOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
+            return (Header("Authorization"), Header("Host"));
+        }
+
+        [Fact]
+        public async Task ServerStartsOnANewDatabaseFile()
+        {
+            using var scope = server.Container.BeginLifetimeScope();
+            Assert.True(File.Exists(Path.Combine(server.DataDir, "landedex.db")));
+            var database = scope.Resolve<IDatabaseFactory>().GetContext().Database;
+            Assert.NotEmpty(database.GetAppliedMigrations());
+            Assert.Empty(database.GetPendingMigrations());
+            var queues = scope.Resolve<IQueueingService>();
+            Assert.True(await queues.QueueExistsAsync("build-manager"));
+            Assert.True(await queues.QueueExistsAsync("schedule-jobs"));
+        }
+
+        [Fact]
+        public async Task DueScheduleRunsItsJobAndTheEventLogSaysSo()
+        {
+            int scheduleId;
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                var account = new Account { Name = "schedules-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
+                var schedule = new Schedule { Account = account, Name = "Count jobs", IsActive = true, CrontabExpression = "0 0 1 1 *", ScheduleJobType = "CountRunningBuildJobs", Created = DateTime.UtcNow };
+                scope.Resolve<IScheduleRepository>().Add(schedule);
+                scope.Resolve<IUnitOfWork>().Commit();
+                scheduleId = schedule.ScheduleId;
+                // Its next run after the last minute of last year is due now.
+                await scope.Resolve<IScheduleService>().UpdateSchedule(schedule, new DateTime(DateTime.UtcNow.Year, 1, 1).AddMinutes(-1));
+            }
+
+            var messages = await server.Until(s => s.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "Schedule_" + scheduleId).Select(e => e.Message).ToList(),
+                m => m.Count >= 2);
+
+            Assert.Collection(messages.OrderBy(m => m.Length),
+                m => Assert.Equal("[1] Schedule started", m),
+                m => Assert.StartsWith("[1] Schedule finished in ", m));
+            using var check = server.Container.BeginLifetimeScope();
+            var next = check.Resolve<IScheduleService>().GetSchedule(scheduleId);
+            Assert.NotNull(next.LastRun);
+            Assert.Equal(DateTime.UtcNow.Year + 1, next.NextRun.Value.Year);
+        }
+
+        [Fact]
+        public async Task ScheduledBuildIsCreatedAndItsJobStartsTheBuildAgentOfTheLocalProcessCloud()
+        {
+            var project = await server.NewProject(BuildCloudTests.BuildAgentDirectory(), Yaml);
+            var correlationId = Guid.NewGuid().ToString("N") + "|" + DateTime.UtcNow.ToString("O");
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                // As the project's last scheduled run queued it; its next run is next year.
+                var scheduled = scope.Resolve<IProjectRepository>().Get(p => p.ProjectId == project.ProjectId);
+                scheduled.ScheduleCrontabExpression = "0 0 1 1 *";
+                scheduled.ScheduleCorrelationId = correlationId;
+                scope.Resolve<IUnitOfWork>().Commit();
+                await scope.Resolve<IQueueingService>().SendMessageAsync("build-manager", false, null, new Dictionary<string, object>
+                {
+                    { "Operation", "StartScheduledBuild" }, { "ProjectId", project.ProjectId }, { "ScheduleCorrelationId", correlationId }
+                });
+            }
+
+            var cloudJob = await server.Until(s => s.Resolve<IBuildCloudJobRepository>().Get(j => j.Build.ProjectId == project.ProjectId), j => j != null);
+            var (token, host) = await AgentCall();
+            while (token != "token " + cloudJob.WorkerId)
+            {
+                (token, host) = await AgentCall();
+            }
+
+            Assert.Equal("localhost:" + ((IPEndPoint)server.Agents.LocalEndpoint).Port, host);
+            using var check = server.Container.BeginLifetimeScope();
+            var build = check.Resolve<IBuildService>().GetBuild(cloudJob.BuildId);
+            Assert.Equal(("1.0.1", "starting"), (build.Version, build.Jobs.Single().Job.Status));
+            var configuration = await check.Resolve<IBuildJobService>().GetBuildJobConfiguration(build.Jobs.Single());
+            Assert.Contains(configuration.EnvironmentVariables, v => v.Name == "LANDEDEX_SCHEDULED_BUILD" && v.Value.Value == "True");
+            Assert.NotEqual(correlationId, check.Resolve<IProjectRepository>().Get(p => p.ProjectId == project.ProjectId).ScheduleCorrelationId);
+
+            // Cancelling the build ends its agent.
+            await check.Resolve<IBuildService>().CancelBuild(build, "Test finished.", false);
+            await server.Until(s => s.Resolve<IEventLogRepository>().Get(e => e.PartitionKey == "BuildJob_" + cloudJob.JobId && e.Message == "Decommissioning worker: " + cloudJob.WorkerId), e => e != null);
+        }
+
+        [Fact]
+        public async Task JobWhoseAgentNeverReportsIsCancelledAtTheJobStartTimeout()
+        {
+            var project = await server.NewProject(BuildCloudTests.BuildAgentDirectory(), Yaml, jobStartTimeoutSeconds: 2);
+            Build build;
+            string jobId;
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                build = await scope.Resolve<IBuildService>().CreateBuild(scope.Resolve<IProjectService>().GetProject(project.ProjectId), null, null, false);
+                jobId = build.Jobs.Single().JobId;
+            }
+
+            var cancelled = await server.Until(s => s.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "BuildJob_" + jobId && e.Message == "Job has been cancelled").Select(e => e.Details).ToList(),
+                d => d.Count > 0);
+
+            Assert.Equal(new[] { "Execution cloud is not available." }, cancelled);
+            using var check = server.Container.BeginLifetimeScope();
+            Assert.Equal(("cancelled", "cancelled"), (check.Resolve<IBuildService>().GetBuild(build.BuildId).Status, check.Resolve<IBuildJobService>().GetJob(jobId).Job.Status));
+            Assert.Null(check.Resolve<IBuildCloudJobRepository>().Get(j => j.BuildId == build.BuildId));
+        }
+    }
+}
