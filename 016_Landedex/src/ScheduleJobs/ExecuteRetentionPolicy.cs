@@ -79,7 +79,7 @@ namespace Landedex.ScheduleJobs
 
                     try
                     {
-                        await buildService.DeleteBuildAsync(build);
+                        await buildService.DeleteBuildInternal(build);
                         deletedBuilds++;
                     }
                     catch (Exception ex)

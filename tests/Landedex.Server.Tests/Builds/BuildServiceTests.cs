@@ -1,93 +1,23 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Autofac;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
-using Landedex.Server.Tests.Services;
 using Landedex.Services;
 using Xunit;
 
 namespace Landedex.Server.Tests.Builds
 {
-    public class BuildServiceTests : IClassFixture<ServicesContainer>
+    public class BuildServiceTests : IClassFixture<ServerContainer>
     {
-        readonly ServicesContainer services;
+        readonly ServerContainer services;
 
-        public BuildServiceTests(ServicesContainer services)
+        public BuildServiceTests(ServerContainer services)
         {
             this.services = services;
-        }
-
-        class Settings : IApplicationSettings
-        {
-            public IApplicationSettings Host;
-            public Dictionary<string, string> Values = new Dictionary<string, string>();
-            public T GetSettings<T>() where T : new() => Host.GetSettings<T>();
-            public string GetSetting(string settingName) => Values.TryGetValue(settingName, out var value) ? value : Host.GetSetting(settingName);
-        }
-
-        public class NoEvents : DispatchProxy
-        {
-            protected override object Invoke(MethodInfo method, object[] args) => method.ReturnType == typeof(Task) ? Task.CompletedTask : null;
-        }
-
-        // The services builds use, as Services.Module registers them (it does not compile yet: it
-        // registers ProjectService), with the memory queue and the host's events going nowhere.
-        // The system account holds the system artifact storage, as setup makes it.
-        ILifetimeScope Scope()
-        {
-            var settings = new Settings { Host = services.Container.Resolve<IApplicationSettings>() };
-            settings.Values["Messaging.BuildManagerQueueName"] = "build-manager";
-            settings.Values["System.MaximumJobTimeoutMinutes"] = "60";
-            var scope = services.Container.BeginLifetimeScope(b =>
-            {
-                b.RegisterInstance(settings).As<IApplicationSettings>();
-                b.RegisterModule<MemoryQueueModule>();
-                b.RegisterInstance(DispatchProxy.Create<IAccountEvents, NoEvents>());
-                b.RegisterInstance(DispatchProxy.Create<IProjectEvents, NoEvents>());
-                b.RegisterInstance(DispatchProxy.Create<IBuildJobEvents, NoEvents>());
-                b.RegisterType<SecurityContext>().As<ISecurityContext>().InstancePerLifetimeScope();
-                b.RegisterType<AccountService>().As<IAccountService>();
-                b.RegisterType<ServerLicensingClientService>().As<IServerLicensingClientService>();
-                b.RegisterType<TimeZoneService>().As<ITimeZoneService>();
-                b.RegisterType<BuildService>().As<IBuildService>();
-                b.RegisterType<BuildJobService>().As<IBuildJobService>();
-                b.RegisterType<DeploymentDeletionService>().As<IDeploymentDeletionService>();
-                b.RegisterType<JobService>().As<IJobService>();
-                b.RegisterType<JobDetailsStorageServiceFactory>().As<IJobDetailsStorageServiceFactory>();
-                b.RegisterType<BuildWorkerImageService>().As<IBuildWorkerImageService>();
-                b.RegisterType<GitService>().Keyed<ISourceControlProvider>("git");
-                b.RegisterType<CancellationTokenService>().As<ICancellationTokenService>().SingleInstance();
-                b.RegisterType<EventLogService>().As<IEventLogService>().SingleInstance();
-                b.RegisterType<SqlServerJobDetailsStorageService>().Keyed<IJobDetailsStorageService>("sql");
-                b.RegisterType<SqlServerEventLogStorageService>().Keyed<IEventLogStorageService>("sql");
-                b.RegisterType<BuildCloudConfigurationService>().As<IBuildCloudConfigurationService>();
-                b.RegisterType<BuildCacheConfigurationService>().As<IBuildCacheConfigurationService>();
-            });
-            scope.Resolve<IQueueingService>().CreateQueueAsync("build-manager").Wait();
-
-            if (scope.Resolve<IAccountRepository>().Get(a => a.AccountId == 1) == null)
-            {
-                var system = new Account { Name = "system", IsAdmin = true, Created = DateTime.UtcNow };
-                scope.Resolve<IAccountRepository>().Add(system);
-                scope.Resolve<IUnitOfWork>().Commit();
-                scope.Resolve<IArtifactStorageConfigurationService>().AddStorage(system, new AddArtifactStorageConfigurationRequest
-                {
-                    Name = "builds-artifacts",
-                    StorageType = "FileSystem",
-                    Settings = new ArtifactStorageSettingsFileSystem { Path = Path.Combine(services.DataDir, "artifacts") }
-                });
-                var systemSettings = scope.Resolve<ISystemSettingsService>();
-                var buildEnvironment = systemSettings.GetBuildEnvironmentSettings();
-                buildEnvironment.ArtifactStorage = "builds-artifacts";
-                systemSettings.UpdateBuildEnvironmentSettings(buildEnvironment);
-            }
-            return scope;
         }
 
         // Two jobs, one per matrix row, each with the global variable.
@@ -123,7 +53,7 @@ namespace Landedex.Server.Tests.Builds
         [Fact]
         public async Task BuildIsCreatedWithAJobPerMatrixRowItsVersionAndVariables()
         {
-            using var scope = Scope();
+            using var scope = services.Container.BeginLifetimeScope();
             var project = NewProject(scope);
 
             var build = await CreateBuild(scope, project);
@@ -146,7 +76,7 @@ namespace Landedex.Server.Tests.Builds
         [Fact]
         public async Task QueuedJobGoesToTheCloudWithRoomAndTheOtherStaysQueued()
         {
-            using var scope = Scope();
+            using var scope = services.Container.BeginLifetimeScope();
             var project = NewProject(scope);
             var build = await CreateBuild(scope, project);
 
@@ -163,7 +93,7 @@ namespace Landedex.Server.Tests.Builds
         [Fact]
         public async Task JobThatNeverStartsIsCancelledWithItsBuild()
         {
-            using var scope = Scope();
+            using var scope = services.Container.BeginLifetimeScope();
             var project = NewProject(scope);
             var build = await CreateBuild(scope, project);
             var service = scope.Resolve<IBuildService>();

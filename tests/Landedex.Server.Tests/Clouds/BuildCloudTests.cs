@@ -1,67 +1,29 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Autofac;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
-using Landedex.Server.Tests.Services;
 using Landedex.Services;
 using Xunit;
 
 namespace Landedex.Server.Tests.Clouds
 {
     /// <summary>
-    /// Build clouds kept by BuildCloudConfigurationService on the SQLite database of the services'
+    /// Build clouds kept by BuildCloudConfigurationService on the SQLite database of the server's
     /// container; a LocalProcess cloud starts the build agent of 010 (build it first).
     /// </summary>
-    public class BuildCloudTests : IClassFixture<ServicesContainer>, IDisposable
+    public class BuildCloudTests : IClassFixture<ServerContainer>
     {
-        readonly ServicesContainer services;
-        readonly int httpPort;
-        readonly TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        readonly ServerContainer services;
 
-        public BuildCloudTests(ServicesContainer services)
+        public BuildCloudTests(ServerContainer services)
         {
             this.services = services;
-            server.Start();
-            httpPort = ((IPEndPoint)server.LocalEndpoint).Port;
-        }
-
-        public void Dispose()
-        {
-            server.Stop();
-        }
-
-        class Settings : IApplicationSettings
-        {
-            public Dictionary<string, string> Values = new Dictionary<string, string>();
-            public T GetSettings<T>() where T : new() => new T();
-            public string GetSetting(string settingName) => Values.TryGetValue(settingName, out var value) ? value : null;
-        }
-
-        // The cloud services as Services.Module registers them; the local process cloud gets the
-        // server's HTTP port and build manager queue, and no build job service, which its start
-        // path does not use.
-        ILifetimeScope Scope()
-        {
-            var settings = new Settings();
-            settings.Values["System.HttpPort"] = httpPort.ToString();
-            settings.Values["Messaging.BuildManagerQueueName"] = "build-manager";
-
-            return services.Container.BeginLifetimeScope(b =>
-            {
-                b.RegisterModule<MemoryQueueModule>();
-                b.RegisterType<BuildCloudConfigurationService>().As<IBuildCloudConfigurationService>();
-                b.RegisterType<LocalProcessBuildCloudService>().Keyed<IBuildCloudService>("LocalProcess")
-                    .WithParameter(TypedParameter.From<IApplicationSettings>(settings))
-                    .WithParameter(TypedParameter.From<IBuildJobService>(null));
-            });
         }
 
         static Account NewAccount(ILifetimeScope scope)
@@ -107,8 +69,7 @@ namespace Landedex.Server.Tests.Clouds
         [Fact]
         public async Task LocalProcessCloudStartsTheBuildAgentForTheJobAndDecommissionEndsIt()
         {
-            using var scope = Scope();
-            await scope.Resolve<IQueueingService>().CreateQueueAsync("build-manager");
+            using var scope = services.Container.BeginLifetimeScope();
             var clouds = scope.Resolve<IBuildCloudConfigurationService>();
             var account = NewAccount(scope);
             await AddProcessCloud(clouds, account, "Process", "Process", BuildAgentDirectory());
@@ -118,13 +79,13 @@ namespace Landedex.Server.Tests.Clouds
             await clouds.GetCloudService(config).ProvisionCloudWorker(cloudJob, default);
 
             // The agent calls the server it was given, as the job's worker.
-            var accept = server.AcceptTcpClientAsync();
+            var accept = services.Agents.AcceptTcpClientAsync();
             Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(60000)));
             using var agent = await accept;
             var buffer = new byte[4096];
             var request = Encoding.ASCII.GetString(buffer, 0, await agent.GetStream().ReadAsync(buffer));
             Assert.StartsWith("GET /signalr/negotiate?", request);
-            Assert.Contains($"Host: localhost:{httpPort}", request);
+            Assert.Contains($"Host: localhost:{((IPEndPoint)services.Agents.LocalEndpoint).Port}", request);
             Assert.Contains($"Authorization: token {cloudJob.WorkerId}", request);
 
             await clouds.GetCloudService(config).DecommissionCloudWorker(cloudJob.WorkerId, cloudJob.JobId, config);
@@ -136,7 +97,7 @@ namespace Landedex.Server.Tests.Clouds
         [Fact]
         public async Task CloudIsFoundByNameOrGroupWithTheNamedCloudFirst()
         {
-            using var scope = Scope();
+            using var scope = services.Container.BeginLifetimeScope();
             var clouds = scope.Resolve<IBuildCloudConfigurationService>();
             var account = NewAccount(scope);
             await AddProcessCloud(clouds, account, "linux-1", "Linux, Fast");

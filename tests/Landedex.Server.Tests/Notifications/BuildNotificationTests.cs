@@ -8,20 +8,23 @@ using Xunit;
 
 namespace Landedex.Server.Tests.Notifications
 {
-    public class BuildNotificationTests
+    public class BuildNotificationTests : IClassFixture<ServerContainer>
     {
+        readonly ServerContainer services;
+
+        public BuildNotificationTests(ServerContainer services)
+        {
+            this.services = services;
+        }
+
         [Fact]
         public async Task FailedBuildIsPostedToTheHipChatRoomOfTheServerUrl()
         {
             using var server = new LocalHttpListener();
             var received = server.Answer(204);
 
-            // As Services.Module registers them; the build service resolves the provider by its key.
-            var builder = new ContainerBuilder();
-            builder.RegisterType<TemplateService>().As<ITemplateService>();
-            builder.RegisterType<HipChatBuildNotificationService>().Keyed<IBuildNotificationService>("HipChat");
-            using var container = builder.Build();
-
+            // The build service resolves the provider by its key.
+            using var scope = services.Container.BeginLifetimeScope();
             var settings = new HipChatNotificationSettings
             {
                 ServerUrl = server.Url,
@@ -30,7 +33,7 @@ namespace Landedex.Server.Tests.Notifications
                 OnBuildFailure = true
             };
             var data = new BuildNotificationTemplateData { Status = "failed", Failed = true, ProjectName = "calc", BuildVersion = "1.0.7", BuildUrl = "http://ci/build/7" };
-            await container.ResolveKeyed<IBuildNotificationService>("HipChat").SendNotification(new Account(), settings, data);
+            await scope.ResolveKeyed<IBuildNotificationService>("HipChat").SendNotification(new Account(), settings, data);
 
             var request = await received;
             var message = JObject.Parse(request.Body);

@@ -11,11 +11,11 @@ using Xunit;
 
 namespace Landedex.Server.Tests.Services
 {
-    public class DeploymentServicesTests : IClassFixture<ServicesContainer>
+    public class DeploymentServicesTests : IClassFixture<ServerContainer>
     {
-        readonly ServicesContainer services;
+        readonly ServerContainer services;
 
-        public DeploymentServicesTests(ServicesContainer services)
+        public DeploymentServicesTests(ServerContainer services)
         {
             this.services = services;
         }

@@ -6,11 +6,11 @@ using Xunit;
 
 namespace Landedex.Server.Tests.Services
 {
-    public class SetupServiceTests : IClassFixture<ServicesContainer>
+    public class SetupServiceTests : IClassFixture<ServerContainer>
     {
-        readonly ServicesContainer services;
+        readonly ServerContainer services;
 
-        public SetupServiceTests(ServicesContainer services)
+        public SetupServiceTests(ServerContainer services)
         {
             this.services = services;
         }

@@ -15,70 +15,18 @@ using Landedex.Server;
 using Landedex.Server.Tests.Clouds;
 using Landedex.Services;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace Landedex.Server.Tests.Start
 {
     /// <summary>
-    /// The server as its start brings it up: its configuration (the shipped appsettings.json, with
-    /// a new data folder and the tests' port as the server URL the build agents get), its
-    /// container, the migrations and the build manager and scheduler, on a new SQLite file. The
-    /// system account holds the system artifact storage, as setup makes it.
+    /// The server as its start brings it up: its container with the build manager and scheduler
+    /// started.
     /// </summary>
-    public sealed class StartedServer : IDisposable
+    public sealed class StartedServer : ServerContainer
     {
-        public readonly string DataDir = Path.Combine(Path.GetTempPath(), "landedex-start-" + Guid.NewGuid().ToString("N"));
-        public readonly TcpListener Agents = new TcpListener(IPAddress.Loopback, 0);
-        public readonly IContainer Container;
-
-        public StartedServer()
+        public StartedServer() : base(true)
         {
-            Agents.Start();
-            var configuration = Program.Configuration().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["LandeDex:System:DataDir"] = DataDir,
-                ["LandeDex:System:HttpPort"] = ((IPEndPoint)Agents.LocalEndpoint).Port.ToString()
-            }).Build();
-            Container = Program.BuildContainer(configuration);
-            Program.MigrateDatabase(Container);
-            Program.Start(Container).Wait();
-
-            using var scope = Container.BeginLifetimeScope();
-            var system = new Account { Name = "system", IsAdmin = true, Created = DateTime.UtcNow };
-            scope.Resolve<IAccountRepository>().Add(system);
-            scope.Resolve<IUnitOfWork>().Commit();
-            scope.Resolve<IArtifactStorageConfigurationService>().AddStorage(system, new AddArtifactStorageConfigurationRequest
-            {
-                Name = "system-artifacts",
-                StorageType = "FileSystem",
-                Settings = new ArtifactStorageSettingsFileSystem { Path = Path.Combine(DataDir, "artifacts") }
-            });
-            var systemSettings = scope.Resolve<ISystemSettingsService>();
-            var buildEnvironment = systemSettings.GetBuildEnvironmentSettings();
-            buildEnvironment.ArtifactStorage = "system-artifacts";
-            systemSettings.UpdateBuildEnvironmentSettings(buildEnvironment);
-        }
-
-        /// <summary>
-        /// Reads in a new scope until the value is done, for what the build manager does after a
-        /// message.
-        /// </summary>
-        public async Task<T> Until<T>(Func<ILifetimeScope, T> read, Func<T, bool> done)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (true)
-            {
-                using (var scope = Container.BeginLifetimeScope())
-                {
-                    var value = read(scope);
-                    if (done(value) || stopwatch.Elapsed > TimeSpan.FromSeconds(60))
-                    {
-                        return value;
-                    }
-                }
-                await Task.Delay(200);
-            }
         }
 
         // An account whose builds run one at a time in its LocalProcess cloud "local", which starts
@@ -125,16 +73,6 @@ namespace Landedex.Server.Tests.Start
             scope.Resolve<IUnitOfWork>().Commit();
             return project;
         }
-
-        public void Dispose()
-        {
-            Container.Dispose();
-            Agents.Stop();
-            if (Directory.Exists(DataDir))
-            {
-                Directory.Delete(DataDir, true);
-            }
-        }
     }
 
     public class ServerStartTests : IClassFixture<StartedServer>
@@ -180,13 +118,14 @@ namespace Landedex.Server.Tests.Start
             using (var scope = server.Container.BeginLifetimeScope())
             {
                 var account = new Account { Name = "schedules-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
-                var schedule = new Schedule { Account = account, Name = "Count jobs", IsActive = true, CrontabExpression = "0 0 1 1 *", ScheduleJobType = "CountRunningBuildJobs", Created = DateTime.UtcNow };
+                // Its run on the first of January fell due while the server was stopped.
+                var due = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                var schedule = new Schedule { Account = account, Name = "Count jobs", IsActive = true, CrontabExpression = "0 0 1 1 *", ScheduleJobType = "CountRunningBuildJobs", Created = DateTime.UtcNow, NextRun = due, CorrelationId = "stored|" + due.ToString("O") };
                 scope.Resolve<IScheduleRepository>().Add(schedule);
                 scope.Resolve<IUnitOfWork>().Commit();
                 scheduleId = schedule.ScheduleId;
-                // Its next run after the last minute of last year is due now.
-                await scope.Resolve<IScheduleService>().UpdateSchedule(schedule, new DateTime(DateTime.UtcNow.Year, 1, 1).AddMinutes(-1));
             }
+            await Program.RequeuePendingRuns(server.Container);
 
             var messages = await server.Until(s => s.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "Schedule_" + scheduleId).Select(e => e.Message).ToList(),
                 m => m.Count >= 2);
@@ -207,16 +146,13 @@ namespace Landedex.Server.Tests.Start
             var correlationId = Guid.NewGuid().ToString("N") + "|" + DateTime.UtcNow.ToString("O");
             using (var scope = server.Container.BeginLifetimeScope())
             {
-                // As the project's last scheduled run queued it; its next run is next year.
+                // As the project's last scheduled run recorded it, due now; its run after that is next year.
                 var scheduled = scope.Resolve<IProjectRepository>().Get(p => p.ProjectId == project.ProjectId);
                 scheduled.ScheduleCrontabExpression = "0 0 1 1 *";
                 scheduled.ScheduleCorrelationId = correlationId;
                 scope.Resolve<IUnitOfWork>().Commit();
-                await scope.Resolve<IQueueingService>().SendMessageAsync("build-manager", false, null, new Dictionary<string, object>
-                {
-                    { "Operation", "StartScheduledBuild" }, { "ProjectId", project.ProjectId }, { "ScheduleCorrelationId", correlationId }
-                });
             }
+            await Program.RequeuePendingRuns(server.Container);
 
             var cloudJob = await server.Until(s => s.Resolve<IBuildCloudJobRepository>().Get(j => j.Build.ProjectId == project.ProjectId), j => j != null);
             var (token, host) = await AgentCall();
