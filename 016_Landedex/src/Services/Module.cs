@@ -141,12 +141,15 @@ namespace Landedex.Services
             // Build cloud keys are case-sensitive names such as "HyperV" and "Docker".
             builder.RegisterType<HyperVBuildCloudService>().Keyed<IBuildCloudService>("HyperV");
             builder.RegisterType<GceBuildCloudService>().Keyed<IBuildCloudService>("GCE");
+            builder.RegisterType<GoogleComputeEngineService>().As<IGoogleComputeEngineService>();
             builder.RegisterType<AzureBuildCloudService>().Keyed<IBuildCloudService>("Azure");
+            builder.RegisterType<AzureVirtualMachinesService>().As<IAzureVirtualMachinesService>();
             builder.RegisterType<DockerBuildCloudService>().Keyed<IBuildCloudService>("Docker");
             builder.RegisterType<ProcessBuildCloudService>().Keyed<IBuildCloudService>("Process");
             builder.RegisterType<LocalProcessBuildCloudService>().Keyed<IBuildCloudService>("LocalProcess");
             builder.RegisterType<LocalDockerBuildCloudService>().Keyed<IBuildCloudService>("LocalDocker");
             builder.RegisterType<AmazonEC2BuildCloudService>().Keyed<IBuildCloudService>("AmazonEC2");
+            builder.RegisterType<AmazonEC2VirtualMachinesService>().As<IAmazonEC2VirtualMachinesService>();
             builder.RegisterType<ParallelsBuildCloudService>().Keyed<IBuildCloudService>("Parallels");
         }
     }
