@@ -13,7 +13,6 @@ namespace Landedex.Services
     public class EncryptionService : IEncryptionService
     {
         private static readonly ConcurrentDictionary<string, byte[]> derivedKeys = new ConcurrentDictionary<string, byte[]>();
-        private const string ALPHANUMERIC = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
         private IApplicationSettings appSettings;
 
@@ -67,12 +66,7 @@ namespace Landedex.Services
 
         public string GenerateApiToken(int length = 20)
         {
-            var token = new char[length];
-            for (int i = 0; i < length; i++)
-            {
-                token[i] = ALPHANUMERIC[RandomNumberGenerator.GetInt32(ALPHANUMERIC.Length)];
-            }
-            return new string(token);
+            return StringExtensions.GenerateRandomString(length);
         }
 
         public string GenerateRandomKey()
