@@ -12,11 +12,12 @@ namespace Landedex.Server.Tests.Configuration
         [Fact]
         public void DottedSettingIsReadFromTheLandeDexSectionOfTheEnvironmentFile()
         {
-            var directory = Path.GetDirectoryName(typeof(ApplicationSettings).Assembly.Location);
+            // A rooted app name stands for the settings folder: Path.Combine keeps it as it is.
+            var directory = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(directory, "appsettings.configtest.json"),
                 "{ \"LandeDex\": { \"Messaging\": { \"BuildManagerQueueName\": \"build-manager\" } } }");
 
-            var configuration = new ConfigurationBuilder().ConfigureJsonSettings("ConfigTest", null, null).Build();
+            var configuration = new ConfigurationBuilder().ConfigureJsonSettings("ConfigTest", directory, directory).Build();
             var builder = new ContainerBuilder();
             builder.RegisterInstance<IConfiguration>(configuration);
             builder.RegisterModule<Landedex.Configuration.Module>();

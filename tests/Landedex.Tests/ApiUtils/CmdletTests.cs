@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Landedex.BuildAgent.Api.Utils;
-using Landedex.Tests.MSBuildLogger;
 using Xunit;
 
 namespace Landedex.Tests.ApiUtils

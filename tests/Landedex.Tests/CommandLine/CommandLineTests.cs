@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using Xunit;
 using Cmd = Landedex.BuildAgent.CommandLine.CommandLine;
 using Landedex.BuildAgent.CommandLine;
@@ -46,42 +40,15 @@ namespace Landedex.Tests.CommandLine
     /// Runs the command in process against a local HttpListener that stands for the build agent API
     /// (LANDEDEX_API_URL) and the server (LANDEDEX_URL), and checks the requests it receives.
     /// </summary>
+    [Collection("LANDEDEX_API_URL")]
     public class CommandLineRequestTests : IDisposable
     {
-        private record Received(string Method, string Path, string Body, WebHeaderCollection Headers);
-
-        private readonly HttpListener listener = new HttpListener();
-        private readonly ConcurrentQueue<Received> received = new ConcurrentQueue<Received>();
-        private readonly string url;
-        private string storageType = "FileSystem";
+        private readonly AgentApiListener api = new AgentApiListener();
 
         public CommandLineRequestTests()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            url = $"http://localhost:{((IPEndPoint)l.LocalEndpoint).Port}/";
-            l.Stop();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            Task.Run(Serve);
-            Environment.SetEnvironmentVariable("LANDEDEX_API_URL", url);
-            Environment.SetEnvironmentVariable("LANDEDEX_URL", url);
-        }
-
-        private async Task Serve()
-        {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                var body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                received.Enqueue(new Received(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, body, (WebHeaderCollection)ctx.Request.Headers));
-                var answer = ctx.Request.Url.AbsolutePath == "/api/artifacts" && ctx.Request.HttpMethod == "POST"
-                    ? $"{{\"uploadUrl\":\"{url}upload\",\"storageType\":\"{storageType}\"}}"
-                    : ctx.Request.Url.AbsolutePath == "/file.txt" ? "file content" : "";
-                var bytes = Encoding.UTF8.GetBytes(answer);
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
+            Environment.SetEnvironmentVariable("LANDEDEX_API_URL", api.Url);
+            Environment.SetEnvironmentVariable("LANDEDEX_URL", api.Url);
         }
 
         private static void Run(params string[] args)
@@ -91,7 +58,7 @@ namespace Landedex.Tests.CommandLine
 
         public void Dispose()
         {
-            listener.Close();
+            api.Dispose();
         }
 
         [Fact]
@@ -99,9 +66,7 @@ namespace Landedex.Tests.CommandLine
         {
             Run("AddMessage", "hello", "-Category", "Warning");
 
-            var r = Assert.Single(received);
-            Assert.Equal("POST /api/build/messages", r.Method + " " + r.Path);
-            Assert.Equal("{\"message\":\"hello\",\"category\":\"Warning\"}", r.Body);
+            Assert.Equal("POST /api/build/messages {\"message\":\"hello\",\"category\":\"Warning\"}", Assert.Single(api.Received));
         }
 
         [Fact]
@@ -109,9 +74,7 @@ namespace Landedex.Tests.CommandLine
         {
             Run("UpdateTest", "T1", "-Framework", "xUnit", "-FileName", "t.dll", "-Outcome", "notfound", "-Duration", "42");
 
-            var r = Assert.Single(received);
-            Assert.Equal("PUT /api/tests", r.Method + " " + r.Path);
-            Assert.Equal("{\"testName\":\"T1\",\"testFramework\":\"xUnit\",\"fileName\":\"t.dll\",\"outcome\":\"NotFound\",\"durationMilliseconds\":42}", r.Body);
+            Assert.Equal("PUT /api/tests {\"testName\":\"T1\",\"testFramework\":\"xUnit\",\"fileName\":\"t.dll\",\"outcome\":\"NotFound\",\"durationMilliseconds\":42}", Assert.Single(api.Received));
         }
 
         [Theory]
@@ -119,20 +82,20 @@ namespace Landedex.Tests.CommandLine
         [InlineData("Azure", "POST /api/artifacts|PUT /upload|PUT /api/artifacts")]
         public void PushArtifactRegistersThenUploads(string storage, string expected)
         {
-            storageType = storage;
+            api.StorageType = storage;
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             File.WriteAllText(path, "zip bytes");
 
             Run("PushArtifact", path, "-DeploymentName", "web");
 
-            var requests = received.ToList();
-            Assert.Equal(expected, string.Join("|", requests.Select(r => r.Method + " " + r.Path)));
-            Assert.Contains("\"name\":\"web\",\"type\":\"Auto\"", requests[0].Body);
-            Assert.Contains("zip bytes", requests[1].Body);
+            var requests = api.Received.ToList();
+            Assert.Equal(expected, string.Join("|", requests.Select(r => string.Join(" ", r.Split(' ').Take(2)))));
+            Assert.Contains("\"name\":\"web\",\"type\":\"Auto\"", requests[0]);
+            Assert.Contains("zip bytes", requests[1]);
             if (storage == "Azure")
             {
-                Assert.Equal("BlockBlob", requests[1].Headers["x-ms-blob-type"]);
-                Assert.Equal($"{{\"fileName\":\"{Path.GetFileName(path)}\",\"size\":9}}", requests[2].Body);
+                Assert.Equal("BlockBlob", api.Headers.ElementAt(1)["x-ms-blob-type"]);
+                Assert.Equal($"PUT /api/artifacts {{\"fileName\":\"{Path.GetFileName(path)}\",\"size\":9}}", requests[2]);
             }
         }
 
@@ -141,7 +104,7 @@ namespace Landedex.Tests.CommandLine
         {
             var fileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
 
-            Run("DownloadFile", url + "file.txt", "-FileName", fileName);
+            Run("DownloadFile", api.Url + "file.txt", "-FileName", fileName);
 
             Assert.Equal("file content", File.ReadAllText(fileName));
         }
@@ -151,10 +114,8 @@ namespace Landedex.Tests.CommandLine
         {
             Run("StartLandedexBuild", "-ApiKey", "k1", "-ProjectSlug", "web", "-EnvironmentVariables", "a=1");
 
-            var r = Assert.Single(received);
-            Assert.Equal("POST /api/builds", r.Method + " " + r.Path);
-            Assert.Equal("Bearer k1", r.Headers["Authorization"]);
-            Assert.Equal("{\"environmentVariables\":{\"a\":\"1\"},\"projectSlug\":\"web\"}", r.Body);
+            Assert.Equal("Bearer k1", Assert.Single(api.Headers)["Authorization"]);
+            Assert.Equal("POST /api/builds {\"environmentVariables\":{\"a\":\"1\"},\"projectSlug\":\"web\"}", Assert.Single(api.Received));
         }
     }
 }
