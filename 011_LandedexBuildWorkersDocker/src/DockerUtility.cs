@@ -138,11 +138,20 @@ namespace Landedex.BuildWorkers.Docker
             }
         }
 
-        static string Labels(string[] labels) => string.Concat((labels ?? new string[0]).Select(l => " --label " + Quote(l)));
+        static string Labels(string[] labels)
+        {
+            return string.Concat((labels ?? new string[0]).Select(l => " --label " + Quote(l)));
+        }
 
-        static string Filters(string[] labels) => string.Concat(labels.Select(l => " --filter " + Quote("label=" + l)));
+        static string Filters(string[] labels)
+        {
+            return string.Concat(labels.Select(l => " --filter " + Quote("label=" + l)));
+        }
 
-        static string Quote(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
+        static string Quote(string value)
+        {
+            return "\"" + value.Replace("\"", "\\\"") + "\"";
+        }
 
         static async Task<string> Inspect(string args, CancellationToken cancellationToken)
         {

@@ -19,7 +19,10 @@ namespace Landedex
                 throw new CryptographicException("Not an RSA key in XML form.");
             }
 
-            byte[] Read(string name) => root.Elements(name).Select(e => Convert.FromBase64String(e.Value.Trim())).FirstOrDefault();
+            byte[] Read(string name)
+            {
+                return root.Elements(name).Select(e => Convert.FromBase64String(e.Value.Trim())).FirstOrDefault();
+            }
 
             rsa.ImportParameters(new RSAParameters
             {

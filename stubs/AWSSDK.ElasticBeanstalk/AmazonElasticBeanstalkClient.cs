@@ -42,7 +42,10 @@ namespace Amazon.ElasticBeanstalk
         {
         }
 
-        protected override AbstractAWSSigner CreateSigner() => new AWS4Signer();
+        protected override AbstractAWSSigner CreateSigner()
+        {
+            return new AWS4Signer();
+        }
 
         public Task<DescribeEnvironmentsResponse> DescribeEnvironmentsAsync(DescribeEnvironmentsRequest request, CancellationToken cancellationToken = default) => Call<DescribeEnvironmentsResponse>(request, cancellationToken);
         public Task<DescribeApplicationVersionsResponse> DescribeApplicationVersionsAsync(DescribeApplicationVersionsRequest request, CancellationToken cancellationToken = default) => Call<DescribeApplicationVersionsResponse>(request, cancellationToken);
@@ -113,6 +116,9 @@ namespace Amazon.ElasticBeanstalk
         {
         }
 
-        public static implicit operator EnvironmentStatus(string value) => FindValue<EnvironmentStatus>(value);
+        public static implicit operator EnvironmentStatus(string value)
+        {
+            return FindValue<EnvironmentStatus>(value);
+        }
     }
 }

@@ -18,8 +18,11 @@ namespace Autofac.Configuration
 
         protected override void Load(ContainerBuilder builder)
         {
-            var section = ConfigurationManager.GetSection(SectionName) as XmlNode
-                ?? throw new ConfigurationErrorsException($"The configuration section '{SectionName}' could not be read.");
+            var section = ConfigurationManager.GetSection(SectionName) as XmlNode;
+            if (section == null)
+            {
+                throw new ConfigurationErrorsException($"The configuration section '{SectionName}' could not be read.");
+            }
 
             foreach (XmlElement module in section.SelectNodes("modules/module"))
             {

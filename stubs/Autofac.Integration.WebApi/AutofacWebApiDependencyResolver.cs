@@ -16,11 +16,20 @@ namespace Autofac.Integration.WebApi
             this.container = container;
         }
 
-        public object GetService(Type serviceType) => Scope.GetService(container, serviceType);
+        public object GetService(Type serviceType)
+        {
+            return Scope.GetService(container, serviceType);
+        }
 
-        public IEnumerable<object> GetServices(Type serviceType) => Scope.GetServices(container, serviceType);
+        public IEnumerable<object> GetServices(Type serviceType)
+        {
+            return Scope.GetServices(container, serviceType);
+        }
 
-        public IDependencyScope BeginScope() => new Scope(container.BeginLifetimeScope());
+        public IDependencyScope BeginScope()
+        {
+            return new Scope(container.BeginLifetimeScope());
+        }
 
         // The container belongs to the caller, so the resolver leaves it alone.
         public void Dispose()
@@ -36,13 +45,25 @@ namespace Autofac.Integration.WebApi
                 this.lifetimeScope = lifetimeScope;
             }
 
-            public object GetService(Type serviceType) => GetService(lifetimeScope, serviceType);
+            public object GetService(Type serviceType)
+            {
+                return GetService(lifetimeScope, serviceType);
+            }
 
-            public IEnumerable<object> GetServices(Type serviceType) => GetServices(lifetimeScope, serviceType);
+            public IEnumerable<object> GetServices(Type serviceType)
+            {
+                return GetServices(lifetimeScope, serviceType);
+            }
 
-            public void Dispose() => lifetimeScope.Dispose();
+            public void Dispose()
+            {
+                lifetimeScope.Dispose();
+            }
 
-            public static object GetService(ILifetimeScope scope, Type serviceType) => scope.ResolveOptional(serviceType);
+            public static object GetService(ILifetimeScope scope, Type serviceType)
+            {
+                return scope.ResolveOptional(serviceType);
+            }
 
             public static IEnumerable<object> GetServices(ILifetimeScope scope, Type serviceType)
             {

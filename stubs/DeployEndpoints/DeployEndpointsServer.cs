@@ -100,7 +100,12 @@ namespace DeployEndpoints
             using var zip = new ZipArchive(new MemoryStream(package));
             var nuspec = XDocument.Load(zip.Entries.First(e => e.FullName.EndsWith(".nuspec")).Open());
             var metadata = nuspec.Root.Elements().First(e => e.Name.LocalName == "metadata");
-            string Value(string name) => metadata.Elements().First(e => e.Name.LocalName == name).Value;
+
+            string Value(string name)
+            {
+                return metadata.Elements().First(e => e.Name.LocalName == name).Value;
+            }
+
             var relative = Path.Combine(feed, $"{Value("id")}.{Value("version")}.nupkg");
             if (File.Exists(Path.Combine(root, relative)))
                 return (409, $"{{\"error\":\"A package with ID '{Value("id")}' and version '{Value("version")}' already exists and cannot be modified.\"}}");
@@ -123,6 +128,9 @@ namespace DeployEndpoints
             return -1;
         }
 
-        public void Dispose() => listener.Close();
+        public void Dispose()
+        {
+            listener.Close();
+        }
     }
 }

@@ -58,7 +58,10 @@ public class Hubs
         Add("hostAgentHub", "UpdateCloudAvailability", 2, UpdateCloudAvailability);
     }
 
-    private void Add(string hub, string method, int count, Method call) => methods[hub + "." + method] = (count, call);
+    private void Add(string hub, string method, int count, Method call)
+    {
+        methods[hub + "." + method] = (count, call);
+    }
 
     /// <summary>Runs one hub invocation ({"H","M","A","I"}) and answers its result or error ({"I","R"} / {"I","E"}).</summary>
     public Task<string> Invoke(SignalRConnection conn, string data)
@@ -90,14 +93,25 @@ public class Hubs
         return Task.FromResult(reply.ToJsonString());
     }
 
-    private Job Job(JsonNode jobId) =>
-        s.Jobs.TryGetValue((string)jobId ?? "", out var job) ? job : throw new InvalidOperationException($"Job {jobId} not found.");
+    private Job Job(JsonNode jobId)
+    {
+        return s.Jobs.TryGetValue((string)jobId ?? "", out var job) ? job : throw new InvalidOperationException($"Job {jobId} not found.");
+    }
 
-    private (string DeploymentJobId, string Status) AgentJob(JsonNode jobId) =>
-        s.AgentJobs.TryGetValue((string)jobId ?? "", out var job) ? job : throw new InvalidOperationException($"Deployment job {jobId} not found.");
+    private (string DeploymentJobId, string Status) AgentJob(JsonNode jobId)
+    {
+        return s.AgentJobs.TryGetValue((string)jobId ?? "", out var job) ? job : throw new InvalidOperationException($"Deployment job {jobId} not found.");
+    }
 
-    private JsonObject AccessKey(JsonNode key) =>
-        s.Environment(null, (string)key) ?? throw new InvalidOperationException("Environment access key is invalid.");
+    private JsonObject AccessKey(JsonNode key)
+    {
+        var environment = s.Environment(null, (string)key);
+        if (environment == null)
+        {
+            throw new InvalidOperationException("Environment access key is invalid.");
+        }
+        return environment;
+    }
 
     /// <summary>First argument of every hostAgentHub call is the host token; the second, where there is one, a job id.</summary>
     private Job HostCall(SignalRConnection conn, JsonArray args)
@@ -113,7 +127,11 @@ public class Hubs
     {
         var workerId = (string)args[0];
         s.Rescan();
-        var job = s.WorkerJob(workerId, false) ?? throw new InvalidOperationException($"No build job for worker {workerId}.");
+        var job = s.WorkerJob(workerId, false);
+        if (job == null)
+        {
+            throw new InvalidOperationException($"No build job for worker {workerId}.");
+        }
         conn.Items["workerId"] = workerId;
         conn.Items["jobId"] = job.JobId;
         PingLater(conn, workerId);
@@ -133,8 +151,10 @@ public class Hubs
     }
 
     /// <summary>The server's liveness check of a build agent: a "ping" push that the agent answers with pingBack.</summary>
-    private void PingLater(SignalRConnection conn, string workerId) =>
+    private void PingLater(SignalRConnection conn, string workerId)
+    {
         Task.Delay(1000).ContinueWith(_ => s.SignalR.Push(conn, "buildJobHub", "ping", workerId));
+    }
 
     private JsonNode PushLogEventsBatch(SignalRConnection conn, JsonArray args)
     {
@@ -147,8 +167,10 @@ public class Hubs
         return null;
     }
 
-    private static string UploadUrl(SignalRConnection conn, string path) =>
-        conn.BaseUrl + "/uploads/" + string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
+    private static string UploadUrl(SignalRConnection conn, string path)
+    {
+        return conn.BaseUrl + "/uploads/" + string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
+    }
 
     private JsonNode AddArtifact(SignalRConnection conn, JsonArray args)
     {
@@ -180,7 +202,10 @@ public class Hubs
         return model;
     }
 
-    private static string CacheFolder(Job job) => $"cache/{job.Context["ProjectId"] ?? 0}/";
+    private static string CacheFolder(Job job)
+    {
+        return $"cache/{job.Context["ProjectId"] ?? 0}/";
+    }
 
     private JsonNode GetBuildCacheItems(SignalRConnection conn, JsonArray args)
     {

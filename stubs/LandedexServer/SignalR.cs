@@ -28,7 +28,10 @@ public class SignalRConnection
     public CancellationTokenSource TransportCts = new();
     private long messageId;
 
-    public string NextMessageId() => Interlocked.Increment(ref messageId).ToString();
+    public string NextMessageId()
+    {
+        return Interlocked.Increment(ref messageId).ToString();
+    }
 }
 
 public class SignalRServer(EventLog log)
@@ -37,8 +40,10 @@ public class SignalRServer(EventLog log)
     private readonly ConcurrentDictionary<string, SignalRConnection> connections = new();
     public Hubs Hubs;
 
-    public IEnumerable<SignalRConnection> Live(string hub) =>
-        connections.Values.Where(c => c.Live && c.Hubs.Contains(hub, StringComparer.OrdinalIgnoreCase));
+    public IEnumerable<SignalRConnection> Live(string hub)
+    {
+        return connections.Values.Where(c => c.Live && c.Hubs.Contains(hub, StringComparer.OrdinalIgnoreCase));
+    }
 
     /// <summary>Queues a hub call to the client; it goes out on the connection's transport.</summary>
     public void Push(SignalRConnection conn, string hub, string method, params object[] args)
@@ -141,8 +146,10 @@ public class SignalRServer(EventLog log)
         return conn.TransportCts;
     }
 
-    private static string InitMessage(SignalRConnection conn) =>
-        new JsonObject { ["C"] = conn.NextMessageId(), ["S"] = 1, ["M"] = new JsonArray() }.ToJsonString();
+    private static string InitMessage(SignalRConnection conn)
+    {
+        return new JsonObject { ["C"] = conn.NextMessageId(), ["S"] = 1, ["M"] = new JsonArray() }.ToJsonString();
+    }
 
     /// <summary>Writes queued messages as they come, and a keep-alive "{}" after 10 quiet seconds.</summary>
     private static async Task WriteLoop(SignalRConnection conn, Func<string, Task> write, CancellationToken ct)

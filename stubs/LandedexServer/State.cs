@@ -50,7 +50,10 @@ public class ServerState
         timer = new Timer(_ => Rescan(), null, 2000, 2000);
     }
 
-    public static JsonNode ReadJson(string path) => JsonNode.Parse(File.ReadAllText(path), CaseInsensitive);
+    public static JsonNode ReadJson(string path)
+    {
+        return JsonNode.Parse(File.ReadAllText(path), CaseInsensitive);
+    }
 
     public void Rescan()
     {
@@ -70,8 +73,11 @@ public class ServerState
                 {
                     var context = ReadJson(file).AsObject();
                     context["JobId"] ??= Path.GetFileNameWithoutExtension(file);
-                    var environment = Environment((string)context["EnvironmentName"], null)
-                        ?? throw new InvalidDataException($"{file}: no environment \"{context["EnvironmentName"]}\" in environments.json");
+                    var environment = Environment((string)context["EnvironmentName"], null);
+                    if (environment == null)
+                    {
+                        throw new InvalidDataException($"{file}: no environment \"{context["EnvironmentName"]}\" in environments.json");
+                    }
                     PendingDeployments.Add((context, (string)environment["AccessKey"]));
                     seenFiles.Add(file);
                 }
@@ -138,8 +144,10 @@ public class ServerState
             SignalR.Push(conn, "hostAgentHub", method, cloud);
     }
 
-    public IEnumerable<SignalRConnection> HostAgents(string token) =>
-        SignalR.Live("hostAgentHub").Where(c => c.Items.TryGetValue("hostToken", out var t) && t == token);
+    public IEnumerable<SignalRConnection> HostAgents(string token)
+    {
+        return SignalR.Live("hostAgentHub").Where(c => c.Items.TryGetValue("hostToken", out var t) && t == token);
+    }
 
     /// <summary>An environment of environments.json by name, or by access key when name is null.</summary>
     public JsonObject Environment(string name, string accessKey)

@@ -30,8 +30,11 @@ namespace Microsoft.Owin.Hosting
 
             public IAppBuilder Use(object middleware, params object[] args)
             {
-                Handler = middleware as HttpMessageHandler
-                    ?? throw new NotSupportedException("Only an HttpMessageHandler can be used as middleware.");
+                Handler = middleware as HttpMessageHandler;
+                if (Handler == null)
+                {
+                    throw new NotSupportedException("Only an HttpMessageHandler can be used as middleware.");
+                }
                 return this;
             }
         }

@@ -164,9 +164,15 @@ namespace Microsoft.Web.Administration
 
         public ObjectState State { get; set; }
 
-        public ObjectState Start() => SetState(ObjectState.Started);
+        public ObjectState Start()
+        {
+            return SetState(ObjectState.Started);
+        }
 
-        public ObjectState Stop() => SetState(ObjectState.Stopped);
+        public ObjectState Stop()
+        {
+            return SetState(ObjectState.Stopped);
+        }
 
         private ObjectState SetState(ObjectState state)
         {

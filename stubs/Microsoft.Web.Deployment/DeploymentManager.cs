@@ -142,7 +142,11 @@ namespace Microsoft.Web.Deployment
                     var parts = path.Split(new[] { '/' }, 2);
                     using (var serverManager = new ServerManager())
                     {
-                        var site = serverManager.Sites[parts[0]] ?? throw new Exception($"Site '{parts[0]}' does not exist.");
+                        var site = serverManager.Sites[parts[0]];
+                        if (site == null)
+                        {
+                            throw new Exception($"Site '{parts[0]}' does not exist.");
+                        }
                         var application = site.Applications["/" + (parts.Length > 1 ? parts[1] : "")];
                         var physicalPath = application != null
                             ? application.VirtualDirectories[0].PhysicalPath
@@ -225,7 +229,10 @@ namespace Microsoft.Web.Deployment
         internal string AbsolutePath { get; }
 
         // skip paths are regular expressions over Windows paths, as the service sees them
-        internal bool Matches(string path) => Regex.IsMatch(path.Replace('/', '\\'), AbsolutePath, RegexOptions.IgnoreCase);
+        internal bool Matches(string path)
+        {
+            return Regex.IsMatch(path.Replace('/', '\\'), AbsolutePath, RegexOptions.IgnoreCase);
+        }
     }
 
     public class DeploymentRule
@@ -271,12 +278,24 @@ namespace Microsoft.Web.Deployment
 
         public DeploymentSyncParameter this[string name] => parameters.First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
 
-        public bool Contains(string name) => parameters.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        public bool Contains(string name)
+        {
+            return parameters.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
 
-        internal void Add(DeploymentSyncParameter parameter) => parameters.Add(parameter);
+        internal void Add(DeploymentSyncParameter parameter)
+        {
+            parameters.Add(parameter);
+        }
 
-        public IEnumerator<DeploymentSyncParameter> GetEnumerator() => parameters.GetEnumerator();
+        public IEnumerator<DeploymentSyncParameter> GetEnumerator()
+        {
+            return parameters.GetEnumerator();
+        }
 
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }

@@ -77,16 +77,28 @@ namespace System.Net.FtpClient
             ftp.Connect();
         }
 
-        public bool DirectoryExists(string path) => ftp.DirectoryExists(path);
+        public bool DirectoryExists(string path)
+        {
+            return ftp.DirectoryExists(path);
+        }
 
-        public void CreateDirectory(string path) => ftp.CreateDirectory(path);
+        public void CreateDirectory(string path)
+        {
+            ftp.CreateDirectory(path);
+        }
 
         /// <summary>
         /// Stream to the remote file; closing it finishes the transfer and reads the server's reply.
         /// </summary>
-        public Stream OpenWrite(string path) => new UploadStream(ftp, ftp.OpenWrite(path));
+        public Stream OpenWrite(string path)
+        {
+            return new UploadStream(ftp, ftp.OpenWrite(path));
+        }
 
-        public void Disconnect() => ftp.Disconnect();
+        public void Disconnect()
+        {
+            ftp.Disconnect();
+        }
 
         /// <summary>
         /// An upload's data stream: once closed, an error reply to the transfer throws.
@@ -107,11 +119,31 @@ namespace System.Net.FtpClient
             public override bool CanWrite => true;
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override void Flush() => data.Flush();
-            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => data.Write(buffer, offset, count);
+
+            public override void Flush()
+            {
+                data.Flush();
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override void SetLength(long value)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                data.Write(buffer, offset, count);
+            }
 
             protected override void Dispose(bool disposing)
             {

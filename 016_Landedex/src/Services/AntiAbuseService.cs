@@ -127,8 +127,14 @@ namespace Landedex.Services
             return at < 0 || at == email.Length - 1 ? null : email.Substring(at + 1).Trim().ToLowerInvariant();
         }
 
-        private static string AccountCountersKey(int accountId) => $"anti_abuse_account_{accountId}";
+        private static string AccountCountersKey(int accountId)
+        {
+            return $"anti_abuse_account_{accountId}";
+        }
 
-        private static string UserCountersKey(int userId) => $"anti_abuse_user_{userId}";
+        private static string UserCountersKey(int userId)
+        {
+            return $"anti_abuse_user_{userId}";
+        }
     }
 }

@@ -81,8 +81,12 @@ public class BuildCloudConfigurationService : IBuildCloudConfigurationService
 
     public BuildCloudConfigurationModel GetCloud(Account account, int buildCloudId)
     {
-        return GetClouds(c => c.AccountId == account.AccountId && c.BuildCloudId == buildCloudId && !c.IsDeleted).FirstOrDefault()
-            ?? throw new ResourceNotFoundException("Build cloud not found or access denied.");
+        var cloud = GetClouds(c => c.AccountId == account.AccountId && c.BuildCloudId == buildCloudId && !c.IsDeleted).FirstOrDefault();
+        if (cloud == null)
+        {
+            throw new ResourceNotFoundException("Build cloud not found or access denied.");
+        }
+        return cloud;
     }
 
     /// <summary>
@@ -695,9 +699,13 @@ public class BuildCloudConfigurationService : IBuildCloudConfigurationService
 
     BuildCloud GetCloudEntity(Account account, int buildCloudId)
     {
-        return buildCloudRepository.GetMany(c => c.AccountId == account.AccountId && c.BuildCloudId == buildCloudId && !c.IsDeleted)
-                                   .Include(c => c.Groups).Include(c => c.Settings).FirstOrDefault()
-            ?? throw new ResourceNotFoundException("Build cloud not found or access denied.");
+        var cloud = buildCloudRepository.GetMany(c => c.AccountId == account.AccountId && c.BuildCloudId == buildCloudId && !c.IsDeleted)
+                                        .Include(c => c.Groups).Include(c => c.Settings).FirstOrDefault();
+        if (cloud == null)
+        {
+            throw new ResourceNotFoundException("Build cloud not found or access denied.");
+        }
+        return cloud;
     }
 
     Task ForgetCloud(BuildCloud entity)

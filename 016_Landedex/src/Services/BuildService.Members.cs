@@ -283,13 +283,25 @@ namespace Landedex.Services
         }
 
         // Deleted builds are found by id, so their queued notifications can still be sent.
-        public Build GetBuild(int buildId) => buildRepository.Get(b => b.BuildId == buildId);
+        public Build GetBuild(int buildId)
+        {
+            return buildRepository.Get(b => b.BuildId == buildId);
+        }
 
-        public Build GetBuild(Project project, string buildVersion) => buildRepository.Get(b => b.ProjectId == project.ProjectId && b.Version == buildVersion && !b.IsDeleted);
+        public Build GetBuild(Project project, string buildVersion)
+        {
+            return buildRepository.Get(b => b.ProjectId == project.ProjectId && b.Version == buildVersion && !b.IsDeleted);
+        }
 
-        public Build GetBuild(Project project, int buildId) => buildRepository.Get(b => b.ProjectId == project.ProjectId && b.BuildId == buildId && !b.IsDeleted);
+        public Build GetBuild(Project project, int buildId)
+        {
+            return buildRepository.Get(b => b.ProjectId == project.ProjectId && b.BuildId == buildId && !b.IsDeleted);
+        }
 
-        public Task<IList<BuildJobModel>> GetBuildJobs(int buildId) => GetBuildJobs(GetBuild(buildId));
+        public Task<IList<BuildJobModel>> GetBuildJobs(int buildId)
+        {
+            return GetBuildJobs(GetBuild(buildId));
+        }
 
         public async Task<IList<BuildJobModel>> GetBuildJobs(Build build)
         {
@@ -313,7 +325,10 @@ namespace Landedex.Services
 
         // Last build cache ================================
 
-        private static string LastBuildKeysCacheKey(int projectId) => $"project_last_build_keys_{projectId}";
+        private static string LastBuildKeysCacheKey(int projectId)
+        {
+            return $"project_last_build_keys_{projectId}";
+        }
 
         public Task AddForLastBuildInvalidation(int projectId, string cacheKey)
         {
@@ -445,7 +460,11 @@ namespace Landedex.Services
             var message = commit.Message ?? "";
             var author = commit.AuthorName ?? "";
             var files = commit.CommitFiles ?? new List<string>();
-            bool FileMatches(string file, IList<StringValue> patterns) => patterns.Any(p => new FileGlob(p.Value).IsMatch(file));
+
+            bool FileMatches(string file, IList<StringValue> patterns)
+            {
+                return patterns.Any(p => new FileGlob(p.Value).IsMatch(file));
+            }
 
             string reason = null;
             if (matchFound && config.BranchesMode == "include" && !config.IncludeBranches.Any(b => branch != null && branch.IsMatchRegexOrString(b.Value)))
@@ -546,15 +565,30 @@ namespace Landedex.Services
 
         // A job's build cloud and image come from its matrix row ("build_cloud", "image"); the
         // other overrides from its variables.
-        private static string GetCloudOverride(Account account, BuildConfigurationModel configuration) => configuration.BuildCloud.FirstOrDefault()?.Value;
+        private static string GetCloudOverride(Account account, BuildConfigurationModel configuration)
+        {
+            return configuration.BuildCloud.FirstOrDefault()?.Value;
+        }
 
-        private static string GetImageOverride(Account account, BuildConfigurationModel configuration) => configuration.OperatingSystem.FirstOrDefault()?.Value;
+        private static string GetImageOverride(Account account, BuildConfigurationModel configuration)
+        {
+            return configuration.OperatingSystem.FirstOrDefault()?.Value;
+        }
 
-        private static string GetBackupCloudOverride(Account account, BuildConfigurationModel configuration) => GetBuildJobVariable(LANDEDEX_BACKUP_CLOUD_VARIABLE, configuration);
+        private static string GetBackupCloudOverride(Account account, BuildConfigurationModel configuration)
+        {
+            return GetBuildJobVariable(LANDEDEX_BACKUP_CLOUD_VARIABLE, configuration);
+        }
 
-        private static string GetCacheOverride(Account account, BuildConfigurationModel configuration) => GetBuildJobVariable(LANDEDEX_BUILD_CACHE_VARIABLE, configuration);
+        private static string GetCacheOverride(Account account, BuildConfigurationModel configuration)
+        {
+            return GetBuildJobVariable(LANDEDEX_BUILD_CACHE_VARIABLE, configuration);
+        }
 
-        private static string GetArtifactStorageOverride(Account account, BuildConfigurationModel configuration) => GetBuildJobVariable(LANDEDEX_ARTIFACT_STORAGE_VARIABLE, configuration);
+        private static string GetArtifactStorageOverride(Account account, BuildConfigurationModel configuration)
+        {
+            return GetBuildJobVariable(LANDEDEX_ARTIFACT_STORAGE_VARIABLE, configuration);
+        }
 
         // Jobs ============================================
 

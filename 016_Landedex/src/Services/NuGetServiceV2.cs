@@ -517,7 +517,10 @@ namespace Landedex.Services
             }
         }
 
-        private static string FeedCacheKey(string feedId) => $"nuget_feed_{feedId}";
+        private static string FeedCacheKey(string feedId)
+        {
+            return $"nuget_feed_{feedId}";
+        }
 
         private void Save()
         {

@@ -292,11 +292,20 @@ namespace Landedex.Services
                 directory = JObject.Parse(await http.GetStringAsync(directoryUrl));
             }
 
-            public Task<JObject> Post(string urlOrResource, JObject payload) => Send(urlOrResource, payload.ToString(Formatting.None));
+            public Task<JObject> Post(string urlOrResource, JObject payload)
+            {
+                return Send(urlOrResource, payload.ToString(Formatting.None));
+            }
 
-            public Task<JObject> PostAsGet(string url) => Send(url, null);
+            public Task<JObject> PostAsGet(string url)
+            {
+                return Send(url, null);
+            }
 
-            public async Task<string> PostAsGetText(string url) => await (await SendRaw(url, null)).Content.ReadAsStringAsync();
+            public async Task<string> PostAsGetText(string url)
+            {
+                return await (await SendRaw(url, null)).Content.ReadAsStringAsync();
+            }
 
             public async Task<JObject> WaitForStatus(string url, string status)
             {
@@ -349,7 +358,10 @@ namespace Landedex.Services
                 return response;
             }
 
-            public static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            public static string Base64Url(byte[] data)
+            {
+                return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            }
         }
     }
 }

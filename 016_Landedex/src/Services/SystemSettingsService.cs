@@ -57,34 +57,110 @@ namespace Landedex.Services
             return model;
         }
 
-        public GeneralSystemSettings GetGeneralSettings() => Get<GeneralSystemSettings>();
-        public void UpdateGeneralSettings(GeneralSystemSettings settings) => Update(settings);
+        public GeneralSystemSettings GetGeneralSettings()
+        {
+            return Get<GeneralSystemSettings>();
+        }
 
-        public GitHubSystemSettings GetGitHubSettings() => Get<GitHubSystemSettings>();
-        public GitHubSystemSettings RequireGitHubSettings() => Require(GetGitHubSettings(), s => s.ClientId, "GitHub");
-        public GitHubSystemSettings RequireGitHubLoginSettings() => Require(GetGitHubSettings(), s => s.LoginClientId, "GitHub login");
-        public void UpdateGitHubSettings(GitHubSystemSettings settings) => Update(settings);
+        public void UpdateGeneralSettings(GeneralSystemSettings settings)
+        {
+            Update(settings);
+        }
 
-        public GitHubEnterpriseSystemSettings GetGitHubEnterpriseSettings() => Get<GitHubEnterpriseSystemSettings>();
-        public void UpdateGitHubEnterpriseSettings(GitHubEnterpriseSystemSettings settings) => Update(settings);
+        public GitHubSystemSettings GetGitHubSettings()
+        {
+            return Get<GitHubSystemSettings>();
+        }
 
-        public BitBucketSystemSettings GetBitBucketSettings() => Get<BitBucketSystemSettings>();
-        public BitBucketSystemSettings RequireBitBucketSettings() => Require(GetBitBucketSettings(), s => s.ConsumerKey ?? s.BuildClientId, "Bitbucket");
-        public void UpdateBitBucketSettings(BitBucketSystemSettings settings) => Update(settings);
+        public GitHubSystemSettings RequireGitHubSettings()
+        {
+            return Require(GetGitHubSettings(), s => s.ClientId, "GitHub");
+        }
 
-        public StashSystemSettings GetStashSettings() => Get<StashSystemSettings>();
-        public void UpdateStashSettings(StashSystemSettings settings) => Update(settings);
+        public GitHubSystemSettings RequireGitHubLoginSettings()
+        {
+            return Require(GetGitHubSettings(), s => s.LoginClientId, "GitHub login");
+        }
 
-        public VsoSystemSettings GetVsoSettings() => Get<VsoSystemSettings>();
-        public VsoSystemSettings RequireVsoSettings() => Require(GetVsoSettings(), s => s.AppId, "Azure DevOps");
-        public void UpdateVsoSettings(VsoSystemSettings settings) => Update(settings);
+        public void UpdateGitHubSettings(GitHubSystemSettings settings)
+        {
+            Update(settings);
+        }
 
-        public GitLabSystemSettings GetGitLabSettings() => Get<GitLabSystemSettings>();
-        public GitLabSystemSettings RequireGitLabSettings() => Require(GetGitLabSettings(), s => s.AppId, "GitLab");
-        public void UpdateGitLabSettings(GitLabSystemSettings settings) => Update(settings);
+        public GitHubEnterpriseSystemSettings GetGitHubEnterpriseSettings()
+        {
+            return Get<GitHubEnterpriseSystemSettings>();
+        }
 
-        public KilnSystemSettings GetKilnSettings() => Get<KilnSystemSettings>();
-        public void UpdateKilnSettings(KilnSystemSettings settings) => Update(settings);
+        public void UpdateGitHubEnterpriseSettings(GitHubEnterpriseSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public BitBucketSystemSettings GetBitBucketSettings()
+        {
+            return Get<BitBucketSystemSettings>();
+        }
+
+        public BitBucketSystemSettings RequireBitBucketSettings()
+        {
+            return Require(GetBitBucketSettings(), s => s.ConsumerKey ?? s.BuildClientId, "Bitbucket");
+        }
+
+        public void UpdateBitBucketSettings(BitBucketSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public StashSystemSettings GetStashSettings()
+        {
+            return Get<StashSystemSettings>();
+        }
+
+        public void UpdateStashSettings(StashSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public VsoSystemSettings GetVsoSettings()
+        {
+            return Get<VsoSystemSettings>();
+        }
+
+        public VsoSystemSettings RequireVsoSettings()
+        {
+            return Require(GetVsoSettings(), s => s.AppId, "Azure DevOps");
+        }
+
+        public void UpdateVsoSettings(VsoSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public GitLabSystemSettings GetGitLabSettings()
+        {
+            return Get<GitLabSystemSettings>();
+        }
+
+        public GitLabSystemSettings RequireGitLabSettings()
+        {
+            return Require(GetGitLabSettings(), s => s.AppId, "GitLab");
+        }
+
+        public void UpdateGitLabSettings(GitLabSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public KilnSystemSettings GetKilnSettings()
+        {
+            return Get<KilnSystemSettings>();
+        }
+
+        public void UpdateKilnSettings(KilnSystemSettings settings)
+        {
+            Update(settings);
+        }
 
         public EmailSystemSettingsModel GetEmailSettingsModel()
         {
@@ -98,11 +174,30 @@ namespace Landedex.Services
             };
         }
 
-        public EmailSystemSettings GetEmailSettings() => Get<EmailSystemSettings>();
-        public GmailEmailSystemSettings GetGmailEmailSettings() => Get<GmailEmailSystemSettings>();
-        public MailgunEmailSystemSettings GetMailgunEmailSettings() => Get<MailgunEmailSystemSettings>();
-        public SmtpEmailSystemSettings GetSmtpEmailSettings() => Get<SmtpEmailSystemSettings>();
-        public SendGridEmailSystemSettings GetSendGridEmailSettings() => Get<SendGridEmailSystemSettings>();
+        public EmailSystemSettings GetEmailSettings()
+        {
+            return Get<EmailSystemSettings>();
+        }
+
+        public GmailEmailSystemSettings GetGmailEmailSettings()
+        {
+            return Get<GmailEmailSystemSettings>();
+        }
+
+        public MailgunEmailSystemSettings GetMailgunEmailSettings()
+        {
+            return Get<MailgunEmailSystemSettings>();
+        }
+
+        public SmtpEmailSystemSettings GetSmtpEmailSettings()
+        {
+            return Get<SmtpEmailSystemSettings>();
+        }
+
+        public SendGridEmailSystemSettings GetSendGridEmailSettings()
+        {
+            return Get<SendGridEmailSystemSettings>();
+        }
 
         public void UpdateEmailSettings(EmailSystemSettingsModel model)
         {
@@ -114,26 +209,75 @@ namespace Landedex.Services
             if (model.SendGridSettings != null) Update(model.SendGridSettings);
         }
 
-        public BuildEnvironmentSystemSettings GetBuildEnvironmentSettings() => Get<BuildEnvironmentSystemSettings>();
-        public void UpdateBuildEnvironmentSettings(BuildEnvironmentSystemSettings settings) => Update(settings);
+        public BuildEnvironmentSystemSettings GetBuildEnvironmentSettings()
+        {
+            return Get<BuildEnvironmentSystemSettings>();
+        }
 
-        public RegistrationSystemSettings GetRegistrationSettings() => Get<RegistrationSystemSettings>();
-        public void UpdateRegistrationSettings(RegistrationSystemSettings settings) => Update(settings);
+        public void UpdateBuildEnvironmentSettings(BuildEnvironmentSystemSettings settings)
+        {
+            Update(settings);
+        }
 
-        public BuildQuotasSystemSettings GetBuildQuotasSettings() => Get<BuildQuotasSystemSettings>();
-        public void UpdateBuildQuotasSettings(BuildQuotasSystemSettings settings) => Update(settings);
+        public RegistrationSystemSettings GetRegistrationSettings()
+        {
+            return Get<RegistrationSystemSettings>();
+        }
 
-        public AccountQuotasSystemSettings GetAccountQuotasSettings() => Get<AccountQuotasSystemSettings>();
-        public void UpdateAccountQuotasSettings(AccountQuotasSystemSettings settings) => Update(settings);
+        public void UpdateRegistrationSettings(RegistrationSystemSettings settings)
+        {
+            Update(settings);
+        }
 
-        public NewsletterSystemSettings GetNewsletterSettings() => Get<NewsletterSystemSettings>();
-        public void UpdateNewsletterSettings(NewsletterSystemSettings settings) => Update(settings);
+        public BuildQuotasSystemSettings GetBuildQuotasSettings()
+        {
+            return Get<BuildQuotasSystemSettings>();
+        }
 
-        public NuGetSystemSettings GetNuGetSettings() => Get<NuGetSystemSettings>();
-        public void UpdateNuGetSettings(NuGetSystemSettings settings) => Update(settings);
+        public void UpdateBuildQuotasSettings(BuildQuotasSystemSettings settings)
+        {
+            Update(settings);
+        }
 
-        public ServerLicensingClientSystemSettings GetServerLicensingClientSettings() => Get<ServerLicensingClientSystemSettings>();
-        public void UpdateServerLicensingClientSettings(ServerLicensingClientSystemSettings settings) => Update(settings);
+        public AccountQuotasSystemSettings GetAccountQuotasSettings()
+        {
+            return Get<AccountQuotasSystemSettings>();
+        }
+
+        public void UpdateAccountQuotasSettings(AccountQuotasSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public NewsletterSystemSettings GetNewsletterSettings()
+        {
+            return Get<NewsletterSystemSettings>();
+        }
+
+        public void UpdateNewsletterSettings(NewsletterSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public NuGetSystemSettings GetNuGetSettings()
+        {
+            return Get<NuGetSystemSettings>();
+        }
+
+        public void UpdateNuGetSettings(NuGetSystemSettings settings)
+        {
+            Update(settings);
+        }
+
+        public ServerLicensingClientSystemSettings GetServerLicensingClientSettings()
+        {
+            return Get<ServerLicensingClientSystemSettings>();
+        }
+
+        public void UpdateServerLicensingClientSettings(ServerLicensingClientSystemSettings settings)
+        {
+            Update(settings);
+        }
 
         private T Require<T>(T settings, Func<T, string> requiredValue, string providerName)
         {

@@ -17,7 +17,10 @@ namespace Landedex.Repositories
             context = new Lazy<LandedexDatabaseContext>(() => createContext(new DbContextOptionsBuilder<LandedexDatabaseContext>().UseLazyLoadingProxies()));
         }
 
-        public LandedexDatabaseContext GetContext() => context.Value;
+        public LandedexDatabaseContext GetContext()
+        {
+            return context.Value;
+        }
 
         public void Dispose()
         {

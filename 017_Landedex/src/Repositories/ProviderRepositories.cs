@@ -25,7 +25,10 @@ namespace Landedex.Repositories
         /// Artifacts created before the date; a provider whose SQL cannot compare these dates
         /// overrides it.
         /// </summary>
-        protected virtual IQueryable<Artifact> CreatedBefore(DateTimeOffset date) => DataContext.Artifacts.Where(a => a.Created < date);
+        protected virtual IQueryable<Artifact> CreatedBefore(DateTimeOffset date)
+        {
+            return DataContext.Artifacts.Where(a => a.Created < date);
+        }
 
         /// <summary>
         /// Marks artifacts older than maxAgeMonths as deleted, in id order, and returns how many.
@@ -79,21 +82,30 @@ namespace Landedex.Repositories
     {
         protected JobMessageRepositoryBase(IDatabaseFactory databaseFactory) : base(databaseFactory) { }
 
-        public void DeleteJobMessages(string jobId) => DataContext.JobMessages.Where(m => m.JobId == jobId).ExecuteDelete();
+        public void DeleteJobMessages(string jobId)
+        {
+            DataContext.JobMessages.Where(m => m.JobId == jobId).ExecuteDelete();
+        }
     }
 
     public abstract class BuildJobTestRepositoryBase : RepositoryBase<BuildJobTest>
     {
         protected BuildJobTestRepositoryBase(IDatabaseFactory databaseFactory) : base(databaseFactory) { }
 
-        public void DeleteJobTests(string jobId) => DataContext.BuildJobTests.Where(t => t.BuildJobId == jobId).ExecuteDelete();
+        public void DeleteJobTests(string jobId)
+        {
+            DataContext.BuildJobTests.Where(t => t.BuildJobId == jobId).ExecuteDelete();
+        }
     }
 
     public abstract class BuildJobCompilationMessageRepositoryBase : RepositoryBase<BuildJobCompilationMessage>
     {
         protected BuildJobCompilationMessageRepositoryBase(IDatabaseFactory databaseFactory) : base(databaseFactory) { }
 
-        public void DeleteJobCompilationMessages(string jobId) => DataContext.BuildJobCompilationMessages.Where(m => m.BuildJobId == jobId).ExecuteDelete();
+        public void DeleteJobCompilationMessages(string jobId)
+        {
+            DataContext.BuildJobCompilationMessages.Where(m => m.BuildJobId == jobId).ExecuteDelete();
+        }
     }
 
     public abstract class DeploymentRepositoryBase : RepositoryBase<Deployment>

@@ -23,9 +23,15 @@ namespace Landedex.Repositories
 
         private DbSet<T> Set => DataContext.Set<T>();
 
-        public virtual void Attach(T entity) => Set.Attach(entity);
+        public virtual void Attach(T entity)
+        {
+            Set.Attach(entity);
+        }
 
-        public virtual void Add(T entity) => Set.Add(entity);
+        public virtual void Add(T entity)
+        {
+            Set.Add(entity);
+        }
 
         public virtual void Update(T entity)
         {
@@ -33,20 +39,44 @@ namespace Landedex.Repositories
             DataContext.Entry(entity).State = EntityState.Modified;
         }
 
-        public virtual void Delete(T entity) => Set.Remove(entity);
+        public virtual void Delete(T entity)
+        {
+            Set.Remove(entity);
+        }
 
-        public virtual void Delete(Expression<Func<T, bool>> where) => Set.RemoveRange(Set.Where(where).ToList());
+        public virtual void Delete(Expression<Func<T, bool>> where)
+        {
+            Set.RemoveRange(Set.Where(where).ToList());
+        }
 
-        public virtual void Reload(T entity) => DataContext.Entry(entity).Reload();
+        public virtual void Reload(T entity)
+        {
+            DataContext.Entry(entity).Reload();
+        }
 
-        public virtual T GetById(int Id) => Set.Find(Id);
+        public virtual T GetById(int Id)
+        {
+            return Set.Find(Id);
+        }
 
-        public virtual T GetById(string Id) => Set.Find(Id);
+        public virtual T GetById(string Id)
+        {
+            return Set.Find(Id);
+        }
 
-        public virtual T Get(Expression<Func<T, bool>> where) => Set.Where(where).FirstOrDefault();
+        public virtual T Get(Expression<Func<T, bool>> where)
+        {
+            return Set.Where(where).FirstOrDefault();
+        }
 
-        public virtual IQueryable<T> GetAll() => Set;
+        public virtual IQueryable<T> GetAll()
+        {
+            return Set;
+        }
 
-        public virtual IQueryable<T> GetMany(Expression<Func<T, bool>> where) => Set.Where(where);
+        public virtual IQueryable<T> GetMany(Expression<Func<T, bool>> where)
+        {
+            return Set.Where(where);
+        }
     }
 }

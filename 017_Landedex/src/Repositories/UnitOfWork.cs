@@ -14,8 +14,14 @@ namespace Landedex.Repositories
             this.databaseFactory = databaseFactory;
         }
 
-        public void DetachEntity(object obj) => databaseFactory.GetContext().Entry(obj).State = EntityState.Detached;
+        public void DetachEntity(object obj)
+        {
+            databaseFactory.GetContext().Entry(obj).State = EntityState.Detached;
+        }
 
-        public int Commit() => databaseFactory.GetContext().SaveChanges();
+        public int Commit()
+        {
+            return databaseFactory.GetContext().SaveChanges();
+        }
     }
 }
