@@ -155,13 +155,13 @@ namespace Landedex.Agents.Tests.BuildAgent
         {
             var repo = Path.Combine(root, "repo");
             Directory.CreateDirectory(repo);
-            Git(repo, "init -q -b main");
+            Scm("git", repo, "init -q -b main");
             File.WriteAllText(Path.Combine(repo, "version.txt"), "one");
-            Git(repo, "add -A");
-            Git(repo, "-c user.name=t -c user.email=t@t commit -qm one");
-            var commit = Git(repo, "rev-parse HEAD");
+            Scm("git", repo, "add -A");
+            Scm("git", repo, "-c user.name=t -c user.email=t@t commit -qm one");
+            var commit = Scm("git", repo, "rev-parse HEAD");
             File.WriteAllText(Path.Combine(repo, "version.txt"), "two");
-            Git(repo, "-c user.name=t -c user.email=t@t commit -qam two");
+            Scm("git", repo, "-c user.name=t -c user.email=t@t commit -qam two");
 
             var job = Job(c =>
             {
@@ -170,6 +170,56 @@ namespace Landedex.Agents.Tests.BuildAgent
             });
             job.RepositoryCloneUrl = repo;
             job.RepositoryBranch = "main";
+            job.RepositoryCommitId = commit;
+
+            Assert.Equal("build_one success finish", Run(job));
+        }
+
+        [Fact]
+        public void ClonesGitToTheDepthTheUrlCarries()
+        {
+            var repo = Path.Combine(root, "repo");
+            Directory.CreateDirectory(repo);
+            Scm("git", repo, "init -q -b main");
+            Scm("git", repo, "-c user.name=t -c user.email=t@t commit -q --allow-empty -m one");
+            Scm("git", repo, "-c user.name=t -c user.email=t@t commit -q --allow-empty -m two");
+
+            var job = Job(c =>
+            {
+                c.CloneDisabled = false;
+                c.BuildScripts = Sh("build_$(git rev-list --count HEAD)");
+            });
+            job.RepositoryCloneUrl = "file://" + repo + ";1";
+            job.RepositoryBranch = "main";
+
+            Assert.Equal("build_1 success finish", Run(job));
+        }
+
+        [Theory]
+        [InlineData(ProjectRepositoryScm.Mercurial)]
+        [InlineData(ProjectRepositoryScm.Subversion)]
+        public void ClonesMercurialAndSubversionRepositoriesAtTheJobCommit(string scm)
+        {
+            var hg = scm == ProjectRepositoryScm.Mercurial;
+            var repo = Path.Combine(root, "repo");
+            var work = hg ? repo : Path.Combine(root, "work");
+            Scm(hg ? "hg" : "svnadmin", root, hg ? "init repo" : "create repo");
+            if (!hg)
+                Scm("svn", root, "checkout -q file://" + repo + " work");
+            File.WriteAllText(Path.Combine(work, "version.txt"), "one");
+            Scm(hg ? "hg" : "svn", work, "add -q version.txt");
+            Scm(hg ? "hg" : "svn", work, "commit -q -m one" + (hg ? " -u t" : ""));
+            var commit = hg ? Scm("hg", repo, "log -r . -T {node}") : "1";
+            File.WriteAllText(Path.Combine(work, "version.txt"), "two");
+            Scm(hg ? "hg" : "svn", work, "commit -q -m two" + (hg ? " -u t" : ""));
+
+            var job = Job(c =>
+            {
+                c.CloneDisabled = false;
+                c.BuildScripts = Sh("build_$(cat version.txt)");
+            });
+            job.RepositoryScm = scm;
+            job.RepositoryCloneUrl = hg ? repo : "file://" + repo;
             job.RepositoryCommitId = commit;
 
             Assert.Equal("build_one success finish", Run(job));
@@ -267,9 +317,9 @@ namespace Landedex.Agents.Tests.BuildAgent
             return new List<BuildScript> { new BuildScript { Language = ScriptLanguage.Bash, Script = $"printf '%s ' \"{parts[0]}\" >> \"$PHASES_LOG\"" + (parts.Length > 1 ? "\n" + parts[1] : "") } };
         }
 
-        private static string Git(string folder, string arguments)
+        private static string Scm(string tool, string folder, string arguments)
         {
-            var process = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+            var process = Process.Start(new ProcessStartInfo(tool, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
             var output = process.StandardOutput.ReadToEnd().Trim();
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
