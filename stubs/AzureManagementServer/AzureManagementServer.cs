@@ -1,8 +1,12 @@
-// Plain stand-in for the Azure Service Management API's cloud service calls on this machine: it
-// knows the hosted services it is started with, keeps one deployment per slot (created, upgraded or
-// deleted by the calls), reports each operation it issued as succeeded (another id is not found),
-// and prints every call it receives.
-// Client certificates are not checked.
+// Plain stand-in for the Azure management APIs on this machine.
+// Service Management (cloud services): it knows the hosted services it is started with, keeps one
+// deployment per slot (created, upgraded or deleted by the calls), reports each operation it issued
+// as succeeded (another id is not found). Client certificates are not checked.
+// Resource Manager (build worker VMs): it issues client-credentials tokens at
+// /{tenant}/oauth2/v2.0/token, keeps each resource put under /subscriptions/... as asked (done at
+// once, with a VM's VHD OS disk kept as a blob at its address's path), deletes resources, their
+// children and disk blobs, answers 404 for what it does not hold and 401 without a token it issued.
+// It prints every call it receives.
 //   dotnet run --project stubs/AzureManagementServer -- http://127.0.0.1:5003/ <service> ...
 using System;
 using System.Collections.Generic;
@@ -10,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -22,11 +27,18 @@ namespace Landedex.Stubs
         private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> services;
         private readonly HashSet<string> operations = new HashSet<string>();
+        private readonly HashSet<string> tokens = new HashSet<string>();
 
         /// <summary>
         /// The current deployment of each "service/slot": its create or upgrade request body.
         /// </summary>
         public Dictionary<string, XElement> Deployments { get; } = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The Resource Manager resources and disk blobs held, by path: each as it was put, with its
+        /// id, name and provisioning state.
+        /// </summary>
+        public Dictionary<string, JsonObject> Resources { get; } = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// "METHOD path?query" of every call received, in order.
@@ -67,7 +79,11 @@ namespace Landedex.Stubs
                 {
                     Requests.Add(call);
                     Console.WriteLine(call);
-                    Handle(context.Request.HttpMethod, context.Request.Url, body, context.Response);
+                    var path = context.Request.Url.AbsolutePath;
+                    if (Regex.IsMatch(path, @"^/[^/]+/oauth2/v2\.0/token$") || path.StartsWith("/subscriptions/") || Resources.ContainsKey(path))
+                        HandleResourceManager(context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body, context.Response);
+                    else
+                        Handle(context.Request.HttpMethod, context.Request.Url, body, context.Response);
                 }
             }
         }
@@ -107,6 +123,58 @@ namespace Landedex.Stubs
                 Deployments[slotKey] = XElement.Parse(body);
                 Accepted(response);
             }
+        }
+
+        private void HandleResourceManager(string method, string path, string authorization, string body, HttpListenerResponse response)
+        {
+            if (path.EndsWith("/oauth2/v2.0/token"))
+            {
+                var token = Guid.NewGuid().ToString("N");
+                tokens.Add(token);
+                Reply(response, 200, new JsonObject { ["token_type"] = "Bearer", ["expires_in"] = 3599, ["access_token"] = token });
+            }
+            else if (authorization == null || !authorization.StartsWith("Bearer ") || !tokens.Contains(authorization.Substring(7)))
+                Reply(response, 401, ArmError("InvalidAuthenticationToken", "The access token is invalid."));
+            else if (method == "PUT")
+            {
+                var resource = JsonNode.Parse(body).AsObject();
+                resource["id"] = path;
+                resource["name"] = path.Substring(path.LastIndexOf('/') + 1);
+                (resource["properties"] ??= new JsonObject())["provisioningState"] = "Succeeded";
+                var vhd = (string)resource["properties"]["storageProfile"]?["osDisk"]?["vhd"]?["uri"];
+                if (vhd != null)
+                    Resources[new Uri(vhd).AbsolutePath] = new JsonObject { ["source"] = (string)resource["properties"]["storageProfile"]["osDisk"]["image"]?["uri"] };
+                var created = !Resources.ContainsKey(path);
+                Resources[path] = resource;
+                Reply(response, created ? 201 : 200, resource);
+            }
+            else if (!Resources.TryGetValue(path, out var held))
+                Reply(response, 404, ArmError("ResourceNotFound", $"The resource '{path}' was not found."));
+            else if (method == "GET")
+                Reply(response, 200, held);
+            else if (method == "DELETE")
+            {
+                foreach (var key in Resources.Keys.Where(k => k.Equals(path, StringComparison.OrdinalIgnoreCase) || k.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).ToList())
+                    Resources.Remove(key);
+                response.StatusCode = 200;
+                response.Close();
+            }
+            else
+                Reply(response, 405, ArmError("MethodNotAllowed", method + " is not supported."));
+        }
+
+        private static JsonObject ArmError(string code, string message)
+        {
+            return new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
+        }
+
+        private static void Reply(HttpListenerResponse response, int status, JsonNode json)
+        {
+            var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
+            response.StatusCode = status;
+            response.ContentType = "application/json";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
         }
 
         private void Accepted(HttpListenerResponse response)
