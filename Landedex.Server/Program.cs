@@ -24,7 +24,6 @@ namespace Landedex.Server
             using var container = BuildContainer(Configuration().Build());
             MigrateDatabase(container);
             await Start(container);
-            await RequeuePendingRuns(container);
 
             var stopped = new TaskCompletionSource();
             using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
@@ -77,37 +76,6 @@ namespace Landedex.Server
         {
             using var scope = container.BeginLifetimeScope();
             scope.Resolve<IDatabaseFactory>().GetContext().Database.Migrate();
-        }
-
-        /// <summary>
-        /// The in-process queue keeps no message across a restart, so the delayed messages the
-        /// database records are sent again: each active schedule's next run (one with none is
-        /// scheduled from now) and each project's next scheduled build. A run that fell due while
-        /// the server was stopped is delivered at once.
-        /// </summary>
-        public static async Task RequeuePendingRuns(IContainer container)
-        {
-            using var scope = container.BeginLifetimeScope();
-            var settings = scope.Resolve<IApplicationSettings>();
-            var queue = scope.Resolve<IQueueingService>();
-            foreach (var schedule in scope.Resolve<IScheduleRepository>().GetMany(s => s.IsActive).ToList())
-            {
-                if (schedule.CorrelationId == null || schedule.NextRun == null)
-                {
-                    await scope.Resolve<IScheduleService>().UpdateSchedule(schedule, DateTime.UtcNow);
-                    continue;
-                }
-                await queue.SendMessageAsync(settings.GetSetting("Messaging.ScheduleJobsQueueName"), false, null,
-                    new Dictionary<string, object> { { "ScheduleId", schedule.ScheduleId }, { "CorrelationId", schedule.CorrelationId } },
-                    null, schedule.NextRun.Value.UtcDateTime);
-            }
-            foreach (var project in scope.Resolve<IProjectRepository>().GetMany(p => p.ScheduleCorrelationId != null && p.ScheduleCorrelationId.Contains("|") && !p.IsDeleted).ToList())
-            {
-                var nextRun = DateTime.Parse(project.ScheduleCorrelationId.Split('|').Last()).ToUniversalTime();
-                await queue.SendMessageAsync(settings.GetSetting("Messaging.BuildManagerQueueName"), false, null,
-                    new Dictionary<string, object> { { "Operation", "StartScheduledBuild" }, { "ProjectId", project.ProjectId }, { "ScheduleCorrelationId", project.ScheduleCorrelationId } },
-                    null, nextRun);
-            }
         }
 
         public static async Task Start(IContainer container)

@@ -25,7 +25,9 @@ namespace Landedex.Server.Tests
     {
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "landedex-server-" + Guid.NewGuid().ToString("N"));
         public readonly TcpListener Agents = new TcpListener(IPAddress.Loopback, 0);
-        public readonly IContainer Container;
+        public IContainer Container;
+
+        readonly IConfiguration configuration;
 
         public ServerContainer() : this(false)
         {
@@ -34,7 +36,7 @@ namespace Landedex.Server.Tests
         protected ServerContainer(bool start)
         {
             Agents.Start();
-            var configuration = Program.Configuration().AddInMemoryCollection(new Dictionary<string, string>
+            configuration = Program.Configuration().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["LandeDex:System:DataDir"] = DataDir,
                 ["LandeDex:System:HttpPort"] = ((IPEndPoint)Agents.LocalEndpoint).Port.ToString()
@@ -64,6 +66,22 @@ namespace Landedex.Server.Tests
             var buildEnvironment = systemSettings.GetBuildEnvironmentSettings();
             buildEnvironment.ArtifactStorage = "system-artifacts";
             systemSettings.UpdateBuildEnvironmentSettings(buildEnvironment);
+        }
+
+        /// <summary>
+        /// The server stopped and started again on the same data folder; what the test does while
+        /// it is stopped goes to the database before the start.
+        /// </summary>
+        public void Restart(Action<ILifetimeScope> whileStopped)
+        {
+            Container.Dispose();
+            Container = Program.BuildContainer(configuration);
+            Program.MigrateDatabase(Container);
+            using (var scope = Container.BeginLifetimeScope())
+            {
+                whileStopped(scope);
+            }
+            Program.Start(Container).Wait();
         }
 
         /// <summary>

@@ -5,6 +5,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
+using Landedex.Repositories;
+using Newtonsoft.Json;
 
 namespace Landedex.Services
 {
@@ -12,7 +15,9 @@ namespace Landedex.Services
     /// Queues held in this process for a single server. A message stays hidden until its scheduled
     /// enqueue time, a received message stays locked until it is completed or abandoned, and an
     /// abandoned message goes back to its place in the queue. A topic is the queue of the same name.
-    /// Access policies, idle deletion and partitioning are ignored.
+    /// A message sent for later is also kept as a QueueMessages row until it leaves the queue, and
+    /// a queue's pump, when it starts, takes in the rows of that queue, so such messages outlive a
+    /// restart. Access policies, idle deletion and partitioning are ignored.
     /// </summary>
     public class MemoryQueueingService : IQueueingService, IDisposable
     {
@@ -25,6 +30,13 @@ namespace Landedex.Services
 
         private CancellationTokenSource stopping = new CancellationTokenSource();
 
+        private ILifetimeScope parentScope;
+
+        public MemoryQueueingService(ILifetimeScope parentScope)
+        {
+            this.parentScope = parentScope;
+        }
+
         public Task<bool> QueueExistsAsync(string queueName)
         {
             return Task.FromResult(queues.ContainsKey(queueName));
@@ -32,7 +44,7 @@ namespace Landedex.Services
 
         public Task<Queue> CreateQueueAsync(string queueName, SharedAccessPolicy[] accessPolicies = null, TimeSpan? deleteOnIdle = null, bool? enablePartitioning = false)
         {
-            var queue = new MemoryQueue(queueName);
+            var queue = new MemoryQueue(queueName, this);
 
             if (!queues.TryAdd(queueName, queue))
             {
@@ -42,9 +54,34 @@ namespace Landedex.Services
             return Task.FromResult(new Queue { Name = queueName, Created = queue.Created, MessageCount = 0 });
         }
 
+        /// <summary>
+        /// The queue's stored rows come in once, when its first pump is made.
+        /// </summary>
         public IQueuePump GetQueuePump(string queueName)
         {
-            return new QueuePump(GetQueue(queueName, "Queue does not exist."), stopping.Token);
+            var queue = GetQueue(queueName, "Queue does not exist.");
+
+            if (!queue.Restored)
+            {
+                using (var scope = parentScope.BeginLifetimeScope())
+                {
+                    foreach (var row in scope.Resolve<IQueueMessageRepository>().GetMany(m => m.QueueName == queue.Name).ToList())
+                    {
+                        queue.Restore(new StoredMessage
+                        {
+                            MessageId = row.MessageId,
+                            Body = row.Body,
+                            Properties = JsonUtility.Deserialize<Dictionary<string, string[]>>(row.Properties).ToDictionary(p => p.Key, p => p.Value == null ? null : JsonConvert.DeserializeObject(p.Value[1], Type.GetType(p.Value[0]))),
+                            VisibleUtc = row.ScheduledEnqueue.UtcDateTime,
+                            ExpiresUtc = DateTime.MaxValue,
+                            Kept = true
+                        });
+                    }
+                }
+                queue.Restored = true;
+            }
+
+            return new QueuePump(queue, stopping.Token);
         }
 
         /// <summary>
@@ -57,14 +94,34 @@ namespace Landedex.Services
 
             var visibleUtc = scheduledEnqueueTimeUtc ?? DateTime.UtcNow;
 
-            queue.Enqueue(new StoredMessage
+            var message = new StoredMessage
             {
                 MessageId = Guid.NewGuid().ToString("N"),
                 Body = body != null ? JsonUtility.Serialize(body, false) : null,
                 Properties = properties != null ? new Dictionary<string, object>(properties) : new Dictionary<string, object>(),
                 VisibleUtc = visibleUtc,
                 ExpiresUtc = timeToLive.HasValue ? visibleUtc.Add(timeToLive.Value) : DateTime.MaxValue
-            });
+            };
+
+            if (scheduledEnqueueTimeUtc > DateTime.UtcNow)
+            {
+                // Each property is kept with its type name, so it comes back as the type it was sent.
+                using (var scope = parentScope.BeginLifetimeScope())
+                {
+                    scope.Resolve<IQueueMessageRepository>().Add(new Landedex.Entities.QueueMessage
+                    {
+                        MessageId = message.MessageId,
+                        QueueName = queue.Name,
+                        ScheduledEnqueue = new DateTimeOffset(visibleUtc.Ticks, TimeSpan.Zero),
+                        Body = message.Body,
+                        Properties = JsonUtility.Serialize(message.Properties.ToDictionary(p => p.Key, p => p.Value == null ? null : new[] { p.Value.GetType().FullName, JsonUtility.Serialize(p.Value, false) }), false)
+                    });
+                    scope.Resolve<IUnitOfWork>().Commit();
+                }
+                message.Kept = true;
+            }
+
+            queue.Enqueue(message);
 
             return Task.CompletedTask;
         }
@@ -73,6 +130,21 @@ namespace Landedex.Services
         {
             // Stops the pumps; callbacks already running are left to finish.
             stopping.Cancel();
+        }
+
+        /// <summary>
+        /// Deletes the row of a kept message that has left its queue.
+        /// </summary>
+        private void Forget(StoredMessage message)
+        {
+            if (!message.Kept)
+                return;
+
+            using (var scope = parentScope.BeginLifetimeScope())
+            {
+                scope.Resolve<IQueueMessageRepository>().Delete(m => m.MessageId == message.MessageId);
+                scope.Resolve<IUnitOfWork>().Commit();
+            }
         }
 
         private MemoryQueue GetQueue(string name, string notFoundMessage)
@@ -96,6 +168,8 @@ namespace Landedex.Services
             public DateTime VisibleUtc;
             public DateTime ExpiresUtc;
             public int DeliveryCount;
+            // Whether a QueueMessages row holds it.
+            public bool Kept;
             // The delivery that holds the lock, null while the message waits in the queue.
             public QueueMessage LockedBy;
         }
@@ -105,13 +179,16 @@ namespace Landedex.Services
             private List<StoredMessage> messages = new List<StoredMessage>();
             private long lastSequenceNumber;
             private TaskCompletionSource<bool> changed = NewSignal();
+            private MemoryQueueingService service;
 
             public string Name { get; }
             public DateTime Created { get; } = DateTime.UtcNow;
+            public bool Restored { get; set; }
 
-            public MemoryQueue(string name)
+            public MemoryQueue(string name, MemoryQueueingService service)
             {
                 Name = name;
+                this.service = service;
             }
 
             public void Enqueue(StoredMessage message)
@@ -121,6 +198,22 @@ namespace Landedex.Services
                     message.SequenceNumber = ++lastSequenceNumber;
                     messages.Add(message);
                     Signal();
+                }
+            }
+
+            /// <summary>
+            /// Takes in a stored row unless its message is already here.
+            /// </summary>
+            public void Restore(StoredMessage message)
+            {
+                lock (messages)
+                {
+                    if (!messages.Any(m => m.MessageId == message.MessageId))
+                    {
+                        message.SequenceNumber = ++lastSequenceNumber;
+                        messages.Add(message);
+                        Signal();
+                    }
                 }
             }
 
@@ -143,6 +236,7 @@ namespace Landedex.Services
                         foreach (var expired in messages.Where(m => m.LockedBy == null && m.ExpiresUtc <= now).ToList())
                         {
                             messages.Remove(expired);
+                            service.Forget(expired);
                             Trace.TraceWarning("Memory queueing service - message {0} in '{1}' queue expired", expired.MessageId, Name);
                         }
 
@@ -182,9 +276,11 @@ namespace Landedex.Services
                         return false;
 
                     messages.Remove(delivery.Stored);
-
-                    return true;
                 }
+
+                service.Forget(delivery.Stored);
+
+                return true;
             }
 
             public bool Abandon(QueueMessage delivery, IDictionary<string, object> propertiesToModify)
@@ -207,6 +303,7 @@ namespace Landedex.Services
                     if (stored.DeliveryCount >= MAX_DELIVERY_COUNT)
                     {
                         messages.Remove(stored);
+                        service.Forget(stored);
                         Trace.TraceWarning("Memory queueing service - message {0} in '{1}' queue dropped after {2} deliveries", stored.MessageId, Name, stored.DeliveryCount);
                     }
 

@@ -12,47 +12,11 @@ namespace Landedex.Server.Tests.Queues
 {
     public class MemoryQueueingServiceTests
     {
-        private static IContainer Container()
-        {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<MemoryQueueModule>();
-            return builder.Build();
-        }
-
-        [Fact]
-        public async Task ScheduledMessageIsHeldUntilItsTime()
-        {
-            using var container = Container();
-            var queues = container.Resolve<IQueueingService>();
-            await queues.CreateQueueAsync("schedule-jobs", null, null, true);
-
-            var scheduledFor = DateTime.UtcNow.AddSeconds(1);
-            await queues.SendMessageAsync("schedule-jobs", false, null, new Dictionary<string, object> { { "ScheduleId", 7 } }, null, scheduledFor);
-            await queues.SendMessageAsync("schedule-jobs", false, new[] { "a", "b" }, new Dictionary<string, object> { { "ScheduleId", 8 } });
-
-            var received = new BlockingCollection<(int ScheduleId, string[] Body, DateTime At)>();
-            queues.GetQueuePump("schedule-jobs").OnMessageAsync(msg =>
-            {
-                received.Add(((int)msg.Properties["ScheduleId"], msg.GetBody<string[]>(), DateTime.UtcNow));
-                return Task.CompletedTask;
-            });
-
-            Assert.True(received.TryTake(out var first, 5000));
-            Assert.True(received.TryTake(out var second, 5000));
-            Assert.Equal(8, first.ScheduleId);
-            Assert.Equal(new[] { "a", "b" }, first.Body);
-            Assert.True(first.At < scheduledFor);
-            Assert.Equal(7, second.ScheduleId);
-            Assert.Null(second.Body);
-            Assert.True(second.At >= scheduledFor);
-        }
-
         [Fact]
         public async Task PumpRunsAtMostConcurrentCallsAndHandlersCompleteTheirOwnMessages()
         {
-            using var container = Container();
-            var queues = container.Resolve<IQueueingService>();
-            await queues.CreateQueueAsync("build-manager");
+            using var server = new ServerContainer();
+            var queues = server.Container.Resolve<IQueueingService>();
             for (int i = 0; i < 5; i++)
             {
                 await queues.SendMessageAsync("build-manager", false, null, new Dictionary<string, object> { { "Operation", "DeleteProject" }, { "ProjectId", i } });
@@ -86,9 +50,8 @@ namespace Landedex.Server.Tests.Queues
         [Fact]
         public async Task MessageWhoseCallbackThrowsIsDeliveredAgain()
         {
-            using var container = Container();
-            var queues = container.Resolve<IQueueingService>();
-            await queues.CreateQueueAsync("build-manager");
+            using var server = new ServerContainer();
+            var queues = server.Container.Resolve<IQueueingService>();
             await queues.SendMessageAsync("build-manager", false, null, new Dictionary<string, object> { { "Operation", "DeleteProject" } });
 
             var deliveries = new BlockingCollection<string>();

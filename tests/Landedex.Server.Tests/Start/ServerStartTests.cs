@@ -112,20 +112,22 @@ namespace Landedex.Server.Tests.Start
         }
 
         [Fact]
-        public async Task DueScheduleRunsItsJobAndTheEventLogSaysSo()
+        public async Task ScheduleAddedBeforeARestartRunsAtItsTimeAfterIt()
         {
             int scheduleId;
             using (var scope = server.Container.BeginLifetimeScope())
             {
                 var account = new Account { Name = "schedules-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
-                // Its run on the first of January fell due while the server was stopped.
-                var due = new DateTime(DateTime.UtcNow.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                var schedule = new Schedule { Account = account, Name = "Count jobs", IsActive = true, CrontabExpression = "0 0 1 1 *", ScheduleJobType = "CountRunningBuildJobs", Created = DateTime.UtcNow, NextRun = due, CorrelationId = "stored|" + due.ToString("O") };
-                scope.Resolve<IScheduleRepository>().Add(schedule);
-                scope.Resolve<IUnitOfWork>().Commit();
-                scheduleId = schedule.ScheduleId;
+                var schedule = new Schedule { Account = account, Name = "Count jobs", IsActive = true, CrontabExpression = "0 0 1 1 *", ScheduleJobType = "CountRunningBuildJobs" };
+                scheduleId = (await scope.Resolve<IScheduleService>().AddSchedule(schedule)).ScheduleId;
             }
-            await Program.RequeuePendingRuns(server.Container);
+            // While the server is stopped, its stored run is brought to two seconds from now.
+            var due = DateTimeOffset.UtcNow.AddSeconds(2);
+            server.Restart(scope =>
+            {
+                scope.Resolve<IQueueMessageRepository>().Get(m => m.QueueName == "schedule-jobs").ScheduledEnqueue = due;
+                scope.Resolve<IUnitOfWork>().Commit();
+            });
 
             var messages = await server.Until(s => s.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "Schedule_" + scheduleId).Select(e => e.Message).ToList(),
                 m => m.Count >= 2);
@@ -134,25 +136,34 @@ namespace Landedex.Server.Tests.Start
                 m => Assert.Equal("[1] Schedule started", m),
                 m => Assert.StartsWith("[1] Schedule finished in ", m));
             using var check = server.Container.BeginLifetimeScope();
-            var next = check.Resolve<IScheduleService>().GetSchedule(scheduleId);
-            Assert.NotNull(next.LastRun);
-            Assert.Equal(DateTime.UtcNow.Year + 1, next.NextRun.Value.Year);
+            Assert.True(check.Resolve<IScheduleService>().GetSchedule(scheduleId).LastRun >= due);
+            // The delivered row is gone; the next run's is kept.
+            var stored = await server.Until(s => s.Resolve<IQueueMessageRepository>().GetMany(m => m.QueueName == "schedule-jobs").Select(m => m.ScheduledEnqueue).ToList(), r => r.Count == 1);
+            Assert.Equal(DateTime.UtcNow.Year + 1, stored.Single().Year);
         }
 
         [Fact]
-        public async Task ScheduledBuildIsCreatedAndItsJobStartsTheBuildAgentOfTheLocalProcessCloud()
+        public async Task ScheduledBuildThatFellDueWhileStoppedIsCreatedAtOnceAndItsJobStartsTheBuildAgentOfTheLocalProcessCloud()
         {
             var project = await server.NewProject(BuildCloudTests.BuildAgentDirectory(), Yaml);
-            var correlationId = Guid.NewGuid().ToString("N") + "|" + DateTime.UtcNow.ToString("O");
+            string correlationId;
             using (var scope = server.Container.BeginLifetimeScope())
             {
-                // As the project's last scheduled run recorded it, due now; its run after that is next year.
-                var scheduled = scope.Resolve<IProjectRepository>().Get(p => p.ProjectId == project.ProjectId);
-                scheduled.ScheduleCrontabExpression = "0 0 1 1 *";
-                scheduled.ScheduleCorrelationId = correlationId;
-                scope.Resolve<IUnitOfWork>().Commit();
+                var projects = scope.Resolve<IProjectService>();
+                var scheduled = projects.GetProject(project.ProjectId);
+                await projects.UpdateProject(scheduled, new UpdateProjectRequest
+                {
+                    ProjectId = project.ProjectId, Name = "web", VersionFormat = "1.0.{build}", NextBuildNumber = 1, ScheduleCrontabExpression = "0 0 1 1 *",
+                    RepositoryName = scheduled.RepositoryName, RepositoryBranch = "main", Configuration = new BuildConfigurationModel()
+                });
+                correlationId = scheduled.ScheduleCorrelationId;
             }
-            await Program.RequeuePendingRuns(server.Container);
+            // Its run on the first of January fell due while the server was stopped.
+            server.Restart(scope =>
+            {
+                scope.Resolve<IQueueMessageRepository>().Get(m => m.Properties.Contains(correlationId)).ScheduledEnqueue = DateTimeOffset.UtcNow.AddDays(-1);
+                scope.Resolve<IUnitOfWork>().Commit();
+            });
 
             var cloudJob = await server.Until(s => s.Resolve<IBuildCloudJobRepository>().Get(j => j.Build.ProjectId == project.ProjectId), j => j != null);
             var (token, host) = await AgentCall();
