@@ -5,6 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
+using Landedex.Models;
+using Landedex.Services;
 using MimeKit;
 using SmtpServer;
 using SmtpServer.Protocol;
@@ -45,6 +48,16 @@ namespace Landedex.Server.Tests
         }
 
         public int Port { get; }
+
+        /// <summary>Points the server's e-mail settings at this server.</summary>
+        public void SetServerEmailSettings(ILifetimeScope scope)
+        {
+            scope.Resolve<ISystemSettingsService>().UpdateEmailSettings(new EmailSystemSettingsModel
+            {
+                Settings = new EmailSystemSettings { Method = "smtp", NotificationsEmail = "ci@localhost", NotificationsName = "LandeDex CI" },
+                SmtpSettings = new SmtpEmailSystemSettings { SmtpHost = "127.0.0.1:" + Port }
+            });
+        }
 
         /// <summary>The first message, within 30 seconds.</summary>
         public Task<MimeMessage> Received => store.Received.Task.WaitAsync(TimeSpan.FromSeconds(30));

@@ -13,20 +13,17 @@ namespace Landedex.ScheduleJobs
 {
     /// <summary>
     /// Scheduled job for trial accounts: the owner of each trial that ends in daysBefore days
-    /// (calendar day in UTC, default 3) gets an e-mail, and every trial whose end has passed is
-    /// marked expired.
+    /// (calendar day in UTC, default 3) gets an e-mail.
     /// </summary>
     public class ExpiringTrialAccounts : IScheduleJob
     {
         private IAccountRepository accountRepository;
         private IEmailService emailService;
-        private IUnitOfWork unitOfWork;
 
-        public ExpiringTrialAccounts(IAccountRepository accountRepository, IEmailService emailService, IUnitOfWork unitOfWork)
+        public ExpiringTrialAccounts(IAccountRepository accountRepository, IEmailService emailService)
         {
             this.accountRepository = accountRepository;
             this.emailService = emailService;
-            this.unitOfWork = unitOfWork;
         }
 
         public async Task Run(int scheduleId, int runId, IDictionary<string, object> parameters, CancellationToken cancellationToken)
@@ -44,16 +41,8 @@ namespace Landedex.ScheduleJobs
             var now = DateTimeOffset.UtcNow;
             var trials = accountRepository.GetMany(a => a.PlanStatus == PlanStatus.Trial && a.PlanEnd != null).ToList();
 
-            foreach (var account in trials.Where(a => a.PlanEnd.Value <= now))
-            {
-                Trace.TraceInformation("ExpiringTrialAccounts - trial expired: {0}", account.Name);
-                account.PlanStatus = PlanStatus.Expired;
-                account.Updated = now;
-            }
-            unitOfWork.Commit();
-
             var expiringDay = now.UtcDateTime.Date.AddDays(daysBefore);
-            foreach (var account in trials.Where(a => a.PlanStatus == PlanStatus.Trial && a.PlanEnd.Value.UtcDateTime.Date == expiringDay))
+            foreach (var account in trials.Where(a => a.PlanEnd.Value.UtcDateTime.Date == expiringDay))
             {
                 if (cancellationToken.IsCancellationRequested)
                 {

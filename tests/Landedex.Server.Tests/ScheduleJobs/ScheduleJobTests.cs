@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,11 +64,7 @@ namespace Landedex.Server.Tests.ScheduleJobs
         {
             using var smtpServer = new LocalSmtpServer();
             using var scope = server.Container.BeginLifetimeScope();
-            scope.Resolve<ISystemSettingsService>().UpdateEmailSettings(new EmailSystemSettingsModel
-            {
-                Settings = new EmailSystemSettings { Method = "smtp", NotificationsEmail = "ci@localhost", NotificationsName = "LandeDex CI" },
-                SmtpSettings = new SmtpEmailSystemSettings { SmtpHost = "127.0.0.1:" + smtpServer.Port }
-            });
+            smtpServer.SetServerEmailSettings(scope);
             var account = new Account { Name = "welcome-" + Guid.NewGuid().ToString("N"), Plan = new Plan { PlanId = "free-" + Guid.NewGuid().ToString("N"), Name = "Free" }, Created = DateTime.UtcNow.AddDays(-3) };
             scope.Resolve<IAccountRepository>().Add(account);
             var owner = scope.Resolve<IUserService>().CreateUser("Ann Smith", "ann-" + Guid.NewGuid().ToString("N") + "@example.com", "pass-1234");
@@ -80,6 +77,69 @@ namespace Landedex.Server.Tests.ScheduleJobs
             Assert.Equal(owner.Email, message.To.Mailboxes.Single().Address);
             Assert.Equal("welcome@localhost", message.From.Mailboxes.Single().Address);
             Assert.Contains("Hi Ann,", message.HtmlBody);
+        }
+
+        [Fact]
+        public async Task PurgeDeletedBuildsRemovesADeletedBuildWithItsArtifactFileAndKeepsTheOthers()
+        {
+            using var scope = server.Container.BeginLifetimeScope();
+            var project = new Project { Account = new Account { Name = "purge-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow }, Name = "web", Slug = "web", Created = DateTime.UtcNow };
+            Build Build(bool deleted) => new Build { Project = project, Version = "1.0." + deleted, Status = BuildStatus.Success, IsDeleted = deleted, Created = DateTimeOffset.UtcNow };
+            var builds = new[] { Build(true), Build(false) };
+            var job = new BuildJob { Job = new Job { JobId = Guid.NewGuid().ToString("N"), Status = BuildStatus.Success, Created = DateTimeOffset.UtcNow }, ArtifactsStoragePath = "purge" };
+            job.Artifacts.Add(new Artifact { FileName = "app.zip", Name = "app", Type = "Zip", Created = DateTimeOffset.UtcNow });
+            builds[0].Jobs.Add(job);
+            builds.ToList().ForEach(scope.Resolve<IBuildRepository>().Add);
+            scope.Resolve<IUnitOfWork>().Commit();
+            var file = Path.Combine(server.DataDir, "artifacts", "purge", "app.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "zip");
+
+            await RunSchedule(scope, project.Account, "PurgeDeletedBuilds", "{}");
+
+            using var check = server.Container.BeginLifetimeScope();
+            Assert.Equal(new[] { false, true }, builds.Select(b => check.Resolve<IBuildRepository>().Get(s => s.BuildId == b.BuildId) != null));
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public async Task ExpiringTrialAccountsMailsTheOwnerOfATrialEndingInItsDaysAndLeavesAnEndedTrialAsItIs()
+        {
+            using var smtpServer = new LocalSmtpServer();
+            using var scope = server.Container.BeginLifetimeScope();
+            smtpServer.SetServerEmailSettings(scope);
+            Account Trial(int daysLeft) => new Account { Name = "trial-" + Guid.NewGuid().ToString("N"), PlanStatus = PlanStatus.Trial, PlanEnd = DateTimeOffset.UtcNow.AddDays(daysLeft), Created = DateTime.UtcNow };
+            var (ending, ended) = (Trial(3), Trial(-1));
+            scope.Resolve<IAccountRepository>().Add(ending);
+            scope.Resolve<IAccountRepository>().Add(ended);
+            var owner = scope.Resolve<IUserService>().CreateUser("Ann Smith", "ann-" + Guid.NewGuid().ToString("N") + "@example.com", "pass-1234");
+            scope.Resolve<IAccountUserRepository>().Add(new AccountUser { Account = ending, User = owner, Role = scope.Resolve<IRoleService>().AddSystemRole(ending, RoleService.AdministratorRole), IsOwner = true });
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            await RunSchedule(scope, ending, "ExpiringTrialAccounts", "{\"fromEmail\": \"sales@localhost\", \"fromName\": \"LandeDex Sales\", \"daysBefore\": 3}");
+
+            var message = await smtpServer.Received;
+            Assert.Equal((owner.Email, "Your LandeDex trial ends in 3 days"), (message.To.Mailboxes.Single().Address, message.Subject));
+            Assert.Contains($"The trial of your account {ending.Name} ends on ", message.TextBody);
+            using var check = server.Container.BeginLifetimeScope();
+            Assert.Equal(PlanStatus.Trial, check.Resolve<IAccountRepository>().Get(a => a.AccountId == ended.AccountId).PlanStatus);
+        }
+
+        [Fact]
+        public async Task GitHubTeamsCleanupKeepsTheTeamsOfAnAccountWhoseGitHubTeamsCannotBeRead()
+        {
+            using var scope = server.Container.BeginLifetimeScope();
+            var account = new Account { Name = "teams-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
+            scope.Resolve<IAccountRepository>().Add(account);
+            var team = new GitHubTeam { Account = account, TeamId = 7, TeamName = "acme/devs", Role = scope.Resolve<IRoleService>().AddSystemRole(account, RoleService.UserRole), Created = DateTimeOffset.UtcNow };
+            scope.Resolve<IGitHubTeamRepository>().Add(team);
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            // The account has no GitHub authorization, so its teams on GitHub cannot be listed.
+            await RunSchedule(scope, account, "GitHubTeamsCleanup", "{}");
+
+            using var check = server.Container.BeginLifetimeScope();
+            Assert.NotNull(check.Resolve<IGitHubTeamRepository>().Get(t => t.GitHubTeamId == team.GitHubTeamId));
         }
     }
 }
