@@ -391,7 +391,7 @@ namespace Landedex.Services
             {
                 await jobService.AddMessage(deploymentJobId, new JobMessageModel { Category = "error", Message = ex.Message, Details = ex.ToString(), Created = DateTime.UtcNow });
             }
-            var finalStatus = BuildStatus.IsCancelling(job.Job.Status) || ex is OperationCanceledException ? BuildStatus.Cancelled
+            var finalStatus = BuildStatus.IsCancelling(job.Job.Status) ? BuildStatus.Cancelled
                 : BuildStatus.IsSuccess(status) ? BuildStatus.Success : BuildStatus.IsCancelled(status) ? BuildStatus.Cancelled : BuildStatus.Failed;
             await FinishDeploymentJob(job, finalStatus);
 

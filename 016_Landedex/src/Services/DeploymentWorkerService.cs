@@ -30,9 +30,10 @@ namespace Landedex.Services
         private IDeploymentEnvironmentService environmentService;
         private IBuildJobService buildJobService;
         private ICancellationTokenService cancellationTokenService;
+        private IBuildService buildService;
 
         public DeploymentWorkerService(ILifetimeScope scope, IDeploymentJobService deploymentJobService, IDeploymentService deploymentService,
-            IDeploymentEnvironmentService environmentService, IBuildJobService buildJobService, ICancellationTokenService cancellationTokenService)
+            IDeploymentEnvironmentService environmentService, IBuildJobService buildJobService, ICancellationTokenService cancellationTokenService, IBuildService buildService)
         {
             this.scope = scope;
             this.deploymentJobService = deploymentJobService;
@@ -40,6 +41,7 @@ namespace Landedex.Services
             this.environmentService = environmentService;
             this.buildJobService = buildJobService;
             this.cancellationTokenService = cancellationTokenService;
+            this.buildService = buildService;
         }
 
         public async Task Deploy(string jobId)
@@ -94,8 +96,8 @@ namespace Landedex.Services
                     RepositoryCommitAuthorName = build.AuthorName,
                     RepositoryCommitAuthorEmail = build.AuthorEmail,
                     RepositoryCommitTimestamp = build.Committed,
-                    RepositoryCommitMessage = build.Message,
-                    RepositoryCommitMessageExtended = null
+                    RepositoryCommitMessage = buildService.GetBuildBriefMessage(build.Message),
+                    RepositoryCommitMessageExtended = buildService.GetBuildExtendedMessage(build.Message)
                 };
 
                 foreach (var variable in environment.Settings?.EnvironmentVariables ?? new List<SecurableVariable>())

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
+using Landedex.Deploy;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
@@ -74,6 +75,48 @@ namespace Landedex.Server.Tests.Services
             Assert.Equal((deployment.DeploymentId, "queued", "1.0.1"), (listed.DeploymentId, listed.Status, listed.Build.Version));
             var queued = check.Resolve<IDeploymentJobService>().GetJob(job.JobId);
             Assert.Equal(("production", "queued"), (queued.Job.Name, queued.Job.Status));
+        }
+
+        // The deployment agents' hub: the deployments it is told to start.
+        class AgentDeployments : IDeploymentAgentEvents
+        {
+            public readonly List<AgentDeploymentContext> Started = new List<AgentDeploymentContext>();
+
+            public Task StartAgentDeployment(AgentDeploymentContext agentContext)
+            {
+                Started.Add(agentContext);
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public async Task DeploymentThatRunsOutOfTheAccountsTimeoutFailsAfterTheAgentsGetTheCommitTitleAndBody()
+        {
+            var agents = new AgentDeployments();
+            using var scope = services.Container.BeginLifetimeScope(b => b.RegisterInstance(agents).As<IDeploymentAgentEvents>());
+            var project = NewProject(scope);
+            project.Account.DeploymentTimeoutMinutes = 0;
+            var buildJob = new BuildJob
+            {
+                Job = new Job { JobId = Guid.NewGuid().ToString("N"), Status = BuildStatus.Success, Created = DateTime.UtcNow },
+                Build = new Build { Project = project, Version = "1.0.1", Message = "Fix login\n\nThe form posts again.", Created = DateTime.UtcNow }
+            };
+            scope.Resolve<IBuildJobRepository>().Add(buildJob);
+            scope.Resolve<IUnitOfWork>().Commit();
+            var deployments = scope.Resolve<IDeploymentService>();
+            var deployment = await deployments.AddDeployment(await AddEnvironment(scope, project.Account), buildJob);
+            var jobId = deployment.Jobs.Single().JobId;
+
+            // As the build manager runs the job: started, deployed, then completed with what the deploy threw.
+            await deployments.RunDeploymentJob(jobId);
+            var error = await Record.ExceptionAsync(() => scope.Resolve<IDeploymentWorkerService>().Deploy(jobId));
+            await deployments.CompleteDeploymentJob(jobId, "failed", error);
+
+            var context = Assert.Single(agents.Started);
+            Assert.Equal(("Fix login", "The form posts again."), (context.RepositoryCommitMessage, context.RepositoryCommitMessageExtended));
+            Assert.IsAssignableFrom<OperationCanceledException>(error);
+            using var check = services.Container.BeginLifetimeScope();
+            Assert.Equal(BuildStatus.Failed, check.Resolve<IDeploymentService>().GetDeployment(deployment.DeploymentId).Status);
         }
 
         [Fact]
