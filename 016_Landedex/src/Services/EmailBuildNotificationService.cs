@@ -56,7 +56,7 @@ namespace Landedex.Services
                 }
                 else
                 {
-                    await emailService.SendEmail(toEmail, null, subject, body, body, data);
+                    await emailService.SendEmail(toEmail, null, subject, body, EmailService.GetPlainText(body), data);
                 }
             }
         }

@@ -37,12 +37,19 @@ namespace Landedex.Services
 
             var title = Regex.Match(template, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             var subjectTemplate = title.Success ? title.Groups[1].Value.Trim() : templateName;
-            var body = Regex.Replace(template, "<(head|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+
+            return SendEmail(toEmail, toName, subjectTemplate, template, GetPlainText(template), templateData, bccEmails, fromEmail, fromName, attachments);
+        }
+
+        /// <summary>
+        /// The plain-text body of an HTML template: the HTML without its head, styles and markup.
+        /// </summary>
+        public static string GetPlainText(string htmlTemplate)
+        {
+            var body = Regex.Replace(htmlTemplate, "<(head|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             var textTemplate = Regex.Replace(Regex.Replace(body, "<br\\s*/?>|</p>|</li>|</h\\d>", "\n", RegexOptions.IgnoreCase), "<[^>]+>", "");
             textTemplate = string.Join("\n", textTemplate.Split('\n').Select(l => l.Trim())).Trim();
-            textTemplate = Regex.Replace(textTemplate, "\n{3,}", "\n\n");
-
-            return SendEmail(toEmail, toName, subjectTemplate, template, textTemplate, templateData, bccEmails, fromEmail, fromName, attachments);
+            return Regex.Replace(textTemplate, "\n{3,}", "\n\n");
         }
 
         public async Task SendEmail(string toEmail, string toName, string subjectTemplate, string htmlBodyTemplate, string plainTextBodyTemplate, object templateData, string[] bccEmails = null, string fromEmail = null, string fromName = null, MailMessageAttachment[] attachments = null)
