@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using Autofac;
 using Landedex.Entities;
@@ -15,7 +13,7 @@ namespace Landedex.Server.Tests.Clouds
 {
     /// <summary>
     /// Build clouds kept by BuildCloudConfigurationService on the SQLite database of the server's
-    /// container; a LocalProcess cloud starts the build agent of 010 (build it first).
+    /// container.
     /// </summary>
     public class BuildCloudTests : IClassFixture<ServerContainer>
     {
@@ -34,7 +32,7 @@ namespace Landedex.Server.Tests.Clouds
             return account;
         }
 
-        static Task AddProcessCloud(IBuildCloudConfigurationService clouds, Account account, string name, string groupName, string agentDirectory = null)
+        static Task AddProcessCloud(IBuildCloudConfigurationService clouds, Account account, string name, string groupName)
         {
             return clouds.AddCloud(account, new AddBuildCloudConfigurationRequest
             {
@@ -48,7 +46,6 @@ namespace Landedex.Server.Tests.Clouds
                     {
                         General = new BuildCloudLocalProcessSettings.GeneralSettings
                         {
-                            BuildAgentDirectory = agentDirectory,
                             ProjectBuildsDirectory = Path.Combine(Path.GetTempPath(), "landedex-cloud-builds")
                         }
                     }
@@ -64,34 +61,6 @@ namespace Landedex.Server.Tests.Clouds
                 dir = dir.Parent;
             }
             return Path.Combine(dir.FullName, "010_LandedexBuildAgentService", "bin", "Debug", "net48");
-        }
-
-        [Fact]
-        public async Task LocalProcessCloudStartsTheBuildAgentForTheJobAndDecommissionEndsIt()
-        {
-            using var scope = services.Container.BeginLifetimeScope();
-            var clouds = scope.Resolve<IBuildCloudConfigurationService>();
-            var account = NewAccount(scope);
-            await AddProcessCloud(clouds, account, "Process", "Process", BuildAgentDirectory());
-
-            var config = clouds.GetCloudConfiguration(clouds.GetCloudByGroupName(account.AccountId, "Process").BuildCloudId);
-            var cloudJob = new BuildCloudJob { WorkerId = Guid.NewGuid().ToString("N"), JobId = "job-1", BuildCloudId = config.BuildCloudId, BuildId = 1 };
-            await clouds.GetCloudService(config).ProvisionCloudWorker(cloudJob, default);
-
-            // The agent calls the server it was given, as the job's worker.
-            var accept = services.Agents.AcceptTcpClientAsync();
-            Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(60000)));
-            using var agent = await accept;
-            var buffer = new byte[4096];
-            var request = Encoding.ASCII.GetString(buffer, 0, await agent.GetStream().ReadAsync(buffer));
-            Assert.StartsWith("GET /signalr/negotiate?", request);
-            Assert.Contains($"Host: localhost:{((IPEndPoint)services.Agents.LocalEndpoint).Port}", request);
-            Assert.Contains($"Authorization: token {cloudJob.WorkerId}", request);
-
-            await clouds.GetCloudService(config).DecommissionCloudWorker(cloudJob.WorkerId, cloudJob.JobId, config);
-            var closed = agent.GetStream().ReadAsync(buffer).AsTask();
-            Assert.Same(closed, await Task.WhenAny(closed, Task.Delay(10000)));
-            Assert.Equal(0, await closed);
         }
 
         [Fact]

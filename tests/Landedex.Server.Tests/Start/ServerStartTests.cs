@@ -86,16 +86,17 @@ namespace Landedex.Server.Tests.Start
             this.server = server;
         }
 
-        // The worker id the next build agent that calls the server gives, and the host it calls.
-        async Task<(string Token, string Host)> AgentCall()
+        // The worker id the next build agent that calls the server gives, the host it calls, and
+        // its call, left open.
+        async Task<(string Token, string Host, TcpClient Agent)> AgentCall()
         {
             var accept = server.Agents.AcceptTcpClientAsync();
             Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(60000)));
-            using var agent = await accept;
+            var agent = await accept;
             var buffer = new byte[4096];
             var request = Encoding.ASCII.GetString(buffer, 0, await agent.GetStream().ReadAsync(buffer));
             string Header(string name) => request.Split("\r\n").FirstOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
-            return (Header("Authorization"), Header("Host"));
+            return (Header("Authorization"), Header("Host"), agent);
         }
 
         [Fact]
@@ -155,11 +156,13 @@ namespace Landedex.Server.Tests.Start
             await Program.RequeuePendingRuns(server.Container);
 
             var cloudJob = await server.Until(s => s.Resolve<IBuildCloudJobRepository>().Get(j => j.Build.ProjectId == project.ProjectId), j => j != null);
-            var (token, host) = await AgentCall();
+            var (token, host, agent) = await AgentCall();
             while (token != "token " + cloudJob.WorkerId)
             {
-                (token, host) = await AgentCall();
+                agent.Dispose();
+                (token, host, agent) = await AgentCall();
             }
+            using var call = agent;
 
             Assert.Equal("localhost:" + ((IPEndPoint)server.Agents.LocalEndpoint).Port, host);
             using var check = server.Container.BeginLifetimeScope();
@@ -169,9 +172,12 @@ namespace Landedex.Server.Tests.Start
             Assert.Contains(configuration.EnvironmentVariables, v => v.Name == "LANDEDEX_SCHEDULED_BUILD" && v.Value.Value == "True");
             Assert.NotEqual(correlationId, check.Resolve<IProjectRepository>().Get(p => p.ProjectId == project.ProjectId).ScheduleCorrelationId);
 
-            // Cancelling the build ends its agent.
+            // Cancelling the build decommissions its worker, which ends its agent and so its call.
             await check.Resolve<IBuildService>().CancelBuild(build, "Test finished.", false);
-            await server.Until(s => s.Resolve<IEventLogRepository>().Get(e => e.PartitionKey == "BuildJob_" + cloudJob.JobId && e.Message == "Decommissioning worker: " + cloudJob.WorkerId), e => e != null);
+            Assert.NotNull(await server.Until(s => s.Resolve<IEventLogRepository>().Get(e => e.PartitionKey == "BuildJob_" + cloudJob.JobId && e.Message == "Decommissioning worker: " + cloudJob.WorkerId), e => e != null));
+            var closed = call.GetStream().ReadAsync(new byte[1]).AsTask();
+            Assert.Same(closed, await Task.WhenAny(closed, Task.Delay(10000)));
+            Assert.Equal(0, await closed);
         }
 
         [Fact]
