@@ -126,20 +126,28 @@ namespace Landedex.Server.Tests.ScheduleJobs
         }
 
         [Fact]
-        public async Task GitHubTeamsCleanupKeepsTheTeamsOfAnAccountWhoseGitHubTeamsCannotBeRead()
+        public async Task GitHubTeamsCleanupRemovesTheTeamsGitHubNoLongerListsForTheAccount()
         {
+            using var gitHub = new LocalHttpListener();
+            Environment.SetEnvironmentVariable("LANDEDEX_GITHUB_API_URL", gitHub.Url);
             using var scope = server.Container.BeginLifetimeScope();
             var account = new Account { Name = "teams-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
             scope.Resolve<IAccountRepository>().Add(account);
-            var team = new GitHubTeam { Account = account, TeamId = 7, TeamName = "acme/devs", Role = scope.Resolve<IRoleService>().AddSystemRole(account, RoleService.UserRole), Created = DateTimeOffset.UtcNow };
-            scope.Resolve<IGitHubTeamRepository>().Add(team);
+            var role = scope.Resolve<IRoleService>().AddSystemRole(account, RoleService.UserRole);
+            var kept = new GitHubTeam { Account = account, TeamId = 7, TeamName = "acme/devs", Role = role, Created = DateTimeOffset.UtcNow };
+            var gone = new GitHubTeam { Account = account, TeamId = 8, TeamName = "acme/old", Role = role, Created = DateTimeOffset.UtcNow };
+            scope.Resolve<IGitHubTeamRepository>().Add(kept);
+            scope.Resolve<IGitHubTeamRepository>().Add(gone);
             scope.Resolve<IUnitOfWork>().Commit();
+            scope.Resolve<IGitHubService>().UpdateAuthorization(account, "gh-token");
 
-            // The account has no GitHub authorization, so its teams on GitHub cannot be listed.
+            var teams = gitHub.Answer(200, "[{\"id\":7,\"name\":\"devs\",\"organization\":{\"id\":1,\"login\":\"acme\"}}]");
             await RunSchedule(scope, account, "GitHubTeamsCleanup", "{}");
 
             using var check = server.Container.BeginLifetimeScope();
-            Assert.NotNull(check.Resolve<IGitHubTeamRepository>().Get(t => t.GitHubTeamId == team.GitHubTeamId));
+            Assert.NotNull(check.Resolve<IGitHubTeamRepository>().Get(t => t.GitHubTeamId == kept.GitHubTeamId));
+            Assert.Null(check.Resolve<IGitHubTeamRepository>().Get(t => t.GitHubTeamId == gone.GitHubTeamId));
+            Assert.Equal("/user/teams token gh-token", (await teams).Path + " " + (await teams).Authorization);
         }
     }
 }

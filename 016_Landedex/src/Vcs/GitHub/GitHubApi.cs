@@ -523,7 +523,7 @@ namespace Landedex.Vcs.GitHub
                 client = new HttpClient();
             }
 
-            client.BaseAddress = !string.IsNullOrEmpty(_baseUrl) ? new Uri(_baseUrl.TrimEnd('/') + "/") : new Uri(GITHUB_API_URL);
+            client.BaseAddress = !string.IsNullOrEmpty(_baseUrl) ? new Uri(_baseUrl.TrimEnd('/') + "/") : new Uri(EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_GITHUB_API_URL", GITHUB_API_URL));
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github+json"));
             client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("LandeDex", "2.0"));
 
