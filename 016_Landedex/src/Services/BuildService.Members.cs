@@ -527,7 +527,11 @@ namespace Landedex.Services
                         return (content, fileName);
                     }
                 }
-                catch (NotImplementedException)
+                catch (ResourceNotFoundException)
+                {
+                    continue;
+                }
+                catch (Exception ex) when (ex is NotImplementedException || ex is NotSupportedException)
                 {
                     break;
                 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -71,6 +73,38 @@ namespace Landedex.Server.Tests.Builds
                 "GREETING=hello LANDEDEX_JOB_NUMBER=2 RELEASE=yes TARGET=windows"
             }, variables.OrderBy(v => v));
             Assert.Equal(2, scope.Resolve<IAccountQueuedJobRepository>().GetMany(j => j.BuildId == build.BuildId).Count());
+        }
+
+        // A git repository with only .landedex.yml, one with no YAML (the project's own settings)
+        // and a Subversion URL, whose files its provider cannot read.
+        [Theory]
+        [InlineData("git", ".landedex.yml", "2.0.7")]
+        [InlineData("git", null, "7")]
+        [InlineData("subversion", null, "7")]
+        public async Task BuildTakesTheRepositorysYamlOrElseTheProjectSettings(string repositoryType, string yamlFile, string version)
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var repository = Path.Combine(services.DataDir, "repositories", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(repository);
+            var commands = new List<(string, string)> { ("svnadmin", "create .") };
+            if (repositoryType == "git")
+            {
+                File.WriteAllText(Path.Combine(repository, yamlFile ?? "README"), Yaml);
+                commands = new List<(string, string)> { ("git", "init -q -b main"), ("git", "add -A"), ("git", "-c user.name=Ann -c user.email=ann@localhost commit -q -m Start") };
+            }
+            foreach (var (tool, arguments) in commands)
+            {
+                Process.Start(new ProcessStartInfo(tool, arguments) { WorkingDirectory = repository })!.WaitForExit();
+            }
+            project.RepositoryType = repositoryType;
+            project.RepositoryName = repositoryType == "git" ? repository : new Uri(repository).AbsoluteUri;
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            var commit = new VcsCommit { CommitId = "1", Branch = "main", Message = "Start", Timestamp = DateTimeOffset.UtcNow };
+            var build = await scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, false);
+
+            Assert.Equal((version, "queued"), (build.Version, build.Status));
         }
 
         [Fact]
