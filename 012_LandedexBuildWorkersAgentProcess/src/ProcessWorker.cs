@@ -114,12 +114,11 @@ namespace Landedex.BuildWorkers.AgentProcess
 
         /// <summary>
         /// Kills the whole tree so child build processes started by the agent end with it. Kill
-        /// errors are only logged, but GetProcessById throws when no process with that ID is
-        /// running, and that exception reaches the caller.
+        /// errors are only logged; a process that has already ended is left as it is.
         /// </summary>
         public static Task Decommission(ILogger logger, string workerId, int processId)
         {
-            using (var workerProcess = Process.GetProcessById(processId))
+            using (var workerProcess = Array.Find(Process.GetProcesses(), p => p.Id == processId))
             {
                 if (workerProcess != null && !workerProcess.HasExited)
                 {

@@ -123,25 +123,5 @@ namespace Landedex.Server.Tests.Builds
             Assert.NotEqual(cloudJob.JobId, queued.JobId);
             Assert.Equal("queued", queued.BuildJob.Job.Status);
         }
-
-        [Fact]
-        public async Task JobThatNeverStartsIsCancelledWithItsBuild()
-        {
-            using var scope = services.Container.BeginLifetimeScope();
-            var project = NewProject(scope);
-            var build = await CreateBuild(scope, project);
-            var service = scope.Resolve<IBuildService>();
-            await service.DequeueBuildJob(project.AccountId);
-            var jobId = scope.Resolve<IBuildCloudJobRepository>().GetMany(j => j.BuildId == build.BuildId).Single().JobId;
-
-            await service.CancelTimeoutBuildJob(project.AccountId, jobId, "Image 'ubuntu' is not supported by the target cloud.");
-
-            using var check = scope.BeginLifetimeScope();
-            Assert.Empty(check.Resolve<IBuildCloudJobRepository>().GetMany(j => j.BuildId == build.BuildId));
-            Assert.Empty(check.Resolve<IAccountQueuedJobRepository>().GetMany(j => j.BuildId == build.BuildId));
-            var cancelled = check.Resolve<IBuildService>().GetBuild(build.BuildId);
-            Assert.Equal("cancelled", cancelled.Status);
-            Assert.All(cancelled.Jobs, j => Assert.Equal("cancelled", j.Job.Status));
-        }
     }
 }

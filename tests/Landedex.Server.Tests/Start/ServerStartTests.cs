@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Autofac;
+using Landedex.BuildWorkers.AgentProcess;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
@@ -32,7 +33,7 @@ namespace Landedex.Server.Tests.Start
         // An account whose builds run one at a time in its LocalProcess cloud "local", which starts
         // the build agent of the given folder, and a project on a local git repository whose
         // landedex.yml is the one given.
-        public async Task<Project> NewProject(string agentDirectory, string yaml, int jobStartTimeoutSeconds = 600)
+        public async Task<Project> NewProject(string agentDirectory, string yaml, int jobStartTimeoutSeconds = 600, int workersCapacity = 1, int? provisioningAttempts = null)
         {
             using var scope = Container.BeginLifetimeScope();
             var now = DateTimeOffset.UtcNow;
@@ -46,10 +47,10 @@ namespace Landedex.Server.Tests.Start
             {
                 Name = "local",
                 CloudType = BuildCloudType.LocalProcess,
-                WorkersCapacity = 1,
+                WorkersCapacity = workersCapacity,
                 Settings = new BuildCloudConfigurationSettings
                 {
-                    FailureStrategy = new BuildCloudConfigurationSettings.FailureStrategySettings { JobStartTimeoutSeconds = jobStartTimeoutSeconds },
+                    FailureStrategy = new BuildCloudConfigurationSettings.FailureStrategySettings { JobStartTimeoutSeconds = jobStartTimeoutSeconds, ProvisioningAttempts = provisioningAttempts },
                     CloudSettings = new BuildCloudLocalProcessSettings
                     {
                         General = new BuildCloudLocalProcessSettings.GeneralSettings { BuildAgentDirectory = agentDirectory, ProjectBuildsDirectory = Path.Combine(DataDir, "builds") }
@@ -193,6 +194,30 @@ namespace Landedex.Server.Tests.Start
             using var check = server.Container.BeginLifetimeScope();
             Assert.Equal(("cancelled", "cancelled"), (check.Resolve<IBuildService>().GetBuild(build.BuildId).Status, check.Resolve<IBuildJobService>().GetJob(jobId).Job.Status));
             Assert.Null(check.Resolve<IBuildCloudJobRepository>().Get(j => j.BuildId == build.BuildId));
+        }
+
+        [Fact]
+        public async Task JobWhoseAgentExitsAtOnceIsStartedAgainThenCancelledAndItsBuildFolderDeleted()
+        {
+            var agentDirectory = Path.Combine(server.DataDir, "exiting-agent");
+            Directory.CreateDirectory(agentDirectory);
+            File.WriteAllText(Path.Combine(agentDirectory, "landedex-build-agent"), "#!/bin/sh\nexit 0\n");
+            File.SetUnixFileMode(Path.Combine(agentDirectory, "landedex-build-agent"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var project = await server.NewProject(agentDirectory, Yaml, jobStartTimeoutSeconds: 2, workersCapacity: 2, provisioningAttempts: 2);
+            Build build;
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                build = await scope.Resolve<IBuildService>().CreateBuild(scope.Resolve<IProjectService>().GetProject(project.ProjectId), null, null, false);
+            }
+            var jobId = build.Jobs.Single().JobId;
+
+            var cancelled = await server.Until(s => s.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "BuildJob_" + jobId && e.Message == "Job has been cancelled").Select(e => e.Details).ToList(),
+                d => d.Count > 0);
+
+            Assert.Equal(new[] { "Execution cloud is not available." }, cancelled);
+            using var check = server.Container.BeginLifetimeScope();
+            Assert.Equal(2, check.Resolve<IEventLogRepository>().GetMany(e => e.PartitionKey == "BuildJob_" + jobId && e.Message.StartsWith("Provisioning worker")).Count());
+            Assert.False(await server.Until(s => Directory.Exists(ProcessWorker.GetBuildBinFolderPath(build.BuildId)), exists => !exists));
         }
     }
 }
