@@ -41,9 +41,9 @@ namespace Landedex.Services
                 {
                     if (cloudJob != null)
                     {
-                        // The worker has taken the job, so the job starts running.
-                        await ReportBuildJobStarting(jobId);
-                        jobStarted = true;
+                        // The worker has taken the job; only the call that moves it out of starting
+                        // starts it.
+                        jobStarted = await ReportBuildJobStarting(jobId);
                     }
                 });
 

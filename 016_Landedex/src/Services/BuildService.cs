@@ -922,7 +922,7 @@ namespace Landedex.Services
             return build;
         }
 
-        public async Task ReportBuildJobStarting(string jobId)
+        public async Task<bool> ReportBuildJobStarting(string jobId)
         {
             var tasks = new List<Task>();
 			bool jobStarted = false;
@@ -945,7 +945,7 @@ namespace Landedex.Services
 				// A job that is unknown or no longer starting ends the call with no changes and no
 				// messages, so a repeated start report is ignored.
 				if (cloudJob == null || !BuildStatus.IsStarting(cloudJob.BuildJob.Job.Status))
-					return;
+					return false;
 
 				var buildJob = cloudJob.BuildJob;
 				buildJob.Job.Status = "running";
@@ -1034,6 +1034,7 @@ namespace Landedex.Services
 
                 await queueService.SendMessageAsync(BuildManagerQueue, false, null, enquedMessageId);
 			}
+			return jobStarted;
 		}
     }
 }

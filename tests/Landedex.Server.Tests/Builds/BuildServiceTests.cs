@@ -123,5 +123,24 @@ namespace Landedex.Server.Tests.Builds
             Assert.NotEqual(cloudJob.JobId, queued.JobId);
             Assert.Equal("queued", queued.BuildJob.Job.Status);
         }
+
+        [Fact]
+        public async Task JobReportedStartedAgainLeavesItsCloudsFailureCount()
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var build = await CreateBuild(scope, project);
+            var service = scope.Resolve<IBuildService>();
+            await service.DequeueBuildJob(project.AccountId);
+            var cloudJob = scope.Resolve<IBuildCloudJobRepository>().Get(j => j.BuildId == build.BuildId);
+            await service.RunWorkerJob(cloudJob.JobId);
+            cloudJob.BuildCloud.FailedStartsCount = 1;
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            await service.RunWorkerJob(cloudJob.JobId);
+
+            using var check = scope.BeginLifetimeScope();
+            Assert.Equal(1, check.Resolve<IBuildCloudRepository>().Get(c => c.BuildCloudId == cloudJob.BuildCloudId).FailedStartsCount);
+        }
     }
 }
