@@ -27,6 +27,7 @@ namespace Landedex.Services
                     Name = string.IsNullOrEmpty(className) ? (string)test.Attribute("name") : className + "." + (string)test.Attribute("name"),
                     FileName = (string)test.Attribute("file"),
                     Framework = "JUnit",
+                    Created = DateTimeOffset.UtcNow,
                     Outcome = failure != null ? TestOutcome.Failed : skipped != null ? TestOutcome.Skipped : TestOutcome.Passed,
                     Duration = SecondsToMilliseconds((string)test.Attribute("time")),
                     ErrorMessage = (string)(failure ?? skipped)?.Attribute("message"),

@@ -32,6 +32,7 @@ namespace Landedex.Services
                     Name = (string)result.Attribute("testName"),
                     FileName = FileNameOf(storage),
                     Framework = "MSTest",
+                    Created = DateTimeOffset.UtcNow,
                     Outcome = GetOutcome((string)result.Attribute("outcome")),
                     Duration = TimeSpan.TryParse((string)result.Attribute("duration"), out duration) ? (long)duration.TotalMilliseconds : (long?)null,
                     ErrorMessage = (string)error?.Element(ns + "Message"),

@@ -25,6 +25,7 @@ namespace Landedex.Services
                     Name = (string)test.Attribute("fullname") ?? (string)test.Attribute("name"),
                     FileName = FileNameOf((string)test.Ancestors("test-suite").FirstOrDefault(s => (string)s.Attribute("type") == "Assembly")?.Attribute("name")),
                     Framework = "NUnit3",
+                    Created = DateTimeOffset.UtcNow,
                     Outcome = GetOutcome((string)test.Attribute("result"), (string)test.Attribute("label")),
                     Duration = SecondsToMilliseconds((string)test.Attribute("duration")),
                     ErrorMessage = (string)(failure ?? test.Element("reason"))?.Element("message"),

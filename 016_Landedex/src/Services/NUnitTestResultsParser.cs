@@ -25,6 +25,7 @@ namespace Landedex.Services
                     Name = (string)test.Attribute("name"),
                     FileName = FileNameOf((string)test.Ancestors("test-suite").FirstOrDefault(s => (string)s.Attribute("type") == "Assembly")?.Attribute("name")),
                     Framework = "NUnit",
+                    Created = DateTimeOffset.UtcNow,
                     Outcome = GetOutcome((string)test.Attribute("result")),
                     Duration = SecondsToMilliseconds((string)test.Attribute("time")),
                     ErrorMessage = (string)(failure ?? test.Element("reason"))?.Element("message"),

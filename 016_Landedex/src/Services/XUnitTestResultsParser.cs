@@ -25,6 +25,7 @@ namespace Landedex.Services
                     Name = (string)test.Attribute("name"),
                     FileName = FileNameOf((string)test.Ancestors("assembly").FirstOrDefault()?.Attribute("name")),
                     Framework = "xUnit",
+                    Created = DateTimeOffset.UtcNow,
                     Outcome = result == "Pass" ? TestOutcome.Passed : result == "Fail" ? TestOutcome.Failed : result == "Skip" ? TestOutcome.Skipped : TestOutcome.None,
                     Duration = SecondsToMilliseconds((string)test.Attribute("time")),
                     ErrorMessage = (string)failure?.Element("message") ?? (string)test.Element("reason"),

@@ -27,7 +27,7 @@ namespace Landedex.Server.Tests.Builds
 
         // An account whose plan runs one job at a time in the account's own cloud "local", and a
         // project of a plain git repository whose next build is number 7.
-        static Project NewProject(ILifetimeScope scope)
+        internal static Project NewProject(ILifetimeScope scope)
         {
             var now = DateTimeOffset.UtcNow;
             var name = "acme-" + Guid.NewGuid().ToString("N");
@@ -46,7 +46,7 @@ namespace Landedex.Server.Tests.Builds
             return project;
         }
 
-        static Task<Build> CreateBuild(ILifetimeScope scope, Project project)
+        internal static Task<Build> CreateBuild(ILifetimeScope scope, Project project)
         {
             var commit = new VcsCommit { CommitId = "0123456789abcdef", Branch = "main", Message = "Add page", LandedexYml = Yaml, Timestamp = DateTimeOffset.UtcNow };
             return scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, false, new Dictionary<string, string> { { "RELEASE", "yes" } });

@@ -1,5 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
 using Landedex.Models;
+using Landedex.Repositories;
+using Landedex.Server.Tests.Builds;
 using Landedex.Services;
 using Xunit;
 
@@ -8,8 +15,15 @@ namespace Landedex.Server.Tests.TestResults
     /// <summary>
     /// One small result file a format, as each test framework writes it.
     /// </summary>
-    public class TestResultsParserTests
+    public class TestResultsParserTests : IClassFixture<ServerContainer>
     {
+        readonly ServerContainer services;
+
+        public TestResultsParserTests(ServerContainer services)
+        {
+            this.services = services;
+        }
+
         static BuildJobTestModel[] Parse(TestResultsParserBase parser, string xml) => parser.ParseTestResultsFile(xml);
 
         [Fact]
@@ -105,24 +119,36 @@ namespace Landedex.Server.Tests.TestResults
             Assert.Equal(("Expected: 2", "at Calc.CalcTests.Divides()", "dividing"), (tests[1].ErrorMessage, tests[1].ErrorStackTrace, tests[1].StdOut));
         }
 
+        // As a build's running job gets it, imported through the parser the upload names.
         [Fact]
-        public void JUnit()
+        public async Task JUnitFileIsImportedIntoTheJob()
         {
-            var tests = Parse(new JUnitTestResultsParser(null, null), @"<testsuites>
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = BuildServiceTests.NewProject(scope);
+            var build = await BuildServiceTests.CreateBuild(scope, project);
+            var builds = scope.Resolve<IBuildService>();
+            await builds.DequeueBuildJob(project.AccountId);
+            var job = scope.Resolve<IBuildCloudJobRepository>().Get(j => j.BuildId == build.BuildId).BuildJob;
+            await builds.RunWorkerJob(job.JobId);
+            var imported = DateTimeOffset.UtcNow;
+
+            await scope.ResolveKeyed<ITestResultsParser>("junit").ImportResults(job, new MemoryStream(Encoding.UTF8.GetBytes(@"<testsuites>
   <testsuite name=""calc.CalcTest"" tests=""4"" failures=""1"" errors=""1"" skipped=""1"">
     <testcase name=""adds"" classname=""calc.CalcTest"" time=""0.007""><system-out>hello</system-out></testcase>
     <testcase name=""divides"" classname=""calc.CalcTest"" time=""0.1""><failure message=""expected:&lt;2&gt; but was:&lt;3&gt;"" type=""AssertionError"">at calc.CalcTest.divides(CalcTest.java:12)</failure></testcase>
     <testcase name=""reads"" classname=""calc.CalcTest"" time=""0.2""><error message=""file missing"" type=""IOException"">at calc.CalcTest.reads(CalcTest.java:20)</error></testcase>
     <testcase name=""later"" classname=""calc.CalcTest"" time=""0""><skipped /></testcase>
   </testsuite>
-</testsuites>");
+</testsuites>")));
 
-            Assert.Equal("calc.CalcTest.adds", tests[0].Name);
-            Assert.Equal(new[] { "passed", "failed", "failed", "skipped" }, tests.Select(t => t.Outcome));
-            Assert.Equal(new long?[] { 7, 100, 200, 0 }, tests.Select(t => t.Duration));
+            var tests = (await scope.Resolve<IBuildJobService>().GetTests(job)).List.OrderBy(t => t.Name).ToList();
+            Assert.Equal(new[] { "calc.CalcTest.adds", "calc.CalcTest.divides", "calc.CalcTest.later", "calc.CalcTest.reads" }, tests.Select(t => t.Name));
+            Assert.Equal(new[] { "passed", "failed", "skipped", "failed" }, tests.Select(t => t.Outcome));
+            Assert.Equal(new long?[] { 7, 100, 0, 200 }, tests.Select(t => t.Duration));
             Assert.Equal("hello", tests[0].StdOut);
             Assert.Equal(("expected:<2> but was:<3>", "at calc.CalcTest.divides(CalcTest.java:12)"), (tests[1].ErrorMessage, tests[1].ErrorStackTrace));
-            Assert.Equal("file missing", tests[2].ErrorMessage);
+            Assert.Equal("file missing", tests[3].ErrorMessage);
+            Assert.All(tests, t => Assert.InRange(t.Created, imported, DateTimeOffset.UtcNow));
         }
     }
 }
