@@ -156,6 +156,9 @@ namespace Landedex.Services
                     var output = process.StandardOutput.ReadToEndAsync();
                     var error = await process.StandardError.ReadToEndAsync();
                     await process.WaitForExitAsync();
+                    // E160006: no such revision, so there is no such commit.
+                    if (process.ExitCode != 0 && error.Contains("E160006"))
+                        return new List<VcsCommit>();
                     if (process.ExitCode != 0)
                         throw new Exception("svn log failed: " + error.Trim());
 

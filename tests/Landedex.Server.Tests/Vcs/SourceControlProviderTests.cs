@@ -75,6 +75,7 @@ namespace Landedex.Server.Tests.Vcs
             Assert.Equal(new[] { "/landedex.yml" }, commit.CommitFiles);
             Assert.InRange(commit.Timestamp, committed, DateTimeOffset.UtcNow);
             Assert.Equal("build_script: make\n", await provider.GetFileContents(project, "landedex.yml", commit.CommitId, null));
+            Assert.Null(await provider.GetCommit(project, "7"));
         }
     }
 }
