@@ -91,27 +91,14 @@ namespace Landedex.Services
             return deploymentRepository.GetEnvironmentDeployments(environment.DeploymentEnvironmentId, startDeploymentId ?? 0, recordsNumber);
         }
 
-        /// <summary>
-        /// Newest first; startDeploymentId pages to the deployments older than it.
-        /// </summary>
         public IList<ProjectDeploymentModel> GetProjectDeployments(Project project, int? startDeploymentId, int recordsNumber)
         {
-            return Page(deploymentRepository.GetMany(d => d.ProjectId == project.ProjectId && !d.IsDeleted), startDeploymentId, recordsNumber)
-                .Select(d => new ProjectDeploymentModel
-                {
-                    DeploymentId = d.DeploymentId,
-                    Build = new ProjectDeploymentModel.BuildModel { BuildId = d.BuildJob.Build.BuildId, Version = d.BuildJob.Build.Version, Message = d.BuildJob.Build.Message, Branch = d.BuildJob.Build.Branch },
-                    Environment = new ProjectDeploymentModel.EnvironmentModel { DeploymentEnvironmentId = d.DeploymentEnvironmentId, Name = d.DeploymentEnvironment.Name, Provider = d.DeploymentEnvironment.Provider },
-                    Status = d.Status,
-                    Started = d.Started,
-                    Finished = d.Finished
-                }).ToList();
+            return GetProjectDeploymentsStoredProc(project, startDeploymentId, recordsNumber);
         }
 
         public IList<EnvironmentDeploymentModel> GetEnvironmentDeployments(DeploymentEnvironment environment, int? startDeploymentId, int recordsNumber)
         {
-            return Page(deploymentRepository.GetMany(d => d.DeploymentEnvironmentId == environment.DeploymentEnvironmentId && !d.IsDeleted), startDeploymentId, recordsNumber)
-                .Select(ToEnvironmentDeploymentModel).ToList();
+            return GetEnvironmentDeploymentsStoredProc(environment, startDeploymentId, recordsNumber);
         }
 
         public Deployment GetDeployment(int deploymentId)
@@ -177,13 +164,13 @@ namespace Landedex.Services
             {
                 ProjectId = project.ProjectId,
                 EnvironmentId = environment.DeploymentEnvironmentId,
-                Deployment = GetProjectDeployments(project, deployment.DeploymentId + 1, 1).FirstOrDefault()
+                Deployment = GetProjectDeployments(project, deployment.DeploymentId, 1).FirstOrDefault()
             });
             await environmentEvents.DeploymentAdded(environment.DeploymentEnvironmentId, new EnvironmentDeploymentAddedEventArgs
             {
                 ProjectId = project.ProjectId,
                 EnvironmentId = environment.DeploymentEnvironmentId,
-                Deployment = ToEnvironmentDeploymentModel(deployment)
+                Deployment = GetEnvironmentDeployments(environment, deployment.DeploymentId, 1).FirstOrDefault()
             });
 
             await StartDeploymentJob(job.JobId);
@@ -550,34 +537,6 @@ namespace Landedex.Services
                 case DeploymentEnvironmentProjectsMode.Except: return !selected;
                 default: return true;
             }
-        }
-
-        private static IEnumerable<Deployment> Page(IQueryable<Deployment> deployments, int? startDeploymentId, int recordsNumber)
-        {
-            if (startDeploymentId.HasValue)
-            {
-                deployments = deployments.Where(d => d.DeploymentId < startDeploymentId.Value);
-            }
-            return deployments.OrderByDescending(d => d.DeploymentId).Take(recordsNumber)
-                .Include(d => d.BuildJob).ThenInclude(j => j.Build)
-                .Include(d => d.Project).ThenInclude(p => p.Account)
-                .Include(d => d.DeploymentEnvironment)
-                .ToList();
-        }
-
-        private static EnvironmentDeploymentModel ToEnvironmentDeploymentModel(Deployment d)
-        {
-            var build = d.BuildJob.Build;
-            var project = d.Project ?? build.Project;
-            return new EnvironmentDeploymentModel
-            {
-                DeploymentId = d.DeploymentId,
-                Project = new EnvironmentDeploymentModel.ProjectModel { ProjectId = project.ProjectId, Name = project.Name, AccountName = project.Account.Name, Slug = project.Slug },
-                Build = new EnvironmentDeploymentModel.BuildModel { BuildId = build.BuildId, Version = build.Version, Message = build.Message, Branch = build.Branch },
-                Status = d.Status,
-                Started = d.Started,
-                Finished = d.Finished
-            };
         }
 
         private static DeploymentMessageModel ToModel(DeploymentMessage message)

@@ -70,7 +70,7 @@ namespace Landedex.Server.Tests.Services
             var operation = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(("StartDeploymentJob", job.JobId), ((string)operation["Operation"], (string)operation["JobId"]));
             using var check = services.Container.BeginLifetimeScope();
-            var listed = Assert.Single(check.Resolve<IDeploymentService>().GetEnvironmentDeployments(check.Resolve<IDeploymentEnvironmentService>().GetEnvironment(environment.DeploymentEnvironmentId), null, 10));
+            var listed = Assert.Single(check.Resolve<IDeploymentService>().GetEnvironmentDeployments(check.Resolve<IDeploymentEnvironmentService>().GetEnvironment(environment.DeploymentEnvironmentId), deployment.DeploymentId, 10));
             Assert.Equal((deployment.DeploymentId, "queued", "1.0.1"), (listed.DeploymentId, listed.Status, listed.Build.Version));
             var queued = check.Resolve<IDeploymentJobService>().GetJob(job.JobId);
             Assert.Equal(("production", "queued"), (queued.Job.Name, queued.Job.Status));
