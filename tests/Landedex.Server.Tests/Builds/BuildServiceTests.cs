@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -25,7 +27,7 @@ namespace Landedex.Server.Tests.Builds
 
         // An account whose plan runs one job at a time in the account's own cloud "local", and a
         // project of a plain git repository whose next build is number 7.
-        static Project NewProject(ILifetimeScope scope)
+        internal static Project NewProject(ILifetimeScope scope)
         {
             var now = DateTimeOffset.UtcNow;
             var name = "acme-" + Guid.NewGuid().ToString("N");
@@ -44,7 +46,7 @@ namespace Landedex.Server.Tests.Builds
             return project;
         }
 
-        static Task<Build> CreateBuild(ILifetimeScope scope, Project project)
+        internal static Task<Build> CreateBuild(ILifetimeScope scope, Project project)
         {
             var commit = new VcsCommit { CommitId = "0123456789abcdef", Branch = "main", Message = "Add page", LandedexYml = Yaml, Timestamp = DateTimeOffset.UtcNow };
             return scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, false, new Dictionary<string, string> { { "RELEASE", "yes" } });
@@ -73,6 +75,38 @@ namespace Landedex.Server.Tests.Builds
             Assert.Equal(2, scope.Resolve<IAccountQueuedJobRepository>().GetMany(j => j.BuildId == build.BuildId).Count());
         }
 
+        // A git repository with only .landedex.yml, one with no YAML (the project's own settings)
+        // and a Subversion URL, whose files its provider cannot read.
+        [Theory]
+        [InlineData("git", ".landedex.yml", "2.0.7")]
+        [InlineData("git", null, "7")]
+        [InlineData("subversion", null, "7")]
+        public async Task BuildTakesTheRepositorysYamlOrElseTheProjectSettings(string repositoryType, string yamlFile, string version)
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var repository = Path.Combine(services.DataDir, "repositories", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(repository);
+            var commands = new List<(string, string)> { ("svnadmin", "create .") };
+            if (repositoryType == "git")
+            {
+                File.WriteAllText(Path.Combine(repository, yamlFile ?? "README"), Yaml);
+                commands = new List<(string, string)> { ("git", "init -q -b main"), ("git", "add -A"), ("git", "-c user.name=Ann -c user.email=ann@localhost commit -q -m Start") };
+            }
+            foreach (var (tool, arguments) in commands)
+            {
+                Process.Start(new ProcessStartInfo(tool, arguments) { WorkingDirectory = repository })!.WaitForExit();
+            }
+            project.RepositoryType = repositoryType;
+            project.RepositoryName = repositoryType == "git" ? repository : new Uri(repository).AbsoluteUri;
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            var commit = new VcsCommit { CommitId = "1", Branch = "main", Message = "Start", Timestamp = DateTimeOffset.UtcNow };
+            var build = await scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, false);
+
+            Assert.Equal((version, "queued"), (build.Version, build.Status));
+        }
+
         [Fact]
         public async Task QueuedJobGoesToTheCloudWithRoomAndTheOtherStaysQueued()
         {
@@ -91,23 +125,22 @@ namespace Landedex.Server.Tests.Builds
         }
 
         [Fact]
-        public async Task JobThatNeverStartsIsCancelledWithItsBuild()
+        public async Task JobReportedStartedAgainLeavesItsCloudsFailureCount()
         {
             using var scope = services.Container.BeginLifetimeScope();
             var project = NewProject(scope);
             var build = await CreateBuild(scope, project);
             var service = scope.Resolve<IBuildService>();
             await service.DequeueBuildJob(project.AccountId);
-            var jobId = scope.Resolve<IBuildCloudJobRepository>().GetMany(j => j.BuildId == build.BuildId).Single().JobId;
+            var cloudJob = scope.Resolve<IBuildCloudJobRepository>().Get(j => j.BuildId == build.BuildId);
+            await service.RunWorkerJob(cloudJob.JobId);
+            cloudJob.BuildCloud.FailedStartsCount = 1;
+            scope.Resolve<IUnitOfWork>().Commit();
 
-            await service.CancelTimeoutBuildJob(project.AccountId, jobId, "Image 'ubuntu' is not supported by the target cloud.");
+            await service.RunWorkerJob(cloudJob.JobId);
 
             using var check = scope.BeginLifetimeScope();
-            Assert.Empty(check.Resolve<IBuildCloudJobRepository>().GetMany(j => j.BuildId == build.BuildId));
-            Assert.Empty(check.Resolve<IAccountQueuedJobRepository>().GetMany(j => j.BuildId == build.BuildId));
-            var cancelled = check.Resolve<IBuildService>().GetBuild(build.BuildId);
-            Assert.Equal("cancelled", cancelled.Status);
-            Assert.All(cancelled.Jobs, j => Assert.Equal("cancelled", j.Job.Status));
+            Assert.Equal(1, check.Resolve<IBuildCloudRepository>().Get(c => c.BuildCloudId == cloudJob.BuildCloudId).FailedStartsCount);
         }
     }
 }
