@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Autofac;
 using Landedex.Entities;
 using Landedex.Models;
 using Landedex.Repositories;
 using Landedex.Services;
+using Landedex.Stubs;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,6 +40,15 @@ namespace Landedex.Server.Tests.Start
             scope.Resolve<IBuildRepository>().Add(build);
             scope.Resolve<IUnitOfWork>().Commit();
             return build;
+        }
+
+        static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return $"http://localhost:{port}/";
         }
 
         static Task<DeploymentEnvironment> AddAgentEnvironment(ILifetimeScope scope, Project project)
@@ -132,6 +147,64 @@ namespace Landedex.Server.Tests.Start
 
             var finished = await server.Until(s => s.Resolve<IDeploymentService>().GetDeployment(deployment.DeploymentId).Status, BuildStatus.IsCompleted);
             Assert.Equal(BuildStatus.Success, finished);
+        }
+
+        [Fact]
+        public async Task BuildCacheItemSavedByAJobIsListedForTheNextAndDeletedWithTheProjectCache()
+        {
+            var url = FreeUrl();
+            var key = Convert.ToBase64String(Encoding.UTF8.GetBytes(RSA.Create(2048).ToXmlString(true)));
+            using var storage = new LandedexStorageServer(url, key);
+            var project = await server.NewProject(null, Yaml);
+            List<string> jobs;
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                var caches = scope.Resolve<IBuildCacheConfigurationService>();
+                var account = scope.Resolve<IAccountRepository>().Get(a => a.AccountId == project.AccountId);
+                caches.AddCache(account, new AddBuildCacheConfigurationRequest
+                {
+                    Name = "storage",
+                    CacheType = "Landedex",
+                    Settings = new BuildCacheSettingsLandedexStorage { StorageServerUrl = url, ExternalStorageServerUrl = url, SigningPrivateKeyBase64 = key }
+                });
+                var build = SuccessfulBuild(scope, project);
+                build.Jobs.Add(new BuildJob { Job = new Job { JobId = Guid.NewGuid().ToString("N"), Status = BuildStatus.Success, Created = DateTimeOffset.UtcNow } });
+                foreach (var job in build.Jobs)
+                {
+                    job.BuildCacheId = (await caches.FindCacheByName(account.AccountId, "storage")).BuildCacheId;
+                }
+                scope.Resolve<IUnitOfWork>().Commit();
+                jobs = build.Jobs.Select(j => j.JobId).ToList();
+            }
+
+            // The build agent's calls as its hub hands them on, and its upload as BuildRunner.SaveCache makes it.
+            Task<IList<BuildCacheItem>> Items(ILifetimeScope scope, string jobId)
+            {
+                var job = scope.Resolve<IBuildJobService>().GetJob(jobId);
+                return scope.Resolve<IBuildCacheConfigurationService>().GetCacheService(job.BuildCacheId).GetBuildCacheItems(job);
+            }
+            using var http = new HttpClient();
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                Assert.Empty(await Items(scope, jobs[0]));
+                var job = scope.Resolve<IBuildJobService>().GetJob(jobs[0]);
+                var upload = new HttpRequestMessage(HttpMethod.Put, await scope.Resolve<IBuildCacheConfigurationService>().GetCacheService(job.BuildCacheId)
+                    .GetBuildCacheItemUploadUrl(job, new BuildCacheItem { JobNameHash = "linux", PathHash = "packages" })) { Content = new ByteArrayContent(new byte[] { 1, 2, 3 }) };
+                foreach (var (name, value) in new[] { ("Crc32", "55bc801d"), ("IsDirectory", "True"), ("OriginalPath", "packages"), ("Platform", "Linux") })
+                {
+                    upload.Headers.Add("X-Object-Meta-" + name, value);
+                }
+                (await http.SendAsync(upload)).EnsureSuccessStatusCode();
+            }
+
+            using (var scope = server.Container.BeginLifetimeScope())
+            {
+                var item = Assert.Single(await Items(scope, jobs[1]));
+                Assert.Equal(("linux", "packages", 3L, "55bc801d", true, "packages", "Linux"), (item.JobNameHash, item.PathHash, item.Size, item.Crc32, item.IsDirectory, item.OriginalPath, item.Platform));
+                Assert.Equal(new byte[] { 1, 2, 3 }, await http.GetByteArrayAsync(item.GetUrl));
+                await scope.Resolve<IProjectService>().DeleteProjectBuildCache(scope.Resolve<IProjectService>().GetProject(project.ProjectId));
+            }
+            Assert.Empty(await server.Until(s => Items(s, jobs[1]).Result, items => items.Count == 0));
         }
     }
 }
