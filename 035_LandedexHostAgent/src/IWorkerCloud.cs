@@ -15,4 +15,21 @@ namespace Landedex.HostAgent
 
         string GetNextAvailableWorker();
     }
+
+    /// <summary>
+    /// One worker of a cloud's pool, whatever the cloud type.
+    /// </summary>
+    public interface IWorker
+    {
+        void Start();
+
+        void Delete();
+
+        bool IsReady();
+
+        /// <summary>
+        /// Marks the worker Reserved for the job being assigned and returns its worker id.
+        /// </summary>
+        string Reserve();
+    }
 }

@@ -13,7 +13,7 @@ namespace Landedex.HostAgent.BuildAgentProcess
     /// One slot in the local pool, driven by a state loop whose state lives in the registry, so a
     /// restarted host agent resumes each worker where it left off.
     /// </summary>
-    public class Worker
+    public class Worker : IWorker
     {
         private BuildAgentProcessWorkerCloud cloud;
         private readonly string workerName;
@@ -210,6 +210,17 @@ namespace Landedex.HostAgent.BuildAgentProcess
                     TraceInfo("Worker was not started - just remove it from the underlying cloud.");
                 }
             }
+        }
+
+        public bool IsReady()
+        {
+            return Metadata.Status == WorkerStatus.Ready;
+        }
+
+        public string Reserve()
+        {
+            Metadata.Status = WorkerStatus.Reserved;
+            return Metadata.WorkerId;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Landedex.HostAgent.Docker
     /// Drives one worker through a state machine whose current state lives in the registry through
     /// WorkerMetadata, so the loop resumes from the stored status after a process restart.
     /// </summary>
-    public class Worker
+    public class Worker : IWorker
     {
         private DockerWorkerCloud cloud;
         private readonly string workerName;
@@ -194,6 +194,17 @@ namespace Landedex.HostAgent.Docker
                     TraceInfo("Worker was not started - just remove it from the underlying cloud.");
                 }
             }
+        }
+
+        public bool IsReady()
+        {
+            return Metadata.Status == WorkerStatus.Ready;
+        }
+
+        public string Reserve()
+        {
+            Metadata.Status = WorkerStatus.Reserved;
+            return Metadata.WorkerId;
         }
 
         private async Task Terminate()

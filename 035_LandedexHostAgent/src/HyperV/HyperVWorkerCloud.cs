@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,12 +10,8 @@ namespace Landedex.HostAgent.HyperV
     /// "HyperV" cloud: WorkersCapacity virtual machines on this Hyper-V host, the first
     /// PreheatedVMs of them (all when not set) created ahead of jobs.
     /// </summary>
-    public class HyperVWorkerCloud : WorkerCloudBase, IWorkerCloud
+    public class HyperVWorkerCloud : WorkerCloudBase<Worker>, IWorkerCloud
     {
-        private readonly List<Worker> workers = new List<Worker>();
-
-        public BuildCloudConfigurationModel Configuration { get; private set; }
-
         public BuildCloudHyperVSettings HyperVSettings { get; private set; }
 
         /// <summary>
@@ -35,70 +30,6 @@ namespace Landedex.HostAgent.HyperV
                     ConfigureWorker(workers[i], i);
                 }
             }
-        }
-
-        public void Start()
-        {
-            SaveConfig(Configuration);
-
-            lock (workers)
-            {
-                AddWorkers();
-                while (workers.Count > Configuration.WorkersCapacity)
-                {
-                    workers[workers.Count - 1].Delete();
-                    workers.RemoveAt(workers.Count - 1);
-                }
-
-                foreach (var worker in workers)
-                {
-                    worker.Start();
-                }
-            }
-        }
-
-        public void Delete()
-        {
-            lock (workers)
-            {
-                AddWorkers();
-                foreach (var worker in workers)
-                {
-                    worker.Delete();
-                }
-
-                workers.Clear();
-            }
-
-            DeleteConfig(Configuration);
-        }
-
-        public int GetAvailableWorkers()
-        {
-            lock (workers)
-            {
-                return workers.Count(w => w.Metadata.Status == WorkerStatus.Ready);
-            }
-        }
-
-        public string GetNextAvailableWorker()
-        {
-            lock (workers)
-            {
-                var worker = workers.FirstOrDefault(w => w.Metadata.Status == WorkerStatus.Ready);
-                if (worker == null)
-                {
-                    return null;
-                }
-
-                worker.Metadata.Status = WorkerStatus.Reserved;
-                return worker.Metadata.WorkerId;
-            }
-        }
-
-        public int GetJobStartTimeout()
-        {
-            return GetJobStartTimeout(Configuration);
         }
 
         /// <summary>
@@ -139,14 +70,11 @@ namespace Landedex.HostAgent.HyperV
             return Path.IsPathRooted(image.VhdPath) ? image.VhdPath : Path.Combine(HyperVSettings.Images.Directory, image.VhdPath);
         }
 
-        private void AddWorkers()
+        protected override Worker CreateWorker(int index)
         {
-            for (var i = workers.Count; i < Configuration.WorkersCapacity; i++)
-            {
-                var worker = new Worker(this, GetWorkerName(Configuration, i));
-                ConfigureWorker(worker, i);
-                workers.Add(worker);
-            }
+            var worker = new Worker(this, GetWorkerName(Configuration, index));
+            ConfigureWorker(worker, index);
+            return worker;
         }
 
         /// <summary>

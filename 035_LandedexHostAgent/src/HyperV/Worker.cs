@@ -11,7 +11,7 @@ using Landedex.Utilities;
 
 namespace Landedex.HostAgent.HyperV
 {
-    public class Worker
+    public class Worker : IWorker
     {
         private HyperVWorkerCloud cloud;
 
@@ -181,6 +181,17 @@ namespace Landedex.HostAgent.HyperV
                 Terminate();
                 TraceInfo("Worker was not started - just remove it from the underlying cloud.");
             }
+        }
+
+        public bool IsReady()
+        {
+            return Metadata.Status == WorkerStatus.Ready;
+        }
+
+        public string Reserve()
+        {
+            Metadata.Status = WorkerStatus.Reserved;
+            return Metadata.WorkerId;
         }
 
         private async Task Terminate()
