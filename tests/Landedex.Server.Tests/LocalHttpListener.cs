@@ -45,7 +45,10 @@ namespace Landedex.Server.Tests
             return new Request(context.Request.HttpMethod, context.Request.RawUrl, context.Request.Url.AbsolutePath, context.Request.Headers["Authorization"], body);
         }
 
-        public void Dispose() => listener.Close();
+        public void Dispose()
+        {
+            listener.Close();
+        }
 
         public record Request(string Method, string RawUrl, string Path, string Authorization, string Body);
     }

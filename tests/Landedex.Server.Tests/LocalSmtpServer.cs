@@ -62,6 +62,9 @@ namespace Landedex.Server.Tests
         /// <summary>The first message, within 30 seconds.</summary>
         public Task<MimeMessage> Received => store.Received.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
-        public void Dispose() => stop.Cancel();
+        public void Dispose()
+        {
+            stop.Cancel();
+        }
     }
 }

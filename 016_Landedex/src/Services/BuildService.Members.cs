@@ -319,8 +319,12 @@ namespace Landedex.Services
             {
                 return buildWorkerImageService.GetDefaultImage(account);
             }
-            return buildWorkerImageService.GetImage(account, imageName)
-                ?? throw new BusinessLogicException("Build worker image '{0}' not found.", imageName);
+            var image = buildWorkerImageService.GetImage(account, imageName);
+            if (image == null)
+            {
+                throw new BusinessLogicException("Build worker image '{0}' not found.", imageName);
+            }
+            return image;
         }
 
         // Last build cache ================================
@@ -349,16 +353,22 @@ namespace Landedex.Services
 
         public async Task<Build> CreateCommitBuild(Project project, string buildBranch, string commitId, bool interactive, IDictionary<string, string> environmentVariables = null)
         {
-            var commit = await GetSourceControlProvider(project).GetCommit(project, commitId)
-                ?? throw new BusinessLogicException("Commit {0} was not found.", commitId);
+            var commit = await GetSourceControlProvider(project).GetCommit(project, commitId);
+            if (commit == null)
+            {
+                throw new BusinessLogicException("Commit {0} was not found.", commitId);
+            }
             commit.Branch = string.IsNullOrEmpty(buildBranch) ? commit.Branch : buildBranch;
             return await CreateBuild(project, buildBranch, commit, interactive, environmentVariables);
         }
 
         public async Task<Build> CreatePullRequestBuild(Project project, string pullRequestId, bool interactive, IDictionary<string, string> environmentVariables = null, int incompleteBuildId = 0)
         {
-            var commit = await GetSourceControlProvider(project).GetPullRequestCommit(project, pullRequestId)
-                ?? throw new BusinessLogicException("Pull request {0} was not found.", pullRequestId);
+            var commit = await GetSourceControlProvider(project).GetPullRequestCommit(project, pullRequestId);
+            if (commit == null)
+            {
+                throw new BusinessLogicException("Pull request {0} was not found.", pullRequestId);
+            }
             return await CreateBuild(project, commit.Branch, commit, interactive, environmentVariables, incompleteBuildId);
         }
 
@@ -432,8 +442,12 @@ namespace Landedex.Services
 
         private ISourceControlProvider GetSourceControlProvider(Project project)
         {
-            return scope.ResolveOptionalKeyed<ISourceControlProvider>(project.RepositoryType)
-                ?? throw new BusinessLogicException("Unknown repository type '{0}'.", project.RepositoryType);
+            var provider = scope.ResolveOptionalKeyed<ISourceControlProvider>(project.RepositoryType);
+            if (provider == null)
+            {
+                throw new BusinessLogicException("Unknown repository type '{0}'.", project.RepositoryType);
+            }
+            return provider;
         }
 
         // Build creation helpers ==========================
@@ -468,28 +482,50 @@ namespace Landedex.Services
 
             string reason = null;
             if (matchFound && config.BranchesMode == "include" && !config.IncludeBranches.Any(b => branch != null && branch.IsMatchRegexOrString(b.Value)))
+            {
                 reason = $"branch \"{branch}\" is not in the list of branches to build";
+            }
             else if (matchFound && config.BranchesMode == "exclude" && config.ExcludeBranches.Any(b => branch != null && branch.IsMatchRegexOrString(b.Value)))
+            {
                 reason = $"branch \"{branch}\" is in the list of branches not to build";
+            }
             else if (config.SkipTags && !string.IsNullOrEmpty(commit.Tag))
+            {
                 reason = "\"Skip tags\" is checked";
+            }
             else if (config.SkipNonTags && string.IsNullOrEmpty(commit.Tag))
+            {
                 reason = "\"Build tags only\" is checked";
+            }
             else if (!string.IsNullOrEmpty(config.SkipCommitsMessage) && message.IsMatchRegexOrString(config.SkipCommitsMessage))
+            {
                 reason = "its message matches \"skip commits\"";
+            }
             else if (!string.IsNullOrEmpty(config.SkipCommitsAuthor) && author.IsMatchRegexOrString(config.SkipCommitsAuthor))
+            {
                 reason = "its author matches \"skip commits\"";
+            }
             else if (config.SkipCommitsFiles.Count > 0 && files.Count > 0 && files.All(f => FileMatches(f, config.SkipCommitsFiles)))
+            {
                 reason = "all its files match \"skip commits\"";
+            }
             else if (!string.IsNullOrEmpty(config.OnlyCommitsMessage) && !message.IsMatchRegexOrString(config.OnlyCommitsMessage))
+            {
                 reason = "its message does not match \"only commits\"";
+            }
             else if (!string.IsNullOrEmpty(config.OnlyCommitsAuthor) && !author.IsMatchRegexOrString(config.OnlyCommitsAuthor))
+            {
                 reason = "its author does not match \"only commits\"";
+            }
             else if (config.OnlyCommitsFiles.Count > 0 && !files.Any(f => FileMatches(f, config.OnlyCommitsFiles)))
+            {
                 reason = "none of its files match \"only commits\"";
+            }
             else if (config.SkipBranchWithPullRequests && string.IsNullOrEmpty(commit.PullRequestId) && branch != null
                 && await GetSourceControlProvider(project).BranchPullRequestsExist(project, branch))
+            {
                 reason = "\"Skip branch with pull requests\" is checked";
+            }
 
             if (reason == null)
             {
@@ -615,8 +651,11 @@ namespace Landedex.Services
 
         public async Task<BuildJobContextModel> GetBuildWorkerJob(string workerId)
         {
-            var cloudJob = buildCloudJobRepository.Get(j => j.WorkerId == workerId)
-                ?? throw new ResourceNotFoundException("Build worker {0} does not exist.", workerId);
+            var cloudJob = buildCloudJobRepository.Get(j => j.WorkerId == workerId);
+            if (cloudJob == null)
+            {
+                throw new ResourceNotFoundException("Build worker {0} does not exist.", workerId);
+            }
 
             var job = cloudJob.BuildJob;
             if (BuildStatus.IsCompleted(job.Job.Status))

@@ -945,7 +945,9 @@ namespace Landedex.Services
 				// A job that is unknown or no longer starting ends the call with no changes and no
 				// messages, so a repeated start report is ignored.
 				if (cloudJob == null || !BuildStatus.IsStarting(cloudJob.BuildJob.Job.Status))
+				{
 					return false;
+				}
 
 				var buildJob = cloudJob.BuildJob;
 				buildJob.Job.Status = "running";

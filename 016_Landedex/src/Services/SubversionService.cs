@@ -102,7 +102,9 @@ namespace Landedex.Services
         {
             var commit = (await GetLog(project, "-r", "HEAD:1", "-l", "1")).FirstOrDefault();
             if (commit != null)
+            {
                 commit.Branch = branchName;
+            }
             return commit;
         }
 
@@ -126,7 +128,9 @@ namespace Landedex.Services
         {
             var startInfo = new ProcessStartInfo("svn") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { "log", "--xml", "-v", "--non-interactive", "--no-auth-cache" }.Concat(revisions))
+            {
                 startInfo.ArgumentList.Add(argument);
+            }
 
             string keyFile = null;
             if (project.RepositoryAuthentication == "credentials")
@@ -139,7 +143,9 @@ namespace Landedex.Services
             {
                 keyFile = Path.GetTempFileName();
                 if (!System.OperatingSystem.IsWindows())
+                {
                     File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                }
                 File.WriteAllText(keyFile, encryptionService.Decrypt(project.RepositoryDeployKey.PrivateKey));
                 startInfo.Environment["SVN_SSH"] = $"ssh -i \"{keyFile}\" -o BatchMode=yes -o StrictHostKeyChecking=accept-new";
             }
@@ -150,7 +156,9 @@ namespace Landedex.Services
                 using (var process = Process.Start(startInfo))
                 {
                     if (project.RepositoryAuthentication == "credentials")
+                    {
                         await process.StandardInput.WriteLineAsync(encryptionService.Decrypt(project.RepositoryPassword));
+                    }
                     process.StandardInput.Close();
 
                     var output = process.StandardOutput.ReadToEndAsync();
@@ -158,9 +166,13 @@ namespace Landedex.Services
                     await process.WaitForExitAsync();
                     // E160006: no such revision, so there is no such commit.
                     if (process.ExitCode != 0 && error.Contains("E160006"))
+                    {
                         return new List<VcsCommit>();
+                    }
                     if (process.ExitCode != 0)
+                    {
                         throw new Exception("svn log failed: " + error.Trim());
+                    }
 
                     // <logentry revision="N"><author/><date/><paths><path kind="file">/trunk/a.txt</path></paths><msg/></logentry>
                     return XDocument.Parse(await output).Root.Elements("logentry").Select(entry => new VcsCommit
@@ -177,7 +189,9 @@ namespace Landedex.Services
             finally
             {
                 if (keyFile != null)
+                {
                     File.Delete(keyFile);
+                }
             }
         }
 

@@ -329,9 +329,21 @@ namespace Landedex.Agents.Tests.BuildAgent
         private class FakeState : IBuildState
         {
             public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-            public string GetValue(string name) => Values.TryGetValue(name, out var value) ? value : null;
-            public void SetValue(string name, string value) => Values[name] = value;
-            public void RemoveValue(string name) => Values.Remove(name);
+
+            public string GetValue(string name)
+            {
+                return Values.TryGetValue(name, out var value) ? value : null;
+            }
+
+            public void SetValue(string name, string value)
+            {
+                Values[name] = value;
+            }
+
+            public void RemoveValue(string name)
+            {
+                Values.Remove(name);
+            }
         }
     }
 }

@@ -188,11 +188,20 @@ namespace Landedex.Agents.Tests.DeploymentAgent
         {
             private readonly Dictionary<string, string> values;
 
-            public Settings(Dictionary<string, string> values) => this.values = values;
+            public Settings(Dictionary<string, string> values)
+            {
+                this.values = values;
+            }
 
-            public string GetSetting(string name) => values.TryGetValue(name, out var value) ? value : null;
+            public string GetSetting(string name)
+            {
+                return values.TryGetValue(name, out var value) ? value : null;
+            }
 
-            public IWebProxy GetWebProxy() => null;
+            public IWebProxy GetWebProxy()
+            {
+                return null;
+            }
         }
 
         private class RunOnceHubClient : IDeploymentJobHubClient

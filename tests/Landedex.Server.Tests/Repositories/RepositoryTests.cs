@@ -27,8 +27,16 @@ namespace Landedex.Server.Tests.Repositories
         class Settings : IApplicationSettings
         {
             public Dictionary<string, string> Values = new Dictionary<string, string>();
-            public T GetSettings<T>() where T : new() => new T();
-            public string GetSetting(string settingName) => Values.TryGetValue(settingName, out var value) ? value : null;
+
+            public T GetSettings<T>() where T : new()
+            {
+                return new T();
+            }
+
+            public string GetSetting(string settingName)
+            {
+                return Values.TryGetValue(settingName, out var value) ? value : null;
+            }
         }
 
         public ILifetimeScope Scope(string provider)
@@ -104,8 +112,10 @@ namespace Landedex.Server.Tests.Repositories
             return project;
         }
 
-        static Landedex.Entities.ProjectAccessRight View(Role role, bool allowed) =>
-            new Landedex.Entities.ProjectAccessRight { Role = role, RightName = "View", Allowed = allowed };
+        static Landedex.Entities.ProjectAccessRight View(Role role, bool allowed)
+        {
+            return new Landedex.Entities.ProjectAccessRight { Role = role, RightName = "View", Allowed = allowed };
+        }
 
         static void Save(ILifetimeScope scope, params object[] entities)
         {
@@ -184,7 +194,12 @@ namespace Landedex.Server.Tests.Repositories
             Save(scope, listed, NewProject(account, "unlisted"), environment);
 
             var projects = scope.Resolve<IProjectRepository>();
-            IEnumerable<string> Names(int mode) => projects.GetEnvironmentProjects(account.AccountId, role.RoleId, false, environment.DeploymentEnvironmentId, mode).Select(p => p.Name);
+
+            IEnumerable<string> Names(int mode)
+            {
+                return projects.GetEnvironmentProjects(account.AccountId, role.RoleId, false, environment.DeploymentEnvironmentId, mode).Select(p => p.Name);
+            }
+
             Assert.Equal(new[] { "listed", "unlisted" }, Names(DeploymentEnvironmentProjectsMode.All));
             Assert.Equal(new[] { "listed" }, Names(DeploymentEnvironmentProjectsMode.Include));
             Assert.Equal(new[] { "unlisted" }, Names(DeploymentEnvironmentProjectsMode.Exclude));
@@ -198,7 +213,12 @@ namespace Landedex.Server.Tests.Repositories
             using var scope = databases.Scope(provider);
             var (account, role) = NewAccount(scope);
             var (other, _) = NewAccount(scope);
-            DeploymentEnvironment Environment(Account owner, string name) => new DeploymentEnvironment { Account = owner, Name = name, Created = Now };
+
+            DeploymentEnvironment Environment(Account owner, string name)
+            {
+                return new DeploymentEnvironment { Account = owner, Name = name, Created = Now };
+            }
+
             var dev = Environment(account, "dev");
             dev.Tags.Add(new DeploymentEnvironmentTag { Name = "internal" });
             var prod = Environment(account, "prod");
@@ -250,7 +270,12 @@ namespace Landedex.Server.Tests.Repositories
             var (account, _) = NewAccount(scope);
             var build = new Build { Project = NewProject(account, "web"), Version = "1.0.1", Created = Now };
             var job = new BuildJob { Job = new Job { JobId = Guid.NewGuid().ToString(), Created = Now }, Build = build, ArtifactsStoragePath = "web/1.0.1", ArtifactStorageId = 7 };
-            Artifact Artifact(string name, int ageMonths) => new Artifact { BuildJob = job, FileName = name, Created = Now.AddMonths(-ageMonths) };
+
+            Artifact Artifact(string name, int ageMonths)
+            {
+                return new Artifact { BuildJob = job, FileName = name, Created = Now.AddMonths(-ageMonths) };
+            }
+
             Save(scope, Artifact("old.zip", 8), Artifact("aged.zip", 6), Artifact("new.zip", 1));
 
             var artifacts = scope.Resolve<IArtifactRepository>();

@@ -42,7 +42,12 @@ namespace Landedex.Server.Tests.ScheduleJobs
             using var scope = server.Container.BeginLifetimeScope();
             var account = new Account { Name = "retention-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow };
             var project = new Project { Account = account, Name = "web", Slug = "web", Created = DateTime.UtcNow };
-            Build Build(int daysAgo) => new Build { Project = project, Version = "1.0." + daysAgo, Status = BuildStatus.Success, Created = DateTimeOffset.UtcNow.AddDays(-daysAgo) };
+
+            Build Build(int daysAgo)
+            {
+                return new Build { Project = project, Version = "1.0." + daysAgo, Status = BuildStatus.Success, Created = DateTimeOffset.UtcNow.AddDays(-daysAgo) };
+            }
+
             // Past the policy's 30 days, within them, and the project's current build.
             var builds = new[] { Build(40), Build(5), Build(50) };
             builds.ToList().ForEach(scope.Resolve<IBuildRepository>().Add);
@@ -84,7 +89,12 @@ namespace Landedex.Server.Tests.ScheduleJobs
         {
             using var scope = server.Container.BeginLifetimeScope();
             var project = new Project { Account = new Account { Name = "purge-" + Guid.NewGuid().ToString("N"), Created = DateTime.UtcNow }, Name = "web", Slug = "web", Created = DateTime.UtcNow };
-            Build Build(bool deleted) => new Build { Project = project, Version = "1.0." + deleted, Status = BuildStatus.Success, IsDeleted = deleted, Created = DateTimeOffset.UtcNow };
+
+            Build Build(bool deleted)
+            {
+                return new Build { Project = project, Version = "1.0." + deleted, Status = BuildStatus.Success, IsDeleted = deleted, Created = DateTimeOffset.UtcNow };
+            }
+
             var builds = new[] { Build(true), Build(false) };
             var job = new BuildJob { Job = new Job { JobId = Guid.NewGuid().ToString("N"), Status = BuildStatus.Success, Created = DateTimeOffset.UtcNow }, ArtifactsStoragePath = "purge" };
             job.Artifacts.Add(new Artifact { FileName = "app.zip", Name = "app", Type = "Zip", Created = DateTimeOffset.UtcNow });
@@ -108,7 +118,12 @@ namespace Landedex.Server.Tests.ScheduleJobs
             using var smtpServer = new LocalSmtpServer();
             using var scope = server.Container.BeginLifetimeScope();
             smtpServer.SetServerEmailSettings(scope);
-            Account Trial(int daysLeft) => new Account { Name = "trial-" + Guid.NewGuid().ToString("N"), PlanStatus = PlanStatus.Trial, PlanEnd = DateTimeOffset.UtcNow.AddDays(daysLeft), Created = DateTime.UtcNow };
+
+            Account Trial(int daysLeft)
+            {
+                return new Account { Name = "trial-" + Guid.NewGuid().ToString("N"), PlanStatus = PlanStatus.Trial, PlanEnd = DateTimeOffset.UtcNow.AddDays(daysLeft), Created = DateTime.UtcNow };
+            }
+
             var (ending, ended) = (Trial(3), Trial(-1));
             scope.Resolve<IAccountRepository>().Add(ending);
             scope.Resolve<IAccountRepository>().Add(ended);

@@ -96,7 +96,12 @@ namespace Landedex.Server.Tests.Start
             var agent = await accept;
             var buffer = new byte[4096];
             var request = Encoding.ASCII.GetString(buffer, 0, await agent.GetStream().ReadAsync(buffer));
-            string Header(string name) => request.Split("\r\n").FirstOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
+
+            string Header(string name)
+            {
+                return request.Split("\r\n").FirstOrDefault(l => l.StartsWith(name + ": "))?.Substring(name.Length + 2);
+            }
+
             return (Header("Authorization"), Header("Host"), agent);
         }
 

@@ -24,7 +24,10 @@ namespace Landedex.Server.Tests.TestResults
             this.services = services;
         }
 
-        static BuildJobTestModel[] Parse(TestResultsParserBase parser, string xml) => parser.ParseTestResultsFile(xml);
+        static BuildJobTestModel[] Parse(TestResultsParserBase parser, string xml)
+        {
+            return parser.ParseTestResultsFile(xml);
+        }
 
         [Fact]
         public void MSTestTrx()

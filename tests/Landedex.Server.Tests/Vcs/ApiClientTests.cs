@@ -58,8 +58,15 @@ namespace Landedex.Server.Tests.Vcs
             public FixedNonceHandler(HttpMessageHandler inner, string consumerKey, string consumerSecret, string token, string tokenSecret)
                 : base(inner, consumerKey, consumerSecret, token, tokenSecret) { }
 
-            protected override string GetNonce() => "kYjzVBB8Y0ZFabxSWbWovY3uYSQ2pTgmZeNu2VS4cg";
-            protected override string GetTimestamp() => "1318622958";
+            protected override string GetNonce()
+            {
+                return "kYjzVBB8Y0ZFabxSWbWovY3uYSQ2pTgmZeNu2VS4cg";
+            }
+
+            protected override string GetTimestamp()
+            {
+                return "1318622958";
+            }
         }
 
         // Twitter's documented OAuth 1.0a example ("Creating a signature"), signed with HMAC-SHA1.

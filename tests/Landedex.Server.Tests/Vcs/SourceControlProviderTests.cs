@@ -16,9 +16,15 @@ namespace Landedex.Server.Tests.Vcs
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "landedex-vcs-" + Guid.NewGuid().ToString("N"));
 
-        public SourceControlProviderTests() => Directory.CreateDirectory(root);
+        public SourceControlProviderTests()
+        {
+            Directory.CreateDirectory(root);
+        }
 
-        public void Dispose() => Directory.Delete(root, true);
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
 
         static void Run(string directory, string fileName, params string[] arguments)
         {

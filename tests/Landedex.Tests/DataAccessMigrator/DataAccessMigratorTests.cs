@@ -32,8 +32,10 @@ namespace Landedex.Tests.DataAccessMigrator
             return PostgresServer + ";Database=" + name;
         }
 
-        static LandedexDatabaseContext Context(string provider, string connectionString) =>
-            new Program().GetContext(provider, connectionString);
+        static LandedexDatabaseContext Context(string provider, string connectionString)
+        {
+            return new Program().GetContext(provider, connectionString);
+        }
 
         // Every table and column of the context's model must be in the database the migrations built.
         static void AssertSchemaMatchesModel(LandedexDatabaseContext context)

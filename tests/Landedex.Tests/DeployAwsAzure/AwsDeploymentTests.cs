@@ -52,7 +52,10 @@ namespace Landedex.Tests.DeployAwsAzure
             return new DeployableArtifact { FileName = fileName, Name = Path.GetFileNameWithoutExtension(fileName), Type = type, LocalPath = path, Size = new FileInfo(path).Length };
         }
 
-        private async Task<GetObjectResponse> Get(string key) => await s3.GetObjectAsync(bucket, key);
+        private async Task<GetObjectResponse> Get(string key)
+        {
+            return await s3.GetObjectAsync(bucket, key);
+        }
 
         [Fact]
         public async Task S3UnzipsIntoFolderWithContentTypesGzipAndHeaders()

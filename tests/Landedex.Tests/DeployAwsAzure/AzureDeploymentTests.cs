@@ -30,8 +30,10 @@ namespace Landedex.Tests.DeployAwsAzure
             blobs = new CloudStorageAccount(new StorageCredentials(account, LocalCloudServers.AzuriteKey), new Uri(string.Format(servers.BlobUrl, account)), null, null, null).CreateCloudBlobClient();
         }
 
-        private async Task<IEnumerable<CloudBlockBlob>> List(string prefix) =>
-            (await blobs.GetContainerReference(container).ListBlobsSegmentedAsync(prefix, true, BlobListingDetails.None, null, null, null, null)).Results.Cast<CloudBlockBlob>();
+        private async Task<IEnumerable<CloudBlockBlob>> List(string prefix)
+        {
+            return (await blobs.GetContainerReference(container).ListBlobsSegmentedAsync(prefix, true, BlobListingDetails.None, null, null, null, null)).Results.Cast<CloudBlockBlob>();
+        }
 
         private static Task Deploy(string key, DeploymentContext context, Dictionary<string, string> settings)
         {
@@ -86,7 +88,10 @@ namespace Landedex.Tests.DeployAwsAzure
             return context;
         }
 
-        private static string Decode(XElement parameters, string name) => Encoding.UTF8.GetString(Convert.FromBase64String(parameters.Element(Ns + name).Value));
+        private static string Decode(XElement parameters, string name)
+        {
+            return Encoding.UTF8.GetString(Convert.FromBase64String(parameters.Element(Ns + name).Value));
+        }
 
         [Fact]
         public async Task CloudServiceCreatesThenUpgradesDeploymentWithFilledConfiguration()

@@ -10,11 +10,14 @@ namespace Landedex.Tests.DeployProviders
 {
     public class BinTrayDeployTests
     {
-        private static Dictionary<string, string> Settings(string package) => new Dictionary<string, string>
+        private static Dictionary<string, string> Settings(string package)
         {
-            ["username"] = "ci", ["api_key"] = "key1", ["subject"] = "acme", ["repo"] = "tools", ["package"] = package,
-            ["publish"] = "true", ["explode"] = "true", ["api_url"] = DeployTest.EndpointsUrl
-        };
+            return new Dictionary<string, string>
+            {
+                ["username"] = "ci", ["api_key"] = "key1", ["subject"] = "acme", ["repo"] = "tools", ["package"] = package,
+                ["publish"] = "true", ["explode"] = "true", ["api_url"] = DeployTest.EndpointsUrl
+            };
+        }
 
         [Fact]
         public async Task UploadsToSubjectRepoPackageBuildVersion()

@@ -20,9 +20,15 @@ namespace Landedex.Tests.DeployProviders
         public static readonly string EndpointsRoot = Path.Combine(Path.GetTempPath(), "landedex-endpoints-" + Guid.NewGuid().ToString("N"));
         private static readonly Lazy<DeployEndpoints.DeployEndpointsServer> endpoints = new Lazy<DeployEndpoints.DeployEndpointsServer>(() => new DeployEndpoints.DeployEndpointsServer(EndpointsUrl, EndpointsRoot));
 
-        public static void StartEndpoints() => _ = endpoints.Value;
+        public static void StartEndpoints()
+        {
+            _ = endpoints.Value;
+        }
 
-        public static string RequestsLog() => File.ReadAllText(Path.Combine(EndpointsRoot, "requests.log"));
+        public static string RequestsLog()
+        {
+            return File.ReadAllText(Path.Combine(EndpointsRoot, "requests.log"));
+        }
 
         public static async Task<string> Deploy(IModule module, string key, DeploymentContext context, Dictionary<string, string> settings)
         {
@@ -49,7 +55,10 @@ namespace Landedex.Tests.DeployProviders
             return context;
         }
 
-        public static byte[] Text(string value) => Encoding.UTF8.GetBytes(value);
+        public static byte[] Text(string value)
+        {
+            return Encoding.UTF8.GetBytes(value);
+        }
 
         private class RecordingConsole : IDeploymentConsole
         {

@@ -15,7 +15,10 @@ namespace Landedex.Tests.DeployProviders
     /// </summary>
     public class FtpDeployTests
     {
-        private static string Root(string variable, string defaultValue) => Environment.GetEnvironmentVariable(variable) ?? defaultValue;
+        private static string Root(string variable, string defaultValue)
+        {
+            return Environment.GetEnvironmentVariable(variable) ?? defaultValue;
+        }
 
         [Theory]
         [InlineData("ftp", "localhost:2121", "landedex", "LANDEDEX_TEST_FTP_ROOT", "/tmp/landedex-ftp", "Deploying to ftp://localhost:2121/")]

@@ -14,10 +14,16 @@ namespace Landedex.Tests.DeployProviders
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "landedex-webdeploy-tests-" + Guid.NewGuid().ToString("N"));
 
-        static WebDeployDeployTests() => Environment.SetEnvironmentVariable("LANDEDEX_WEBDEPLOY_ROOT", Root);
+        static WebDeployDeployTests()
+        {
+            Environment.SetEnvironmentVariable("LANDEDEX_WEBDEPLOY_ROOT", Root);
+        }
 
         // the site's folder in the server's, which is named after the "server" setting
-        private static string Site(string name) => Path.Combine(Root, "https_localhost_8172_msdeploy.axd", name);
+        private static string Site(string name)
+        {
+            return Path.Combine(Root, "https_localhost_8172_msdeploy.axd", name);
+        }
 
         private static byte[] Zip(params (string name, string content)[] entries)
         {
@@ -29,10 +35,13 @@ namespace Landedex.Tests.DeployProviders
             return buffer.ToArray();
         }
 
-        private static Dictionary<string, string> Settings(string website) => new Dictionary<string, string>
+        private static Dictionary<string, string> Settings(string website)
         {
-            ["server"] = "https://localhost:8172/msdeploy.axd", ["website"] = website, ["username"] = "deployer", ["password"] = "secret"
-        };
+            return new Dictionary<string, string>
+            {
+                ["server"] = "https://localhost:8172/msdeploy.axd", ["website"] = website, ["username"] = "deployer", ["password"] = "secret"
+            };
+        }
 
         [Fact]
         public async Task WebApplicationSyncsItsContentLessSkippedFiles()

@@ -32,13 +32,25 @@ namespace Landedex.Tests.MSBuildLogger
             public event AnyEventHandler AnyEventRaised;
 #pragma warning restore CS0067
 
-            public void Start(int context, string file, params DictionaryEntry[] properties) =>
+            public void Start(int context, string file, params DictionaryEntry[] properties)
+            {
                 ProjectStarted(this, new ProjectStartedEventArgs("", null, file, "Build", properties, null) { BuildEventContext = Context(context) });
-            public void Error(int context, string file, int line, int column) =>
+            }
+
+            public void Error(int context, string file, int line, int column)
+            {
                 ErrorRaised(this, new BuildErrorEventArgs(null, "CS0029", file, line, column, 0, 0, "bad", null, null) { BuildEventContext = Context(context) });
-            public void Warning(int context, string file, int line, int column) =>
+            }
+
+            public void Warning(int context, string file, int line, int column)
+            {
                 WarningRaised(this, new BuildWarningEventArgs(null, "CS0219", file, line, column, 0, 0, "unused", null, null) { BuildEventContext = Context(context) });
-            private static BuildEventContext Context(int id) => new BuildEventContext(0, 0, id, 0);
+            }
+
+            private static BuildEventContext Context(int id)
+            {
+                return new BuildEventContext(0, 0, id, 0);
+            }
         }
 
         private readonly AgentApiListener api = new AgentApiListener();
@@ -50,7 +62,10 @@ namespace Landedex.Tests.MSBuildLogger
             new LandedexLogger().Initialize(events);
         }
 
-        public void Dispose() => api.Dispose();
+        public void Dispose()
+        {
+            api.Dispose();
+        }
 
         [Fact]
         public void ErrorAndWarningArePostedWithTheirProjectFileLineAndColumn()
