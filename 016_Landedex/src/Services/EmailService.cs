@@ -56,9 +56,9 @@ namespace Landedex.Services
             fromEmail = fromEmail ?? NullIfEmpty(settings.NotificationsEmail) ?? DEFAULT_NOTIFICATION_SENDER_EMAIL;
             fromName = fromName ?? NullIfEmpty(settings.NotificationsName) ?? DEFAULT_NOTIFICATION_SENDER_NAME;
 
-            var subject = await templateService.Render(subjectTemplate, templateData);
+            var subject = await TemplateService.RenderText(subjectTemplate, templateData);
             var htmlBody = await templateService.Render(htmlBodyTemplate, templateData);
-            var textBody = await templateService.Render(plainTextBodyTemplate, templateData);
+            var textBody = await TemplateService.RenderText(plainTextBodyTemplate, templateData);
 
             await emailSenderFactory.GetService().SendEmail(
                 FormatAddress(fromEmail, fromName),

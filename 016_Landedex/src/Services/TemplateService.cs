@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using Stubble.Core.Builders;
+using Stubble.Core.Settings;
 
 namespace Landedex.Services
 {
@@ -20,7 +21,20 @@ namespace Landedex.Services
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore
         });
 
-        public async Task<string> Render(string template, object data)
+        public Task<string> Render(string template, object data)
+        {
+            return Render(template, data, null);
+        }
+
+        /// <summary>
+        /// Renders without the HTML encoding, for plain text such as an e-mail's subject and text part.
+        /// </summary>
+        public static Task<string> RenderText(string template, object data)
+        {
+            return Render(template, data, new RenderSettings { SkipHtmlEncoding = true });
+        }
+
+        private static async Task<string> Render(string template, object data, RenderSettings settings)
         {
             if (string.IsNullOrEmpty(template))
             {
@@ -29,7 +43,7 @@ namespace Landedex.Services
 
             var view = data == null ? null : ToView(JToken.FromObject(data, serializer));
             var stubble = new StubbleBuilder().Build();
-            return await stubble.RenderAsync(template, view);
+            return await stubble.RenderAsync(template, view, settings);
         }
 
         private static object ToView(JToken token)

@@ -81,7 +81,7 @@ namespace Landedex.Server.Tests.Services
 
             await scope.Resolve<IEmailService>().SendEmail("bob@example.com", "Bob", "InviteAccountUser", new
             {
-                InviterFullName = "Ann Smith",
+                InviterFullName = "Ann Smith & O'Hara",
                 InviterEmail = "ann@example.com",
                 AccountName = "Acme",
                 RoleName = "User",
@@ -89,10 +89,12 @@ namespace Landedex.Server.Tests.Services
             });
 
             var message = await smtpServer.Received;
-            Assert.Equal("Ann Smith invited you to Acme on LandeDex", message.Subject);
+            Assert.Equal("Ann Smith & O'Hara invited you to Acme on LandeDex", message.Subject);
             Assert.Equal("ci@localhost", message.From.Mailboxes.Single().Address);
             Assert.Equal("bob@example.com", message.To.Mailboxes.Single().Address);
+            Assert.Contains("Ann Smith & O'Hara (ann@example.com) invited you", message.TextBody);
             Assert.Contains("http://localhost/signup?invitation=abc", message.TextBody);
+            Assert.Contains("Ann Smith &amp; O&#39;Hara", message.HtmlBody);
             Assert.Contains("href=\"http://localhost/signup?invitation=abc\"", message.HtmlBody);
         }
 
