@@ -141,14 +141,16 @@ namespace Landedex.Services
                         await acme.Post((string)order["finalize"], new JObject { ["csr"] = AcmeClient.Base64Url(request.CreateSigningRequest()) });
                         order = await acme.WaitForStatus(orderUrl, "valid");
 
-                        var chainPem = await acme.PostAsGetText((string)order["certificate"]);
-                        using (var certificate = X509Certificate2.CreateFromPem(chainPem).CopyWithPrivateKey(certificateKey))
+                        var chain = new X509Certificate2Collection();
+                        chain.ImportFromPem(await acme.PostAsGetText((string)order["certificate"]));
+                        using (var certificate = chain[0].CopyWithPrivateKey(certificateKey))
                         {
+                            chain[0] = certificate;
                             if (string.IsNullOrEmpty(settings.LetsEncryptCertificatePassword))
                             {
                                 settings.LetsEncryptCertificatePassword = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
                             }
-                            WriteFile(LetsEncryptCertificatePath, certificate.Export(X509ContentType.Pfx, settings.LetsEncryptCertificatePassword));
+                            WriteFile(LetsEncryptCertificatePath, chain.Export(X509ContentType.Pfx, settings.LetsEncryptCertificatePassword));
                             settings.HttpsMode = HttpsModeLetsEncrypt;
                             return $"Certificate for {host} issued, valid until {certificate.NotAfter.ToUniversalTime():u}.";
                         }
