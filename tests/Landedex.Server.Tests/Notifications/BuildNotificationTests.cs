@@ -99,5 +99,23 @@ namespace Landedex.Server.Tests.Notifications
             Assert.Equal(("POST", "/api/v3/repos/acme/calc/issues/12/comments", "token ghe-token"), (request.Method, request.Path, request.Authorization));
             Assert.Equal("[Build calc 1.0.7 passed](http://ci/build/7) (commit abc123 by Ann)", JObject.Parse(request.Body).Value<string>("body"));
         }
+
+        [Fact]
+        public async Task BuildTimesAreInTheAccountsTimeZone()
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var account = new Account { Name = "acme", TimeZoneId = "Europe/Berlin" };
+            var build = new Build
+            {
+                Project = new Project { Account = account, Name = "web", Slug = "web", RepositoryType = "git" }, Status = "success",
+                Committed = new DateTimeOffset(2026, 1, 15, 9, 0, 0, TimeSpan.Zero),
+                Started = new DateTimeOffset(2026, 7, 1, 12, 30, 0, TimeSpan.Zero), Finished = new DateTimeOffset(2026, 7, 1, 12, 45, 0, TimeSpan.Zero)
+            };
+            var data = await scope.Resolve<IBuildService>().GetBuildNotificationData(account, build);
+
+            Assert.Equal(new DateTime(2026, 1, 15, 10, 0, 0).ToString("g"), data.CommitDate);
+            Assert.Equal(new DateTime(2026, 7, 1, 14, 30, 0).ToString("g"), data.Started);
+            Assert.Equal(new DateTime(2026, 7, 1, 14, 45, 0).ToString("g"), data.Finished);
+        }
     }
 }
