@@ -273,13 +273,13 @@ namespace Landedex.Deploy.Aws
             // it depends on _region, _сredentials and _maxErrorRetry already being set by Deploy.
             if (_beanstalkClient == null)
             {
-                // The explicit endpoint hostname and signing region are taken from the region
-                // table so an unknown region name fails here rather than at request time.
-                RegionEndpoint.Endpoint endpoint = RegionEndpoint.GetBySystemName(_region).GetEndpointForService("ElasticBeanstalk");
+                // The endpoint hostname is the region's in its partition, and requests are signed
+                // for the region.
+                RegionEndpoint endpoint = RegionEndpoint.GetBySystemName(_region);
                 var config = new AmazonElasticBeanstalkConfig
                 {
-                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_ELASTIC_BEANSTALK", "https://" + endpoint.Hostname),
-                    AuthenticationRegion = endpoint.AuthRegion,
+                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_ELASTIC_BEANSTALK", $"https://elasticbeanstalk.{_region}.{endpoint.PartitionDnsSuffix}"),
+                    AuthenticationRegion = _region,
                     MaxErrorRetry = _maxErrorRetry
                 };
                 _beanstalkClient = new AmazonElasticBeanstalkClient(_сredentials, config);
@@ -291,11 +291,11 @@ namespace Landedex.Deploy.Aws
         {
             if (_s3client == null)
             {
-                RegionEndpoint.Endpoint endpoint = RegionEndpoint.GetBySystemName(_region).GetEndpointForService("S3");
+                RegionEndpoint endpoint = RegionEndpoint.GetBySystemName(_region);
                 var config = new AmazonS3Config
                 {
-                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_S3", "https://" + endpoint.Hostname),
-                    AuthenticationRegion = endpoint.AuthRegion,
+                    ServiceURL = EnvironmentUtility.GetTweakEnvironmentVariable("AWS_ENDPOINT_URL_S3", $"https://s3.{_region}.{endpoint.PartitionDnsSuffix}"),
+                    AuthenticationRegion = _region,
                     MaxErrorRetry = _maxErrorRetry
                 };
                 _s3client = new AmazonS3Client(_сredentials, config);

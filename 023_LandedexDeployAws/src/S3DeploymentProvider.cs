@@ -86,7 +86,7 @@ namespace Landedex.Deploy.Aws
                 do
                 {
                     response = await s3.ListObjectsV2Async(request);
-                    foreach (var item in response.S3Objects)
+                    foreach (var item in response.S3Objects ?? new List<S3Object>())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         console.Write($"Deleting {item.Key}...", ConsoleColor.DarkGray);
@@ -99,7 +99,7 @@ namespace Landedex.Deploy.Aws
                     // when S3 reports the listing is no longer truncated.
                     request.ContinuationToken = response.NextContinuationToken;
                 }
-                while (response.IsTruncated);
+                while (response.IsTruncated == true);
             }
 
             console.WriteLine(string.Format("Total files deleted: {0}", totalDeleted));

@@ -1,16 +1,22 @@
 // Stand-in for the AWSSDK.ElasticBeanstalk package, which is not served here: the client, its
-// config and the five calls the deployment provider makes. Endpoints, signing, retries, sending
-// and error responses are left to AWSSDK.Core's pipeline; this file only marshals the query
-// parameters and reads the XML results.
+// config and the five calls the deployment provider makes, on AWSSDK.Core 4. Signing, retries,
+// sending and error responses are left to AWSSDK.Core's pipeline; this file only marshals the
+// query parameters, reads the XML results and names the endpoint (the service URL, else the
+// region's) and the auth scheme (SigV4).
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Amazon.ElasticBeanstalk.Model;
 using Amazon.Runtime;
+using Amazon.Runtime.Credentials.Internal;
+using Amazon.Runtime.Endpoints;
 using Amazon.Runtime.Internal;
 using Amazon.Runtime.Internal.Auth;
 using Amazon.Runtime.Internal.Transform;
+using Amazon.Util;
 
 namespace Amazon.ElasticBeanstalk
 {
@@ -26,13 +32,55 @@ namespace Amazon.ElasticBeanstalk
     public class AmazonElasticBeanstalkConfig : ClientConfig
     {
         public AmazonElasticBeanstalkConfig()
+            : base(new DefaultConfigurationProvider(Enum.GetValues(typeof(DefaultConfigurationMode)).Cast<DefaultConfigurationMode>()
+                .Select(mode => new DefaultConfiguration { Name = mode, RetryMode = RequestRetryMode.Standard })))
         {
+            ServiceId = "Elastic Beanstalk";
             AuthenticationServiceName = "elasticbeanstalk";
+            EndpointProvider = new ElasticBeanstalkEndpointProvider();
         }
 
         public override string RegionEndpointServiceName => "elasticbeanstalk";
         public override string ServiceVersion => "2010-12-01";
         public override string UserAgent => "aws-sdk-dotnet-elasticbeanstalk";
+
+        public override Endpoint DetermineServiceOperationEndpoint(ServiceOperationEndpointParameters parameters)
+        {
+            var requestContext = new RequestContext(false) { ClientConfig = this, OriginalRequest = parameters.Request, Request = new DefaultRequest(parameters.Request, ServiceId) };
+            return new ElasticBeanstalkEndpointResolver().GetEndpoint(new Amazon.Runtime.Internal.ExecutionContext(requestContext, null));
+        }
+    }
+
+    /// <summary>
+    /// The service URL when one is set, else the region's endpoint.
+    /// </summary>
+    internal class ElasticBeanstalkEndpointProvider : IEndpointProvider
+    {
+        public Endpoint ResolveEndpoint(EndpointParameters parameters)
+        {
+            var url = (string)parameters["Endpoint"];
+            return new Endpoint(string.IsNullOrEmpty(url) ? $"https://elasticbeanstalk.{parameters["Region"]}.amazonaws.com" : url);
+        }
+    }
+
+    internal class ElasticBeanstalkEndpointResolver : BaseEndpointResolver
+    {
+        protected override EndpointParameters MapEndpointsParameters(IRequestContext requestContext)
+        {
+            var config = requestContext.ClientConfig;
+            var parameters = new EndpointParameters();
+            parameters["Region"] = config.RegionEndpoint?.SystemName ?? config.AuthenticationRegion ?? AWSSDKUtils.DetermineRegion(config.ServiceURL) ?? "us-east-1";
+            parameters["Endpoint"] = config.ServiceURL;
+            return parameters;
+        }
+    }
+
+    internal class ElasticBeanstalkAuthSchemeHandler : BaseAuthResolverHandler
+    {
+        protected override List<IAuthSchemeOption> ResolveAuthOptions(IExecutionContext executionContext)
+        {
+            return AuthSchemeOption.DEFAULT_SIGV4;
+        }
     }
 
     public class AmazonElasticBeanstalkClient : AmazonServiceClient, IAmazonElasticBeanstalk
@@ -42,7 +90,12 @@ namespace Amazon.ElasticBeanstalk
         {
         }
 
-        protected override AbstractAWSSigner CreateSigner() => new AWS4Signer();
+        protected override void CustomizeRuntimePipeline(RuntimePipeline pipeline)
+        {
+            pipeline.RemoveHandler<EndpointResolver>();
+            pipeline.AddHandlerAfter<Marshaller>(new ElasticBeanstalkEndpointResolver());
+            pipeline.AddHandlerAfter<Marshaller>(new ElasticBeanstalkAuthSchemeHandler());
+        }
 
         public Task<DescribeEnvironmentsResponse> DescribeEnvironmentsAsync(DescribeEnvironmentsRequest request, CancellationToken cancellationToken = default) => Call<DescribeEnvironmentsResponse>(request, cancellationToken);
         public Task<DescribeApplicationVersionsResponse> DescribeApplicationVersionsAsync(DescribeApplicationVersionsRequest request, CancellationToken cancellationToken = default) => Call<DescribeApplicationVersionsResponse>(request, cancellationToken);
@@ -90,7 +143,7 @@ namespace Amazon.ElasticBeanstalk
 
             public override AmazonServiceException UnmarshallException(XmlUnmarshallerContext context, System.Exception innerException, System.Net.HttpStatusCode statusCode)
             {
-                var error = ErrorResponseUnmarshaller.GetInstance().Unmarshall(context);
+                var error = XmlErrorResponseUnmarshaller.GetInstance().Unmarshall(context);
                 return new AmazonElasticBeanstalkException(error.Message, innerException, error.Type, error.Code, error.RequestId, statusCode);
             }
         }
