@@ -71,10 +71,6 @@ namespace Landedex.Services
             using (var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenService.GetToken(jobId)))
             {
                 cancellation.CancelAfter(timeout);
-                var consoleClient = (IRemoteConsoleClient)scope.Resolve<IDeploymentJobRemoteConsoleClient>();
-                var remoteConsole = new JobRemoteConsole(jobId, consoleClient, CancellationToken.None);
-                var console = new DeploymentConsole(remoteConsole);
-
                 var context = new DeploymentContext
                 {
                     AccountName = project.Account.Name,
@@ -120,6 +116,10 @@ namespace Landedex.Services
                 var providerSettings = (environment.Settings?.ProviderSettings ?? new List<SecurableVariable>())
                     .ToDictionary(s => s.Name, s => s.Value?.Value, StringComparer.OrdinalIgnoreCase);
 
+                var consoleClient = (IRemoteConsoleClient)scope.Resolve<IDeploymentJobRemoteConsoleClient>();
+                var consoleRunning = new CancellationTokenSource();
+                var remoteConsole = new JobRemoteConsole(jobId, consoleClient, consoleRunning.Token);
+                var console = new DeploymentConsole(remoteConsole);
                 try
                 {
                     console.WriteLine($"Deploying {project.Name} {build.Version} to {environment.Name} using {environment.Provider} provider", ConsoleColor.Cyan);
@@ -128,6 +128,7 @@ namespace Landedex.Services
                 finally
                 {
                     await Task.WhenAny(remoteConsole.WaitSendComplete(), Task.Delay(TimeSpan.FromSeconds(5)));
+                    consoleRunning.Cancel();
                 }
             }
         }
