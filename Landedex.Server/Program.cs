@@ -66,6 +66,13 @@ namespace Landedex.Server
             builder.RegisterModule<MemoryCacheModule>();
             builder.RegisterModule<Landedex.DataAccess.Module>();
             builder.RegisterModule<Landedex.DataAccess.SQLite.Module>();
+            builder.RegisterModule<Landedex.Deploy.Aws.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.Azure.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.BinTray.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.Ftp.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.NuGet.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.WebDeploy.IoC.ProvidersModule>();
+            builder.RegisterModule<Landedex.Deploy.Webhook.Module>();
             return builder.Build();
         }
 

@@ -193,12 +193,13 @@ namespace Landedex.Deploy.Aws
 
             using (Stream sourceStream = await GetArtifactSourceStream(artifact))
             {
-                // Whole artifacts are uploaded under their file name only, never gzipped.
-                await UploadFile(sourceStream, false, artifact.FileName, cancellationToken);
+                // Whole artifacts are uploaded under their file name only, never gzipped. A
+                // downloaded artifact's stream has no length: S3 is given the artifact's size.
+                await UploadFile(sourceStream, false, artifact.FileName, cancellationToken, sourceStream.CanSeek ? (long?)null : artifact.Size);
             }
         }
 
-        async Task UploadFile(Stream sourceStream, bool gzipped, string relativeFilePath, CancellationToken cancellationToken)
+        async Task UploadFile(Stream sourceStream, bool gzipped, string relativeFilePath, CancellationToken cancellationToken, long? contentLength = null)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -219,6 +220,8 @@ namespace Landedex.Deploy.Aws
                     AutoCloseStream = true,
                     ServerSideEncryptionMethod = encrypt ? ServerSideEncryptionMethod.AES256 : ServerSideEncryptionMethod.None
                 };
+                if (contentLength.HasValue)
+                    putRequest.Headers.ContentLength = contentLength.Value;
 
                 if ((providerSettings.ContainsKey("set_public")         ? "true".Equals(providerSettings["set_public"], StringComparison.OrdinalIgnoreCase)         : false)) putRequest.CannedACL = S3CannedACL.PublicRead;
                 if ((providerSettings.ContainsKey("reduced_redundancy") ? "true".Equals(providerSettings["reduced_redundancy"], StringComparison.OrdinalIgnoreCase) : false)) putRequest.StorageClass = S3StorageClass.ReducedRedundancy;
