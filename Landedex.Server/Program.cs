@@ -66,6 +66,8 @@ namespace Landedex.Server
             builder.RegisterModule<MemoryCacheModule>();
             builder.RegisterModule<Landedex.DataAccess.Module>();
             builder.RegisterModule<Landedex.DataAccess.SQLite.Module>();
+            builder.RegisterType<Landedex.Azure.Services.JobDetailsStorageService>().Keyed<IJobDetailsStorageService>("cloud");
+            builder.RegisterType<Landedex.Azure.Services.EventLogStorageService>().Keyed<IEventLogStorageService>("cloud");
             builder.RegisterModule<Landedex.Deploy.Aws.IoC.ProvidersModule>();
             builder.RegisterModule<Landedex.Deploy.Azure.IoC.ProvidersModule>();
             builder.RegisterModule<Landedex.Deploy.BinTray.IoC.ProvidersModule>();

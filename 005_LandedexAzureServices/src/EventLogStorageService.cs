@@ -6,6 +6,7 @@ using Landedex.Models;
 using Landedex.Services;
 using Landedex.Utilities;
 using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Table;
 
 namespace Landedex.Azure.Services
@@ -157,9 +158,11 @@ namespace Landedex.Azure.Services
                 // object into ArtifactStorageSettingsAzure.
                 var azureStorageSettings = JsonUtility.Deserialize<ArtifactStorageSettingsAzure>(JsonUtility.Serialize(systemStorageConfiguration.Settings, indented: true));
 
-                var connectionString = $"DefaultEndpointsProtocol=https;AccountName={azureStorageSettings.AccountName};AccountKey={azureStorageSettings.AccountAccessKey}";
+                // The table endpoint is the account's own unless LANDEDEX_AZURE_TABLE_ENDPOINT names
+                // another ("{0}" standing for the account name).
+                var tableEndpoint = new Uri(string.Format(EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_AZURE_TABLE_ENDPOINT", "https://{0}.table.core.windows.net"), azureStorageSettings.AccountName));
 
-                return CloudStorageAccount.Parse(connectionString).CreateCloudTableClient();
+                return new CloudStorageAccount(new StorageCredentials(azureStorageSettings.AccountName, azureStorageSettings.AccountAccessKey), null, null, tableEndpoint, null).CreateCloudTableClient();
             }
         }
     }
