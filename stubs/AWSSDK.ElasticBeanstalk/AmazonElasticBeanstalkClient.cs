@@ -97,11 +97,30 @@ namespace Amazon.ElasticBeanstalk
             pipeline.AddHandlerAfter<Marshaller>(new ElasticBeanstalkAuthSchemeHandler());
         }
 
-        public Task<DescribeEnvironmentsResponse> DescribeEnvironmentsAsync(DescribeEnvironmentsRequest request, CancellationToken cancellationToken = default) => Call<DescribeEnvironmentsResponse>(request, cancellationToken);
-        public Task<DescribeApplicationVersionsResponse> DescribeApplicationVersionsAsync(DescribeApplicationVersionsRequest request, CancellationToken cancellationToken = default) => Call<DescribeApplicationVersionsResponse>(request, cancellationToken);
-        public Task<CreateStorageLocationResponse> CreateStorageLocationAsync(CancellationToken cancellationToken = default) => Call<CreateStorageLocationResponse>(new CreateStorageLocationRequest(), cancellationToken);
-        public Task<CreateApplicationVersionResponse> CreateApplicationVersionAsync(CreateApplicationVersionRequest request, CancellationToken cancellationToken = default) => Call<CreateApplicationVersionResponse>(request, cancellationToken);
-        public Task<UpdateEnvironmentResponse> UpdateEnvironmentAsync(UpdateEnvironmentRequest request, CancellationToken cancellationToken = default) => Call<UpdateEnvironmentResponse>(request, cancellationToken);
+        public Task<DescribeEnvironmentsResponse> DescribeEnvironmentsAsync(DescribeEnvironmentsRequest request, CancellationToken cancellationToken = default)
+        {
+            return Call<DescribeEnvironmentsResponse>(request, cancellationToken);
+        }
+
+        public Task<DescribeApplicationVersionsResponse> DescribeApplicationVersionsAsync(DescribeApplicationVersionsRequest request, CancellationToken cancellationToken = default)
+        {
+            return Call<DescribeApplicationVersionsResponse>(request, cancellationToken);
+        }
+
+        public Task<CreateStorageLocationResponse> CreateStorageLocationAsync(CancellationToken cancellationToken = default)
+        {
+            return Call<CreateStorageLocationResponse>(new CreateStorageLocationRequest(), cancellationToken);
+        }
+
+        public Task<CreateApplicationVersionResponse> CreateApplicationVersionAsync(CreateApplicationVersionRequest request, CancellationToken cancellationToken = default)
+        {
+            return Call<CreateApplicationVersionResponse>(request, cancellationToken);
+        }
+
+        public Task<UpdateEnvironmentResponse> UpdateEnvironmentAsync(UpdateEnvironmentRequest request, CancellationToken cancellationToken = default)
+        {
+            return Call<UpdateEnvironmentResponse>(request, cancellationToken);
+        }
 
         private Task<T> Call<T>(AmazonElasticBeanstalkRequest request, CancellationToken cancellationToken) where T : AmazonElasticBeanstalkResponse, new()
         {

@@ -80,7 +80,15 @@ namespace Landedex.Tests.DeployAwsAzure
     public class RecordingConsole : IDeploymentConsole
     {
         public string Text = "";
-        public void Write(string value, ConsoleColor? foregroundColor = null, ConsoleColor? backgroundColor = null) => Text += value;
-        public void WriteLine(string value, ConsoleColor? foregroundColor = null, ConsoleColor? backgroundColor = null) => Text += value + "\n";
+
+        public void Write(string value, ConsoleColor? foregroundColor = null, ConsoleColor? backgroundColor = null)
+        {
+            Text += value;
+        }
+
+        public void WriteLine(string value, ConsoleColor? foregroundColor = null, ConsoleColor? backgroundColor = null)
+        {
+            Text += value + "\n";
+        }
     }
 }
