@@ -13,18 +13,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace Landedex.Stubs
 {
-    public class AzureManagementServer : IDisposable
+    public class AzureManagementServer : StandInServer<string>
     {
         private static readonly XNamespace Ns = "http://schemas.microsoft.com/windowsazure";
-        private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> services;
         private readonly HashSet<string> operations = new HashSet<string>();
         private readonly HashSet<string> tokens = new HashSet<string>();
@@ -40,52 +37,28 @@ namespace Landedex.Stubs
         /// </summary>
         public Dictionary<string, JsonObject> Resources { get; } = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>
-        /// "METHOD path?query" of every call received, in order.
-        /// </summary>
-        public List<string> Requests { get; } = new List<string>();
-
-        public AzureManagementServer(string prefix, params string[] services)
+        public AzureManagementServer(string prefix, params string[] services) : base(prefix)
         {
             this.services = new HashSet<string>(services, StringComparer.OrdinalIgnoreCase);
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(Listen);
         }
 
         public static void Main(string[] args)
         {
-            using (var server = new AzureManagementServer(args[0], args.Skip(1).ToArray()))
-            {
-                Console.WriteLine($"Azure management stand-in listening on {args[0]}");
-                if (Console.ReadLine() == null)
-                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // no console (started in the background): run until killed
-            }
+            Run(new AzureManagementServer(args[0], args.Skip(1).ToArray()), $"Azure management stand-in listening on {args[0]}");
         }
 
-        private async Task Listen()
+        /// <summary>
+        /// Keeps "METHOD path?query" of the call in Requests.
+        /// </summary>
+        protected override void Receive(HttpListenerContext context, MemoryStream stream)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    body = await reader.ReadToEndAsync();
-                var call = context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery;
-                lock (Requests)
-                {
-                    Requests.Add(call);
-                    Console.WriteLine(call);
-                    var path = context.Request.Url.AbsolutePath;
-                    if (Regex.IsMatch(path, @"^/[^/]+/oauth2/v2\.0/token$") || path.StartsWith("/subscriptions/") || Resources.ContainsKey(path))
-                        HandleResourceManager(context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body, context.Response);
-                    else
-                        Handle(context.Request.HttpMethod, context.Request.Url, body, context.Response);
-                }
-            }
+            Requests.Add(Print(context.Request));
+            var body = new StreamReader(stream).ReadToEnd();
+            var path = context.Request.Url.AbsolutePath;
+            if (Regex.IsMatch(path, @"^/[^/]+/oauth2/v2\.0/token$") || path.StartsWith("/subscriptions/") || Resources.ContainsKey(path))
+                HandleResourceManager(context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body, context.Response);
+            else
+                Handle(context.Request.HttpMethod, context.Request.Url, body, context.Response);
         }
 
         private void Handle(string method, Uri url, string body, HttpListenerResponse response)
@@ -168,15 +141,6 @@ namespace Landedex.Stubs
             return new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
         }
 
-        private static void Reply(HttpListenerResponse response, int status, JsonNode json)
-        {
-            var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
-            response.StatusCode = status;
-            response.ContentType = "application/json";
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
-
         private void Accepted(HttpListenerResponse response)
         {
             var id = "op" + (operations.Count + 1);
@@ -193,16 +157,7 @@ namespace Landedex.Stubs
 
         private static void Reply(HttpListenerResponse response, int status, XElement xml)
         {
-            var bytes = Encoding.UTF8.GetBytes(xml.ToString());
-            response.StatusCode = status;
-            response.ContentType = "application/xml";
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
+            Reply(response, status, "application/xml", xml.ToString());
         }
     }
 }

@@ -13,13 +13,11 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace Landedex.Stubs
 {
-    public class ComputeEngineServer : IDisposable
+    public class ComputeEngineServer : StandInServer<string>
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> tokens = new HashSet<string>();
         private readonly Dictionary<string, JsonObject> operations = new Dictionary<string, JsonObject>();
 
@@ -34,47 +32,22 @@ namespace Landedex.Stubs
         /// </summary>
         public List<JsonObject> Assertions { get; } = new List<JsonObject>();
 
-        /// <summary>
-        /// "METHOD path?query" of every call received, in order.
-        /// </summary>
-        public List<string> Requests { get; } = new List<string>();
-
-        public ComputeEngineServer(string prefix)
+        public ComputeEngineServer(string prefix) : base(prefix)
         {
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(Listen);
         }
 
         public static void Main(string[] args)
         {
-            using (var server = new ComputeEngineServer(args[0]))
-            {
-                Console.WriteLine($"Compute Engine stand-in listening on {args[0]}");
-                if (Console.ReadLine() == null)
-                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // no console (started in the background): run until killed
-            }
+            Run(new ComputeEngineServer(args[0]), $"Compute Engine stand-in listening on {args[0]}");
         }
 
-        private async Task Listen()
+        /// <summary>
+        /// Keeps "METHOD path?query" of the call in Requests.
+        /// </summary>
+        protected override void Receive(HttpListenerContext context, MemoryStream body)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    body = await reader.ReadToEndAsync();
-                var call = context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery;
-                lock (Requests)
-                {
-                    Requests.Add(call);
-                    Console.WriteLine(call);
-                    Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.Headers["Authorization"], body, context.Response);
-                }
-            }
+            Requests.Add(Print(context.Request));
+            Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.Headers["Authorization"], new StreamReader(body).ReadToEnd(), context.Response);
         }
 
         private void Handle(string method, string path, string authorization, string body, HttpListenerResponse response)
@@ -140,20 +113,6 @@ namespace Landedex.Stubs
         private static void Error(HttpListenerResponse response, int status, string message)
         {
             Reply(response, status, new JsonObject { ["error"] = new JsonObject { ["code"] = status, ["message"] = message } });
-        }
-
-        private static void Reply(HttpListenerResponse response, int status, JsonNode json)
-        {
-            var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
-            response.StatusCode = status;
-            response.ContentType = "application/json";
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }

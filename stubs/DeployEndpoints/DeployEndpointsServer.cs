@@ -13,49 +13,32 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
+using Landedex.Stubs;
 
 namespace DeployEndpoints
 {
-    public class DeployEndpointsServer : IDisposable
+    public class DeployEndpointsServer : StandInServer<string>
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string root;
         private int webhookCount;
 
-        public DeployEndpointsServer(string prefix, string root)
+        public DeployEndpointsServer(string prefix, string root) : base(prefix)
         {
             this.root = Path.GetFullPath(root);
             Directory.CreateDirectory(this.root);
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(Listen);
         }
 
-        private async Task Listen()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(context));
-            }
-        }
-
-        private void Handle(HttpListenerContext context)
+        /// <summary>
+        /// Keeps the line it writes to requests.log of the call in Requests.
+        /// </summary>
+        protected override void Receive(HttpListenerContext context, MemoryStream buffer)
         {
             var request = context.Request;
             var path = request.Url.AbsolutePath;
             int status;
             string reply;
-            byte[] body;
-            using (var buffer = new MemoryStream())
-            {
-                request.InputStream.CopyTo(buffer);
-                body = buffer.ToArray();
-            }
+            var body = buffer.ToArray();
             var credentials = request.Headers["Authorization"] ?? request.Headers["X-NuGet-ApiKey"];
 
             if (request.HttpMethod == "PUT" && credentials == null)
@@ -69,17 +52,11 @@ namespace DeployEndpoints
             else
                 (status, reply) = (404, "{\"message\":\"Not found\"}");
 
-            lock (listener)
-            {
-                var line = $"{request.HttpMethod} {request.Url.PathAndQuery} {credentials} {status}";
-                File.AppendAllText(Path.Combine(root, "requests.log"), line + Environment.NewLine);
-                Console.WriteLine(line);
-            }
-            var bytes = Encoding.UTF8.GetBytes(reply);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            var line = $"{request.HttpMethod} {request.Url.PathAndQuery} {credentials} {status}";
+            Requests.Add(line);
+            File.AppendAllText(Path.Combine(root, "requests.log"), line + Environment.NewLine);
+            Console.WriteLine(line);
+            Reply(context.Response, status, "application/json", reply);
         }
 
         private (int, string) PutBinTrayFile(string destination, bool overwrite, byte[] body)
@@ -126,11 +103,6 @@ namespace DeployEndpoints
                 if (data.AsSpan(i, pattern.Length).SequenceEqual(pattern))
                     return i;
             return -1;
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }

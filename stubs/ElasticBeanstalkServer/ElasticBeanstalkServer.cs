@@ -10,64 +10,38 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
-using System.Text;
-using System.Threading.Tasks;
 using System.Web;
 
 namespace Landedex.Stubs
 {
-    public class ElasticBeanstalkServer : IDisposable
+    public class ElasticBeanstalkServer : StandInServer<NameValueCollection>
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string storageBucket;
         private readonly List<(string App, string Env, string Id)> environments = new List<(string, string, string)>();
         private readonly List<(string App, string Label)> versions = new List<(string, string)>();
 
-        /// <summary>
-        /// The form parameters of every call received, in order.
-        /// </summary>
-        public List<NameValueCollection> Requests { get; } = new List<NameValueCollection>();
-
-        public ElasticBeanstalkServer(string prefix, string storageBucket, params string[] applicationEnvironments)
+        public ElasticBeanstalkServer(string prefix, string storageBucket, params string[] applicationEnvironments) : base(prefix)
         {
             this.storageBucket = storageBucket;
             foreach (var item in applicationEnvironments)
                 environments.Add((item.Split('/')[0], item.Split('/')[1], "e-" + (environments.Count + 1)));
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(Listen);
         }
 
         public static void Main(string[] args)
         {
-            using (var server = new ElasticBeanstalkServer(args[0], args[1], args.Skip(2).ToArray()))
-            {
-                Console.WriteLine($"Elastic Beanstalk stand-in listening on {args[0]}");
-                if (Console.ReadLine() == null)
-                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // no console (started in the background): run until killed
-            }
+            Run(new ElasticBeanstalkServer(args[0], args[1], args.Skip(2).ToArray()), $"Elastic Beanstalk stand-in listening on {args[0]}");
         }
 
-        private async Task Listen()
+        /// <summary>
+        /// Keeps the form parameters of the call in Requests.
+        /// </summary>
+        protected override void Receive(HttpListenerContext context, MemoryStream body)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    body = await reader.ReadToEndAsync();
-                var form = HttpUtility.ParseQueryString(body);
-                lock (Requests)
-                {
-                    Requests.Add(form);
-                    Console.WriteLine(string.Join("&", form.AllKeys.Select(k => k + "=" + form[k])));
-                    try { Reply(context.Response, 200, Handle(form)); }
-                    catch (ArgumentException ex) { Reply(context.Response, 400, $"<ErrorResponse><Error><Type>Sender</Type><Code>InvalidParameterValue</Code><Message>{SecurityElement.Escape(ex.Message)}</Message></Error><RequestId>1</RequestId></ErrorResponse>"); }
-                }
-            }
+            var form = HttpUtility.ParseQueryString(new StreamReader(body).ReadToEnd());
+            Requests.Add(form);
+            Console.WriteLine(string.Join("&", form.AllKeys.Select(k => k + "=" + form[k])));
+            try { Reply(context.Response, 200, "text/xml", Handle(form)); }
+            catch (ArgumentException ex) { Reply(context.Response, 400, "text/xml", $"<ErrorResponse><Error><Type>Sender</Type><Code>InvalidParameterValue</Code><Message>{SecurityElement.Escape(ex.Message)}</Message></Error><RequestId>1</RequestId></ErrorResponse>"); }
         }
 
         private string Handle(NameValueCollection form)
@@ -116,20 +90,6 @@ namespace Landedex.Stubs
         private static string Members(string name, IEnumerable<string> items)
         {
             return $"<{name}>{string.Concat(items.Select(i => $"<member>{i}</member>"))}</{name}>";
-        }
-
-        private static void Reply(HttpListenerResponse response, int status, string xml)
-        {
-            var bytes = Encoding.UTF8.GetBytes(xml);
-            response.StatusCode = status;
-            response.ContentType = "text/xml";
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }

@@ -15,7 +15,7 @@ using System.Web;
 
 namespace Landedex.Stubs
 {
-    public class LandedexStorageServer : IDisposable
+    public class LandedexStorageServer : StandInServer<string>
     {
         private class Item
         {
@@ -24,16 +24,12 @@ namespace Landedex.Stubs
             public Dictionary<string, Item> Objects = new Dictionary<string, Item>();
         }
 
-        private readonly HttpListener listener = new HttpListener();
         private readonly RSA key = RSA.Create();
         private readonly Dictionary<string, Item> containers = new Dictionary<string, Item>();
 
-        public LandedexStorageServer(string prefix, string keyBase64)
+        public LandedexStorageServer(string prefix, string keyBase64) : base(prefix)
         {
             key.FromXmlString(Encoding.UTF8.GetString(Convert.FromBase64String(keyBase64)));
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(Listen);
         }
 
         public static void Main(string[] args)
@@ -47,24 +43,15 @@ namespace Landedex.Stubs
             }
         }
 
-        private async Task Listen()
+        /// <summary>
+        /// Keeps "METHOD path?query" of the call in Requests.
+        /// </summary>
+        protected override void Receive(HttpListenerContext context, MemoryStream body)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-
-                var body = new MemoryStream();
-                await context.Request.InputStream.CopyToAsync(body);
-                Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery);
-                lock (containers)
-                {
-                    try { Handle(context.Request, body.ToArray(), context.Response); }
-                    catch (Exception) { context.Response.StatusCode = 400; }
-                }
-                context.Response.Close();
-            }
+            Requests.Add(Print(context.Request));
+            try { Handle(context.Request, body.ToArray(), context.Response); }
+            catch (Exception) { context.Response.StatusCode = 400; }
+            context.Response.Close();
         }
 
         private void Handle(HttpListenerRequest request, byte[] body, HttpListenerResponse response)
@@ -118,11 +105,6 @@ namespace Landedex.Stubs
             var bytes = JsonSerializer.SerializeToUtf8Bytes(value);
             response.ContentType = "application/json";
             response.OutputStream.Write(bytes, 0, bytes.Length);
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
     }
 }
