@@ -38,12 +38,7 @@ namespace Landedex.Services
             {
                 var image = awsSettings.Images.First(i => i.Name.Equals(imageName, StringComparison.OrdinalIgnoreCase));
                 var url = systemSettings.GetGeneralSettings().ApplicationUrl;
-                var startup = "<powershell>\r\n$key = 'HKLM:\\SOFTWARE\\Landedex\\Build Agent'\r\n" +
-                    "if (-not (Test-Path $key)) { New-Item $key -Force | Out-Null }\r\n" +
-                    "Set-ItemProperty $key Mode 'AmazonEC2'\r\n" +
-                    $"Set-ItemProperty $key LandeDexUrl '{url?.Replace("'", "''")}'\r\n" +
-                    $"Set-ItemProperty $key WorkerId '{workerId}'\r\n" +
-                    "Restart-Service Landedex.BuildAgent\r\n</powershell>";
+                var startup = "<powershell>\r\n" + BuildAgentStartupScript.Get("AmazonEC2", url, workerId) + "</powershell>";
                 var request = new RunInstancesRequest
                 {
                     ImageId = image.ImageId,

@@ -99,12 +99,7 @@ namespace Landedex.Services
                         }
                     }, cancellationToken);
 
-                    var startup = "$key = 'HKLM:\\SOFTWARE\\Landedex\\Build Agent'\r\n" +
-                        "if (-not (Test-Path $key)) { New-Item $key -Force | Out-Null }\r\n" +
-                        "Set-ItemProperty $key Mode 'Azure'\r\n" +
-                        $"Set-ItemProperty $key LandeDexUrl '{url?.Replace("'", "''")}'\r\n" +
-                        $"Set-ItemProperty $key WorkerId '{workerId}'\r\n" +
-                        "Restart-Service Landedex.BuildAgent\r\n";
+                    var startup = BuildAgentStartupScript.Get("Azure", url, workerId);
                     await Send(client, HttpMethod.Put, vm + "/extensions/landedex-agent", COMPUTE_API_VERSION, new JObject
                     {
                         ["location"] = vmConfig.Location,

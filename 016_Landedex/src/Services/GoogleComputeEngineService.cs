@@ -2,9 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using JWT.Algorithms;
 using Newtonsoft.Json.Linq;
 
 namespace Landedex.Services
@@ -42,12 +42,7 @@ namespace Landedex.Services
                 var image = gceSettings.Images.First(i => i.Name.Equals(imageName, StringComparison.OrdinalIgnoreCase));
                 var vmConfig = gceSettings.VmConfiguration;
                 var url = systemSettings.GetGeneralSettings().ApplicationUrl;
-                var startup = "$key = 'HKLM:\\SOFTWARE\\Landedex\\Build Agent'\r\n" +
-                    "if (-not (Test-Path $key)) { New-Item $key -Force | Out-Null }\r\n" +
-                    "Set-ItemProperty $key Mode 'GCE'\r\n" +
-                    $"Set-ItemProperty $key LandeDexUrl '{url?.Replace("'", "''")}'\r\n" +
-                    $"Set-ItemProperty $key WorkerId '{workerId}'\r\n" +
-                    "Restart-Service Landedex.BuildAgent\r\n";
+                var startup = BuildAgentStartupScript.Get("GCE", url, workerId);
                 var disk = new JObject { [image.SnapshotOrImage.Contains("/snapshots/") ? "sourceSnapshot" : "sourceImage"] = image.SnapshotOrImage };
                 if (image.SizeGB > 0)
                 {
@@ -110,14 +105,17 @@ namespace Landedex.Services
             var api = EnvironmentUtility.GetTweakEnvironmentVariable("LANDEDEX_GCE_API_URL", "https://compute.googleapis.com/compute/v1/").TrimEnd('/');
             var client = new HttpClient { BaseAddress = new Uri($"{api}/projects/{account.ProjectName}/zones/{gceSettings.VmConfiguration.ZoneName}/") };
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var claims = new JObject { ["iss"] = account.ServiceAccountEmail, ["scope"] = "https://www.googleapis.com/auth/compute", ["aud"] = tokenUrl, ["iat"] = now, ["exp"] = now + 3600 };
-            var unsigned = Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "." + Base64Url(claims.ToString(Newtonsoft.Json.Formatting.None));
+            var claims = new Dictionary<string, object> { ["iss"] = account.ServiceAccountEmail, ["scope"] = "https://www.googleapis.com/auth/compute", ["aud"] = tokenUrl, ["iat"] = now, ["exp"] = now + 3600 };
+            string assertion;
             using (var certificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(account.ServiceAccountCertificateBase64), "notasecret"))
-            using (var key = certificate.GetRSAPrivateKey())
+            {
+                var encoder = new JWT.JwtEncoder(new RS256Algorithm(certificate), new JWT.Serializers.JsonNetSerializer(), new JWT.JwtBase64UrlEncoder());
+                assertion = encoder.Encode(claims, (string)null);
+            }
             using (var response = await client.PostAsync(tokenUrl, new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["grant_type"] = "urn:ietf:params:oauth:grant-type:jwt-bearer",
-                ["assertion"] = unsigned + "." + Base64Url(key.SignData(Encoding.ASCII.GetBytes(unsigned), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                ["assertion"] = assertion
             })))
             {
                 await response.EnsureSuccessfulResponse();
@@ -125,16 +123,6 @@ namespace Landedex.Services
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
             }
             return client;
-        }
-
-        private static string Base64Url(string text)
-        {
-            return Base64Url(Encoding.UTF8.GetBytes(text));
-        }
-
-        private static string Base64Url(byte[] bytes)
-        {
-            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         /// <summary>
