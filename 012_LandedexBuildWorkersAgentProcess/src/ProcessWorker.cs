@@ -118,7 +118,17 @@ namespace Landedex.BuildWorkers.AgentProcess
         /// </summary>
         public static Task Decommission(ILogger logger, string workerId, int processId)
         {
-            using (var workerProcess = Array.Find(Process.GetProcesses(), p => p.Id == processId))
+            Process workerProcess = null;
+            try
+            {
+                workerProcess = Process.GetProcessById(processId);
+            }
+            catch (ArgumentException)
+            {
+                // no process with that ID is running any more
+            }
+
+            using (workerProcess)
             {
                 if (workerProcess != null && !workerProcess.HasExited)
                 {
