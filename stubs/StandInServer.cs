@@ -1,6 +1,7 @@
 // The HttpListener plumbing the stand-in servers in stubs/ share; each of their projects compiles
 // this file. It listens on the prefix given, reads each call's body and hands the call to the
-// stand-in's Receive, one call at a time under the lock of Requests, and writes the answers.
+// stand-in's Receive, one call at a time under the lock of Requests, and writes the answers; a call
+// that Receive cannot take (it throws) gets 400, and later calls are answered as before.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,7 +56,15 @@ namespace Landedex.Stubs
                 body.Position = 0;
                 lock (Requests)
                 {
-                    Receive(context, body);
+                    try
+                    {
+                        Receive(context, body);
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.StatusCode = 400;
+                        context.Response.Close();
+                    }
                 }
             }
         }

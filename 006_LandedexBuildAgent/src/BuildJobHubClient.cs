@@ -321,7 +321,7 @@ namespace Landedex.BuildAgent
             {
                 return await GetGceMetadataSetting("workerId");
             }
-            else if (appSettings.Mode == BuildAgentMode.Process)
+            else if (appSettings.Mode == BuildAgentMode.Process || appSettings.Mode == BuildAgentMode.Cloud)
             {
                 return appSettings.WorkerId;
             }

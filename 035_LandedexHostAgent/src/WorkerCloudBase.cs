@@ -145,14 +145,9 @@ namespace Landedex.HostAgent
         /// Seconds a started worker waits for its job to start: the cloud's JobStartTimeoutSeconds, 180
         /// when not set.
         /// </summary>
-        protected static int GetJobStartTimeout(BuildCloudConfigurationModel cloudConfig)
-        {
-            return cloudConfig.JobStartTimeoutSeconds ?? 180;
-        }
-
         public int GetJobStartTimeout()
         {
-            return GetJobStartTimeout(Configuration);
+            return Configuration.JobStartTimeoutSeconds ?? 180;
         }
 
         /// <summary>

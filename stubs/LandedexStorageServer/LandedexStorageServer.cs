@@ -36,11 +36,7 @@ namespace Landedex.Stubs
         {
             if (!File.Exists(args[1]))
                 File.WriteAllText(args[1], Convert.ToBase64String(Encoding.UTF8.GetBytes(RSA.Create(2048).ToXmlString(true))));
-            using (new LandedexStorageServer(args[0], File.ReadAllText(args[1]).Trim()))
-            {
-                Console.WriteLine($"LandeDex Storage stand-in listening on {args[0]}, signing key in {args[1]}");
-                Thread.Sleep(Timeout.Infinite);
-            }
+            Run(new LandedexStorageServer(args[0], File.ReadAllText(args[1]).Trim()), $"LandeDex Storage stand-in listening on {args[0]}, signing key in {args[1]}");
         }
 
         /// <summary>
@@ -49,8 +45,7 @@ namespace Landedex.Stubs
         protected override void Receive(HttpListenerContext context, MemoryStream body)
         {
             Requests.Add(Print(context.Request));
-            try { Handle(context.Request, body.ToArray(), context.Response); }
-            catch (Exception) { context.Response.StatusCode = 400; }
+            Handle(context.Request, body.ToArray(), context.Response);
             context.Response.Close();
         }
 

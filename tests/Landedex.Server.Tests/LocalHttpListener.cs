@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -16,11 +15,7 @@ namespace Landedex.Server.Tests
 
         public LocalHttpListener()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://localhost:{port}/";
+            Url = $"http://localhost:{LocalServers.FreePort()}/";
             listener.Prefixes.Add(Url);
             listener.Start();
         }

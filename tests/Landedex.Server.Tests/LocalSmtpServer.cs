@@ -2,7 +2,6 @@ using System;
 using System.Buffers;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -36,10 +35,7 @@ namespace Landedex.Server.Tests
 
         public LocalSmtpServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = LocalServers.FreePort();
 
             var provider = new SmtpServer.ComponentModel.ServiceProvider();
             provider.Add(store);

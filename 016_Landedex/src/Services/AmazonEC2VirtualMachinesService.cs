@@ -4,14 +4,16 @@ using Amazon;
 using Amazon.EC2;
 using Amazon.EC2.Model;
 using Amazon.Runtime;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Landedex.Services
 {
     /// <summary>
     /// Build worker machines of an AmazonEC2 cloud: each is an instance tagged with its name and
-    /// worker id, whose user data sets the Cloud build agent's registry settings (server URL,
-    /// worker id) and restarts the agent service. AWS_ENDPOINT_URL_EC2 points the client at another
-    /// EC2 endpoint.
+    /// worker id, whose user data is the JSON the build agent in AmazonEC2 mode reads
+    /// ({"landedexUrl": server URL, "workerId": worker id}). AWS_ENDPOINT_URL_EC2 points the client
+    /// at another EC2 endpoint.
     /// </summary>
     public class AmazonEC2VirtualMachinesService : IAmazonEC2VirtualMachinesService
     {
@@ -38,7 +40,7 @@ namespace Landedex.Services
             {
                 var image = awsSettings.Images.First(i => i.Name.Equals(imageName, StringComparison.OrdinalIgnoreCase));
                 var url = systemSettings.GetGeneralSettings().ApplicationUrl;
-                var startup = "<powershell>\r\n" + BuildAgentStartupScript.Get("AmazonEC2", url, workerId) + "</powershell>";
+                var userData = new JObject { ["landedexUrl"] = url, ["workerId"] = workerId };
                 var request = new RunInstancesRequest
                 {
                     ImageId = image.ImageId,
@@ -46,7 +48,7 @@ namespace Landedex.Services
                     KeyName = string.IsNullOrEmpty(awsSettings.VmConfiguration.KeyPairName) ? null : awsSettings.VmConfiguration.KeyPairName,
                     MinCount = 1,
                     MaxCount = 1,
-                    UserData = Convert.ToBase64String(Encoding.UTF8.GetBytes(startup)),
+                    UserData = Convert.ToBase64String(Encoding.UTF8.GetBytes(userData.ToString(Formatting.None))),
                     NetworkInterfaces = new List<InstanceNetworkInterfaceSpecification>
                     {
                         new InstanceNetworkInterfaceSpecification

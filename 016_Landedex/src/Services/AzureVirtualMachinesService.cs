@@ -11,9 +11,10 @@ namespace Landedex.Services
     /// Build worker machines of an Azure cloud through the Azure Resource Manager REST API: a
     /// network interface (with a public IP when asked, in the load balancer's backend pool when
     /// asked) and a VM whose OS disk is made from the image, tagged with the worker and job ids; a
-    /// custom script extension sets the build agent's registry settings (server URL, worker id) and
-    /// restarts the agent service. LANDEDEX_AZURE_LOGIN_URL, LANDEDEX_AZURE_RESOURCE_MANAGER_URL and
-    /// LANDEDEX_AZURE_BLOB_ENDPOINT point the calls at other addresses.
+    /// custom script extension sets LandeDexUrl and WorkerId under the build agent's registry key,
+    /// which the agent in Cloud mode waits for. LANDEDEX_AZURE_LOGIN_URL,
+    /// LANDEDEX_AZURE_RESOURCE_MANAGER_URL and LANDEDEX_AZURE_BLOB_ENDPOINT point the calls at other
+    /// addresses.
     /// </summary>
     public class AzureVirtualMachinesService : IAzureVirtualMachinesService
     {
@@ -99,7 +100,9 @@ namespace Landedex.Services
                         }
                     }, cancellationToken);
 
-                    var startup = BuildAgentStartupScript.Get("Azure", url, workerId);
+                    var startup = "$key = 'HKLM:\\SOFTWARE\\Landedex\\Build Agent'\r\n" +
+                        $"Set-ItemProperty $key LandeDexUrl '{url?.Replace("'", "''")}'\r\n" +
+                        $"Set-ItemProperty $key WorkerId '{workerId}'\r\n";
                     await Send(client, HttpMethod.Put, vm + "/extensions/landedex-agent", COMPUTE_API_VERSION, new JObject
                     {
                         ["location"] = vmConfig.Location,

@@ -11,8 +11,8 @@ namespace Landedex.Services
 {
     /// <summary>
     /// Build worker machines of a GCE cloud through the Compute Engine REST API: an instance whose
-    /// boot disk is made from the image and whose startup script (metadata) sets the build agent's
-    /// registry settings (server URL, worker id) and restarts the agent service. The service
+    /// boot disk is made from the image and whose metadata items landedexUrl and workerId are what
+    /// the build agent in GCE mode reads. The service
     /// account's token comes from a JWT signed with its P12 key. LANDEDEX_GCE_TOKEN_URL and
     /// LANDEDEX_GCE_API_URL point the calls at other addresses.
     /// </summary>
@@ -42,7 +42,6 @@ namespace Landedex.Services
                 var image = gceSettings.Images.First(i => i.Name.Equals(imageName, StringComparison.OrdinalIgnoreCase));
                 var vmConfig = gceSettings.VmConfiguration;
                 var url = systemSettings.GetGeneralSettings().ApplicationUrl;
-                var startup = BuildAgentStartupScript.Get("GCE", url, workerId);
                 var disk = new JObject { [image.SnapshotOrImage.Contains("/snapshots/") ? "sourceSnapshot" : "sourceImage"] = image.SnapshotOrImage };
                 if (image.SizeGB > 0)
                 {
@@ -60,7 +59,7 @@ namespace Landedex.Services
                     ["disks"] = new JArray(new JObject { ["boot"] = true, ["autoDelete"] = true, ["initializeParams"] = disk }),
                     ["networkInterfaces"] = new JArray(networkInterface),
                     ["tags"] = new JObject { ["items"] = new JArray((vmConfig.Tags ?? "").Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries)) },
-                    ["metadata"] = new JObject { ["items"] = new JArray(new JObject { ["key"] = "windows-startup-script-ps1", ["value"] = startup }) }
+                    ["metadata"] = new JObject { ["items"] = new JArray(new JObject { ["key"] = "landedexUrl", ["value"] = url }, new JObject { ["key"] = "workerId", ["value"] = workerId }) }
                 };
                 using (var client = await CreateClient())
                 {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Amazon.EC2;
 using Amazon.EC2.Model;
@@ -32,18 +29,8 @@ namespace Landedex.Server.Tests.Clouds
         public AmazonEC2CloudTests(ServerContainer services)
         {
             this.services = services;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            moto = Process.Start(new ProcessStartInfo("moto_server", $"-H 127.0.0.1 -p {port}") { RedirectStandardOutput = true, RedirectStandardError = true });
-            moto.BeginOutputReadLine();
-            moto.BeginErrorReadLine();
-            for (var deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(200))
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !moto.HasExited) { }
-            }
+            var port = LocalServers.FreePort();
+            moto = LocalServers.Start("moto_server", $"-H 127.0.0.1 -p {port}", port);
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_EC2", $"http://127.0.0.1:{port}");
             ec2 = new AmazonEC2Client(new BasicAWSCredentials("key", "secret"), new AmazonEC2Config { ServiceURL = $"http://127.0.0.1:{port}", AuthenticationRegion = "us-east-1" });
         }
@@ -91,9 +78,9 @@ namespace Landedex.Server.Tests.Clouds
             Assert.Equal(imageId, instance.ImageId);
             Assert.Equal("av-" + cloudJob.WorkerId, instance.Tags.Single(t => t.Key == "Name").Value);
             var userData = await ec2.DescribeInstanceAttributeAsync(new DescribeInstanceAttributeRequest { InstanceId = instance.InstanceId, Attribute = "userData" });
-            var startup = Encoding.UTF8.GetString(Convert.FromBase64String(userData.InstanceAttribute.UserData));
-            Assert.Contains($"Set-ItemProperty $key WorkerId '{cloudJob.WorkerId}'", startup);
-            Assert.Contains("Set-ItemProperty $key LandeDexUrl 'http://landedex.example.test'", startup);
+            // The JSON the agent's AmazonEC2 mode reads from the user data.
+            var settings = JsonNode.Parse(Convert.FromBase64String(userData.InstanceAttribute.UserData)).AsObject().Select(p => (p.Key, (string)p.Value));
+            Assert.Equal(new[] { ("landedexUrl", "http://landedex.example.test"), ("workerId", cloudJob.WorkerId) }, settings);
 
             await clouds.GetCloudService(config).DecommissionCloudWorker(cloudJob.WorkerId, cloudJob.JobId, config);
             var state = (await ec2.DescribeInstancesAsync(byWorker)).Reservations.SelectMany(r => r.Instances).Single().State.Name;

@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Autofac;
@@ -25,8 +26,8 @@ namespace Landedex.Server.Tests.Clouds
     public class VirtualMachineCloudTests : IClassFixture<StartedServer>, IDisposable
     {
         readonly StartedServer server;
-        readonly string azureUrl = Url();
-        readonly string gceUrl = Url();
+        readonly string azureUrl = "http://127.0.0.1:" + LocalServers.FreePort();
+        readonly string gceUrl = "http://127.0.0.1:" + LocalServers.FreePort();
         readonly AzureManagementServer azure;
         readonly ComputeEngineServer gce;
 
@@ -42,44 +43,26 @@ namespace Landedex.Server.Tests.Clouds
             Environment.SetEnvironmentVariable("LANDEDEX_GCE_API_URL", gceUrl + "/compute/v1/");
         }
 
-        static string Url()
+        string ApplicationUrl
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return "http://127.0.0.1:" + port;
+            get
+            {
+                return "http://localhost:" + ((IPEndPoint)server.Agents.LocalEndpoint).Port;
+            }
         }
 
         // A one-job build of a new account whose cloud is the one given and whose image is "ubuntu";
         // the server's build manager takes the job to the cloud.
         async Task<string> StartJob(string cloudType, object cloudSettings)
         {
+            var project = await server.NewProject(null, "version: 1.0.{build}\n", cloudType: cloudType, cloudSettings: cloudSettings);
             using var scope = server.Container.BeginLifetimeScope();
             var systemSettings = scope.Resolve<ISystemSettingsService>();
             var general = systemSettings.GetGeneralSettings();
-            general.ApplicationUrl = "http://localhost:" + ((IPEndPoint)server.Agents.LocalEndpoint).Port;
+            general.ApplicationUrl = ApplicationUrl;
             systemSettings.UpdateGeneralSettings(general);
-            var now = DateTimeOffset.UtcNow;
-            var name = "vms-" + Guid.NewGuid().ToString("N");
-            var plan = new Plan { PlanId = name, Name = "Team", PrivateCloudConcurrentJobs = 1, TrialBuildsNumber = -1, PrivateRepositoriesAllowed = true };
-            var image = new BuildWorkerImage { Name = "ubuntu", OsType = "Linux", Created = now };
-            var account = new Account { Name = name, Plan = plan, PlanStatus = "active", AllowCustomBuildEnvironment = true, BuildCloudName = "vms", DefaultBuildWorkerImage = image, BuildTimeoutMinutes = 60, Created = now };
-            scope.Resolve<IAccountRepository>().Add(account);
-            scope.Resolve<IUnitOfWork>().Commit();
-            await scope.Resolve<IBuildCloudConfigurationService>().AddCloud(account, new AddBuildCloudConfigurationRequest
-            {
-                Name = "vms", CloudType = cloudType, WorkersCapacity = 1, Settings = new BuildCloudConfigurationSettings { CloudSettings = cloudSettings }
-            });
-            var project = new Project
-            {
-                Account = account, Name = "web", Slug = "web", RepositoryType = "git", RepositoryName = "https://localhost/web.git", RepositoryBranch = "main", NextBuildNumber = 1,
-                Configuration = new BuildConfiguration { ConfigurationJson = JsonUtility.Serialize(new BuildConfigurationModel(), false) }, Created = now
-            };
-            scope.Resolve<IProjectRepository>().Add(project);
-            scope.Resolve<IUnitOfWork>().Commit();
-            var commit = new VcsCommit { CommitId = "0123456789abcdef", Branch = "main", Message = "Add page", LandedexYml = "version: 1.0.{build}\n", Timestamp = now };
-            var build = await scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, false);
+            var commit = new VcsCommit { CommitId = "0123456789abcdef", Branch = "main", Message = "Add page", LandedexYml = "version: 1.0.{build}\n", Timestamp = DateTimeOffset.UtcNow };
+            var build = await scope.Resolve<IBuildService>().CreateBuild(scope.Resolve<IProjectService>().GetProject(project.ProjectId), "main", commit, false);
             return build.Jobs.Single().JobId;
         }
 
@@ -134,9 +117,10 @@ namespace Landedex.Server.Tests.Clouds
             Assert.NotNull(extension);
             var command = (string)extension["properties"]["settings"]["commandToExecute"];
             var startup = Encoding.Unicode.GetString(Convert.FromBase64String(command.Substring(command.LastIndexOf(' ') + 1)));
-            Assert.Contains("Set-ItemProperty $key Mode 'Azure'", startup);
-            Assert.Contains($"Set-ItemProperty $key WorkerId '{vmName.Substring(3)}'", startup);
-            Assert.Contains($"Set-ItemProperty $key LandeDexUrl 'http://localhost:{((IPEndPoint)server.Agents.LocalEndpoint).Port}'", startup);
+            // The values the extension sets under the agent's key, which its Cloud mode waits for.
+            Assert.StartsWith("$key = 'HKLM:\\SOFTWARE\\Landedex\\Build Agent'", startup);
+            var values = Regex.Matches(startup, @"Set-ItemProperty \$key (\w+) '([^']*)'").Select(m => (m.Groups[1].Value, m.Groups[2].Value));
+            Assert.Equal(new[] { ("LandeDexUrl", ApplicationUrl), ("WorkerId", vmName.Substring(3)) }, values);
             var properties = azure.Resources[vm]["properties"];
             Assert.Equal("Standard_D2s_v3", (string)properties["hardwareProfile"]["vmSize"]);
             Assert.Equal(azureUrl + $"/disks/vhds/{vmName}-os.vhd", (string)properties["storageProfile"]["osDisk"]["vhd"]["uri"]);
@@ -175,9 +159,9 @@ namespace Landedex.Server.Tests.Clouds
             Assert.Equal("60", (string)instance["disks"][0]["initializeParams"]["diskSizeGb"]);
             Assert.Equal("ONE_TO_ONE_NAT", (string)instance["networkInterfaces"][0]["accessConfigs"][0]["type"]);
             Assert.Equal(new[] { "builds", "landedex" }, instance["tags"]["items"].AsArray().Select(t => (string)t));
-            var startup = (string)instance["metadata"]["items"][0]["value"];
-            Assert.Contains("Set-ItemProperty $key Mode 'GCE'", startup);
-            Assert.Contains($"Set-ItemProperty $key WorkerId '{vmName.Substring(3)}'", startup);
+            // The metadata attributes the agent's GCE mode reads.
+            var metadata = instance["metadata"]["items"].AsArray().Select(i => ((string)i["key"], (string)i["value"]));
+            Assert.Equal(new[] { ("landedexUrl", ApplicationUrl), ("workerId", vmName.Substring(3)) }, metadata);
 
             await CompleteJob(jobId);
             Assert.Empty(await Until(gce.Requests, () => gce.Instances.Keys.ToList(), k => k.Count == 0));

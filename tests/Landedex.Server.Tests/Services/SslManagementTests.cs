@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -24,15 +23,6 @@ namespace Landedex.Server.Tests.Services
             this.services = services;
         }
 
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         /// <summary>
         /// Debian's ACME test server pebble, on free ports with its own HTTPS certificate trusted
         /// for the test's time (self-signed, with the key identifiers chain building looks up);
@@ -41,7 +31,7 @@ namespace Landedex.Server.Tests.Services
         [Fact]
         public async Task LetsEncryptCertificateIsSavedWithItsChain()
         {
-            int acmePort = FreePort(), managementPort = FreePort();
+            int acmePort = LocalServers.FreePort(), managementPort = LocalServers.FreePort();
             using var tlsKey = RSA.Create(2048);
             var tlsRequest = new CertificateRequest("CN=localhost", tlsKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var tlsNames = new SubjectAlternativeNameBuilder();

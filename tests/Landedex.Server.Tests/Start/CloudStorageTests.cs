@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Landedex.Entities;
@@ -28,18 +25,8 @@ namespace Landedex.Server.Tests.Start
         public CloudStorageTests(ServerContainer server)
         {
             this.server = server;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            azurite = Process.Start(new ProcessStartInfo("azurite-table", $"--tableHost 127.0.0.1 --tablePort {port} --inMemoryPersistence --silent --disableTelemetry") { RedirectStandardOutput = true, RedirectStandardError = true });
-            azurite.BeginOutputReadLine();
-            azurite.BeginErrorReadLine();
-            for (var deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(200))
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !azurite.HasExited) { }
-            }
+            var port = LocalServers.FreePort();
+            azurite = LocalServers.Start("azurite-table", $"--tableHost 127.0.0.1 --tablePort {port} --inMemoryPersistence --silent --disableTelemetry", port);
             Environment.SetEnvironmentVariable("LANDEDEX_AZURE_TABLE_ENDPOINT", $"http://127.0.0.1:{port}/{{0}}");
 
             // The system artifact storage on Azurite's account, and job details in cloud storage.

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Amazon.Runtime;
@@ -94,17 +92,10 @@ namespace Landedex.Server.Tests.Start
         [Fact]
         public async Task S3DeploymentUploadsTheArtifactToTheBucket()
         {
-            var port = LocalPort();
-            using var moto = Process.Start(new ProcessStartInfo("moto_server", $"-H 127.0.0.1 -p {port}") { RedirectStandardOutput = true, RedirectStandardError = true });
-            moto.BeginOutputReadLine();
-            moto.BeginErrorReadLine();
+            var port = LocalServers.FreePort();
+            using var moto = LocalServers.Start("moto_server", $"-H 127.0.0.1 -p {port}", port);
             try
             {
-                for (var deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(200))
-                {
-                    try { using (new TcpClient("127.0.0.1", port)) break; }
-                    catch (SocketException) when (DateTime.UtcNow < deadline && !moto.HasExited) { }
-                }
                 Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", $"http://127.0.0.1:{port}");
                 using var s3 = new AmazonS3Client(new BasicAWSCredentials("key", "secret"), new AmazonS3Config { ServiceURL = $"http://127.0.0.1:{port}", ForcePathStyle = true });
                 await s3.PutBucketAsync("site");
@@ -131,15 +122,6 @@ namespace Landedex.Server.Tests.Start
             {
                 moto.Kill(true);
             }
-        }
-
-        static int LocalPort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 

@@ -30,10 +30,11 @@ namespace Landedex.Server.Tests.Start
         {
         }
 
-        // An account whose builds run one at a time in its LocalProcess cloud "local", which starts
-        // the build agent of the given folder, and a project on a local git repository whose
-        // landedex.yml is the one given.
-        public async Task<Project> NewProject(string agentDirectory, string yaml, int jobStartTimeoutSeconds = 600, int workersCapacity = 1, int? provisioningAttempts = null)
+        // An account whose builds run one at a time in its cloud "local", a LocalProcess cloud that
+        // starts the build agent of the given folder unless another cloud is given, and a project on
+        // a local git repository whose landedex.yml is the one given.
+        public async Task<Project> NewProject(string agentDirectory, string yaml, int jobStartTimeoutSeconds = 600, int workersCapacity = 1, int? provisioningAttempts = null,
+            string cloudType = BuildCloudType.LocalProcess, object cloudSettings = null)
         {
             using var scope = Container.BeginLifetimeScope();
             var now = DateTimeOffset.UtcNow;
@@ -46,12 +47,12 @@ namespace Landedex.Server.Tests.Start
             await scope.Resolve<IBuildCloudConfigurationService>().AddCloud(account, new AddBuildCloudConfigurationRequest
             {
                 Name = "local",
-                CloudType = BuildCloudType.LocalProcess,
+                CloudType = cloudType,
                 WorkersCapacity = workersCapacity,
                 Settings = new BuildCloudConfigurationSettings
                 {
                     FailureStrategy = new BuildCloudConfigurationSettings.FailureStrategySettings { JobStartTimeoutSeconds = jobStartTimeoutSeconds, ProvisioningAttempts = provisioningAttempts },
-                    CloudSettings = new BuildCloudLocalProcessSettings
+                    CloudSettings = cloudSettings ?? new BuildCloudLocalProcessSettings
                     {
                         General = new BuildCloudLocalProcessSettings.GeneralSettings { BuildAgentDirectory = agentDirectory, ProjectBuildsDirectory = Path.Combine(DataDir, "builds") }
                     }

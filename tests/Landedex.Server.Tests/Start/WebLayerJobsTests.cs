@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -40,15 +38,6 @@ namespace Landedex.Server.Tests.Start
             scope.Resolve<IBuildRepository>().Add(build);
             scope.Resolve<IUnitOfWork>().Commit();
             return build;
-        }
-
-        static string FreeUrl()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return $"http://localhost:{port}/";
         }
 
         static Task<DeploymentEnvironment> AddAgentEnvironment(ILifetimeScope scope, Project project)
@@ -152,7 +141,7 @@ namespace Landedex.Server.Tests.Start
         [Fact]
         public async Task BuildCacheItemSavedByAJobIsListedForTheNextAndDeletedWithTheProjectCache()
         {
-            var url = FreeUrl();
+            var url = $"http://localhost:{LocalServers.FreePort()}/";
             var key = Convert.ToBase64String(Encoding.UTF8.GetBytes(RSA.Create(2048).ToXmlString(true)));
             using var storage = new LandedexStorageServer(url, key);
             var project = await server.NewProject(null, Yaml);
