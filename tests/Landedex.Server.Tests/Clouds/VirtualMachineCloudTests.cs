@@ -5,9 +5,12 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Amazon.EC2;
+using Amazon.EC2.Model;
+using Amazon.Runtime;
 using Autofac;
 using Landedex.Entities;
 using Landedex.Models;
@@ -21,7 +24,8 @@ namespace Landedex.Server.Tests.Clouds
 {
     /// <summary>
     /// Jobs of the started server on Azure and GCE clouds, whose API calls reach the stand-ins of
-    /// stubs/ (on free ports, the LANDEDEX_AZURE_* and LANDEDEX_GCE_* settings pointing at them).
+    /// stubs/ (on free ports, the LANDEDEX_AZURE_* and LANDEDEX_GCE_* settings pointing at them),
+    /// and on an AmazonEC2 cloud, on moto's EC2 (AWS_ENDPOINT_URL_EC2 pointing at it).
     /// </summary>
     public class VirtualMachineCloudTests : IClassFixture<StartedServer>, IDisposable
     {
@@ -165,6 +169,44 @@ namespace Landedex.Server.Tests.Clouds
 
             await CompleteJob(jobId);
             Assert.Empty(await Until(gce.Requests, () => gce.Instances.Keys.ToList(), k => k.Count == 0));
+        }
+
+        [Fact]
+        public async Task AmazonEC2JobStartsItsInstanceWithTheWorkersSettingsAndCompletingItTerminatesIt()
+        {
+            var port = LocalServers.FreePort();
+            using var moto = LocalServers.Start("moto_server", $"-H 127.0.0.1 -p {port}", port);
+            try
+            {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_EC2", $"http://127.0.0.1:{port}");
+                using var ec2 = new AmazonEC2Client(new BasicAWSCredentials("key", "secret"), new AmazonEC2Config { ServiceURL = $"http://127.0.0.1:{port}", AuthenticationRegion = "us-east-1" });
+                var imageId = (await ec2.DescribeImagesAsync(new DescribeImagesRequest())).Images[0].ImageId;
+                var jobId = await StartJob(BuildCloudType.AmazonEC2, new BuildCloudAmazonEC2Settings
+                {
+                    AwsAccount = new BuildCloudAmazonEC2Settings.AwsAccountSettings { AccessKeyId = "key", SecretAccessKey = "secret" },
+                    VmConfiguration = new BuildCloudAmazonEC2Settings.VmConfigurationSettings { Region = "us-east-1", InstanceSize = "t2.micro" },
+                    Images = { new BuildCloudAmazonEC2Settings.Image { Name = "Ubuntu", ImageId = imageId } }
+                });
+                var workerId = await WorkerId(jobId);
+
+                var byWorker = new DescribeInstancesRequest { Filters = new List<Filter> { new Filter("tag:LandedexWorkerId", new List<string> { workerId }) } };
+                var instance = await Until(ec2, () => ec2.DescribeInstancesAsync(byWorker).Result.Reservations?.SelectMany(r => r.Instances).FirstOrDefault(), i => i != null);
+                Assert.NotNull(instance);
+                Assert.Equal(imageId, instance.ImageId);
+                Assert.Equal("av-" + workerId, instance.Tags.Single(t => t.Key == "Name").Value);
+                // The JSON the agent's AmazonEC2 mode reads from the user data.
+                var userData = await ec2.DescribeInstanceAttributeAsync(new DescribeInstanceAttributeRequest { InstanceId = instance.InstanceId, Attribute = "userData" });
+                var settings = JsonNode.Parse(Convert.FromBase64String(userData.InstanceAttribute.UserData)).AsObject().Select(p => (p.Key, (string)p.Value));
+                Assert.Equal(new[] { ("landedexUrl", ApplicationUrl), ("workerId", workerId) }, settings);
+
+                await CompleteJob(jobId);
+                var state = await Until(ec2, () => ec2.DescribeInstancesAsync(byWorker).Result.Reservations.SelectMany(r => r.Instances).Single().State.Name, n => n == InstanceStateName.Terminated);
+                Assert.Equal(InstanceStateName.Terminated, state);
+            }
+            finally
+            {
+                moto.Kill(true);
+            }
         }
 
         [Fact]
