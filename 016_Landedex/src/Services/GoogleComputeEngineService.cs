@@ -12,9 +12,9 @@ namespace Landedex.Services
     /// <summary>
     /// Build worker machines of a GCE cloud through the Compute Engine REST API: an instance whose
     /// boot disk is made from the image and whose metadata items landedexUrl and workerId are what
-    /// the build agent in GCE mode reads. The service
-    /// account's token comes from a JWT signed with its P12 key. LANDEDEX_GCE_TOKEN_URL and
-    /// LANDEDEX_GCE_API_URL point the calls at other addresses.
+    /// the build agent in GCE mode reads. The service account's token comes from a JWT signed with
+    /// its P12 key. LANDEDEX_GCE_TOKEN_URL and LANDEDEX_GCE_API_URL point the calls at other
+    /// addresses.
     /// </summary>
     public class GoogleComputeEngineService : IGoogleComputeEngineService
     {
