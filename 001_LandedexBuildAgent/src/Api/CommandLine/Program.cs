@@ -18,8 +18,7 @@ namespace Landedex.BuildAgent.Api.CommandLine
 
         /// <summary>
         /// Exit codes: 1 after usage or option errors, 2 for any other failure, 99101 from the Exit
-        /// verb, otherwise the normal 0. An unrecognised verb falls through every branch and also
-        /// ends with 0.
+        /// verb, otherwise the normal 0. An unrecognised verb shows the usage and ends with 1.
         /// </summary>
         static void Main(string[] args)
         {
@@ -83,6 +82,10 @@ namespace Landedex.BuildAgent.Api.CommandLine
                 else if (cmdLine.Verb.Equals("Exit", StringComparison.OrdinalIgnoreCase))
                 {
                     Exit();
+                }
+                else
+                {
+                    throw new CommandLineParsingException("Unknown command: " + cmdLine.Verb);
                 }
             }
             catch (CommandLineVerbMissingException exc)
