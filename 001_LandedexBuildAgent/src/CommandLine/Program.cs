@@ -18,7 +18,7 @@ namespace Landedex.BuildAgent.CommandLine
 
         /// <summary>
         /// Exit codes: 1 for usage or option errors, 2 for any other failure, 0 when the verb
-        /// finishes. A verb that matches no branch does nothing and also exits with 0.
+        /// finishes. A verb that matches no branch shows the usage and exits with 1.
         /// </summary>
         static void Main(string[] args)
         {
@@ -74,6 +74,10 @@ namespace Landedex.BuildAgent.CommandLine
                 else if (cmdLine.Verb.Equals("Exit", StringComparison.OrdinalIgnoreCase))
                 {
                     Exit();
+                }
+                else
+                {
+                    throw new CommandLineParsingException("Unknown command: " + cmdLine.Verb);
                 }
             }
             catch (CommandLineVerbMissingException ex)
@@ -649,7 +653,11 @@ namespace Landedex.BuildAgent.CommandLine
                     // skipped, and a repeated name keeps its last value.
                     foreach (var keyValue in environmentVariables.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var kv = keyValue.Trim().Split('=');
+                        var kv = keyValue.Trim().Split(new[] { '=' }, 2);
+                        if (kv.Length < 2)
+                        {
+                            throw new CommandLineParsingException("-EnvironmentVariables entries must be in the form name=value.");
+                        }
                         envVariables[kv[0]] = kv[1];
                     }
                 }
