@@ -121,9 +121,7 @@ namespace Landedex.Azure.Services
             var query =
                 new TableQuery<JobMessageEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", "eq", jobId));
 
-            // Only the first query segment is read, so a job with more rows than one segment
-            // returns a partial list.
-            var results = messagesTable.ExecuteQuerySegmentedAsync(query, null).Result;
+            var results = ExecuteQuery(messagesTable, query);
 
             // Rows come back in RowKey order. Because RowKeys are random GUIDs, this is not
             // insertion or Created order.
@@ -185,7 +183,7 @@ namespace Landedex.Azure.Services
                 new TableQuery<BuildJobCompilationMessageEntity>().Where(
                     TableQuery.GenerateFilterCondition("PartitionKey", "eq", jobId));
 
-            var results = messagesTable.ExecuteQuerySegmentedAsync(query, null).Result;
+            var results = ExecuteQuery(messagesTable, query);
 
             return
                 results.Select(
@@ -267,7 +265,7 @@ namespace Landedex.Azure.Services
 
             var query = new TableQuery<BuildJobTestEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", "eq", jobId));
 
-            var results = testsTable.ExecuteQuerySegmentedAsync(query, null).Result;
+            var results = ExecuteQuery(testsTable, query);
 
             return results.Select(test =>
                 new BuildJobTestModel
@@ -292,7 +290,7 @@ namespace Landedex.Azure.Services
         }
 
         /// <summary>
-        /// Deletes only the rows returned in the first query segment. DynamicTableEntity carries
+        /// Deletes the rows returned across all query segments. DynamicTableEntity carries
         /// the ETag that Delete needs for its concurrency check.
         /// </summary>
         private void DeleteJobTableRecords(string tableName, string jobId)
@@ -304,7 +302,7 @@ namespace Landedex.Azure.Services
 
             var query = new TableQuery<DynamicTableEntity>().Where(TableQuery.GenerateFilterCondition("PartitionKey", "eq", jobId));
 
-            var results = table.ExecuteQuerySegmentedAsync(query, null).Result;
+            var results = ExecuteQuery(table, query);
 
             foreach (var batch in results.Batch(10))
             {
@@ -319,6 +317,24 @@ namespace Landedex.Azure.Services
 
                 table.ExecuteBatchAsync(tableBatchOperation).Wait();
             }
+        }
+
+        /// <summary>
+        /// Reads every query segment, following the continuation token until none is left.
+        /// </summary>
+        private static List<T> ExecuteQuery<T>(CloudTable table, TableQuery<T> query) where T : ITableEntity, new()
+        {
+            var results = new List<T>();
+            TableContinuationToken token = null;
+            do
+            {
+                var segment = table.ExecuteQuerySegmentedAsync(query, token).Result;
+                results.AddRange(segment.Results);
+                token = segment.ContinuationToken;
+            }
+            while (token != null);
+
+            return results;
         }
 
         /// <summary>
