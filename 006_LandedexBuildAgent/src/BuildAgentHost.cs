@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Management;
+using System.Threading;
 using System.Threading.Tasks;
 using Landedex.Models;
 using Microsoft.Win32;
@@ -36,12 +37,13 @@ namespace Landedex.BuildAgent
         /// <summary>
         /// The startup sequence runs in the background in a fixed order: configure the NIC, start
         /// the API, wait for the host or cloud, then connect to the hub. Failures in this sequence
-        /// are only traced.
+        /// are traced and release a blocked Start.
         /// </summary>
         public void Start(string[] args)
         {
             Trace.TraceInformation("Build Agent Host start");
 
+            var startupFailed = new ManualResetEvent(false);
             Task.Run(async () =>
                 {
                     if (appSettings.Mode == BuildAgentMode.HyperV)
@@ -79,14 +81,16 @@ namespace Landedex.BuildAgent
                     if (t.IsFaulted)
                     {
                         Trace.TraceError("Error starting Build Agent: {0}", t.Exception);
+                        startupFailed.Set();
                     }
                 });
 
-            // When arguments are given, this method blocks until the build signals completion.
+            // When arguments are given, this method blocks until the build signals completion
+            // or the startup sequence fails.
             // Without arguments it returns at once.
             if (args != null && args.Length > 0)
             {                
-                context.BuildCompleted.WaitOne();
+                WaitHandle.WaitAny(new WaitHandle[] { context.BuildCompleted, startupFailed });
             }
         }
 
