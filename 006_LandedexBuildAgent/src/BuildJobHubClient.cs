@@ -610,7 +610,7 @@ namespace Landedex.BuildAgent
             // up.
             FlushBuffer();
 
-            if (sendComplete == null)
+            if (sendComplete == null || sendComplete.Task.IsCompleted)
             {
                 sendComplete = new TaskCompletionSource<bool>();
             }
