@@ -56,8 +56,8 @@ namespace Landedex.BuildAgent
             System.Diagnostics.Trace.TraceInformation("Remove build state value: {0}", name);
             using (var rootKey = Registry.LocalMachine.CreateSubKey(BUILD_STATE_REGISTRY_KEY))
             {
-                // DeleteValue with no second argument throws when the value does not exist.
-                rootKey.DeleteValue(name);
+                // DeleteValue with false as second argument does not throw when the value does not exist.
+                rootKey.DeleteValue(name, false);
                 rootKey.Flush();
             }
         }
