@@ -127,8 +127,9 @@ namespace Landedex.BuildAgent.Models
             {
                 // Both names are normalized and compared ignoring case. A null or empty file name
                 // on either side throws.
+                var artifactFileName = SanitizeArtifactFileName(artifact.FileName);
                 var existingArtifact = _artifacts.FirstOrDefault(a => SanitizeArtifactFileName(a.FileName).Equals(
-                    SanitizeArtifactFileName(artifact.FileName), StringComparison.OrdinalIgnoreCase));
+                    artifactFileName, StringComparison.OrdinalIgnoreCase));
 
                 if (existingArtifact != null)
                 {
