@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -416,7 +417,7 @@ namespace Landedex.BuildWorkers.Docker
 					string containerInspectJson = await DockerUtility.InspectContainer(containerId, deleteContainerTimeout.Token);
 
 					// delete container
-					await DockerUtility.DeleteContainers(containerIds, deleteContainerTimeout.Token);
+					await DockerUtility.DeleteContainers(new[] { containerId }, deleteContainerTimeout.Token);
 
 					if (containerInspectJson != null)
 					{
@@ -804,9 +805,9 @@ namespace Landedex.BuildWorkers.Docker
 			var dockerNatNic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(nic => nic.Name.Contains(DOCKER_NAT_NIC_NAME, StringComparison.OrdinalIgnoreCase));
 			if (dockerNatNic != null)
 			{
-				// Takes the first unicast address of the adapter, which may not be IPv4; without
+				// Takes the first IPv4 unicast address of the adapter; without
 				// the adapter the host.docker.internal name is used.
-				return dockerNatNic.GetIPProperties().UnicastAddresses.First().Address.ToString();
+				return dockerNatNic.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
 			}
 
 			return "host.docker.internal";
@@ -830,7 +831,7 @@ namespace Landedex.BuildWorkers.Docker
 			
 			// Escapes only the echo line; the call line runs the raw command, so user text there
 			// keeps its cmd meaning.
-			string WindowsEscapeCmdBatch(string s) => s.Replace("%", "%%").Replace("^", "^^").Replace(">", "^>").Replace("<", "^<").Replace("|", "^|");
+			string WindowsEscapeCmdBatch(string s) => s.Replace("%", "%%").Replace("^", "^^").Replace("&", "^&").Replace(">", "^>").Replace("<", "^<").Replace("|", "^|");
 
 			void AppendCommandToBatch(string cmd, bool onError = false)
 			{
@@ -939,7 +940,7 @@ namespace Landedex.BuildWorkers.Docker
 			
 			// Escapes only what breaks the double-quoted printf argument; backslashes and percent
 			// signs in the command still reach printf as its format text.
-			string LinuxEscapeShell(string cmd) => cmd.Replace("\"", "\\\"").Replace("$", "\\$");
+			string LinuxEscapeShell(string cmd) => cmd.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`");
 
 			void AppendCommandToBatch(string cmd, bool onError = false)
 			{
@@ -1005,7 +1006,7 @@ namespace Landedex.BuildWorkers.Docker
 			AppendScriptToShellBatch("on_failure", context.JobConfiguration.OnBuildErrorScripts, onError: true);
 			
 			// The failure handler calls on_finish before exiting with the original code;
-			// on_success does not call on_finish.
+			// on_success also calls on_finish.
 			script.AppendLine("    on_finish");
 			script.AppendLine("    exit $failureExitCode");
 			script.AppendLine("}");
@@ -1015,6 +1016,7 @@ namespace Landedex.BuildWorkers.Docker
 			
 			// on_success - those get executed when script succeeds
 			AppendScriptToShellBatch("on_success", context.JobConfiguration.OnBuildSuccessScripts, onError: true);
+			script.AppendLine("    on_finish");
 		
 			script.AppendLine("}");
 
