@@ -137,7 +137,7 @@ namespace Landedex.ScheduleJobs
                         var completedTasksCount = deleteTasks.Count(t => t.IsCompleted);
                         var failedTasks = deleteTasks.Where(t => t.IsFaulted);
                         // Each faulted task's message is read two inner exceptions deep.
-                        var faultedTasksMessages = "\n" + String.Join("\n", failedTasks.Select(t => t.Exception.InnerException.Message + ": " + t.Exception.InnerException.InnerException.Message));
+                        var faultedTasksMessages = "\n" + String.Join("\n", failedTasks.Select(t => t.Exception.InnerException?.Message + ": " + t.Exception.InnerException?.InnerException?.Message));
 
                         string message = $"[{runId}] Batch {batchCount} completed in {DateTime.UtcNow - start}";
                         string details = $"Records processed: {recordsProcessed}\nCompleted tasks: {completedTasksCount}\nFailed tasks: {failedTasks.Count()}{faultedTasksMessages}";
