@@ -29,15 +29,17 @@ namespace Landedex.Services
         public void Init(BuildCloudConfigurationModel cloudConfig)
         {
             this.cloudConfig = cloudConfig;
-            // A settings parse failure is swallowed and leaves awsSettings null, which is still
-            // passed to Configure; ImageExists would then throw.
+            // A settings parse failure is traced and rethrown, so Configure is never called with
+            // null settings.
             try
             {
                 var settingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings);
                 this.awsSettings = JsonUtility.Deserialize<BuildCloudAmazonEC2Settings>(settingsJson);
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("AmazonEC2BuildCloudService.Init [{0}]: failed to read cloud settings: {1}", cloudConfig.BuildCloudId, ex);
+                throw;
             }
             awsService.Configure(cloudConfig.BuildCloudId, this.awsSettings);
         }

@@ -30,15 +30,16 @@ namespace Landedex.Services
         {
             this.cloudConfig = cloudConfig;
 
-            // If the settings cannot be converted, the failure is swallowed and dockerSettings
-            // stays null, so ImageExists will then throw.
+            // If the settings cannot be converted, the failure is traced and rethrown.
             try
             {
                 var settingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
                 this.dockerSettings = JsonUtility.Deserialize<BuildCloudDockerSettings>(settingsJson);
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("DockerBuildCloudService.Init: cannot read Docker settings: {0}", ex);
+                throw;
             }
         }
 

@@ -39,12 +39,13 @@ namespace Landedex.Services
                 var settingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
                 this.gceSettings = JsonUtility.Deserialize<BuildCloudGceSettings>(settingsJson);
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("GceBuildCloudService.Init: cannot read GCE settings: {0}", ex);
+                throw;
             }
 
-            // Configure runs even when settings parsing failed, in which case it receives a null
-            // gceSettings.
+            // Configure runs only once the settings have been read.
             gceService.Configure(cloudConfig.BuildCloudId, this.gceSettings);
         }
 

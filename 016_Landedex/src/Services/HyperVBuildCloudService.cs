@@ -39,8 +39,10 @@ namespace Landedex.Services
                 var settingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
                 this.hypervSettings = JsonUtility.Deserialize<BuildCloudHyperVSettings>(settingsJson);
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("HyperVBuildCloudService.Init: cannot read Hyper-V settings: {0}", ex);
+                throw;
             }
         }
 

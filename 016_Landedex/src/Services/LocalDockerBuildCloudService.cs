@@ -61,14 +61,17 @@ namespace Landedex.Services
             this.cloudConfig = cloudConfig;
 
             // Settings arrive as a loosely typed object, so they are round-tripped through JSON to
-            // bind them to the Docker settings type. Any failure is swallowed, leaving
-            // dockerSettings null, and later calls that read it then throw.
+            // bind them to the Docker settings type. Any failure is traced and rethrown.
             try
             {
                 var cloudSettingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
                 dockerSettings = JsonUtility.Deserialize<BuildCloudLocalDockerSettings>(cloudSettingsJson);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Trace.TraceError("LocalDockerBuildCloudService.Init: cannot read Docker settings: {0}", ex);
+                throw;
+            }
         }
 
         public bool ImageExists(string imageName)

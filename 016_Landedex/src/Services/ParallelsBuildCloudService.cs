@@ -33,8 +33,7 @@ namespace Landedex.Services
 
         public void Init(BuildCloudConfigurationModel cloudConfig)
         {
-            // Settings are bound via a JSON round trip; a failure leaves parallelsSettings null,
-            // and ImageExists then throws.
+            // Settings are bound via a JSON round trip; a failure is traced and rethrown.
             this.cloudConfig = cloudConfig;
             
             try
@@ -42,7 +41,11 @@ namespace Landedex.Services
                 var cloudSettingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
                 parallelsSettings = JsonUtility.Deserialize<BuildCloudParallelsSettings>(cloudSettingsJson);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Trace.TraceError("ParallelsBuildCloudService.Init: cannot read Parallels settings: {0}", ex);
+                throw;
+            }
         }
 
         public bool ImageExists(string imageName)
