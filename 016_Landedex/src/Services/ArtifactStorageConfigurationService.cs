@@ -235,7 +235,12 @@ namespace Landedex.Services
 
 		void AddOrUpdateToStoragesCache(Account account, ArtifactStorageConfigurationModel storageModel)
 		{
-			cache.HashAdd(string.Format(ACCOUNT_STORAGES_KEY, account.AccountId), storageModel.ArtifactStorageId.ToString(), storageModel);
+			var storagesKey = string.Format(ACCOUNT_STORAGES_KEY, account.AccountId);
+			var cachedStorages = cache.GetHashValues<ArtifactStorageConfigurationModel>(storagesKey);
+			if (cachedStorages != null && cachedStorages.Count > 0)
+			{
+				cache.HashAdd(storagesKey, storageModel.ArtifactStorageId.ToString(), storageModel);
+			}
 			cache.Remove(string.Format(ARTIFACT_STORAGE_KEY, storageModel.ArtifactStorageId));
 		}
 

@@ -215,12 +215,17 @@ public class BuildCacheConfigurationService : IBuildCacheConfigurationService
     }
 
     /// <summary>
-    /// This writes the list-hash entry and drops the per-id detail entry, so GetCacheConfiguration
+    /// This writes the list-hash entry when the list is cached, so a list that is not cached is
+    /// loaded whole on its next read, and drops the per-id detail entry, so GetCacheConfiguration
     /// reloads the new settings on its next call.
     /// </summary>
     void AddOrUpdateToCache(Account account, BuildCacheConfigurationModel cacheModel)
     {
-        cache.HashAdd(string.Format(ACCOUNT_BUILD_CACHES_KEY, account.AccountId), cacheModel.BuildCacheId.ToString(), cacheModel);
+        var cachesKey = string.Format(ACCOUNT_BUILD_CACHES_KEY, account.AccountId);
+        if (cache.GetHashValues<BuildCacheConfigurationModel>(cachesKey)?.Count > 0)
+        {
+            cache.HashAdd(cachesKey, cacheModel.BuildCacheId.ToString(), cacheModel);
+        }
 
         // delete detail cache model if exists
         cache.Remove(string.Format(BUILD_CACHE_KEY, cacheModel.BuildCacheId));
