@@ -50,7 +50,11 @@ namespace Landedex.Services
 				var settingsJson = JsonUtility.Serialize(cloudConfig.Settings.CloudSettings, false);
 				this.azureSettings = JsonUtility.Deserialize<BuildCloudAzureSettings>(settingsJson);
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				Trace.TraceError("AzureBuildCloudService.Init: cannot read Azure settings: {0}", ex);
+				throw;
+			}
 
 			azureService.Configure(cloudConfig.BuildCloudId, azureSettings);
 		}
