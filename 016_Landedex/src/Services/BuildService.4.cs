@@ -103,6 +103,8 @@ namespace Landedex.Services
                     tasks.Add(projectEvents.BuildDetailsChanged(buildWorker.ProjectId, buildDetailsChangedEvetArgs));
                     tasks.Add(accountEvents.BuildDetailsChanged(buildWorker.AccountId, buildDetailsChangedEvetArgs));
                 }
+
+                unitOfWork.Commit();
             }
 
             await Task.WhenAll(tasks.ToArray());
