@@ -310,7 +310,11 @@ namespace Landedex.Services
                                 long cloudId = cloudResult.BuildCloudId;
                                 nextCloud = cloudResult.CloudType.Name;
 
-                                await ScheduleCloud(cloudJob, cloudId);
+                                cloudJob = await ScheduleCloud(cloudJob, cloudId);
+                            }
+                            else
+                            {
+                                nextCloud = null;
                             }
                         }
                     });
