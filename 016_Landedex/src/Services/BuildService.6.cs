@@ -114,6 +114,11 @@ namespace Landedex.Services
                     // Ordering by name gives the random index a stable list to pick from.
                     cloud = clouds.OrderBy(c => c.Name).ElementAt(rnd);
                 }
+                else
+                {
+                    // select the first cloud with the lowest load
+                    cloud = clouds.OrderBy(c => c.Load).First();
+                }
 
                 eventLog.Info(EventLogSource.Scheduler, currentCloudJob.JobId, $"Job re-scheduled to cloud {cloud.BuildCloudId}");
 
