@@ -113,7 +113,7 @@ namespace Landedex.Services
             foreach (var queuedJob in queuedJobs)
             {
                 // all jobs in hosted clouds are busy
-                if (hostedJobsToRun == 0 && hybridJobsToRun == 0) break;
+                if (hostedJobsToRun <= 0 && hybridJobsToRun <= 0) break;
 
                 // completeLog collects ids of jobs already completed as failed in this pass, so a
                 // job reached again through that list is skipped and not scheduled twice.
@@ -255,7 +255,7 @@ namespace Landedex.Services
                 }
 
                 // no free space - try to schedule in next project/group, maybe they have hybrid cloud
-                if (isHybridJob && hybridJobsToRun == 0 || !isHybridJob && hostedJobsToRun == 0) continue;
+                if (isHybridJob && hybridJobsToRun <= 0 || !isHybridJob && hostedJobsToRun <= 0) continue;
 
                 // The per-pool capacity check runs just above, because a job can only be classed
                 // as hybrid or hosted after its clouds are resolved.
