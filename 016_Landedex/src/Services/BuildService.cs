@@ -47,12 +47,6 @@ namespace Landedex.Services
             {
                 incompleteBuild = GetBuild(incompleteBuildId);
                 incompleteBuildVersion = incompleteBuild.Version;
-                // A rebuild takes over the old build's version. The old build gets 8 random
-                // letters appended and is soft-deleted and saved first, so the uniqueness check
-                // below, which ignores deleted builds, does not match it.
-                incompleteBuild.Version = incompleteBuild.Version = incompleteBuild.Version + "-" + StringExtensions.GenerateRandomAlpha(8);
-                incompleteBuild.IsDeleted = true;
-                Save();
             }
 
             // && binds tighter than ||, so this is true when interactive or when the
@@ -470,6 +464,17 @@ namespace Landedex.Services
             }
 
             var accountQueuedJobs = new List<AccountQueuedJob>();
+
+            if (incompleteBuild != null)
+            {
+                // A rebuild takes over the old build's version. Once no check has refused the
+                // build, the old build gets 8 random letters appended and is soft-deleted and
+                // saved, so the uniqueness check below, which ignores deleted builds, does not
+                // match it.
+                incompleteBuild.Version = incompleteBuild.Version = incompleteBuild.Version + "-" + StringExtensions.GenerateRandomAlpha(8);
+                incompleteBuild.IsDeleted = true;
+                Save();
+            }
             
             // Runs under a per-project distributed lock so that concurrent creations for one
             // project read NextBuildNumber, check version uniqueness, increment the number and
