@@ -401,6 +401,15 @@ namespace Landedex.Services
             // JSON is then encrypted again.
             EncryptSettings(request.Settings.EnvironmentVariables);
             EncryptSettings(request.Settings.ProviderSettings);
+            if (request.Settings.Notifications != null)
+            {
+                Func<string, string> encrypt = (string data) => encryptionService.Encrypt(data);
+
+                foreach (var notification in request.Settings.Notifications)
+                {
+                    notification.Settings.Encode(encrypt);
+                }
+            }
 
             var environment = new DeploymentEnvironment();
             environment.EnvironmentAccessKey = encryptionService.Encrypt(StringExtensions.GenerateId());
