@@ -164,8 +164,7 @@ namespace Landedex.Services
         }
 
         /// <summary>
-        /// The URL comes from the settings, where a global value wins, but the SSL flag comes from
-        /// the account's own authorization.
+        /// The URL and the SSL flag come from the settings, where global values win.
         /// </summary>
         public override IGitHubApi GetApi(Account account)
         {
@@ -173,7 +172,7 @@ namespace Landedex.Services
             var authorization = GetAuthorization(account);
 
             var baseUrl = authorizationSettings.Url + "/api/v3/";
-            return new GitHubApi(authorization.AccessToken, baseUrl: baseUrl, skipSslCheck: authorization.SkipSslCheck);
+            return new GitHubApi(authorization.AccessToken, baseUrl: baseUrl, skipSslCheck: authorizationSettings.SkipSslCheck);
         }
 
         public override async Task<IGitHubApi> GetApi(Account account, string repositoryName)
