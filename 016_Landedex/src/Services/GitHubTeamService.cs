@@ -212,10 +212,10 @@ namespace Landedex.Services
 
         public void RemoveUserFromGitHubTeam(int teamId, string username)
         {
-            // Memberships are found through the team's role. Any membership in that role with this
-            // username is removed, not only memberships created from this team.
+            // Memberships are found through the team's members. Only memberships created from this
+            // team with this username are removed.
             foreach (AccountUser accountUser in this.gitHubTeamRepository.GetMany(team => team.TeamId == teamId)
-                .SelectMany(team => team.Role.Members.Where(m => m.User.GitHubUsername == username)).ToList())
+                .SelectMany(team => team.Members.Where(m => m.User.GitHubUsername == username)).ToList())
             {
                 this.accountUserRepository.Delete(accountUser);
             }
