@@ -481,7 +481,7 @@ namespace Landedex.Services
 
         public IGitLabApi GetApi(Account account)
         {
-            var auth = GetAuthorization(account);
+            var auth = RefreshAccessToken(account, GetAuthorization(account));
             // GetAuthorization has already thrown for a missing token. The constructor used
             // depends only on AuthMethod.
             if (auth.AuthMethod == "token")
