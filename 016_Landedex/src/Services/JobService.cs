@@ -100,9 +100,8 @@ namespace Landedex.Services
                     }
                 }
 
-                // Computed in int before it is widened to long, so a setting of 2048 MB or more
-                // overflows.
-                return logSizeMb * 1024 * 1024;
+                // Computed in long, so large settings do not overflow.
+                return (long)logSizeMb * 1024 * 1024;
             });
         }
 
