@@ -136,8 +136,9 @@ namespace Landedex.Services
             catch (Exception ex)
             {
                 // All failures, including a bad port setting or missing directory, are logged and
-                // not rethrown, so the caller sees provisioning as complete.
+                // rethrown, so the caller sees provisioning as failed.
                 Trace.TraceError("Error starting Build Agent process: {0}", ex.Message);
+                throw;
             }
         }
 
