@@ -451,10 +451,9 @@ namespace Landedex.Services
                 if (_cache.ContainsKey(key))
                 {
                     var hash = _cache[key].Value as Dictionary<string, object>;
-                    // Unboxing works only when the field holds a boxed long, as
-                    // HashIncrementLongAsync stores it. A field stored as an int or a string makes
-                    // the cast throw.
-                    return Task.FromResult((long)hash[hashField]);
+                    // A missing field counts as zero, and numeric values or numeric strings are
+                    // converted to long.
+                    return Task.FromResult(hash.ContainsKey(hashField) ? Convert.ToInt64(hash[hashField]) : 0L);
                 }
 
                 return Task.FromResult(0L);
@@ -466,8 +465,8 @@ namespace Landedex.Services
             lock (_cacheLock)
             {
                 var result = new List<int>();
-                // A missing key gives an empty array instead of one zero per requested field.
-                // Callers cannot rely on the result length matching hashFields.
+                // A missing key or field gives a zero for that field, so the result length
+                // matches hashFields.
                 if (_cache.ContainsKey(key))
                 {
                     var hash = _cache[key].Value as Dictionary<string, object>;
@@ -475,6 +474,10 @@ namespace Landedex.Services
                     {
                         result.Add(hash.ContainsKey(hashField) ? Convert.ToInt32(hash[hashField]) : 0);
                     }
+                }
+                else
+                {
+                    result.AddRange(new int[hashFields.Length]);
                 }
 
                 return result.ToArray();
@@ -527,8 +530,7 @@ namespace Landedex.Services
 
                 currentValue += value;
 
-                // The field is stored as a boxed long so that HashGetCounterLongAsync can unbox it
-                // directly.
+                // The field is stored as a boxed long, which HashGetCounterLongAsync reads back.
                 hash[hashField] = currentValue;
 
                 return Task.FromResult(currentValue);
