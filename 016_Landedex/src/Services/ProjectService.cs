@@ -1174,7 +1174,13 @@ namespace Landedex.Services
                 throw new AccountBlockedException();
             }
 
-            var projectModel = ToSettingsModel(project);
+            var projectModel = ToSettingsModel(project, false);
+
+            var encryptionKey = this.accountService.GetEncryptionKey(project.Account);
+            foreach (var variable in variables.Where(v => v.Value != null && v.Value.IsEncrypted))
+            {
+                variable.Value.Value = this.encryptionService.Encrypt(encryptionKey, variable.Value.Value);
+            }
 
             projectModel.Configuration.EnvironmentVariables = variables;
 
