@@ -223,13 +223,13 @@ namespace Landedex.Services
                         finally
                         {
                             // Clears the overlap key even after an error, so the next occurrence
-                            // is not refused.
-                            await RemoveScheduleStartTime(scheduleId);
-
-                            // Removes and cancels the source only if a cancellation message has
-                            // not already taken it. This also stops its timer.
-                            if (runningSchedules.TryRemove(scheduleId, out cts))
+                            // is not refused; a cancellation message clears the key itself.
+                            // Removes and cancels this run's source only if a cancellation message
+                            // has not already taken it. This also stops its timer.
+                            if (runningSchedules.TryRemove(new KeyValuePair<int, CancellationTokenSource>(scheduleId, cts)))
                             {
+                                await RemoveScheduleStartTime(scheduleId);
+
                                 cts.Cancel();
                             }
                         }
