@@ -172,7 +172,7 @@ namespace Landedex.Services
             var artifactsDir = this.CreateArtifactsDirectory();
 
             this.AddArtifactStorage(account, artifactsDir);
-            this.AddProcessBuildCloud(account);
+            await this.AddProcessBuildCloud(account);
             await this.AddDockerBuildCloud(account);
 
             this.AddBuildImages(account);
@@ -222,10 +222,10 @@ namespace Landedex.Services
             });
         }
 
-        private void AddProcessBuildCloud(Account account)
+        private async Task AddProcessBuildCloud(Account account)
         {
             var buildCloudService = scope.Resolve<IBuildCloudConfigurationService>();
-            buildCloudService.AddCloud(account, new AddBuildCloudConfigurationRequest
+            await buildCloudService.AddCloud(account, new AddBuildCloudConfigurationRequest
             {
                 Name = "Process",
                 CloudType = "LocalProcess",
