@@ -37,9 +37,9 @@ namespace Landedex.Services
                 query = query.Where(r => string.Compare(r.RowKey, startRowKey) > 0);
             }
 
-            // Take runs with no OrderBy, so which records come back follows the store's default
-            // order.
-            var results = query.Take(recordsCount)
+            // Records are ordered by row key before Take, so pages follow row key order.
+            var results = query.OrderBy(r => r.RowKey)
+                .Take(recordsCount)
                 .Select(r => new EventLogRecord
                 {
                     PartitionKey = r.PartitionKey,
