@@ -550,9 +550,9 @@ namespace Landedex.Vcs.BitBucket
 
                 var result = await response.Content.ReadAsAsync<JObject>();
 
-                // Only the first diffstat entry is inspected; an empty list or a missing status is
-                // treated as mergeable.
-                var status = result["values"].FirstOrDefault()?.Value<string>("status");
+                // Every diffstat entry on the returned page is inspected; an empty list or a missing
+                // status is treated as mergeable.
+                var status = result["values"].Select(v => v.Value<string>("status")).FirstOrDefault(s => s == "merge conflict");
                 if (status != null && status == "merge conflict")
                     throw new PullRequestNonMergeableException($"Pull request #{pullRequestId} is non-mergeable.");
             }
