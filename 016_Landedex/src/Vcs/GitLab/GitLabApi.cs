@@ -180,7 +180,7 @@ namespace Landedex.Vcs.GitLab
 
             using (var client = GetClient())
             {
-                using (var reposResponse = await client.GetAsync(string.Format("projects/{0}/repository/branches/{1}", projectId, branchName)))
+                using (var reposResponse = await client.GetAsync(string.Format("projects/{0}/repository/branches/{1}", projectId, HttpUtility.UrlEncode(branchName))))
                 {
                     await reposResponse.EnsureSuccessfulResponse();
                     var branchCommit = await reposResponse.Content.ReadAsAsync<JObject>();
@@ -451,8 +451,7 @@ namespace Landedex.Vcs.GitLab
                 {
                     await response.EnsureSuccessfulResponse();
                     var project = await response.Content.ReadAsAsync<JObject>();
-                    var sshUrl = project.Value<string>("ssh_url_to_repo");
-                    return sshUrl.Substring(sshUrl.IndexOf(':') + 1).Replace(".git", "");
+                    return project.Value<string>("path_with_namespace");
                 }
             }
         }
