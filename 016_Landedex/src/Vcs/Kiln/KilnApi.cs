@@ -185,7 +185,7 @@ namespace Landedex.Vcs.Kiln
                 {
                     // History for a branch is read as a single object describing its latest
                     // commit.
-                    HttpResponseMessage response = await client.GetAsync(string.Format("Repo/{0}/History/{1}?token={2}", repo.Id, branchName, accessToken));
+                    HttpResponseMessage response = await client.GetAsync(string.Format("Repo/{0}/History/{1}?token={2}", repo.Id, Uri.EscapeDataString(branchName), accessToken));
                     await response.EnsureSuccessfulResponse();
 
                     dynamic commitInfo = await response.Content.ReadAsAsync<JToken>();
