@@ -45,7 +45,7 @@ namespace Landedex.Vcs.Stash
 
             using (var client = this.GetClient())
             {
-                client.BaseAddress = new Uri(this._stashUrl);
+                client.BaseAddress = new Uri(this._stashUrl + "/");
 
                 // Unlike the other endpoints, whoami lives outside /rest/api/1.0/, so the base
                 // address is reset to the server root; its plain-text body is the user slug used
@@ -395,14 +395,27 @@ namespace Landedex.Vcs.Stash
 
             using (var client = this.GetClient())
             {
-                // This listing uses the server's default page size, so a branch beyond the first
-                // page is reported as not found.
-                var response = await client.GetAsync($"projects/{name.ProjectKey}/repos/{name.RepositorySlug}/branches");
-                await response.EnsureSuccessfulResponse();
+                // The listing is read page by page until the branch is found or the last page
+                // is reached.
+                JToken branch = null;
+                int start = 0;
 
-                var result = await response.Content.ReadAsAsync<JObject>();
-                // SingleOrDefault throws if two branches share the same display id.
-                var branch = result["values"].SingleOrDefault(b => b.Value<string>("displayId") == branchName);
+                while (true)
+                {
+                    var response = await client.GetAsync($"projects/{name.ProjectKey}/repos/{name.RepositorySlug}/branches?start={start}");
+                    await response.EnsureSuccessfulResponse();
+
+                    var result = await response.Content.ReadAsAsync<JObject>();
+                    // SingleOrDefault throws if two branches share the same display id.
+                    branch = result["values"].SingleOrDefault(b => b.Value<string>("displayId") == branchName);
+
+                    if (branch != null || (result.Value<bool?>("isLastPage") ?? true))
+                    {
+                        break;
+                    }
+
+                    start = result.Value<int>("nextPageStart");
+                }
 
                 if (branch != null)
                 {
@@ -440,11 +453,26 @@ namespace Landedex.Vcs.Stash
 
                 await response.EnsureSuccessfulResponse();
 
-                var result = await response.Content.ReadAsAsync<JObject>();
+                var lines = new List<string>();
+
+                while (true)
+                {
+                    var result = await response.Content.ReadAsAsync<JObject>();
+                    lines.AddRange(result["lines"].Select(line => line.Value<string>("text")));
+
+                    if (result.Value<bool?>("isLastPage") ?? true)
+                    {
+                        break;
+                    }
+
+                    var start = result.Value<int>("nextPageStart");
+                    response = await client.GetAsync($"projects/{name.ProjectKey}/repos/{name.RepositorySlug}/browse/{path}?at={rev}&start={start}");
+                    await response.EnsureSuccessfulResponse();
+                }
 
                 // Lines are rejoined with "\n", so original line endings and any trailing newline
-                // are not kept, and only the lines in this one response are returned.
-                return String.Join("\n", result["lines"].Select(line => line.Value<string>("text")).ToArray());
+                // are not kept; every page of lines is included.
+                return String.Join("\n", lines.ToArray());
             }
         }
 
