@@ -1079,7 +1079,7 @@ namespace Landedex.DataAccess.PostgreSQL.Migrations
 
             modelBuilder.Entity("Landedex.Entities.Account", b =>
                 {
-                    b.HasOne("Landedex.Entities.BuildWorkerImage", "DefaultBuildWorkerImage").WithOne().HasForeignKey("Landedex.Entities.Account", "DefaultBuildWorkerImageId");
+                    b.HasOne("Landedex.Entities.BuildWorkerImage", "DefaultBuildWorkerImage").WithMany().HasForeignKey("DefaultBuildWorkerImageId");
                     b.HasOne("Landedex.Entities.Plan", "Plan").WithMany().HasForeignKey("PlanId");
                 });
 
