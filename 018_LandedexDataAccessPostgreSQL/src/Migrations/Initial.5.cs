@@ -7,7 +7,7 @@ namespace Landedex.DataAccess.PostgreSQL.Migrations
 {
 	[DbContext(typeof(PostgreSQLLandedexDatabaseContext))]
 	[Migration("20190428034027_Initial")]
-	public class Initial : Migration
+	public partial class Initial : Migration
 	{
 		/// <summary>
 		/// The referenced ArtifactStorages and BuildCaches tables must already exist when this
