@@ -8,8 +8,6 @@ using Landedex.DataAccess.PostgreSQL;
 namespace Landedex.DataAccess.PostgreSQL.Migrations
 {
 #pragma warning disable CA1707
-    [DbContext(typeof(PostgreSQLLandedexDatabaseContext))]
-    [Migration("20190428034027_Initial")]
 #pragma warning restore CA1707
     public partial class Initial : Migration
 #pragma warning restore CS8605 // Unboxing a possibly null value.
