@@ -80,12 +80,9 @@ namespace Landedex.Deploy.Azure
 
             using (var sourceStream = await GetArtifactSourceStream(artifact))
             {
-                // The write stream commits the blob when it is disposed. Content type is set only
-                // afterwards, in a separate properties call.
-                using (var blobStream = await blob.OpenWriteAsync())
-                {
-                    await sourceStream.CopyToAsync(blobStream, 81920, cancellationToken);
-                }
+                // The blob is committed only once the whole stream has been uploaded. Content type
+                // is set only afterwards, in a separate properties call.
+                await blob.UploadFromStreamAsync(sourceStream, null, null, null, cancellationToken);
             }
 
             if (setContentType)
@@ -142,10 +139,7 @@ namespace Landedex.Deploy.Azure
 
                     using (var sourceStream = File.OpenRead(filePath))
                     {
-                        using (var blobStream = await blob.OpenWriteAsync())
-                        {
-                            await sourceStream.CopyToAsync(blobStream, 81920, cancellationToken);
-                        }
+                        await blob.UploadFromStreamAsync(sourceStream, null, null, null, cancellationToken);
                     }
 
                     if (setContentType)

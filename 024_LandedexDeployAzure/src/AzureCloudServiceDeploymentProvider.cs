@@ -215,10 +215,7 @@ namespace Landedex.Deploy.Azure
 
                 using (Stream sourceStream = await GetArtifactSourceStream(packageArtifact))
                 {
-                    using (CloudBlobStream blobStream = await blob.OpenWriteAsync())
-                    {
-                        await sourceStream.CopyToAsync(blobStream, 81920, cancellationToken);
-                    }
+                    await blob.UploadFromStreamAsync(sourceStream, null, null, null, cancellationToken);
                 }
 
                 console.WriteLine("OK", ConsoleColor.Green);
