@@ -39,9 +39,6 @@ namespace Landedex.Deploy.Ftp
             Password = password;
             PassiveMode = passiveMode;
             EnableSsl = enableSsl;
-
-            // hack to fix SSL issue
-            ServicePointManager.ServerCertificateValidationCallback = (obj, cert, chain, errors) => true;
         }
 
         public async Task<IEnumerable<FtpFileItem>> ListDirectory(string remotePath)
