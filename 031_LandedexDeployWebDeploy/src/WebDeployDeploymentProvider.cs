@@ -266,7 +266,7 @@ namespace Landedex.Deploy.WebDeploy
                 DeploymentChangeSummary result = null;
                 if (artifact.Type == ArtifactType.WebDeployPackage)
                 {
-                    using (var syncObject = DeploymentObject.Create("sitemanifest", packageFile.LocalPath, sourceBaseOptions))
+                    using (var syncObject = DeploymentObject.Create("package", packageFile.LocalPath, sourceBaseOptions))
                     {
                         // The package's application name parameter is pointed at the configured
                         // website when the package declares it.

@@ -91,7 +91,7 @@ namespace Landedex.Deploy.WebDeploy.Client
             this.source = source;
             // a package (with its parameters.xml) or a folder; a command has no content
             if (source.Name != "MSDeploy.runCommand")
-                content = WebDeployment.DeploymentManager.CreateObject(source.Name == "sitemanifest" ? WebDeployment.DeploymentWellKnownProvider.Package : WebDeployment.DeploymentWellKnownProvider.DirPath, source.Path, ToWebDeploy(sourceOptions));
+                content = WebDeployment.DeploymentManager.CreateObject(source.Name == "package" ? WebDeployment.DeploymentWellKnownProvider.Package : WebDeployment.DeploymentWellKnownProvider.DirPath, source.Path, ToWebDeploy(sourceOptions));
         }
 
         public WebDeployment.DeploymentSyncParameterCollection SyncParameters => content?.SyncParameters;
