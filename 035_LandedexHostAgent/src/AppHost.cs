@@ -438,6 +438,9 @@ namespace Landedex.HostAgent
             catch (Exception ex)
             {
                 Trace.TraceError("Error connecting Host Agent to LandeDex: {0}", ex.Message);
+                // An open connection whose registration failed is stopped, so the Closed handler
+                // schedules a reconnect that registers again.
+                DisconnectSignalR();
             }
         }
 
@@ -460,6 +463,7 @@ namespace Landedex.HostAgent
             catch (Exception ex)
             {
                 Trace.TraceError("Error registering Host Agent: {0}", ex.Message);
+                throw;
             }
         }
 
