@@ -532,10 +532,16 @@ namespace Landedex.HostAgent.BuildAgentProcess
             {
                 if (Metadata.ProcessId != 0)
                 {
-                    // Throws if no process has that id; that error sends the worker to
-                    // Maintenance, leaving ProcessId unchanged, and the worker is retried after
-                    // the backoff.
-                    var process = Process.GetProcessById(Metadata.ProcessId);
+                    // No process with that id means it has already exited, so it is treated as
+                    // not found.
+                    Process process = null;
+                    try
+                    {
+                        process = Process.GetProcessById(Metadata.ProcessId);
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
                     if (process != null && !process.HasExited)
                     {
                         process.Kill();
@@ -565,7 +571,17 @@ namespace Landedex.HostAgent.BuildAgentProcess
         /// </summary>
         private void SetStatus(WorkerStatus status)
         {
-            if (Metadata.Status != status)
+            bool changed = true;
+            try
+            {
+                changed = Metadata.Status != status;
+            }
+            catch (Exception)
+            {
+                // An unreadable stored status counts as a change and is overwritten below.
+            }
+
+            if (changed)
             {
                 statusSignaled = false;
             }
