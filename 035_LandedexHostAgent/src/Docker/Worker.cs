@@ -490,9 +490,10 @@ namespace Landedex.HostAgent.Docker
                 }
                 catch (Exception exception)
                 {
-                    // Maintenance set here is overwritten by the caller's next SetStatus;
-                    // RecreateWorker and TurnOffWorker both change status after this returns.
+                    // Maintenance is set here and the error is rethrown, so callers do not change
+                    // status or remove the metadata while the container id is still stored.
                     this.EnableMaintenance("Error deleting Docker container", exception);
+                    throw;
                 }
             }
         }
@@ -501,7 +502,17 @@ namespace Landedex.HostAgent.Docker
         {
             // The flag is cleared only on an actual change, so handlers that run repeatedly in one
             // status trace once per entry.
-            if (Metadata.Status != status)
+            bool changed = true;
+            try
+            {
+                changed = Metadata.Status != status;
+            }
+            catch (Exception)
+            {
+                // An unreadable stored status counts as a change and is overwritten below.
+            }
+
+            if (changed)
             {
                 statusSignaled = false;
             }
@@ -538,12 +549,12 @@ namespace Landedex.HostAgent.Docker
         private void EnableMaintenance(string message, Exception ex = null)
         {
             TraceInfo("Entering Maintenance mode.");
-            TraceError(message);
+            TraceError("{0}", message);
 
             Metadata.LastError = message;
             if (ex != null)
             {
-                TraceError(ex.ToString());
+                TraceError("{0}", ex.ToString());
                 Metadata.LastException = ex.ToString();
             }
 
