@@ -611,7 +611,7 @@ namespace Landedex.HostAgent.HyperV
                         foreach (var pair in propertyKeyValuePairs)
                         {
                             var prop = typeof(WorkerConfiguration).GetProperty(pair[0]);
-                            if (prop != null)
+                            if (prop != null && prop.Name != "WorkerDirectory")
                             {
                                 object val = pair[1];
 
@@ -882,7 +882,7 @@ namespace Landedex.HostAgent.HyperV
             try
             {
                 TraceInfo("Deleting virtual machine");
-                await HyperVUtility.DeleteVirtualMachine(workerName, _cancellationToken);
+                await HyperVUtility.DeleteVirtualMachine(workerName, _cancellationToken.IsCancellationRequested ? CancellationToken.None : _cancellationToken);
             }
             catch (Exception ex)
             {
@@ -931,7 +931,17 @@ namespace Landedex.HostAgent.HyperV
 
         private void SetStatus(WorkerStatus status)
         {
-            if (Metadata.Status != status)
+            bool changed = true;
+            try
+            {
+                changed = Metadata.Status != status;
+            }
+            catch (Exception)
+            {
+                // An unreadable stored status counts as a change and is overwritten below.
+            }
+
+            if (changed)
             {
                 statusSignaled = false;
             }
@@ -963,11 +973,11 @@ namespace Landedex.HostAgent.HyperV
         {
             TraceInfo("Entering Maintenance mode.");
 
-            TraceError(message);
+            TraceError("{0}", message);
             Metadata.LastError = message;
             if (ex != null)
             {
-                TraceError(ex.ToString());
+                TraceError("{0}", ex.ToString());
                 Metadata.LastException = ex.ToString();
             }
             SetStatus(WorkerStatus.Maintenance);
