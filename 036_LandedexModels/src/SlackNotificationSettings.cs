@@ -38,6 +38,11 @@ namespace Landedex.Models
             {
                 AuthToken.Value = encoder(AuthToken.Value);
             }
+
+            if (SecureIncomingWebhookUrl != null && SecureIncomingWebhookUrl.IsEncrypted && !string.IsNullOrEmpty(SecureIncomingWebhookUrl.Value))
+            {
+                SecureIncomingWebhookUrl.Value = encoder(SecureIncomingWebhookUrl.Value);
+            }
         }
     
         public override void Decode(Func<string, string> decoder)
