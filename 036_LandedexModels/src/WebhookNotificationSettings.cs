@@ -67,6 +67,11 @@ namespace Landedex.Models
             {
                 header.Value.Value = encoder(header.Value.Value);
             }
+
+            if (SecureUrl != null && SecureUrl.IsEncrypted)
+            {
+                SecureUrl.Value = encoder(SecureUrl.Value);
+            }
         }
     
         public override void Decode(Func<string, string> decoder)
