@@ -52,7 +52,7 @@ namespace Landedex.QueueingService.RabbitMQ
                 this._connection = factory.CreateConnection();
 
                 return this._connection.CreateModel();
-            });
+            }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
         }
 
         /// <summary>
@@ -117,15 +117,14 @@ namespace Landedex.QueueingService.RabbitMQ
                 {
                     messageProperties = this.Channel.CreateBasicProperties();
 
-                    // Expiry wins over scheduling: when both are given, no x-delay header is set,
-                    // yet the message still goes to the delayed exchange and is delivered at once.
+                    // When both are given, the expiration and the x-delay header are both set.
                     if (timeToLive != null)
                     {
                         // The broker expects expiration as a string of whole milliseconds, e.g. a
                         // 90-second TimeToLive becomes "90000".
                         messageProperties.Expiration = Convert.ToInt64(timeToLive.Value.TotalMilliseconds).ToString();
                     }
-                    else if (scheduledEnqueueTimeUtc != null)
+                    if (scheduledEnqueueTimeUtc != null)
                     {
                         messageProperties.Persistent = true;
                         // Delay is measured from now, so a time 5 seconds ahead gives 5000; a time
@@ -174,6 +173,7 @@ namespace Landedex.QueueingService.RabbitMQ
         private void InitializeQueue(string queueName)
         {
             lock (this._initQueueLock)
+            lock (this._channelLock)
             {
                 if (this._initializedQueues.ContainsKey(queueName))
                 {
@@ -235,9 +235,15 @@ namespace Landedex.QueueingService.RabbitMQ
                     {
                         var message = new QueueMessage(this._channel, ea, this._channelLock);
 
-                        // The returned task is not awaited, so exceptions from asynchronous
-                        // callbacks never reach onException or the consumer.
-                        callback(message);
+                        // The returned task is not awaited; a faulted task is reported to
+                        // onException.
+                        callback(message).ContinueWith(t =>
+                        {
+                            if (this.onException != null)
+                            {
+                                this.onException(t.Exception.GetBaseException());
+                            }
+                        }, TaskContinuationOptions.OnlyOnFaulted);
                     };
 
                     this._channel.BasicConsume(this._queueName, autoComplete, consumer);
@@ -280,9 +286,8 @@ namespace Landedex.QueueingService.RabbitMQ
                     foreach (var key in this._message.Headers.Keys.ToList())
                     {
                         // Json.NET reads JSON integers as Int64; narrowing to Int32 restores the
-                        // type callers sent, but values outside the Int32 range throw
-                        // OverflowException.
-                        if (this._message.Headers[key] is Int64)
+                        // type callers sent; values outside the Int32 range stay Int64.
+                        if (this._message.Headers[key] is Int64 && (Int64)this._message.Headers[key] >= Int32.MinValue && (Int64)this._message.Headers[key] <= Int32.MaxValue)
                         {
                             this._message.Headers[key] = Convert.ToInt32(this._message.Headers[key]);
                         }
