@@ -56,8 +56,9 @@ namespace Landedex.Utilities
 
             NameValue nameValue = section.GetNameValue (name);
             if (nameValue == null) {
-                // A new name always gets added here, even when value is null, which stores a null
-                // entry that Save writes as "name = ".
+                // A new name is added here only when value is not null.
+                if (value == null)
+                    return;
                 nameValue = new NameValue () { Name = name, Value = value };
                 section.Elements.Add (nameValue);
                 return;
