@@ -25,10 +25,16 @@ namespace Landedex.Utilities
             up.PasswordNeverExpires = true;
             up.UserCannotChangePassword = true;
 
+            // Every group name is resolved before the account is saved, so an unknown name
+            // leaves no account behind.
+            if (groups != null)
+                foreach (var groupName in groups)
+                    if (GroupPrincipal.FindByIdentity(ctx, groupName) == null)
+                        throw new ArgumentException("Group not found: " + groupName, "groups");
+
             up.Save();
 
-            // If a group name is not found, FindByIdentity returns null and the Members access
-            // throws. Groups handled before that one keep the user, and the account stays created.
+            // All group names were found above, so each lookup below returns a group.
             if (groups != null) {
                 foreach (var groupName in groups)
                 {
