@@ -66,8 +66,10 @@ namespace Landedex.Utilities
 
             HostSetting hostSetting = section.GetHostSetting (settingName);
             if (hostSetting == null) {
-                // A new setting is added even when value is null, and it is saved as "Name " with
-                // no value.
+                // A new setting is added only when value is not null.
+                if (value == null) {
+                    return;
+                }
                 hostSetting = new HostSetting () { Name = settingName, Value = value };
                 section.Elements.Add (hostSetting);
                 return;
@@ -134,21 +136,25 @@ namespace Landedex.Utilities
                     }
 
                     // Name/value
-                    int valueIndex = line.IndexOf (" ");
+                    int valueIndex = line.IndexOfAny (new char[] { ' ', '\t', '=' });
                     if (valueIndex != -1) {
                         string name = line.Substring (0, valueIndex).Trim ();
                         string value = line.Substring (valueIndex + 1).Trim ();
+                        if (line[valueIndex] != '=' && value.StartsWith ("=")) {
+                            value = value.Substring (1).Trim ();
+                        }
 
                         if (name == String.Empty) {
                             throw new Exception (String.Format ("Empty name. Line {0}.", lineNumber));
                         }
-                        // Settings before the first Host line are global in SSH, yet here they
-                        // throw an exception.
+                        // Settings before the first Host line are global in SSH, and are kept
+                        // at top level.
+                        HostSetting nameValue = new HostSetting () { Name = name, Value = value };
                         if (section == null) {
-                            throw new Exception (String.Format ("Value defined without enclosing section. Line {0}.", lineNumber));
+                            elements.Add (nameValue);
+                            continue;
                         }
 
-                        HostSetting nameValue = new HostSetting () { Name = name, Value = value };
                         section.Elements.Add (nameValue);
                     }
                 }
@@ -204,9 +210,9 @@ namespace Landedex.Utilities
 
             public HostSetting GetHostSetting (string name)
             {
-                // SingleOrDefault throws if Load stored the same setting twice in one Host, so
-                // GetValue and SetValue fail for that name.
-                return GetNameValues ().SingleOrDefault (v => v != null && v.Name.Equals (name, StringComparison.OrdinalIgnoreCase));
+                // If Load stored the same setting twice in one Host, the first one is returned,
+                // as SSH uses the first value obtained.
+                return GetNameValues ().FirstOrDefault (v => v != null && v.Name.Equals (name, StringComparison.OrdinalIgnoreCase));
             }
 
             public IEnumerable<HostSetting> GetNameValues ()
