@@ -31,7 +31,7 @@ namespace Landedex.Utilities
             }
 
             // The returned task completes once the continuation of the first attempt has run; any
-            // later attempts are chained from inside that continuation.
+            // later attempts are chained from inside that continuation, which waits for them.
             return taskProvider()
                 .ContinueWith(task => TaskHelper.RetryContinuation(task, taskProvider, maxAttemps, shouldRetry, delayMilliseconds));
         }
@@ -164,7 +164,11 @@ namespace Landedex.Utilities
                                     shouldRetry,
                                     delayMilliseconds
                                 )
-                            );
+                            ).Wait();
+                }
+                else
+                {
+                    task.Wait();
                 }
             }
         }
@@ -207,7 +211,11 @@ namespace Landedex.Utilities
                                     shouldRetry,
                                     delayMilliseconds
                                 )
-                            );
+                            ).Wait();
+                }
+                else
+                {
+                    task.Wait();
                 }
             }
         }
@@ -254,7 +262,11 @@ namespace Landedex.Utilities
                                     shouldRetry,
                                     delayMilliseconds
                                 )
-                            );
+                            ).Wait();
+                }
+                else
+                {
+                    task.Wait();
                 }
             }
         }
