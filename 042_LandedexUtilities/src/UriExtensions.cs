@@ -6,12 +6,12 @@ namespace Landedex.Utilities
     {
         public static Uri RemoveUserInfo(this Uri uri)
         {
-            // Only the scheme, host, path and query are kept, so the user info, any explicit port
-            // and the fragment are all dropped.
+            // Only the scheme, host, any explicit port, path and query are kept, so the user info
+            // and the fragment are dropped.
             return new Uri(string.Format(
                 "{0}://{1}{2}",
                 uri.Scheme,
-                uri.Host,
+                uri.Authority,
                 uri.PathAndQuery));
         }
 
