@@ -142,5 +142,43 @@ namespace Landedex.Server.Tests.Builds
             using var check = scope.BeginLifetimeScope();
             Assert.Equal(1, check.Resolve<IBuildCloudRepository>().Get(c => c.BuildCloudId == cloudJob.BuildCloudId).FailedStartsCount);
         }
+
+        // The plan lowered below the jobs already running: a cloud with room still takes none.
+        [Fact]
+        public async Task QueuedJobStaysQueuedWhileRunningJobsExceedThePlan()
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var build = await CreateBuild(scope, project);
+            var service = scope.Resolve<IBuildService>();
+            await service.DequeueBuildJob(project.AccountId);
+            project.Account.Plan.PrivateCloudConcurrentJobs = 0;
+            scope.Resolve<IBuildCloudRepository>().Get(c => c.AccountId == project.AccountId).WorkersCapacity = 2;
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            await service.DequeueBuildJob(project.AccountId);
+
+            using var check = scope.BeginLifetimeScope();
+            Assert.Single(check.Resolve<IBuildCloudJobRepository>().GetMany(j => j.BuildId == build.BuildId));
+        }
+
+        // A rebuild that the plan refuses leaves the build it was to replace as it was.
+        [Fact]
+        public async Task RefusedRebuildKeepsTheOldBuild()
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var build = await CreateBuild(scope, project);
+            project.IsPrivateRepository = true;
+            project.Account.Plan.PrivateRepositoriesAllowed = false;
+            scope.Resolve<IUnitOfWork>().Commit();
+
+            var commit = new VcsCommit { CommitId = "0123456789abcdef", Branch = "main", Message = "Add page", LandedexYml = Yaml, Timestamp = DateTimeOffset.UtcNow };
+            await Assert.ThrowsAsync<BusinessLogicException>(() => scope.Resolve<IBuildService>().CreateBuild(project, "main", commit, true, null, build.BuildId));
+
+            using var check = scope.BeginLifetimeScope();
+            var kept = check.Resolve<IBuildRepository>().Get(b => b.BuildId == build.BuildId);
+            Assert.Equal(("2.0.7", false), (kept.Version, kept.IsDeleted));
+        }
     }
 }

@@ -120,6 +120,31 @@ namespace Landedex.Server.Tests.Services
         }
 
         [Fact]
+        public async Task EnvironmentsWebhookNotificationKeepsItsSecureUrl()
+        {
+            using var scope = services.Container.BeginLifetimeScope();
+            var project = NewProject(scope);
+            var webhook = new WebhookNotificationSettings { SecureUrl = new SecurableValue { Value = "http://localhost:8471/deployed", IsEncrypted = true } };
+
+            var environment = await scope.Resolve<IDeploymentEnvironmentService>().AddEnvironment(project.Account, new AddEnvironmentRequest
+            {
+                Name = "production",
+                Provider = "Agent",
+                Settings = new DeploymentEnvironmentSettingsModel
+                {
+                    ProviderSettings = new List<SecurableVariable>(),
+                    EnvironmentVariables = new List<SecurableVariable>(),
+                    Notifications = new List<NotificationEntry> { new NotificationEntry { Provider = "Webhook", Settings = webhook } }
+                }
+            });
+
+            using var check = services.Container.BeginLifetimeScope();
+            var environments = check.Resolve<IDeploymentEnvironmentService>();
+            var loaded = (WebhookNotificationSettings)Assert.Single(environments.ToModel(environments.GetEnvironment(environment.DeploymentEnvironmentId)).Settings.Notifications).Settings;
+            Assert.Equal("http://localhost:8471/deployed", loaded.Url);
+        }
+
+        [Fact]
         public async Task RoleDeniedDeployOnAnEnvironmentStillSeesItButCannotDeployToIt()
         {
             using var scope = services.Container.BeginLifetimeScope();

@@ -109,13 +109,16 @@ namespace Landedex.Tests.CommandLine
             Assert.Equal("file content", File.ReadAllText(fileName));
         }
 
-        [Fact]
-        public void StartLandedexBuildPostsToTheServerWithTheApiKey()
+        // A value may itself hold "=".
+        [Theory]
+        [InlineData("a=1", "1")]
+        [InlineData("a=x=y", "x=y")]
+        public void StartLandedexBuildPostsToTheServerWithTheApiKey(string variables, string value)
         {
-            Run("StartLandedexBuild", "-ApiKey", "k1", "-ProjectSlug", "web", "-EnvironmentVariables", "a=1");
+            Run("StartLandedexBuild", "-ApiKey", "k1", "-ProjectSlug", "web", "-EnvironmentVariables", variables);
 
             Assert.Equal("Bearer k1", Assert.Single(api.Headers)["Authorization"]);
-            Assert.Equal("POST /api/builds {\"environmentVariables\":{\"a\":\"1\"},\"projectSlug\":\"web\"}", Assert.Single(api.Received));
+            Assert.Equal("POST /api/builds {\"environmentVariables\":{\"a\":\"" + value + "\"},\"projectSlug\":\"web\"}", Assert.Single(api.Received));
         }
     }
 }
