@@ -197,7 +197,7 @@ namespace Landedex.BuildAgent
                 {
                     var setGatewaysParams = adapter.GetMethodParameters("SetGateways");
                     setGatewaysParams["DefaultIPGateway"] = new[] { nicSettings.DefaultGateway };
-                    setGatewaysParams["GatewayCostMetric"] = new[] { (int)1 };
+                    setGatewaysParams["GatewayCostMetric"] = new[] { 1 };
 
                     var result = (uint)adapter.InvokeMethod("SetGateways", setGatewaysParams, null)["ReturnValue"];
                     if (result != 0)

@@ -270,7 +270,7 @@ namespace Landedex.Services
                         continue;
                     }
 
-                    ((StringValue)envVariable.Value).Value = enableSecureVariablesInPR ? decryptSettingValue(((StringValue)envVariable.Value).Value) : "";
+                    envVariable.Value.Value = enableSecureVariablesInPR ? decryptSettingValue(envVariable.Value.Value) : "";
                 }
 
                 foreach (var envVariableGroup in model.EnvironmentVariablesMatrix)
@@ -282,7 +282,7 @@ namespace Landedex.Services
                             continue;
                         }
 
-                        ((StringValue)envVariable.Value).Value = enableSecureVariablesInPR ? decryptSettingValue(((StringValue)envVariable.Value).Value) : "";
+                        envVariable.Value.Value = enableSecureVariablesInPR ? decryptSettingValue(envVariable.Value.Value) : "";
                     }
                 }
 
@@ -295,7 +295,7 @@ namespace Landedex.Services
                             continue;
                         }
 
-                        ((StringValue)nameValue.Value).Value = enableDeploymentSettingsInPR ? decryptSettingValue(((StringValue)nameValue.Value).Value) : "";
+                        nameValue.Value.Value = enableDeploymentSettingsInPR ? decryptSettingValue(nameValue.Value.Value) : "";
                     }
                 }
 

@@ -536,14 +536,14 @@ namespace Landedex.Services
                     {
                         var buildJobConfig = await buildJobService.GetBuildJobConfiguration(job, false);
                         // pre-process log for better security when secret values appear in build log
-                        if (buildJobConfig.EnvironmentVariables.Any(v => v.Value != null && v.Value.IsEncrypted && ((StringValue)v.Value).Value != null && ((StringValue)v.Value).Value.Length > 3))
+                        if (buildJobConfig.EnvironmentVariables.Any(v => v.Value != null && v.Value.IsEncrypted && v.Value.Value != null && v.Value.Value.Length > 3))
                         {
                             preprocessLog = sb =>
                             {
-                                foreach (var v in buildJobConfig.EnvironmentVariables.Where(v => v.Value != null && v.Value.IsEncrypted && ((StringValue)v.Value).Value != null && ((StringValue)v.Value).Value.Length > 3))
+                                foreach (var v in buildJobConfig.EnvironmentVariables.Where(v => v.Value != null && v.Value.IsEncrypted && v.Value.Value != null && v.Value.Value.Length > 3))
                                 {
                                     // A fixed five-star mask does not reveal the secret's length.
-                                    sb.Replace(((StringValue)v.Value).Value, "*****");
+                                    sb.Replace(v.Value.Value, "*****");
                                 }
                             };
                         }

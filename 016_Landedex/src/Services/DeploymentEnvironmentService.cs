@@ -104,14 +104,14 @@ namespace Landedex.Services
             {
                 if (envvar.Value.IsEncrypted)
                 {
-                    ((StringValue)envvar.Value).Value = safeDecrypt(((StringValue)envvar.Value).Value);
+                    envvar.Value.Value = safeDecrypt(envvar.Value.Value);
                 }
             }
             foreach (var envvar in model.Settings.ProviderSettings)
             {
                 if (envvar.Value.IsEncrypted)
                 {
-                    ((StringValue)envvar.Value).Value = safeDecrypt(((StringValue)envvar.Value).Value);
+                    envvar.Value.Value = safeDecrypt(envvar.Value.Value);
                 }
             }
             // Notification settings
@@ -563,7 +563,7 @@ namespace Landedex.Services
             {
                 if (envvar.Value.IsEncrypted)
                 {
-                    ((StringValue)envvar.Value).Value = encryptionService.Encrypt(((StringValue)envvar.Value).Value);
+                    envvar.Value.Value = encryptionService.Encrypt(envvar.Value.Value);
                 }
             }
         }

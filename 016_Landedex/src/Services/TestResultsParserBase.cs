@@ -39,7 +39,7 @@ namespace Landedex.Services
             var batchSize = 10;
             // Rounds up so a partial last batch is still saved, e.g. 23 tests give 3 batches of
             // 10, 10 and 3; zero tests give no calls.
-            var batchesCount = (int)Math.Ceiling((double)tests.Length / (double)batchSize);
+            var batchesCount = (int)Math.Ceiling((double)tests.Length / batchSize);
             for (int i = 0; i < batchesCount; i++)
             {
                 var batch = tests.Skip(i * batchSize).Take(batchSize).ToArray();

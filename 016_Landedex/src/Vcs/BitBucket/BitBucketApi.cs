@@ -309,16 +309,16 @@ namespace Landedex.Vcs.BitBucket
 
                 var commit = await response.Content.ReadAsAsync<JObject>();
 
-                var authorRaw = (string)commit["author"].Value<string>("raw");
+                var authorRaw = commit["author"].Value<string>("raw");
                 string authorUsername = null;
                 string authorDisplayName = null;
                 if (commit["author"]["user"] != null)
                 {
-                    authorUsername = (string)commit["author"]["user"].Value<string>("account_id");
-                    authorDisplayName = (string)commit["author"]["user"].Value<string>("display_name");
+                    authorUsername = commit["author"]["user"].Value<string>("account_id");
+                    authorDisplayName = commit["author"]["user"].Value<string>("display_name");
                 }
 
-                var message = (string)commit.Value<string>("message");
+                var message = commit.Value<string>("message");
                 var timestamp = commit.Value<DateTime>("date");
 
                 string authorEmail;
