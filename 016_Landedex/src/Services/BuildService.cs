@@ -471,7 +471,7 @@ namespace Landedex.Services
                 // build, the old build gets 8 random letters appended and is soft-deleted and
                 // saved, so the uniqueness check below, which ignores deleted builds, does not
                 // match it.
-                incompleteBuild.Version = incompleteBuild.Version = incompleteBuild.Version + "-" + StringExtensions.GenerateRandomAlpha(8);
+                incompleteBuild.Version = incompleteBuild.Version + "-" + StringExtensions.GenerateRandomAlpha(8);
                 incompleteBuild.IsDeleted = true;
                 Save();
             }

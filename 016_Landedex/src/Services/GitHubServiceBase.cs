@@ -375,8 +375,7 @@ namespace Landedex.Services
             var encoder = new JWT.JwtEncoder(algorithm, serializer, urlEncoder);
 
             // The algorithm name must match the RSA key used for signing.
-            var token = encoder.Encode(payload, "RS256");
-            return token;
+            return encoder.Encode(payload, "RS256");
         }
 
         protected Task<string> GetInstallationToken(Account account, string installationTargetName)

@@ -408,11 +408,9 @@ namespace Landedex.Services
             int projectsCount = filteredProjects.Count();
             totalPages = (int)Math.Ceiling((double)projectsCount / currentPageSize);
 
-            IQueryable<Project> p1 = filteredProjects
+            return filteredProjects
                 .Skip(pageIndex * currentPageSize)
                 .Take(currentPageSize);
-
-            return p1;            
         }
 
         public IList<string> GetProjectTags(ISecurityContext securityContext)
