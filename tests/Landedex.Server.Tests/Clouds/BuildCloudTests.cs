@@ -56,11 +56,11 @@ namespace Landedex.Server.Tests.Clouds
         internal static string BuildAgentDirectory()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "010_LandedexBuildAgentService")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "Landedex.BuildAgent.Service")))
             {
                 dir = dir.Parent;
             }
-            return Path.Combine(dir.FullName, "010_LandedexBuildAgentService", "bin", "Debug", "net48");
+            return Path.Combine(dir.FullName, "Landedex.BuildAgent.Service", "bin", "Debug", "net48");
         }
 
         [Fact]
