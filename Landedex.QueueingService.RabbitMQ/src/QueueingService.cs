@@ -105,8 +105,8 @@ namespace Landedex.QueueingService.RabbitMQ
             }
 
             // Have to serialize it to a string first
-            string fakeMessage = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMessage);
-            byte[] bytes = Encoding.UTF8.GetBytes(fakeMessage);
+            string messageJson = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMessage);
+            byte[] bytes = Encoding.UTF8.GetBytes(messageJson);
 
             lock (this._channelLock)
             {
