@@ -287,7 +287,7 @@ namespace Landedex.QueueingService.RabbitMQ
                     {
                         // Json.NET reads JSON integers as Int64; narrowing to Int32 restores the
                         // type callers sent; values outside the Int32 range stay Int64.
-                        if (this._message.Headers[key] is Int64 && (Int64)this._message.Headers[key] >= Int32.MinValue && (Int64)this._message.Headers[key] <= Int32.MaxValue)
+                        if (this._message.Headers[key] is Int64 value && value >= Int32.MinValue && value <= Int32.MaxValue)
                         {
                             this._message.Headers[key] = Convert.ToInt32(this._message.Headers[key]);
                         }

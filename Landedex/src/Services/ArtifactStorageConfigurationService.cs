@@ -236,8 +236,7 @@ namespace Landedex.Services
 		void AddOrUpdateToStoragesCache(Account account, ArtifactStorageConfigurationModel storageModel)
 		{
 			var storagesKey = string.Format(ACCOUNT_STORAGES_KEY, account.AccountId);
-			var cachedStorages = cache.GetHashValues<ArtifactStorageConfigurationModel>(storagesKey);
-			if (cachedStorages != null && cachedStorages.Count > 0)
+			if (cache.GetHashValues<ArtifactStorageConfigurationModel>(storagesKey)?.Count > 0)
 			{
 				cache.HashAdd(storagesKey, storageModel.ArtifactStorageId.ToString(), storageModel);
 			}

@@ -91,12 +91,7 @@ namespace Landedex.Services
                 }
 
                 BuildCloudConfigurationModel cloud = null;
-                if (string.IsNullOrEmpty(headCloud.GroupDistributionStrategy) || headCloud.GroupDistributionStrategy.Equals("evenly", StringComparison.OrdinalIgnoreCase))
-                {
-                    // select the first cloud with the lowest load
-                    cloud = clouds.OrderBy(c => c.Load).First();
-                }
-                else if (headCloud.GroupDistributionStrategy.Equals("roundrobin", StringComparison.OrdinalIgnoreCase))
+                if ("roundrobin".Equals(headCloud.GroupDistributionStrategy, StringComparison.OrdinalIgnoreCase))
                 {
                     // Counter modulo the number of free clouds, used as an index into the clouds
                     // ordered by load. For example, a counter of 7 with 3 clouds gives index 1.
@@ -107,7 +102,7 @@ namespace Landedex.Services
                     }
                     cloud = clouds.OrderBy(c => c.Load).ElementAt(roundRobinId);
                 }
-                else if (headCloud.GroupDistributionStrategy.Equals("random", StringComparison.OrdinalIgnoreCase))
+                else if ("random".Equals(headCloud.GroupDistributionStrategy, StringComparison.OrdinalIgnoreCase))
                 {
                     // The upper bound of Next is exclusive, so the index is always in range.
                     var rnd = new Random().Next(0, clouds.Count);
@@ -116,7 +111,7 @@ namespace Landedex.Services
                 }
                 else
                 {
-                    // select the first cloud with the lowest load
+                    // "evenly", no strategy or any other: the first cloud with the lowest load
                     cloud = clouds.OrderBy(c => c.Load).First();
                 }
 
