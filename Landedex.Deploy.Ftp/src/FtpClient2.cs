@@ -73,10 +73,7 @@ namespace Landedex.Deploy.Ftp
 
         private void OnValidateCertificate(NFtpClient control, System.Net.FtpClient.FtpSslValidationEventArgs e)
         {
-            if (e.PolicyErrors != SslPolicyErrors.None)
-            {
-                e.Accept = true;
-            }
+            e.Accept = e.PolicyErrors == SslPolicyErrors.None;
         }
 
         public async Task<bool> DirectoryExists(string path)

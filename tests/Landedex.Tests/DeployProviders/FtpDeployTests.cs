@@ -9,7 +9,8 @@ using Xunit;
 namespace Landedex.Tests.DeployProviders
 {
     /// <summary>
-    /// Needs the servers .ci/run starts: FTP on localhost:2121 and FTPS on localhost:2990 serving
+    /// Needs the servers .ci/run starts: FTP on localhost:2121 and FTPS on localhost:2990 (with a trusted
+    /// certificate for localhost) serving
     /// LANDEDEX_TEST_FTP_ROOT (default /tmp/landedex-ftp) as landedex/landedex, and sshd on localhost:2222
     /// with the user landedex-deploy/landedex whose home is LANDEDEX_TEST_SFTP_ROOT (default /home/landedex-deploy).
     /// </summary>
@@ -37,6 +38,15 @@ namespace Landedex.Tests.DeployProviders
             var target = Path.Combine(Root(rootVariable, rootDefault), folder);
             Assert.Equal("app", File.ReadAllText(Path.Combine(target, "app.zip")));
             Assert.False(File.Exists(Path.Combine(target, "readme.txt")));
+        }
+
+        [Fact]
+        public async Task FtpsRefusesACertificateThatDoesNotNameTheHost()
+        {
+            var settings = new Dictionary<string, string> { ["protocol"] = "ftps", ["host"] = "127.0.0.1:2990", ["username"] = "landedex", ["password"] = "landedex", ["folder"] = "/site/", ["artifact"] = "app" };
+
+            var ex = await Assert.ThrowsAsync<Exception>(() => DeployTest.Deploy(new ProvidersModule(), "FTP", DeployTest.Context(("app.zip", ArtifactType.Zip, DeployTest.Text("app"))), settings));
+            Assert.StartsWith("Error connecting FTP server", ex.Message);
         }
 
         [Fact]
