@@ -6,8 +6,9 @@ namespace Landedex.Deploy.Aws.IoC
     {
         protected override void Load(ContainerBuilder builder)
         {
-            // Keys are looked up by exact string, so callers must resolve with "S3" or
-            // "ElasticBeanstalk" verbatim.
+            // Keys are looked up by exact string: "S3" and "ElasticBeanstalk" here, and the base
+            // module's "s3" and "elasticbeanstalk".
+            base.Load(builder);
             builder.RegisterType<S3DeploymentProvider>().Keyed<IDeploymentProvider>("S3");
             builder.RegisterType<ElasticBeanstalkDeploymentProvider>().Keyed<IDeploymentProvider>("ElasticBeanstalk");
         }

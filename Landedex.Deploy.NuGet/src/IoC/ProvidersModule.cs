@@ -6,8 +6,9 @@ namespace Landedex.Deploy.NuGet.IoC
     {
         protected override void Load(ContainerBuilder builder)
         {
-            // Resolving the "NuGet" key for IDeploymentProvider yields this provider; the key
-            // string must match exactly.
+            // Resolving the "NuGet" key, or the base module's "nuget", for IDeploymentProvider
+            // yields this provider; the key string must match exactly.
+            base.Load(builder);
             builder.RegisterType<NuGetDeploymentProvider>().Keyed<IDeploymentProvider>("NuGet");
         }
     }

@@ -112,6 +112,20 @@ namespace Landedex.Tests.DeployAwsAzure
         }
 
         [Fact]
+        public void ProvidersModulesAlsoKeyProvidersByTheirLowercaseSettingsNames()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new Landedex.Deploy.Aws.IoC.ProvidersModule());
+            builder.RegisterModule(new Landedex.Deploy.BinTray.IoC.ProvidersModule());
+            builder.RegisterModule(new Landedex.Deploy.NuGet.IoC.ProvidersModule());
+            using (var container = builder.Build())
+            {
+                Assert.Equal(new[] { "S3DeploymentProvider", "ElasticBeanstalkDeploymentProvider", "BinTrayDeploymentProvider", "NuGetDeploymentProvider" },
+                    new[] { "s3", "elasticbeanstalk", "bintray", "nuget" }.Select(key => container.ResolveKeyed<IDeploymentProvider>(key).GetType().Name));
+            }
+        }
+
+        [Fact]
         public async Task ElasticBeanstalkUploadsPackageAndUpdatesEnvironment()
         {
             var storage = "elasticbeanstalk-" + bucket;
