@@ -143,9 +143,9 @@ namespace Landedex.Deploy.Applications
                             {
                                 ConsoleWriteLine( console, "Creating web application root directory '{0}'", applicationPath );
                                 Directory.CreateDirectory( applicationPath );
-
-                                AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
                             }
+
+                            AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
 
                             updated = true;
                         }
@@ -267,9 +267,9 @@ namespace Landedex.Deploy.Applications
                     {
                         ConsoleWriteLine( console, "Creating website root directory '{0}'", applicationPath );
                         Directory.CreateDirectory( applicationPath );
-
-                        AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
                     }
+
+                    AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
 
                     // With no bindings supplied, a new site listens on HTTP port 80 on all
                     // addresses with no host header.
@@ -386,9 +386,9 @@ namespace Landedex.Deploy.Applications
                         {
                             ConsoleWriteLine( console, "Creating web application root directory '{0}'", applicationPath );
                             Directory.CreateDirectory( applicationPath );
-
-                            AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
                         }
+
+                        AddFolderPermissions( modifyAccess, enableAspNetCore, appPoolName, applicationPath, setFolderPermissions, serverManager );
 
                         if ( bindings != null && bindings.Length > 0 )
                         {

@@ -87,6 +87,23 @@ namespace Landedex.Agents.Tests.DeploymentAgent
         }
 
         [Fact]
+        public async Task SiteAndApplicationInFoldersThatExistGetTheirAppPools()
+        {
+            Environment.SetEnvironmentVariable("LANDEDEX_IIS_CONFIG_DIR", Path.Combine(root, "iis"));
+            var sitePath = Path.Combine(root, "site");
+            Directory.CreateDirectory(Path.Combine(sitePath, "api"));
+            var artifact = Artifact("web", ("index.html", "hello"));
+
+            await Deploy(artifact, ("web.deploy_website", "true"), ("web.site_name", "Shop"), ("web.path", sitePath), ("web.skip_acl", "true"));
+            Assert.NotNull(new ServerManager().ApplicationPools["Shop"]);
+
+            await Deploy(artifact, ("web.deploy_website", "true"), ("web.site_name", "Shop"), ("web.path", sitePath), ("web.application_name", "api"), ("web.apppool_name", "ShopApi"), ("web.skip_acl", "true"));
+            var iis = new ServerManager();
+            Assert.Equal("ShopApi", iis.Sites["Shop"].Applications["/api"].ApplicationPoolName);
+            Assert.NotNull(iis.ApplicationPools["ShopApi"]);
+        }
+
+        [Fact]
         public async Task MissingSettingFailsWithItsName()
         {
             var ex = await Assert.ThrowsAsync<Exception>(() => Deploy(Artifact("app", ("a.txt", "a")), ("app.deploy_app", "true")));
