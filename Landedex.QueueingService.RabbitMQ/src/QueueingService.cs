@@ -297,9 +297,9 @@ namespace Landedex.QueueingService.RabbitMQ
 
             public T GetBody<T>()
             {
-                // Body was deserialized as an untyped JSON token, so its text is parsed again into
-                // T.
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(this._message.Body.ToString());
+                // Body was deserialized as an untyped value (a JSON token, a string or null), so it
+                // is written back to JSON and parsed again into T.
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(this._message.Body));
             }
 
             public void Dispose() { }
