@@ -177,9 +177,10 @@ namespace Landedex.Services
                         hc.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                         var content = new Dictionary<string, string>
                         {
+                            { "client_id", settings.AppId },
                             { "client_secret", appSecret },
-                            { "grant_type", "AUTHORIZATION_CODE" },
-                            { "code", authorization.RefreshToken },
+                            { "grant_type", "refresh_token" },
+                            { "refresh_token", authorization.RefreshToken },
                             { "redirect_uri", applicationUrl.TrimEnd('/') + "/gitlab" }
                         };
                         var response = hc.PostAsync("oauth/token", new FormUrlEncodedContent(content)).Result;
