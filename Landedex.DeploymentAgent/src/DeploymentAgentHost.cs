@@ -164,8 +164,6 @@ namespace Landedex.DeploymentAgent
 
                 await RegisterDeploymentAgent();
 
-                // Set even if registration failed, because RegisterDeploymentAgent swallows its
-                // own errors.
                 agentConnected.Set();
 
                 // A check runs straight away to confirm the link works end to end.
@@ -174,6 +172,17 @@ namespace Landedex.DeploymentAgent
             catch (Exception ex)
             {
                 Trace.TraceError("Error connecting Agent to LandeDex: {0}", ex.Message);
+
+                // An open connection whose registration failed is stopped, so the Closed handler
+                // schedules a reconnect that registers again.
+                try
+                {
+                    hubConnection.Stop();
+                }
+                catch (Exception stopEx)
+                {
+                    Trace.TraceError("Error stopping Agent connection: {0}", stopEx.Message);
+                }
             }
         }
 
@@ -192,6 +201,7 @@ namespace Landedex.DeploymentAgent
             catch (Exception ex)
             {
                 Trace.TraceError("Error registering Agent: {0}", ex.Message);
+                throw;
             }
         }
 
